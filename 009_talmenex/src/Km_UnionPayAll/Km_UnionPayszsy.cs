@@ -1,0 +1,462 @@
+using AlipayNO1;
+using BC_SM;
+using CCB_B2CPay;
+using CCB_GNEPay;
+using CSIIPackageConvertor_2_6;
+using BrabeTo.Km5500.Pos;
+using ICIIPackageConvertor;
+using ICSharpCode.SharpZipLib.Zip;
+using IKVM.Internal;
+using IKVMC;
+using ini_Lite;
+using Jinher.AMP.NetPayCashierSDK.Dto;
+using Vallanor.Common;
+using km_FunctionPlug.Km_SmbApi;
+using KM_PosDLL;
+using talmenex.Helper;
+using Km_UnionPayAll.Util;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using NSC.Newland.ReturnValue;
+using NSC.NLPayDotNet.ProxyInterface;
+using NSC.NLPayDotNet.ProxyInterface.DTO.BarCodePay;
+using NScrcu.portal.opensdk;
+using opensdk.vo;
+using org.apache.server;
+using org.apache.xmlrpc;
+using org.apache.xmlrpc.parser;
+using org.apache.xmlrpc.serializer;
+using org.apache.xmlrpc.webserver;
+using System;
+using System.Collections.Generic;
+using System.Security;
+using System.Security.Cryptography;
+using System.ServiceProcess;
+using System.Text;
+using System.Web;
+using System.Windows.Forms;
+using System.Xml.Serialization;
+using UnionPayICCardCommunication;
+using UnionPayICCardCommunication.Vo;
+using Util;
+
+namespace talmenex.Km_UnionPayAll
+{
+    public class Km_UnionPayszsy : Km_UnionPayClass
+    {
+        private const string url_pay = "http://pmmw.sunnypass.cn/api/pay/100/barcodepay";
+
+        private const string url_paySearch = "http://pmmw.sunnypass.cn/api/pay/100/query";
+
+        private const string url_return = "http://pmmw.sunnypass.cn/api/pay/100/refund";
+
+        private readonly string IniFileStr = System.Windows.Forms.Application.StartupPath + "\\kmjxc.ini";
+
+        private string merchant_no = "";
+
+        private string terminal_id = "";
+
+        private string md5key = "";
+
+        public Km_UnionPayszsy()
+        {
+            this.str_name = new string[]
+            {
+                "商户号",
+                "终端号",
+                "商户密钥"
+            };
+            this.str_ini = new string[]
+            {
+                "szsy_merchantno",
+                "szsy_terminalid",
+                "szsy_key"
+            };
+            this.str_Desc = new string[]
+            {
+                "请输入支付方提供的商户号",
+                "请输入支付方提供的终端号",
+                "请输入支付方提供的密钥"
+            };
+            this.funType = "5";
+        }
+
+        private bool CheckUserSetting()
+        {
+            Km_IniFile km_IniFile = new Km_IniFile(this.IniFileStr);
+            this.merchant_no = km_IniFile.ReadString("UNIONPAY", "szsy_merchantno", "");
+            this.terminal_id = km_IniFile.ReadString("UNIONPAY", "szsy_terminalid", "");
+            this.md5key = km_IniFile.ReadString("UNIONPAY", "szsy_key", "");
+            bool result;
+            if (string.IsNullOrEmpty(this.merchant_no) || string.IsNullOrEmpty(this.terminal_id) || string.IsNullOrEmpty(this.md5key))
+            {
+                string[] title = this.str_name;
+                string[] ini = this.str_ini;
+                Km_UnionPayMsgInfo km_UnionPayMsgInfo = new Km_UnionPayMsgInfo(this.UnionPayParm, this.IniFileStr, title, ini, "", this.str_Desc);
+                km_UnionPayMsgInfo.ShowDialog();
+                result = false;
+            }
+            else
+            {
+                result = true;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 苏州商银支付
+        /// </summary>
+        /// <param name="payparm"></param>
+        /// <returns></returns>
+        public override int Pay_Detail(PayParameter payparm)
+        {
+            
+            if (!this.CheckUserSetting())
+            {
+                this.UnionPayParm.msg = "请在接口配置完成后重试";
+                return -1;
+            }
+
+            Km_UnionPaywayInfo iinfo = new Km_UnionPaywayInfo("N");
+            iinfo.ShowDialog();
+
+            string wayno = iinfo.Returns.Trim();
+            if (wayno == "")
+            {
+                UnionPayParm.msg = "取消扫码消费操作！";
+                return -1;
+            }
+            
+            this.UnionPayParm.PayMemo = this.GetPayWay(wayno);
+            string text = this.NewPayOrderNo(0);
+            string text2 = DateTime.Now.ToString("yyyyMMddHHmmss");
+            Dictionary<string, object> dictionary = new Dictionary<string, object>
+            {
+                {
+                    "pay_ver",
+                    "100"
+                },
+                {
+                    "pay_type",
+                    "000"
+                },
+                {
+                    "service_id",
+                    "010"
+                },
+                {
+                    "merchant_no",
+                    this.merchant_no
+                },
+                {
+                    "terminal_id",
+                    this.terminal_id
+                },
+                {
+                    "terminal_trace",
+                    text
+                },
+                {
+                    "terminal_time",
+                    text2
+                },
+                {
+                    "auth_no",
+                    wayno
+                },
+                {
+                    "total_fee",
+                    Convert.ToInt32(this.UnionPayParm.SaleMoney * 100.0).ToString()
+                }
+            };
+            dictionary.Add("key_sign", this.CreateSign(dictionary));
+            dictionary.Add("order_body", "No" + text);
+            dictionary.Add("terminal_ip", this.Client_ip);
+            payparm.OrderNo = text;
+            payparm.ext1 = text2;
+            payparm.PayType = NumPayType.Pay;
+            string text3;
+            bool flag = talmenex.Helper.CommonHelper.HttpByC("POST", url_pay, "application/json", 20000, Json.ToJson(dictionary), out text3);
+            int result;
+            if (!flag)
+            {
+                if (text3.Contains("PC_ERR_TIMEOUT"))
+                {
+                    result = 0;
+                }
+                else
+                {
+                    this.UnionPayParm.msg = "支付请求异常:" + text3;
+                    result = -1;
+                }
+            }
+            else
+            {
+                JObject jObject = JsonConvert.DeserializeObject<JObject>(text3);
+                flag = (((object)jObject["return_code"]).ToString() != "01");
+                if (flag)
+                {
+                    this.UnionPayParm.msg = "支付失败" + ((object)jObject["return_msg"]).ToString();
+                    Km_Log.WriteLog("Pay_Detail 支付失败！" + this.UnionPayParm.msg, "", null);
+                    result = -1;
+                }
+                else
+                {
+                    string text4 = ((object)jObject["result_code"]).ToString();
+                    string text5 = text4;
+                    bool flag2 = text5 == "01";
+                    if (flag2)
+                    {
+                        this.UnionPayParm.msg = "支付成功";
+                        this.UnionPayParm.CardNo = ((object)jObject["out_trade_no"]).ToString();
+                        Km_Log.WriteLog("Pay_Detail 支付成功！", "", null);
+                        result = 1;
+                    }
+                    else
+                    {
+                        bool flag3 = text5 == "03";
+                        if (flag3)
+                        {
+                            result = 0;
+                        }
+                        else
+                        {
+                            this.UnionPayParm.msg = "支付失败";
+                            Km_Log.WriteLog("Pay_Detail 支付失败！ 支付状态值" + text4, "", null);
+                            result = -1;
+                        }
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        ///  苏州商银支付查询
+        /// </summary>
+        /// <param name="payparm"></param>
+        /// <returns></returns>
+        public override int Pay_Search(PayParameter payparm)
+        {
+            Dictionary<string, object> dictionary = new Dictionary<string, object>
+            {
+                {
+                    "pay_ver",
+                    "100"
+                },
+                {
+                    "pay_type",
+                    "000"
+                },
+                {
+                    "service_id",
+                    "020"
+                },
+                {
+                    "merchant_no",
+                    this.merchant_no
+                },
+                {
+                    "terminal_id",
+                    this.terminal_id
+                },
+                {
+                    "terminal_trace",
+                    this.NewPayOrderNo(0)
+                },
+                {
+                    "terminal_time",
+                    DateTime.Now.ToString("yyyyMMddHHmmss")
+                },
+                {
+                    "out_trade_no",
+                    ""
+                }
+            };
+            dictionary.Add("key_sign", this.CreateSign(dictionary));
+            dictionary.Add("pay_trace", payparm.OrderNo);
+            dictionary.Add("pay_time", payparm.ext1);
+            string text;
+            bool flag = !talmenex.Helper.CommonHelper.HttpByC("POST", url_paySearch, "application/json", 20000, Json.ToJson(dictionary), out text);
+            int result;
+            if (flag)
+            {
+                result = 0;
+            }
+            else
+            {
+                JObject jObject = JsonConvert.DeserializeObject<JObject>(text);
+                flag = (((object)jObject["return_code"]).ToString() != "01");
+                if (flag)
+                {
+                    this.UnionPayParm.msg = "支付失败" + ((object)jObject["return_msg"]).ToString();
+                    Km_Log.WriteLog("Pay_Search 支付失败！" + this.UnionPayParm.msg, "", null);
+                    result = -1;
+                }
+                else
+                {
+                    string text2 = ((object)jObject["result_code"]).ToString();
+                    string text3 = text2;
+                    bool flag2 = text3 == "01";
+                    if (flag2)
+                    {
+                        this.UnionPayParm.msg = "支付成功";
+                        this.UnionPayParm.CardNo = ((object)jObject["out_trade_no"]).ToString();
+                        Km_Log.WriteLog("Pay_Search 支付成功！", "", null);
+                        result = 1;
+                    }
+                    else
+                    {
+                        bool flag3 = text3 == "03";
+                        if (flag3)
+                        {
+                            result = 0;
+                        }
+                        else
+                        {
+                            this.UnionPayParm.msg = "支付失败";
+                            Km_Log.WriteLog("Pay_Search 支付失败！ 支付状态值" + text2, "", null);
+                            result = -1;
+                        }
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        ///  苏州商银退款
+        /// </summary>
+        /// <param name="payparm"></param>
+        /// <returns></returns>
+        public override int Return_Detail(PayParameter payparm)
+        {
+            
+            if (!this.CheckUserSetting())
+            {
+                this.UnionPayParm.msg = "请在接口配置完成后重试";
+                return -1;
+            }
+
+            Km_UnionPaywayInfo iinfo = new Km_UnionPaywayInfo("N");
+            iinfo.ShowDialog();
+
+            string wayno = iinfo.Returns.Trim();
+            if (wayno == "")
+            {
+                UnionPayParm.msg = "取消退货操作！";
+                return -1;
+            }
+
+            Dictionary<string, object> dictionary = new Dictionary<string, object>
+            {
+                {
+                    "pay_ver",
+                    "100"
+                },
+                {
+                    "pay_type",
+                    "000"
+                },
+                {
+                    "service_id",
+                    "030"
+                },
+                {
+                     "merchant_no",
+                    this.merchant_no
+                },
+                {
+                    "terminal_id",
+                    this.terminal_id
+                },
+                {
+                    "terminal_trace",
+                    this.NewPayOrderNo(0)
+                },
+                {
+                    "terminal_time",
+                    DateTime.Now.ToString("yyyyMMddHHmmss")
+                },
+                {
+                    "refund_fee",
+                    Convert.ToInt32(this.UnionPayParm.SaleMoney * 100.0).ToString()
+                },
+                {
+                    "out_trade_no",wayno
+                }
+            };
+            dictionary.Add("key_sign", this.CreateSign(dictionary));
+            string text;
+            bool flag = !talmenex.Helper.CommonHelper.HttpByC("POST", url_return, "application/json", 20000, Json.ToJson(dictionary), out text);
+            int result;
+            if (flag)
+            {
+                this.UnionPayParm.msg = "退款请求异常:" + text;
+                result = -1;
+            }
+            else
+            {
+                JObject jObject = JsonConvert.DeserializeObject<JObject>(text);
+                flag = (((object)jObject["return_code"]).ToString() != "01");
+                if (flag)
+                {
+                    this.UnionPayParm.msg = "退款失败" + ((object)jObject["return_msg"]).ToString();
+                    Km_Log.WriteLog("Return_Detail " + this.UnionPayParm.msg, "", null);
+                    result = -1;
+                }
+                else
+                {
+                    string text2 = ((object)jObject["result_code"]).ToString();
+                    string text3 = text2;
+                    bool flag2 = text3 == "01";
+                    if (flag2)
+                    {
+                        this.UnionPayParm.msg = "退款成功";
+                        this.UnionPayParm.CardNo = ((object)jObject["out_trade_no"]).ToString();
+                        Km_Log.WriteLog("Pay_Detail 支付成功！", "", null);
+                        result = 1;
+                    }
+                    else
+                    {
+                        bool flag3 = text3 == "03";
+                        if (flag3)
+                        {
+                            result = 0;
+                        }
+                        else
+                        {
+                            this.UnionPayParm.msg = "支付失败";
+                            Km_Log.WriteLog("Pay_Detail 支付失败！ 支付状态值" + text2, "", null);
+                            result = -1;
+                        }
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 生产签名
+        /// </summary>
+        /// <param name="dic"></param>
+        /// <returns></returns>
+        private string CreateSign(Dictionary<string, object> dic)
+        {
+            StringBuilder stringBuilder = new StringBuilder();
+            foreach (KeyValuePair<string, object> keyValuePair in dic)
+            {
+                stringBuilder.Append(string.Format("{0}={1}&", keyValuePair.Key, keyValuePair.Value));
+            }
+            stringBuilder.Append("access_token=" + this.md5key);
+            int keyLength = this.md5key == null ? 0 : this.md5key.Length;
+            Km_Log.WriteLog("待签名字符串" + stringBuilder.ToString(0, stringBuilder.Length - keyLength) + "***", "", null);
+            string text = MD5Util.GetMD5(stringBuilder.ToString(), "utf-8").ToLower();
+            Km_Log.WriteLog("签名后" + text, "", null);
+            return text;
+        }
+
+        public static string UnionType = "SZSY:苏州商银富友接口5*Km_UnionPayszsy";
+    }
+}
