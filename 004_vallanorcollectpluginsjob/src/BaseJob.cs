@@ -2,6 +2,7 @@ using vallanor.collect.plugins.core.Helper;
 using vallanor.collect.plugins.core.Logging;
 using Quartz;
 using System;
+using System.Threading.Tasks;
 
 namespace vallanor.collect.plugins.job
 {
@@ -22,7 +23,7 @@ namespace vallanor.collect.plugins.job
         /// 执行
         /// </summary>
         /// <param name="context"></param>
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             // Every exception from JobExecute is logged and swallowed here, so Quartz never sees a
             // job fail.
@@ -30,7 +31,7 @@ namespace vallanor.collect.plugins.job
             {
                 if (context == null)
                 {
-                    return;
+                    return Task.CompletedTask;
                 }
 
                 // Log tag in the form "Group[Name]" from the trigger key.
@@ -46,6 +47,7 @@ namespace vallanor.collect.plugins.job
             {
                 LoggerManager.Instance.Error("作业处理异常", err);
             }
+            return Task.CompletedTask;
         }
     }
 }

@@ -142,14 +142,14 @@ namespace vallanor.collect.plugins.job
             if (script.UseFile == 1)
             {
                 stopwatch.Restart();
-                uploadStatus = _fileExportService.Export(script, breakPoint, scriptMonitor, ref executeCount);
+                uploadStatus = _fileExportService.Export(script, breakPoint, scriptMonitor, out executeCount);
                 stopwatch.Stop();
                 LoggerManager.Instance.Debug(String.Format("[{0}]{1}导出文件,耗时:{2}ms", script.DatabaseKey, script.ScriptName, stopwatch.ElapsedMilliseconds));
             }
             else if (script.UseFile == 2)
             {
                 stopwatch.Restart();
-                uploadStatus = _fileExportService.Export2(script, breakPoint, scriptMonitor, ref executeCount);
+                uploadStatus = _fileExportService.Export2(script, breakPoint, scriptMonitor, out executeCount);
                 stopwatch.Stop();
                 LoggerManager.Instance.Debug(String.Format("[{0}]{1}导出文件,耗时:{2}ms", script.DatabaseKey, script.ScriptName, stopwatch.ElapsedMilliseconds));
             }

@@ -12,7 +12,7 @@ namespace vallanor.collect.plugins.domain.Common
         /// request must use the key of the class whose endpoint it calls. Paths here sit under
         /// /epr/plugin; keep their exact spelling, because the server matches them literally.
         /// </summary>
-        public override string PublicKey => "MIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQCSdTHgUXpyGM9pMPJlOUAq88bC+7O8eP6EJfYrSKtJ69QdoLhUIagVy+I5WbULVBleq9LjKME4lm+CSGt8UrEOLIOS6rXtl0Nw/GAbTF6/VgurPgwc2LkK4aApHxbKzYTAy47e9NgNNEClOju/MllgaWTEwBFrNE7r8koV5SH6XwIDAQAB";
+        public override string PublicKey => System.Configuration.ConfigurationManager.AppSettings["ControlFlowPublicKey"] ?? "MIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQCSdTHgUXpyGM9pMPJlOUAq88bC+7O8eP6EJfYrSKtJ69QdoLhUIagVy+I5WbULVBleq9LjKME4lm+CSGt8UrEOLIOS6rXtl0Nw/GAbTF6/VgurPgwc2LkK4aApHxbKzYTAy47e9NgNNEClOju/MllgaWTEwBFrNE7r8koV5SH6XwIDAQAB";
 
         /// <summary>
         /// 查询采集脚本配置文件

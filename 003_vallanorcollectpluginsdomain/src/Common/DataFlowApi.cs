@@ -9,7 +9,7 @@ namespace vallanor.collect.plugins.domain.Common
     /// </summary>
     public class DataFlowApi : ApiBase
     {
-        public override string PublicKey => "MIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQCVM+EMijfJ3xBuTzfzZDmZm+ysrYsAidTbkwDzqFmCxK2i/yG+eLKrDqpkqbE5uo+A98uCT7+QLtoo2IFw4bn00Gb66tl6if948w3oq0N5nBUtGHCcpGasYMcANa5ecYztTuXJaQxlQYX6lRh4lUI7HsLKuKJGr9KCBqTkbP41pQIDAQAB";
+        public override string PublicKey => System.Configuration.ConfigurationManager.AppSettings["DataFlowPublicKey"] ?? "MIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQCVM+EMijfJ3xBuTzfzZDmZm+ysrYsAidTbkwDzqFmCxK2i/yG+eLKrDqpkqbE5uo+A98uCT7+QLtoo2IFw4bn00Gb66tl6if948w3oq0N5nBUtGHCcpGasYMcANa5ecYztTuXJaQxlQYX6lRh4lUI7HsLKuKJGr9KCBqTkbP41pQIDAQAB";
 
         /// <summary>
         /// 查询签名Key

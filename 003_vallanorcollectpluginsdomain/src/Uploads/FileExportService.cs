@@ -31,7 +31,7 @@ namespace vallanor.collect.plugins.domain.Uploads
             _tempFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "temp");
             // The cache file holds every pending upload as one JSON list and is rewritten in full
             // on each save or delete.
-            _cachePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QuanerelMsg", "fileupload.cache");
+            _cachePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "kemaimsg", "fileupload.cache");
 
             //缓存
             InitUploadCaches();

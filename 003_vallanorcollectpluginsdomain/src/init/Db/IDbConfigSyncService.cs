@@ -1,0 +1,9 @@
+namespace vallanor.collect.plugins.domain.init.Db
+{
+    public interface IDbConfigSyncService
+    {
+        bool LoadConnectionStrings();
+
+        bool UpdateDbInfos();
+    }
+}

@@ -1,0 +1,7 @@
+namespace vallanor.collect.plugins.domain.init.Job
+{
+    public interface IJobInitService
+    {
+        bool JobUpgrade();
+    }
+}
