@@ -11,6 +11,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
+using Vallanor.Common;
 namespace km_down
 {
     public class Km_DownForm : Form
@@ -132,7 +133,7 @@ namespace km_down
                 for (int i = 0; i < filelst.Count; i++)
                 {
                     string tmpfname = filelst[i];
-                    if (tmpfname != desFile)
+                    if (Path.GetFileName(tmpfname) != jstr)
                     {
                         File.Delete(tmpfname);
                     }
@@ -274,7 +275,7 @@ namespace km_down
                 tbx_pwd.Focus();
                 return false;
             }
-            string tmpstr = Km_HttpHelper.SendRequest("http://updates.example/weixinjishufuWS/OSSService.asmx/GetProductUpdateUrl?product=" + pwdstr, ref Url);
+            string tmpstr = Km_HttpHelper.SendRequest(new Km_IniFile(Km_DownParm.IniPath).ReadString("downfile", "updateurl", "http://updates.example/weixinjishufuWS/OSSService.asmx/GetProductUpdateUrl") + "?product=" + pwdstr, ref Url);
 
             Km_DownParm.DownUrl = "";
             Km_DownParm.FileName = "";

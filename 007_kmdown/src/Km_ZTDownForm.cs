@@ -9,6 +9,7 @@ namespace km_down
     using System.Runtime.InteropServices;
     using System.Threading;
     using System.Windows.Forms;
+    using Vallanor.Common;
 
     public class Km_ZTDownForm : Form
     {
@@ -211,7 +212,7 @@ namespace km_down
                 for (int i = 0; i < fileList.Count; i++)
                 {
                     string StrPath = Directory.GetFiles(FilePath)[i];
-                    if (StrPath != desFile)
+                    if (Path.GetFileName(StrPath) != Filename)
                     {
                         File.Delete(StrPath);
                     }
@@ -353,7 +354,7 @@ namespace km_down
         private bool GetUpdateInfo()
         {
             string OutErr = "";
-            string Inrul = Km_HttpHelper.SendPost("https://resources-api.downloads.example/account/web/down/queryList", ref OutErr, "{}", "application/json");
+            string Inrul = Km_HttpHelper.SendPost(new Km_IniFile(Km_DownParm.IniPath).ReadString("downfile", "resourceurl", "https://resources-api.downloads.example/account/web/down/queryList"), ref OutErr, "{}", "application/json");
 
             Km_DownParm.DownUrl = "";
             if (OutErr != "")
