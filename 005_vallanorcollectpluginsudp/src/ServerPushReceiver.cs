@@ -19,6 +19,7 @@ namespace vallanor.collect.plugins.udp
             }
 
             PushData body = null;
+            var locked = false;
             try
             {
                 body = JsonHelper.FromJsonString<PushData>(responseContext.Data.ToString());
@@ -32,6 +33,8 @@ namespace vallanor.collect.plugins.udp
                     return;
                 }
 
+                locked = true;
+
                 var action = PushActionFactory.Create(body.Action);
                 action.Act(body);
             }
@@ -43,7 +46,10 @@ namespace vallanor.collect.plugins.udp
             {
                 if (body != null)
                 {
-                    PushActionFactory.UnlockAction(body.Action);
+                    if (locked)
+                    {
+                        PushActionFactory.UnlockAction(body.Action);
+                    }
                     sender.Send(UdpCommand.ClientRespond, new RespondPush { PushKey = body.PushKey });
                 }
             }

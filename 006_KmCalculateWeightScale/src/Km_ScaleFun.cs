@@ -21,7 +21,7 @@ namespace Km_CalculateWeightScale
         /// <summary>
         /// 参数设置对象
         /// </summary>
-        private readonly Km_ScaleIniFile Ini;
+        private readonly Vallanor.Common.Km_IniFile Ini;
 
         [System.Runtime.InteropServices.DllImport("user32", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
         public static extern int EnableWindow(IntPtr hwnd, bool bEnable);
@@ -104,7 +104,8 @@ namespace Km_CalculateWeightScale
             // from beside the till program.
             IniFileStr = Application.StartupPath + "\\kmjxc.ini";
             ScaleParm = new Km_ScaleParm();
-            Ini = new Km_ScaleIniFile(IniFileStr);
+            Ini = new Vallanor.Common.Km_IniFile(IniFileStr);
+            Km_ScaleCommon.km_scalefun = this;
         }
 
         /// <summary>
@@ -392,10 +393,10 @@ namespace Km_CalculateWeightScale
                         }
                         this.IsWeighting = false;
                         break;
-                    // 去皮 calls CleanTare and 清皮 calls SendTare. For these commands the result is
-                    // Retruns as last set, because the shown calls do not change it.
+                    // For these commands the result is Retruns as last set, because the shown
+                    // calls do not change it.
                     case "去皮":
-                        this.CleanTare();
+                        this.SendTare();
                         tranData = (double)ScaleParm.Retruns;
                         break;
                     case "置零":
@@ -403,7 +404,7 @@ namespace Km_CalculateWeightScale
                         tranData = (double)ScaleParm.Retruns;
                         break;
                     case "清皮":
-                        this.SendTare();
+                        this.CleanTare();
                         tranData = (double)ScaleParm.Retruns;
                         break;
                     case "预设皮重":
@@ -637,6 +638,7 @@ namespace Km_CalculateWeightScale
             ScaleParm.SetZero = "False";
             ScaleParm.KeyTare = "False";
             ScaleParm.PreTare = "False";
+            if (Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.scales == null) { return; }
             bool isZeroFunction = Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.scales.GetType().GetMethod("SendZero").DeclaringType.Equals(typeof(Km_CalculateWeightScale.Km_ScaleAll.CalulateWeight));
             isLicenseFunction = Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.scales.GetType().GetMethod("SendTare").DeclaringType.Equals(typeof(Km_CalculateWeightScale.Km_ScaleAll.CalulateWeight));
             isLicenseFunction2 = Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.scales.GetType().GetMethod("SendPreTare").DeclaringType.Equals(typeof(Km_CalculateWeightScale.Km_ScaleAll.CalulateWeight));
@@ -991,6 +993,7 @@ namespace Km_CalculateWeightScale
             // AI module gets its own UnInit before its reference is cleared.
             if (this.WeightAuto != null)
             {
+                this.WeightAuto.SetStatus(AIScale20.ScaleOF.OFF);
                 this.WeightAuto = null;
             }
 

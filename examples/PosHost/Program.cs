@@ -15,9 +15,9 @@ namespace PosHost
             string[] rest = args.Skip(1).ToArray();
             switch (verb)
             {
-                // case "pay": return PayVerb.Run(rest);
-                // case "finance": return FinanceVerb.Run(rest);
-                // case "scale": return ScaleVerb.Run(rest);
+                case "pay": return PayVerb.Run(rest);
+                case "finance": return FinanceVerb.Run(rest);
+                case "scale": return ScaleVerb.Run(rest);
             }
             Console.WriteLine("usage: PosHost pay|finance|scale ...");
             return 2;

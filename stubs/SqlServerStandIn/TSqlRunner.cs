@@ -305,7 +305,7 @@ namespace SqlServerStandIn
                 seg = Regex.Replace(seg, @"\bcreate\s+table\s+#", "create temp table #", Opt);
                 return Regex.Replace(seg, @"#(\w+)", "tmp_$1");
             });
-            var top = Regex.Match(sql, @"\bselect\s+(distinct\s+)?(top\s*(?:\(\s*(@?\w+)\s*\)|(@?\w+)))", Opt);
+            var top = Regex.Match(sql, @"\bselect\s+(distinct\s+)?(top\b\s*(?:\(\s*(@?\w+)\s*\)|(@?\w+)))", Opt);
             if (top.Success && sql.Take(top.Index).Count(c => c == '(') == sql.Take(top.Index).Count(c => c == ')'))
             {
                 var n = top.Groups[3].Success ? top.Groups[3].Value : top.Groups[4].Value;

@@ -16,7 +16,8 @@ namespace vallanor.collect.plugins.core.Persistence
         public DbContext(DbProvider dbProvider)
         {
             if (dbProvider != DbProvider.SqlServer) throw new NotSupportedException(dbProvider.ToString());
-            _factory = DbProviderFactories.GetFactory("System.Data.SqlClient");
+            // Mono always serves its own SqlClient under this name: a setting may name another provider.
+            _factory = DbProviderFactories.GetFactory(System.Configuration.ConfigurationManager.AppSettings["SqlClientInvariant"] ?? "System.Data.SqlClient");
         }
 
         public IDataParameter CreateParameter(string name, object value, int size, ParameterDirection direction)

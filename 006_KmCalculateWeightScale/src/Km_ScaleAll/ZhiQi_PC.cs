@@ -195,7 +195,7 @@ namespace Km_CalculateWeightScale.Km_ScaleAll
             {
                 if (IsOpened)
                 {
-                    if (EB_SetZero())
+                    if (!EB_SetZero())
                     {
                         Km_ScaleLog.WriteLog("置零失败", "");
                         Messages = "置零失败";
@@ -222,7 +222,7 @@ namespace Km_CalculateWeightScale.Km_ScaleAll
             {
                 if (IsOpened)
                 {
-                    if (EB_SetNetWeight())
+                    if (!EB_SetNetWeight())
                     {
                         Messages = "去皮失败！";
                         Returns = -1;
@@ -285,6 +285,7 @@ namespace Km_CalculateWeightScale.Km_ScaleAll
             {
                 string strWeight = System.Text.Encoding.UTF8.GetString(bWeight);
                 WeightOut = GetWeight(strWeight);
+                tareWeight = GetWeight(System.Text.Encoding.UTF8.GetString(bTare));
                 if ((iResult & 0x80) == 0x80)//最高位为1，表示超载
                 {
                     IsOverLoad = true;

@@ -43,7 +43,7 @@ namespace midevel.MideVelAll
             string strContinous = "";
             string fnum = "";
             string objCode = "";
-            sb.Append("\"凭证输出\",\"V800\"," + "\"" + MideVelParm.SubBranch + "\"" + "+ \"," + "\"\"," + "\"" + DateTime.Now.ToString("yyyy-MM-dd") + "\"" + ",");
+            sb.Append("\"凭证输出\",\"V800\"," + "\"" + MideVelParm.SubBranch + "\"" + "," + "\"\"," + "\"" + DateTime.Now.ToString("yyyy-MM-dd") + "\"" + ",");
             sb.Append("\"F1日期F2类别\",\"F3凭证号F4附单据数\",\"F5摘要F6科目编码\",\"F7借方F8贷方\",\"F9数量F10外币\",\"F11汇率\",\"F12制单人\",\"F13结算方式\",\"F14票号\",\"F15发生日期\",\"F16部门编码\",\"F17个人编码\",\"F18客户编码\",\"F19供应商编码\",\"F20业务员\",\"F21项目编码\",\"F22自定义项1\",\"F23自定义项2\",\"F24自由项1\",\"F25自由项2\",\"F26自由项3\",\"F27自由项4\",\"F28自由项5\",\"F29自由项6\",\"F30自由项7\",\"F31自由项8\",\"F32自由项9\",\"F33自由项10\",\"F34外部系统标识\",\"F35业务类型\",\"F36单据类型\",\"F37单据日期\",\"F38单据号\",\"F39凭证是否可改\",\"F40分录是否可增删\",\"F41合计金额是否保值\",\"F42数值是否可改\",\"F43科目是否可改\",\"F44受控科目\",\"F45往来是否可改\",\"F46部门是否可改\",\"F47项目是否可改\",\"F48往来项是否必输\",\"F49账套号\",\"F50核算单位\",\"F51会计年度\",\"F52会计期间\",\"F53类别顺序号\",\"F54凭证号\",\"F55审核人\",\"F56记账人\",\"F57是否记账\",\"F58出纳人\",\"F59行号\",\"F60外币名称\",\"F61单价\",\"F62科目名称\",\"F63部门名称\",\"F64个人名称\",\"F65客户简称\",\"F66供应商简称\",\"F67项目名称\",\"F68项目大类编码\",\"F69项目大类名称\",\"F70对方科目\",\"F71银行两清标志\",\"F72往来两清标志\",\"F73银行核销标志\",\"F74外部系统名称\",\"F75外部账套号\",\"F76外部会计年度\",\"F77外部会计期间\",\"F78外部制单日期\",\"F79外部系统版本\",\"F80凭证标识\",\"F81分录自动编号\",\"F82唯一标识\",\"F83主管签字\",\"F84自由项11\",\"F85自由项12\",\"F86自由项13\",\"F87自由项14\",\"F88自由项15\",\"F89自由项16\"");
 
             // With no rows, only the header is written, and the file is still created.
@@ -222,10 +222,9 @@ namespace midevel.MideVelAll
             }
 
             var filepath = MideVelParm.FilePath + MideVelParm.FileName + MideVelParm.FileType;
-            // The text is encoded with the system default code page so the Chinese text is written
-            // in the machine's ANSI encoding. Trim removes any leading or trailing whitespace
-            // around the whole file.
-            byte[] buffer1 = Encoding.Default.GetBytes(sb.ToString().Trim());
+            // The text is encoded in GBK (code page 936), the encoding the U8 import reads. Trim
+            // removes any leading or trailing whitespace around the whole file.
+            byte[] buffer1 = Encoding.GetEncoding(936).GetBytes(sb.ToString().Trim());
             // FileMode.Create overwrites an existing file at this path.
             FileStream objFileStream1 = new FileStream(filepath, FileMode.Create, FileAccess.Write);
             objFileStream1.Write(buffer1, 0, buffer1.Length);

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-using Km.Common;
-using ElmeNo;
-using sr.ClassLibrary;
+using Vallanor.Common;
+using talmenex.Km_UnionPayAll;
 using talmenex.Helper;
 using Newtonsoft.Json.Linq;
 
@@ -100,7 +99,7 @@ namespace talmenex.ElmeNo
             Km_Log.WriteLog("UnionPay", "消费 请求地址：" + url);
 
             //对象序列化为 JSON文本
-            string paystr = WeChatApi.FrameWork.Json.ToJson(parameter);
+            string paystr = Json.ToJson(parameter);
             Km_Log.WriteLog("UnionPay", "消费 请求参数：" + paystr);
 
             try
@@ -183,7 +182,7 @@ namespace talmenex.ElmeNo
             Km_Log.WriteLog("UnionPay", "第" + payparm.TryCount.ToString() + "次查询 请求地址：" + url);
 
             //对象序列化为 JSON文本
-            string paystr = WeChatApi.FrameWork.Json.ToJson(parameter);
+            string paystr = Json.ToJson(parameter);
             Km_Log.WriteLog("UnionPay", "第" + payparm.TryCount.ToString() + "次查询 请求参数：" + paystr);
             try
             {
@@ -288,7 +287,7 @@ namespace talmenex.ElmeNo
             Km_Log.WriteLog("UnionPay", "退款 请求地址：" + url);
 
             //对象序列化为 JSON文本
-            string paystr = WeChatApi.FrameWork.Json.ToJson(parameter);
+            string paystr = Json.ToJson(parameter);
             Km_Log.WriteLog("UnionPay", "退款 请求参数：" + paystr);
 
             try
@@ -363,7 +362,7 @@ namespace talmenex.ElmeNo
             Km_Log.WriteLog("UnionPay", "第" + payparm.TryCount.ToString() + "次退款查询 请求地址：" + url);
 
             //对象序列化为 JSON文本
-            string paystr = WeChatApi.FrameWork.Json.ToJson(parameter);
+            string paystr = Json.ToJson(parameter);
             Km_Log.WriteLog("UnionPay", "第" + payparm.TryCount.ToString() + "次退款查询 请求参数：" + paystr);
             try
             {

@@ -4,11 +4,8 @@ using System.Collections.Generic;
 using System.Text;
 using System.Collections;
 using System.Windows.Forms;
-using KmClassLibrary;
-using WeChatApi.FrameWork;
-using Km.Common;
-using ElmeNo;
-using sr.ClassLibrary;
+using Vallanor.Common;
+using talmenex.Km_UnionPayAll;
 using talmenex.Helper;
 using Newtonsoft.Json.Linq;
 
@@ -306,13 +303,13 @@ namespace talmenex.ElmeNo
             hash_dic.Add("pay_key", pay_key);
             hash_dic.Add("method", tradetype);
             hash_dic.Add("sign_type", "RSA2");
-            hash_dic.Add("data", WeChatApi.FrameWork.Json.ToJson(dic));
+            hash_dic.Add("data", Json.ToJson(dic));
             // sign is added after CreateSign runs, so the signature covers only pay_key, method,
             // sign_type and data.
             hash_dic.Add("sign", CreateSign(hash_dic));
             #endregion
 
-            return CommonHelper.HttpByC("POST", url_pay, "application/json", 20000, WeChatApi.FrameWork.Json.ToJson(hash_dic), out result);
+            return CommonHelper.HttpByC("POST", url_pay, "application/json", 20000, Json.ToJson(hash_dic), out result);
         }
 
         /// <summary>

@@ -15,13 +15,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Globalization;
 using System.Net.NetworkInformation;
-using talmenex.ChinaPay;
 using System.Data;
-using talmenex.E2u;
 using System.Management;
-using talmenex.WFT;
-using talmenex.HJT25;
-using talmenex.Km_CMF;
 
 namespace talmenex.Km_UnionPayAll
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Vallanor.Common;
-using Km_UnionCommon;
+using static talmenex.Km_UnionCommon;
 using talmenex.Helper;
 using Newtonsoft;
 using Newtonsoft.Json;

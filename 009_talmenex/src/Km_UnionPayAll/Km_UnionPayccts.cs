@@ -13,7 +13,6 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Utilities.Encoders;
 using io.soft.algorithm.api;
 using talmenex.Helper;
-using talmenex.Helper.SM2Helper;
 
 namespace talmenex.Km_UnionPayAll
 {

@@ -12,8 +12,7 @@ using System.IO;
 using System.Net;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
-using Km_UnionCommon.km_payfun;
-using Km_UnionPayAll.Helper;
+using static talmenex.Km_UnionCommon;
 using System.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -698,7 +697,7 @@ namespace talmenex.Km_UnionPayAll
             {
                 if (we.Message.ToString().Contains("基础连接已经关闭: 发送时发生错误") || we.Message.ToString().Contains("The underlying connection was closed: An unexpected error occurred on a send"))
                 {
-                    UnionPayParm.msg = "【" + PayStrParm.GmcTypeName + "】交易请求的域名[" + _url + "]连接异常!";
+                    UnionPayParm.msg = "【" + km_payfun.PayStrParm.GmcTypeName + "】交易请求的域名[" + _url + "]连接异常!";
                     Km_Log.WriteLog("WebException:" + UnionPayParm.msg + "\n" + we.ToString(), "", null);
                     return "RequestError";
                 }

@@ -10,14 +10,8 @@ using Vallanor.Common;
 
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using CCB_B2CPay_Util;
 using Newtonsoft.Json.Converters;
-using CSIIPackageConvertor;
-using CSIIPackageConvertor.Communication;
-using CSIIPackageConvertor.POSEntry;
-using CSIIPackageConvertor.Shopping;
 
-using oblavo_tool_util;
 
 
 namespace talmenex.Km_UnionPayAll

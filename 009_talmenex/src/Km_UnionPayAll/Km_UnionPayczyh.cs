@@ -1,4 +1,4 @@
-using Km.Common;
+using Km = Vallanor;
 using talmenex.Helper;
 using talmenex.Km_UnionPayAll;
 using Newtonsoft.Json;

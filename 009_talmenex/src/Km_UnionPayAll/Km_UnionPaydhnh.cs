@@ -4,8 +4,8 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using System.Security.Cryptography;
-using Vallanor;
-using Km_UnionCommon;
+using talmenex.Helper;
+using static talmenex.Km_UnionCommon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

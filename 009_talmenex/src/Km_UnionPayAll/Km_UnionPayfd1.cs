@@ -97,9 +97,9 @@ namespace talmenex.Km_UnionPayAll
             string result;
             if (!PostData(url, body, out result)) 
             {
-                // Only the exact "操作超时" text counts as pending. Any other transport error fails
+                // Only a timeout (text containing "操作超时") counts as pending. Any other transport error fails
                 // the payment.
-                if (result == "操作超时")
+                if (result.Contains("操作超时"))
                 {
                     return 0;
                 }
@@ -208,7 +208,7 @@ namespace talmenex.Km_UnionPayAll
             string result;
             if (!PostData(url, body, out result))
             {
-                if (result == "操作超时")
+                if (result.Contains("操作超时"))
                 {
                     return 0;
                 }

@@ -6,16 +6,8 @@ namespace talmenex.Km_UnionPayAll
     using System.Runtime.InteropServices;
     using System.Text;
     using System.Windows.Forms;
-    using talmenex.Km_BankConfig;
-    using talmenex.Km_UnionPayAll.SupportCode.BaoFuCode;
-    using talmenex.Km_UnionPayAll.SupportCode.Bus_OnLine;
-    using talmenex.KmUnionPF.TrustPay;
-    using talmenex.LKLSWIP;
-    using talmenex.NetPosPay;
-    using talmenex.SMYL;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
-    using NUPayment;
     using Org.BouncyCastle.Utilities.Encoders;
 
     /// <summary>

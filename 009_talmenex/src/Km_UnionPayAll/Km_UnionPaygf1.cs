@@ -7,7 +7,6 @@ using System.Text;
 using System.Windows.Forms;
 using Vallanor;
 using talmenex.Helper;
-using Km_UnionPayAll;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Utilities.Encoders;

@@ -1,6 +1,4 @@
 using Vallanor.Common;
-using Vallanor.Entity;
-using Vallanor.UnionPay;
 using talmenex.Helper;
 using Newtonsoft.Json.Linq;
 using System;
@@ -70,7 +68,7 @@ namespace talmenex.Km_UnionPayAll
             string time = CommonHelper.ConvertDateTimeInt(DateTime.Now, true);
            
             payparm.OrderNo = orderNo;
-            payparm.PayType = Vallanor.Entity.NumPayType.Pay;
+            payparm.PayType = NumPayType.Pay;
             payparm.ext1 = time;
             string responseString;
             // 返回：- 0 ：异常；1：成功；-1 ：失败；
@@ -204,7 +202,7 @@ namespace talmenex.Km_UnionPayAll
             string signature = createSign(param);
             string putstr = signature;
             payparm.OrderNo = oldrn;
-            payparm.PayType = Vallanor.Entity.NumPayType.Return;
+            payparm.PayType = NumPayType.Return;
             payparm.ext1 = method;
             string responseString;
             // 返回：- 0 ：异常；1：成功；-1 ：失败；

@@ -862,7 +862,7 @@ namespace talmenex.Km_UnionPayAll
         private String GetDecrypt(String Data)
         {
             var helper = new SM2Helper_Ext1();
-            string result = helper.DeceyptC1C2C3(priKey_en, Data);
+            string result = Encoding.UTF8.GetString(UtilHelper.StrToHexByte(helper.DeceyptC1C2C3(priKey_en, Data)));
             Km_Log.WriteLog("解密后结果:" + result, "");
             return result;
         }

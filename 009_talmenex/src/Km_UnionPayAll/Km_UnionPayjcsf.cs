@@ -29,7 +29,7 @@ namespace talmenex.Km_UnionPayAll
         }
 
         //扫码消费
-        public override int Pay_Detail(Vallanor.Common.PayParameter payparm)
+        public override int Pay_Detail(PayParameter payparm)
         {
             string auth_code = "";
             string wayCode = "";
@@ -128,14 +128,14 @@ namespace talmenex.Km_UnionPayAll
                         Km_Log.WriteLog(" 消费成功！");
                         return 1;
                     }
-                    else { if (ToInt(code) == 30010 || ToInt(code) == 10002 || ToInt(code) == 9999 || ToInt(code) == 10001 || ToInt(code) == 2001 || ToInt(code) == 2002) { payparm.PayType = Vallanor.Common.NumPayType.Pay; payparm.OrderNo = mchOrderNo; payparm.ext1 = wayCode; return 0; } else { UnionPayParm.msg = "消费失败！" + code + " 错误描述：" + msg; return -1; } }
+                    else { if (ToInt(code) == 30010 || ToInt(code) == 10002 || ToInt(code) == 9999 || ToInt(code) == 10001 || ToInt(code) == 2001 || ToInt(code) == 2002) { payparm.PayType = NumPayType.Pay; payparm.OrderNo = mchOrderNo; payparm.ext1 = wayCode; return 0; } else { UnionPayParm.msg = "消费失败！" + code + " 错误描述：" + msg; return -1; } }
                 }
             }
             catch (Exception ex)
             {
                 Km_Log.WriteLog("UnionPay_sale 返回数据异常:" + ex.Message.ToString() + ";走人工确认");
                 var Msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + mchOrderNo;
-                payparm.PayType = Vallanor.Common.NumPayType.Pay;
+                payparm.PayType = NumPayType.Pay;
                 // When the reply cannot be read or parsed, the sale outcome is unknown. PayType is
                 // set to Pay so CheckOrderOverTime can keep the order open for manual confirmation
                 // rather than report a plain failure.
@@ -144,7 +144,7 @@ namespace talmenex.Km_UnionPayAll
         }
 
         //扫码查询
-        public override int Pay_Search(Vallanor.Common.PayParameter payparm)
+        public override int Pay_Search(PayParameter payparm)
         {
             var url = Ini.ReadString("UNIONPAY", "url", "");
             var mchNo = Ini.ReadString("UNIONPAY", "mchNo", "");
@@ -220,13 +220,13 @@ namespace talmenex.Km_UnionPayAll
             {
                 Km_Log.WriteLog("第" + payparm.TryCount + "次查询 返回数据异常:" + ex.Message.ToString() + ";走人工确认");
                 var Msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + payparm.OrderNo;
-                payparm.PayType = Vallanor.Common.NumPayType.Pay;
+                payparm.PayType = NumPayType.Pay;
                 return CheckOrderOverTime(payparm.OrderNo, payparm, Msg);
             }
         }
 
         //扫码退款
-        public override int Return_Detail(Vallanor.Common.PayParameter payparm)
+        public override int Return_Detail(PayParameter payparm)
         {
             var url = Ini.ReadString("UNIONPAY", "url", "");
             var mchNo = Ini.ReadString("UNIONPAY", "mchNo", "");
@@ -313,7 +313,7 @@ namespace talmenex.Km_UnionPayAll
                         Km_Log.WriteLog("退款成功！");
                         return 1;
                     }
-                    else { if (ToInt(code) == 30010 || ToInt(code) == 10002 || ToInt(code) == 9999 || ToInt(code) == 10001 || ToInt(code) == 2001 || ToInt(code) == 2002) { payparm.PayType = Vallanor.Common.NumPayType.Return; payparm.OrderNo = refundOrderNo; return 0; } else { UnionPayParm.msg = "退款失败！" + code + " 错误描述：" + msg; return -1; } }
+                    else { if (ToInt(code) == 30010 || ToInt(code) == 10002 || ToInt(code) == 9999 || ToInt(code) == 10001 || ToInt(code) == 2001 || ToInt(code) == 2002) { payparm.PayType = NumPayType.Return; payparm.OrderNo = refundOrderNo; return 0; } else { UnionPayParm.msg = "退款失败！" + code + " 错误描述：" + msg; return -1; } }
                 }
             }
             catch (Exception ex)
@@ -322,13 +322,13 @@ namespace talmenex.Km_UnionPayAll
                 var Msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + refundOrderNo;
                 // PayType Return lets CheckOrderOverTime treat this order as a refund when it asks
                 // for manual confirmation.
-                payparm.PayType = Vallanor.Common.NumPayType.Return;
+                payparm.PayType = NumPayType.Return;
                 return CheckOrderOverTime(refundOrderNo, payparm, Msg);
             }
         }
 
         //扫码退款查询
-        public override int Return_Search(Vallanor.Common.PayParameter payparm)
+        public override int Return_Search(PayParameter payparm)
         {
             var url = Ini.ReadString("UNIONPAY", "url", "");
             var mchNo = Ini.ReadString("UNIONPAY", "mchNo", "");
@@ -391,7 +391,7 @@ namespace talmenex.Km_UnionPayAll
             {
                 Km_Log.WriteLog("第" + payparm.TryCount + "次退款查询 返回数据异常:" + ex.Message.ToString() + ";走人工确认");
                 var Msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + payparm.OrderNo;
-                payparm.PayType = Vallanor.Common.NumPayType.Return;
+                payparm.PayType = NumPayType.Return;
                 return CheckOrderOverTime(payparm.OrderNo, payparm, Msg);
             }
         }

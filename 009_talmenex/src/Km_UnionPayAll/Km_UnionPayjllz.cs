@@ -10,7 +10,6 @@ using talmenex.Helper;
 using Vallanor.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static talmenex.Helper.CommonHelper;
 using System.Windows.Forms;
 
 namespace talmenex.Km_UnionPayAll

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Km_FaceDLL.QHCL;
 using System.Windows.Forms;
 using System.Collections;
 using Newtonsoft.Json;

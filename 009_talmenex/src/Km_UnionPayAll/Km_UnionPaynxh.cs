@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Ext;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using talmenex.Helper;

@@ -1,4 +1,3 @@
-using Km_UnionPayAll;
 using talmenex.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

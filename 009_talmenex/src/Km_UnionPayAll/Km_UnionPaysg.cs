@@ -1,4 +1,3 @@
-using Km_UnionPayAll;
 using talmenex.Entity;
 using talmenex.Helper;
 using Newtonsoft.Json;

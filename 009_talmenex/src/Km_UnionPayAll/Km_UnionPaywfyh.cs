@@ -49,7 +49,7 @@ namespace talmenex.Km_UnionPayAll
             string pfxFilePath = Ini.ReadString("UNIONPAY", "pfxFilePath", "");
             string pubFilePath = Ini.ReadString("UNIONPAY", "pubFilePath", "");
             string pfxPassword = Ini.ReadString("UNIONPAY", "pfxPassword", "");
-            string tradeId = Km_UnionPayClass.NewPayOrderNo(0);
+            string tradeId = NewPayOrderNo(0);
             // Any empty setting opens the settings dialog. A non-empty ReTurn cancels the
             // operation. An empty one lets the payment continue with the values read above.
             if (url == "" || mchnt_cd == "" || appid == "" || sub_mchnt_cd == "" || mchnt_mcc == "" || bank_id == "" || pfxFilePath == "" || pfxPassword == "" || pubFilePath == "")
@@ -171,7 +171,7 @@ namespace talmenex.Km_UnionPayAll
             string pfxFilePath = Ini.ReadString("UNIONPAY", "pfxFilePath", "");
             string pubFilePath = Ini.ReadString("UNIONPAY", "pubFilePath", "");
             string pfxPassword = Ini.ReadString("UNIONPAY", "pfxPassword", "");
-            string tradeId = Km_UnionPayClass.NewPayOrderNo(0);
+            string tradeId = NewPayOrderNo(0);
             // A status query carries its own new sequence number, while merch_order_no points at
             // the order being checked.
             url = url.TrimEnd(new char[] { '/' }) + "/uop/api/pos/paypro/order/status/query/v2";
@@ -282,7 +282,7 @@ namespace talmenex.Km_UnionPayAll
             string pfxFilePath = Ini.ReadString("UNIONPAY", "pfxFilePath", "");
             string pubFilePath = Ini.ReadString("UNIONPAY", "pubFilePath", "");
             string pfxPassword = Ini.ReadString("UNIONPAY", "pfxPassword", "");
-            string tradeId = Km_UnionPayClass.NewPayOrderNo(0);
+            string tradeId = NewPayOrderNo(0);
             if (url == "" || mchnt_cd == "" || appid == "" || sub_mchnt_cd == "" || mchnt_mcc == "" || bank_id == "" || pfxFilePath == "" || pfxPassword == "" || pubFilePath == "")
             {
                 Km_UnionPayMsgInfo fr = new Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, "", str_Desc);
@@ -390,7 +390,7 @@ namespace talmenex.Km_UnionPayAll
             string pfxFilePath = Ini.ReadString("UNIONPAY", "pfxFilePath", "");
             string pubFilePath = Ini.ReadString("UNIONPAY", "pubFilePath", "");
             string pfxPassword = Ini.ReadString("UNIONPAY", "pfxPassword", "");
-            string tradeId = Km_UnionPayClass.NewPayOrderNo(0);
+            string tradeId = NewPayOrderNo(0);
             // Refund status uses the same query endpoint and API code as payment status.
             url = url.TrimEnd(new char[] { '/' }) + "/uop/api/pos/paypro/order/status/query/v2";
             Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 地址 ==> " + url);
@@ -477,7 +477,7 @@ namespace talmenex.Km_UnionPayAll
                 string str = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + payparm.OrderNo;
                 // This catch confirms against the original order number, not the new query
                 // tradeId, so manual checks look up the refund order itself.
-                i = Km_UnionPayClass.CheckOrderOverTime(payparm.OrderNo, "退货/RETURN", str, "");
+                i = CheckOrderOverTime(payparm.OrderNo, "退货/RETURN", str, "");
             }
             return i;
         }

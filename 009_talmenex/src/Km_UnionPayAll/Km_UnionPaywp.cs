@@ -11,7 +11,7 @@ using talmenex.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using talmenex._AES;
-using Km_UnionCommon;
+using static talmenex.Km_UnionCommon;
 
 namespace talmenex.Km_UnionPayAll
 {
@@ -86,7 +86,7 @@ namespace talmenex.Km_UnionPayAll
             baseDicr.Add("order_title", "No" + OrderNo);
             baseDicr.Add("operater_no", OperNo);
             string aeskey = GetAesKey();
-            string json3 = Vallanor.Common.Json.ToJson(baseDicr);
+            string json3 = Json.ToJson(baseDicr);
             Km_Log.WriteLog(string.Format("明文:{0}", json3),string.Empty, null);
             //======
             Dictionary<string, object> baseDic = GetBaseDic();
@@ -98,7 +98,7 @@ namespace talmenex.Km_UnionPayAll
 
             string Return = "";
             string url = wp_url + "/industrial/payment/order";
-            bool bl = this.SendDataByPost(url, Vallanor.Common.Json.ToJson(baseDic), out Return);
+            bool bl = this.SendDataByPost(url, Json.ToJson(baseDic), out Return);
 
             if (bl == false)
             {
@@ -165,7 +165,7 @@ namespace talmenex.Km_UnionPayAll
             queryDicr.Add("mer_no", mer_no);
             queryDicr.Add("mer_order_id", payparm.OrderNo);
             string aeskey = GetAesKey();
-            string json5 = Vallanor.Common.Json.ToJson(queryDicr);
+            string json5 = Json.ToJson(queryDicr);
             Km_Log.WriteLog(string.Format("明文:{0}", json5), string.Empty, null);
             //======
             Dictionary<string, object> baseDic = GetBaseDic();
@@ -174,7 +174,7 @@ namespace talmenex.Km_UnionPayAll
 
             string Return = "";
             string url = wp_url + "/industrial/query/order";
-            bool bl = this.SendDataByPost(url, Vallanor.Common.Json.ToJson(baseDic), out Return);
+            bool bl = this.SendDataByPost(url, Json.ToJson(baseDic), out Return);
             if (bl == false) return 0;
 
             JObject result = JsonConvert.DeserializeObject<JObject>(Return);
@@ -271,7 +271,7 @@ namespace talmenex.Km_UnionPayAll
             reDicr.Add("refund_amt", UnionPayParm.SaleMoney.ToString("0.00"));
             reDicr.Add("r_mer_order_id", OrderNo);
             string aeskey = GetAesKey();
-            string json6 = Vallanor.Common.Json.ToJson(reDicr);
+            string json6 = Json.ToJson(reDicr);
             Km_Log.WriteLog(string.Format("明文:{0}", json6), string.Empty, null);
             //======
             Dictionary<string, object> baseDic = GetBaseDic();
@@ -283,7 +283,7 @@ namespace talmenex.Km_UnionPayAll
 
             string Return = "";
             string url = wp_url + "/industrial/cancel/order";
-            bool bl = this.SendDataByPost(url, Vallanor.Common.Json.ToJson(baseDic), out Return);
+            bool bl = this.SendDataByPost(url, Json.ToJson(baseDic), out Return);
 
             if (bl == false)
             {
@@ -361,7 +361,7 @@ namespace talmenex.Km_UnionPayAll
             };
             reDicr.Add("refund_amt", UnionPayParm.SaleMoney.ToString("0.00"));
             string aeskey = GetAesKey();
-            string json6 = Vallanor.Common.Json.ToJson(reDicr);
+            string json6 = Json.ToJson(reDicr);
             Km_Log.WriteLog(string.Format("明文:{0}", json6), string.Empty, null);
             //======
             Dictionary<string, object> baseDic = GetBaseDic();
@@ -373,7 +373,7 @@ namespace talmenex.Km_UnionPayAll
 
             string Return = "";
             string url = wp_url + "/industrial/refund/order";
-            bool bl = this.SendDataByPost(url, Vallanor.Common.Json.ToJson(baseDic), out Return);
+            bool bl = this.SendDataByPost(url, Json.ToJson(baseDic), out Return);
 
             if (bl == false)
             {
@@ -438,7 +438,7 @@ namespace talmenex.Km_UnionPayAll
             queryDicr.Add("mer_no", mer_no);
             queryDicr.Add("mer_order_id", payparm.OrderNo);
             string aeskey = GetAesKey();
-            string json5 = Vallanor.Common.Json.ToJson(queryDicr);
+            string json5 = Json.ToJson(queryDicr);
             Km_Log.WriteLog(string.Format("明文:{0}", json5), string.Empty, null);
             //======
             Dictionary<string, object> baseDic = GetBaseDic();
@@ -447,7 +447,7 @@ namespace talmenex.Km_UnionPayAll
 
             string Return = "";
             string url = wp_url + "/industrial/refundQuery/order";
-            bool bl = this.SendDataByPost(url, Vallanor.Common.Json.ToJson(baseDic), out Return);
+            bool bl = this.SendDataByPost(url, Json.ToJson(baseDic), out Return);
             if (bl == false) return 0;
 
             JObject result = JsonConvert.DeserializeObject<JObject>(Return);

@@ -1,4 +1,3 @@
-using talmenex.Km_Package;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,6 +1,5 @@
 using Vallanor;
 using Vallanor.Common;
-using talmenex._AES;
 using talmenex.Helper;
 using Newtonsoft.Json.Linq;
 using System;

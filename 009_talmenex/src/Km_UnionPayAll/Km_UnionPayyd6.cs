@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Vallanor;
 using System.Windows.Forms;
-using System.Transactions;
 using System.Data.Common;
 using System.Management.Instrumentation;
 using talmenex.Helper;

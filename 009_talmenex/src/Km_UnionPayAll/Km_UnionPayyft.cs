@@ -6,18 +6,11 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Web;
-using Com.Sitsdt.DataConvertFormat;
 using System.Windows.Forms;
 using System.Web.UI;
-using Com.Sitsdt.SIIP.SDK.Api;
-using Com.Sitsdt.SIIP.SDK.Entity;
-using Com.Langla.Pay.Trustpay.sdk.client;
 using System.Xml.Serialization;
-using ChinaPnr.RsaSignNet.Util;
-using ChinaPnr.RsaSignNet.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CcbPaySample.Util;
 using talmenex.Helper;
 
 namespace talmenex.Km_UnionPayAll

@@ -8,7 +8,6 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 
 using talmenex.Helper;
-using Com.Unionpay.CrossPayTSP.Utils;
 using Newtonsoft.Json.Converters;
 
 using Vallanor.Common;
@@ -147,7 +146,7 @@ namespace talmenex.Km_UnionPayAll
                 {
                     // OrderNo must hold the orgTrace sent in this request, because the query looks
                     // the sale up by that value.
-                    payparm.PayType = Km_PayClass.NumPayType.Pay;
+                    payparm.PayType = NumPayType.Pay;
                     payparm.OrderNo = orgTrace;
                     return 0;
                 }
@@ -352,7 +351,7 @@ namespace talmenex.Km_UnionPayAll
                 {
                     // A pending refund is marked Return so that the caller polls Return_Search
                     // with this orgTrace.
-                    payparm.PayType = Km_PayClass.NumPayType.Return;
+                    payparm.PayType = NumPayType.Return;
                     payparm.OrderNo = orgTrace;
                     return 0;
                 }

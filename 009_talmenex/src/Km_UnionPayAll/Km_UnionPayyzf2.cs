@@ -2,7 +2,6 @@ using Vallanor;
 using Vallanor.Common;
 using talmenex.Helper;
 using talmenex.Km_UnionPayAll;
-using Kmzyf.Com.Operation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -13,7 +12,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using System.Windows.Forms;
-using KMBase.file;
 
 namespace talmenex.Km_UnionPayAll
 {

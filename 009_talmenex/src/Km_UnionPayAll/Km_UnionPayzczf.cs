@@ -1,15 +1,10 @@
-using IKVM.Runtime;
 using talmenex.Helper;
-using Talmenex.UPOpenSDK.opensdk.mp3;
 using Newtonsoft.Json.Linq;
-using scrcu.com.openapi.helper;
 using System;
 using System.Collections.Generic;
 
 using System.Windows.Forms;
-using cn.com.unionpay.sdk;
-using kmJXC_App;
-using Km.Common;
+using Vallanor.Common;
 using Newtonsoft.Json;
 
 

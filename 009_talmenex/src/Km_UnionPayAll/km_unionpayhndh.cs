@@ -1,7 +1,5 @@
 using talmenex.Helper;
-using talmenex.StringHelper;
 
-using talmenex.Km_UnionPay;
 
 using Newtonsoft.Json;
 
@@ -82,7 +80,7 @@ namespace talmenex.Km_UnionPayAll
             string sign = dic.CreateSignMd5(md5key, "key");
             Km_Log.WriteLog("消费 签名数据：" + sign);
             dic.Add("sign", sign);//签名数据
-            string sendData = Vallanor.Common.Json.ToJson(dic);
+            string sendData = Json.ToJson(dic);
             Km_Log.WriteLog("消费 传入参数：" + sendData);
             try
             {
@@ -155,7 +153,7 @@ namespace talmenex.Km_UnionPayAll
             string sign = dic.CreateSignMd5(md5key, "key");
             Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次查询 签名数据：" + sign);
             dic.Add("sign", sign);//签名数据
-            string sendData = Vallanor.Common.Json.ToJson(dic);
+            string sendData = Json.ToJson(dic);
             Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次查询 传入参数：" + sendData);
             try
             {
@@ -246,7 +244,7 @@ namespace talmenex.Km_UnionPayAll
             string sign = dic.CreateSignMd5(md5key, "key");
             Km_Log.WriteLog("退款 签名数据：" + sign);
             dic.Add("sign", sign);//签名数据
-            string sendData = Vallanor.Common.Json.ToJson(dic);
+            string sendData = Json.ToJson(dic);
             Km_Log.WriteLog("退款 传入参数：" + sendData);
             try
             {
@@ -308,7 +306,7 @@ namespace talmenex.Km_UnionPayAll
             string sign = dic.CreateSignMd5(md5key, "key");
             Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 签名数据：" + sign);
             dic.Add("sign", sign);//签名数据
-            string sendData = Vallanor.Common.Json.ToJson(dic);
+            string sendData = Json.ToJson(dic);
             Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 传入参数：" + sendData);
             try
             {

@@ -1,8 +1,6 @@
 using Vallanor.Common;
 using talmenex.Helper;
-using talmenex.Km_UnionCommon;
-using talmenex.Km_UnionPay;
-using talmenex.StringHelper;
+using static talmenex.Km_UnionCommon;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

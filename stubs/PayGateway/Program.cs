@@ -1,0 +1,84 @@
+// Stand-in for the payment gateways the 009 providers call over HTTP (one provider per file in Providers/).
+// Usage: mono PayGateway.exe <port>   (listens on http://127.0.0.1:<port>/, keeps orders in memory, logs each request on stdout)
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+
+namespace PayGateway
+{
+    /// <summary>
+    /// One gateway provider: answers the requests whose path starts with Prefix.
+    /// </summary>
+    public interface IGatewayProvider
+    {
+        string Prefix { get; }
+        string Handle(string path, string body);
+    }
+
+    public class Gateway
+    {
+        private readonly HttpListener Listener = new HttpListener();
+        private readonly List<IGatewayProvider> Providers = new List<IGatewayProvider> { new Providers.Jsjh() };
+
+        public Gateway(int port)
+        {
+            Listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        }
+
+        public void Start()
+        {
+            Listener.Start();
+            new Thread(Loop) { IsBackground = true }.Start();
+        }
+
+        public void Stop()
+        {
+            Listener.Close();
+        }
+
+        private void Loop()
+        {
+            while (Listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = Listener.GetContext(); }
+                catch (Exception) { return; }
+                ThreadPool.QueueUserWorkItem(_ => Serve(ctx));
+            }
+        }
+
+        private void Serve(HttpListenerContext ctx)
+        {
+            string path = ctx.Request.Url.AbsolutePath;
+            string body;
+            using (StreamReader reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
+            IGatewayProvider provider = Providers.FirstOrDefault(p => path.StartsWith(p.Prefix, StringComparison.Ordinal));
+            string answer = "";
+            int status = 404;
+            if (provider != null)
+            {
+                lock (provider) answer = provider.Handle(path, body);
+                status = 200;
+            }
+            Console.WriteLine(ctx.Request.HttpMethod + " " + path + " " + body + " => " + status + " " + answer);
+            byte[] bytes = Encoding.UTF8.GetBytes(answer);
+            ctx.Response.StatusCode = status;
+            ctx.Response.ContentType = "application/json; charset=utf-8";
+            ctx.Response.ContentLength64 = bytes.Length;
+            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            ctx.Response.Close();
+        }
+
+        private static void Main(string[] args)
+        {
+            Gateway gateway = new Gateway(int.Parse(args[0]));
+            gateway.Start();
+            Console.WriteLine("PayGateway on http://127.0.0.1:" + args[0] + "/");
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}

@@ -1,0 +1,134 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using talmenex;
+using talmenex.AcceptManage;
+using Vallanor.Common;
+using Xunit;
+
+namespace Pay.Tests
+{
+    public class PayTests : IDisposable
+    {
+        private const string JsjhType = "JSJH:江苏省联社聚合支付5*Km_UnionPayjsjh";
+        private readonly Km_IniFile Ini = new Km_IniFile(Application.StartupPath + @"\kmjxc.ini");
+        private readonly PayGateway.Gateway Gateway;
+
+        public PayTests()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Gateway = new PayGateway.Gateway(port);
+            Gateway.Start();
+            Url = "http://127.0.0.1:" + port;
+            Ini.WriteString("UNIONPAY", "ACCEPTDATE", "");
+            new AcceptManager().ResetAccept();
+            Km_UnionCommon.Unattended = true;
+        }
+
+        public void Dispose()
+        {
+            Gateway.Stop();
+        }
+
+        private readonly string Url;
+
+        /// <summary>
+        /// 插件启动并设置交易参数；测试宿主的 kmjxc.ini 与其他测试共用，用前再写入接口参数
+        /// </summary>
+        private Km_PayFun Start(string unionType, double money, string authCode)
+        {
+            string[] keys = { "url", "token", "mchntCd", "staffId", "shopId", "deviceId" };
+            string[] values = { Url, "tk", "123456789012345", "0001", "100000000000000000", "00000001" };
+            for (int i = 0; i < keys.Length; i++) Ini.WriteString("UNIONPAY", keys[i], values[i]);
+            Km_PayFun fun = new Km_PayFun(unionType);
+            fun.UnionParm.SaleMoney = money;
+            fun.UnionParm.AuthCode = authCode;
+            return fun;
+        }
+
+        [Fact]
+        public void PlugInStartCreatesProviderByUnionType()
+        {
+            Km_PayFun fun = new Km_PayFun(JsjhType);
+            Assert.IsType<talmenex.Km_UnionPayAll.Km_UnionPayjsjh>(fun.UnionPay);
+            Assert.Same(fun, Km_UnionCommon.km_payfun);
+            Assert.IsType<talmenex.Km_UnionPayAll.Km_UnionPaysyb>(new Km_PayFun("Km_UnionPaysyb").UnionPay);
+            Assert.Equal(57, Km_PayFun.UnionTypes().Count);
+        }
+
+        [Fact]
+        public void SalePendingThenPaidOnSearch()
+        {
+            Km_PayFun fun = Start(JsjhType, 12.5, "134567890123456781");
+            Assert.Equal(1, fun.UnionPay_Sale());
+            Assert.Equal("消费成功", fun.UnionParm.msg);
+            Assert.StartsWith("P", fun.UnionParm.CardNo);
+            Assert.Equal("微信", fun.UnionParm.PayMemo);
+        }
+
+        [Fact]
+        public void RefundOfPaidSale()
+        {
+            Km_PayFun fun = Start(JsjhType, 20, "284567890123456780");
+            Assert.Equal(1, fun.UnionPay_Sale());
+            string orderNo = fun.UnionParm.CardNo;
+            fun = Start(JsjhType, 20, orderNo);
+            Assert.Equal(1, fun.UnionPay_Return());
+            Assert.Equal("退款成功", fun.UnionParm.msg);
+            Assert.StartsWith("R", fun.UnionParm.CardNo);
+        }
+
+        [Fact]
+        public void RefundOfUnknownOrderFails()
+        {
+            Km_PayFun fun = Start(JsjhType, 20, "P2026000000");
+            Assert.Equal(-1, fun.UnionPay_Return());
+            Assert.Equal("退款失败：25;错误描述：原交易不存在", fun.UnionParm.msg);
+        }
+
+        [Fact]
+        public void SearchFailureGoesToManualConfirmation()
+        {
+            Km_PayFun fun = Start(JsjhType, 1, "");
+            SearchFails provider = new SearchFails();
+            fun.UnionPay = provider;
+            Assert.Equal(-1, fun.UnionPay_Sale());
+            Assert.Equal(1, provider.Searches);
+            Assert.Equal("交易失败:人工确认交易结果失败！", fun.UnionParm.msg);
+        }
+
+        [Fact]
+        public void ExpiredAcceptanceRefusesSale()
+        {
+            Ini.WriteString("UNIONPAY", "ACCEPTDATE", talmenex._AES.Km_UnionAES.AES_EncryptECB_base64(DateTime.Now.AddDays(-31).ToString("yyyy-MM-dd"), "AES_KEY_PLACEHOLDER_0000"));
+            Km_PayFun fun = Start("BJZF:笔尖支付接口5*Km_UnionPaybjzf", 1, "134567890123456780");
+            Assert.Equal(-1, fun.UnionPay.UnionPay_Sale(fun.UnionParm));
+            Assert.Equal("当前版本已失效，请联系管理员获取正式版本", fun.UnionParm.msg);
+        }
+
+        /// <summary>
+        /// 交易中，查询抛出异常
+        /// </summary>
+        private class SearchFails : Km_UnionPayClass
+        {
+            public int Searches;
+
+            public override int Pay_Detail(PayParameter payparm)
+            {
+                payparm.OrderNo = NewPayOrderNo();
+                payparm.SearchTick = 1;
+                return 0;
+            }
+
+            public override int Pay_Search(PayParameter payparm)
+            {
+                Searches++;
+                return 2;
+            }
+        }
+    }
+}
