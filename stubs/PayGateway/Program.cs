@@ -22,7 +22,10 @@ namespace PayGateway
     public class Gateway
     {
         private readonly HttpListener Listener = new HttpListener();
-        private readonly List<IGatewayProvider> Providers = new List<IGatewayProvider> { new Providers.Jsjh() };
+        // every IGatewayProvider in this assembly (one file each in Providers/)
+        private readonly List<IGatewayProvider> Providers = typeof(Gateway).Assembly.GetTypes()
+            .Where(t => typeof(IGatewayProvider).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface)
+            .Select(t => (IGatewayProvider)Activator.CreateInstance(t)).ToList();
 
         public Gateway(int port)
         {

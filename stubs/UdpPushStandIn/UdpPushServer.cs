@@ -157,6 +157,7 @@ namespace UdpPushStandIn
                         return;
                     }
                     session.EndPoint = from;
+                    Console.WriteLine("heartbeat " + clientId);
                     Reply(from, new JObject { ["command"] = "heartbeat", ["sessionId"] = sessionId });
                     break;
                 case "respondPush":

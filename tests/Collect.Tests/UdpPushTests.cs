@@ -32,10 +32,11 @@ namespace Collect.Tests
         public readonly CloudApi Cloud;
         public readonly UdpPushServer Server;
         public readonly BaseSender Sender;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "udppush-" + Guid.NewGuid().ToString("N"));
 
         public UdpPushFixture()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "udppush-" + Guid.NewGuid().ToString("N"));
+            var dir = _dir;
             Directory.CreateDirectory(Path.Combine(dir, "cloud"));
             // the data host knows this client and the sign key it gave it at /assistant/authorize
             File.WriteAllText(Path.Combine(dir, "cloud", "binds.json"), "{\"clients\":{\"" + Serial + "\":{\"dataSignKey\":\"k-data\"}}}");
@@ -67,6 +68,7 @@ namespace Collect.Tests
             Sender.Dispose();
             Server.Dispose();
             Cloud.Dispose();
+            Directory.Delete(_dir, true);
         }
     }
 

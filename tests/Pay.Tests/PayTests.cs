@@ -1,53 +1,17 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
-using System.Windows.Forms;
 using talmenex;
 using talmenex.AcceptManage;
-using Vallanor.Common;
 using Xunit;
 
 namespace Pay.Tests
 {
-    public class PayTests : IDisposable
+    public class PayTests : GatewayTestBase
     {
         private const string JsjhType = "JSJH:江苏省联社聚合支付5*Km_UnionPayjsjh";
-        private readonly Km_IniFile Ini = new Km_IniFile(Application.StartupPath + @"\kmjxc.ini");
-        private readonly PayGateway.Gateway Gateway;
 
-        public PayTests()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Gateway = new PayGateway.Gateway(port);
-            Gateway.Start();
-            Url = "http://127.0.0.1:" + port;
-            Ini.WriteString("UNIONPAY", "ACCEPTDATE", "");
-            new AcceptManager().ResetAccept();
-            Km_UnionCommon.Unattended = true;
-        }
-
-        public void Dispose()
-        {
-            Gateway.Stop();
-        }
-
-        private readonly string Url;
-
-        /// <summary>
-        /// 插件启动并设置交易参数；测试宿主的 kmjxc.ini 与其他测试共用，用前再写入接口参数
-        /// </summary>
         private Km_PayFun Start(string unionType, double money, string authCode)
         {
-            string[] keys = { "url", "token", "mchntCd", "staffId", "shopId", "deviceId" };
-            string[] values = { Url, "tk", "123456789012345", "0001", "100000000000000000", "00000001" };
-            for (int i = 0; i < keys.Length; i++) Ini.WriteString("UNIONPAY", keys[i], values[i]);
-            Km_PayFun fun = new Km_PayFun(unionType);
-            fun.UnionParm.SaleMoney = money;
-            fun.UnionParm.AuthCode = authCode;
-            return fun;
+            return Start(unionType, money, authCode, "url", "{url}", "token", "tk", "mchntCd", "123456789012345", "staffId", "0001", "shopId", "100000000000000000", "deviceId", "00000001");
         }
 
         [Fact]

@@ -208,6 +208,7 @@ namespace Km_CalculateWeightScale.IOT
                 url = "https://iot-api.dev.example/api/queryUpgradeVersion";
                 salt = "YOUR_IOT_SALT_DEV";
             }
+            url = Km_WmAceSetting.ReadIni_String("AIScale", "iot_url", url);
             string sign = GetSign(dic, salt);
             dic.Add("sign", sign);
             string jsonStr = CommonHelper.ConvertJson(dic);
@@ -485,6 +486,7 @@ namespace Km_CalculateWeightScale.IOT
                 url = "https://iot-api.dev.example/api/queryUpgradeVersion";
                 salt = "YOUR_IOT_SALT_DEV";
             }
+            url = Km_WmAceSetting.ReadIni_String("AIScale", "iot_url", url);
             string sign = GetSign(jsonParameter, salt);
             jsonParameter.Add("sign", sign);
             string jsonStr = CommonHelper.ConvertJson(jsonParameter);
