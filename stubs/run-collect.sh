@@ -1,21 +1,22 @@
 #!/usr/bin/env bash
-# Stand-in run of the collect service (001-005): builds the service and its stand-ins (cloud API, SQL Server,
-# updater), writes the stand-in config into the service's build output (exe.config with the SQL stand-in's
+# Stand-in run of the collect service (001-005): builds the service and its stand-ins (cloud API, UDP push server,
+# SQL Server, updater), writes the stand-in config into the service's build output (exe.config with the SQL stand-in's
 # SqlClient registration and the cloud API's public key, Config/client.xml ConfigHost, kemaimsg/db.xml with two
-# POS databases), starts the cloud API stand-in and then the service under mono-service. Ctrl+C stops both.
-# Environment: CLOUD_PORT (18080), UDP_PORT (0: no UDP server), CLOUD_DATA (the cloud API's data folder),
-# CONFIGURATION (Debug).
+# POS databases), starts the cloud API and UDP push stand-ins and then the service under mono-service.
+# Ctrl+C stops them all. Environment: CLOUD_PORT (18080), UDP_PORT (18090; 0: no UDP server), CLOUD_DATA and
+# UDP_DATA (the stand-ins' data folders; pushes: a line "upload_log ALL" etc. in $UDP_DATA/push.txt), CONFIGURATION (Debug).
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 cfg=${CONFIGURATION:-Debug}
 port=${CLOUD_PORT:-18080}
-udp=${UDP_PORT:-0}
+udp=${UDP_PORT:-18090}
 out="$root/001_vallanorcollectplugins/bin/$cfg/net48"
 cloud="$root/stubs/CloudApiStandIn/bin/$cfg/net48"
 sql="$root/stubs/SqlServerStandIn/bin/$cfg/net48"
 data="${CLOUD_DATA:-$cloud/data}"
+udpbin="$root/stubs/UdpPushStandIn/bin/$cfg/net48"
 
-for project in 001_vallanorcollectplugins/vallanor.collect.plugins.csproj stubs/CloudApiStandIn/CloudApiStandIn.csproj \
+for project in 001_vallanorcollectplugins/vallanor.collect.plugins.csproj stubs/CloudApiStandIn/CloudApiStandIn.csproj stubs/UdpPushStandIn/UdpPushStandIn.csproj \
                stubs/SqlServerStandIn/SqlServerStandIn.csproj stubs/AutoUpdateStandIn/AutoUpdateStandIn.csproj; do
   dotnet build "$root/$project" -c "$cfg" -nologo -v q
 done
@@ -57,12 +58,16 @@ with open(sys.argv[1], "w", encoding="utf-8") as f:
     f.write(target.toxml())
 EOF
 
-api="" svc=""
-trap '[ -n "$svc" ] && kill $svc 2>/dev/null; [ -n "$api" ] && kill $api 2>/dev/null; wait' EXIT
+api="" svc="" push=""
+trap 'for p in $svc $api $push; do kill $p 2>/dev/null; done; wait' EXIT
 trap 'exit 130' INT TERM
 # the cloud API stand-in writes its public key into the exe.config (ControlFlowPublicKey, DataFlowPublicKey)
 mono "$cloud/CloudApiStandIn.exe" "$port" "$data" "$out/vallanor.collect.plugins.exe.config" "$udp" &
 api=$!
+if [ "$udp" != 0 ]; then
+  mono "$udpbin/UdpPushStandIn.exe" "$udp" "${UDP_DATA:-$udpbin/data}" < /dev/null &
+  push=$!
+fi
 for _ in $(seq 100); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.2; done
 
 cd "$out"

@@ -125,10 +125,22 @@ namespace CloudApiStandIn
             }
         }
 
+        private static readonly HashSet<string> Routes = new HashSet<string>(new[]
+        {
+            "queryconfig", "queryscriptinfo", "queryscriptjobgroupinfo", "databasebind", "queryscriptbreakpoints",
+            "uploadscriptbreakpoints", "deletescriptbreakpoints", "clientupdate"
+        }.Select(r => "/epr/plugin/collect/script/" + r).Concat(new[]
+        {
+            "/epr/plugin/collect/monitor/uploadclientmonitor", "/epr/plugin/collect/monitor/uploadscriptmonitor",
+            "/bigdata/collect/getappendinfo", "/data/collect/getappendinfo", "/assistant/getappendinfo",
+            "/bigdata/collect/appenduploadstream", "/data/collect/appenduploadstream", "/assistant/appenduploadstream"
+        }));
+
         private JObject Route(string path, HttpListenerRequest request, byte[] body)
         {
             if (path == "/epr/plugin/collect/script/merchantbindnew") return SignIn(body, true);
             if (path == "/assistant/authorize") return SignIn(body, false);
+            if (!Routes.Contains(path)) return null;
 
             // Uploads are multipart: the signed text is the "param" part.
             Dictionary<string, Part> parts = null;
@@ -372,7 +384,7 @@ namespace CloudApiStandIn
         }
 
         /// <summary>
-        /// Appends the "file" part at param.startPosition to the partial file of this upload id; once its MD5
+        /// Writes the "file" part at param.startPosition into the partial file of this upload id; once its MD5
         /// equals the expected one it is moved to received/&lt;kind&gt;/&lt;nameFormat with the sent file name&gt;.
         /// </summary>
         private JObject Receive(string kind, string id, JObject json, Dictionary<string, Part> parts, string expectedMd5, string nameFormat)
@@ -392,11 +404,9 @@ namespace CloudApiStandIn
                 }
                 string md5;
                 using (var fs = File.OpenRead(partFile)) md5 = Md5(fs);
+                // Not all there yet (or damaged): the part stays, getAppendInfo then answers its length.
                 if (!string.IsNullOrEmpty(expectedMd5) && !string.Equals(md5, expectedMd5, StringComparison.OrdinalIgnoreCase))
-                {
-                    File.Delete(partFile);
-                    return Fail(5, "md5 mismatch");
-                }
+                    return Fail(5, "incomplete: " + new FileInfo(partFile).Length + " bytes, md5 " + md5);
                 var target = Path.Combine(DataDir, "received", kind, string.Format(nameFormat, Path.GetFileName(file.FileName ?? id)));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 if (File.Exists(target)) File.Delete(target);
