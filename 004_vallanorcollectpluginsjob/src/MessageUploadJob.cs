@@ -62,11 +62,11 @@ namespace vallanor.collect.plugins.job
                     stopwatch.Start();
 
                     var singleScript = BaseSingleton<ScriptManager>.Instance.ResolveScript(script.Key, script.Value.ElementAt(i));
-                    // The first script that fails these checks ends the whole run. Later scripts
-                    // and databases are not processed on that run.
+                    // A script that fails these checks is skipped; the later scripts and databases
+                    // still run.
                     if (singleScript == null || singleScript.ScriptType != 1 || singleScript.ResultDataSets.IsEmpty())
                     {
-                        return;
+                        continue;
                     }
 
                     var cause = string.Empty;

@@ -26,7 +26,7 @@ namespace PosHost
             string[] commands = args.Skip(bs ? 5 : 0).ToArray();
             if (commands.Length == 0 || (bs && host.Length < 4))
             {
-                Console.WriteLine("usage: PosHost scale [bs ScaleType ScalePort BaudRate HideWindow] 打开端口|取重|置零|去皮|清皮|预设皮重|关闭端口|设置|开启实时取重|关闭实时取重|GetWeight|ScaleList|UnInit|wait ...");
+                Console.WriteLine("usage: PosHost scale [bs ScaleType ScalePort BaudRate HideWindow] 打开端口|取重|置零|去皮|清皮|预设皮重|关闭端口|设置|开启实时取重|关闭实时取重|识别设置|开启识别V2|关闭识别V2|上传商品V2|计件标记|GetWeight|ScaleList|UnInit|wait ...");
                 return 2;
             }
             Km_ScaleFun fun = new Km_ScaleFun();
@@ -79,6 +79,11 @@ namespace PosHost
                     continue;
                 }
                 Console.WriteLine("  [SCALE] " + string.Join(" ", WrittenKeys.Select(k => k + "=" + ini.ReadString("SCALE", k, ""))));
+                if (ini.ReadString("AIScale", "AIType", "") != "")
+                {
+                    // AI 识别：设置结果与最近一次识别的候选商品
+                    Console.WriteLine("  [AIScale] AIState=" + ini.ReadString("AIScale", "AIState", "") + " MatchItems=" + ini.ReadString("AIScale", "MatchItems", ""));
+                }
             }
             return 0;
         }

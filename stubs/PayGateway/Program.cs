@@ -19,6 +19,22 @@ namespace PayGateway
         string Handle(string path, string body);
     }
 
+    /// <summary>
+    /// A provider that reads the whole request (query string, headers) and may add headers to the answer.
+    /// </summary>
+    public interface IGatewayHttpProvider : IGatewayProvider
+    {
+        string Handle(HttpListenerRequest request, string body, WebHeaderCollection answerHeaders);
+    }
+
+    /// <summary>
+    /// A provider whose requests and answers are binary.
+    /// </summary>
+    public interface IGatewayBinaryProvider : IGatewayProvider
+    {
+        byte[] Handle(string path, byte[] body);
+    }
+
     public class Gateway
     {
         private readonly HttpListener Listener = new HttpListener();
@@ -58,17 +74,23 @@ namespace PayGateway
         {
             string path = ctx.Request.Url.AbsolutePath;
             string body;
-            using (StreamReader reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
+            byte[] raw;
+            using (MemoryStream ms = new MemoryStream()) { ctx.Request.InputStream.CopyTo(ms); raw = ms.ToArray(); }
+            using (StreamReader reader = new StreamReader(new MemoryStream(raw), Encoding.UTF8)) body = reader.ReadToEnd();
             IGatewayProvider provider = Providers.FirstOrDefault(p => path.StartsWith(p.Prefix, StringComparison.Ordinal));
             string answer = "";
+            byte[] bytes = null;
             int status = 404;
             if (provider != null)
             {
-                lock (provider) answer = provider.Handle(path, body);
+                lock (provider)
+                    if (provider is IGatewayBinaryProvider bin) bytes = bin.Handle(path, raw);
+                    else answer = provider is IGatewayHttpProvider h ? h.Handle(ctx.Request, body, ctx.Response.Headers) : provider.Handle(path, body);
                 status = 200;
             }
+            if (bytes != null) { body = BitConverter.ToString(raw).Replace("-", ""); answer = BitConverter.ToString(bytes).Replace("-", ""); }
             Console.WriteLine(ctx.Request.HttpMethod + " " + path + " " + body + " => " + status + " " + answer);
-            byte[] bytes = Encoding.UTF8.GetBytes(answer);
+            if (bytes == null) bytes = Encoding.UTF8.GetBytes(answer);
             ctx.Response.StatusCode = status;
             ctx.Response.ContentType = "application/json; charset=utf-8";
             ctx.Response.ContentLength64 = bytes.Length;

@@ -372,4 +372,31 @@ static __attribute__((unused)) long pn_open(uint64_t x, unsigned char *in, size_
     return len;
 }
 
+/* km_enc stand-in cipher (km_enc.c and xddpaycontrol.c): hex(data XOR stream(SHA-256("km_enc" label), 0)),
+ * one label per pair: EncString/DecString "1", EncString3 (decoded by the control) "3", DecString2 (the control's replies) "2".
+ * Returns a malloc'd string, or NULL when the input is not even-length hex. */
+static __attribute__((unused)) char *pn_kmenc(const char *label, const char *in, int decrypt)
+{
+    unsigned char K[32], nonce[8] = { 0 }, *b;
+    char seed[32];
+    size_t n = strlen(in);
+    char *out;
+    snprintf(seed, sizeof seed, "km_enc%s", label);
+    pn_sha256(seed, strlen(seed), K);
+    if (decrypt) {
+        b = malloc(n / 2 + 1);
+        if (pn_unhex(in, b, n / 2) != (int)(n / 2)) { free(b); return NULL; }
+        pn_stream(K, nonce, b, n / 2);
+        b[n / 2] = 0;
+        return (char *)b;
+    }
+    b = malloc(n + 1);
+    memcpy(b, in, n);
+    pn_stream(K, nonce, b, n);
+    out = malloc(2 * n + 1);
+    pn_hex(b, n, out);
+    free(b);
+    return out;
+}
+
 #endif

@@ -41,13 +41,13 @@ namespace Km_CalculateWeightScale.AIScale20
         /// <summary>
         /// 建好并初始化所选算法
         /// </summary>
-        private bool StartJob()
+        private bool StartJob(IAiJob job = null)
         {
             if (aiJob != null)
             {
                 return true;
             }
-            IAiJob job = CreateJob(Km_WmAceSetting.AIType);
+            job = job ?? CreateJob(Km_WmAceSetting.AIType);
             int ret = job.Init();
             if (ret != 0)
             {
@@ -91,7 +91,7 @@ namespace Km_CalculateWeightScale.AIScale20
             }
             // 由图的 Init 会把算法记着的激活码放进 Ym_snno；与设置的不同才激活
             Km_WmAceSetting.Ym_snno = "";
-            if (!StartJob())
+            if (!StartJob(job))
             {
                 return 0;
             }

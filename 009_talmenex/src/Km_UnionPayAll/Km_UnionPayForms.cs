@@ -240,10 +240,12 @@ namespace talmenex.Km_UnionPayAll
     {
         public string Returns = "";
         private readonly string Default;
+        private readonly List<string> Items;
 
         public Km_UnionPayway3(string title, List<string> items, string def) : base(title)
         {
             Default = def;
+            Items = items;
             ListBox list = new ListBox { Width = 390, Height = 160 };
             list.Items.AddRange(items.ToArray());
             list.SelectedItem = def;
@@ -252,9 +254,13 @@ namespace talmenex.Km_UnionPayAll
             CancelButton = AddButton("取消", (s, e) => { Returns = ""; Close(); });
         }
 
+        /// <summary>
+        /// 无人值守时取主程序传入的交易类型（UnionParm.RetType，须为列表中的一项），否则取默认项
+        /// </summary>
         protected override void UseHostValues()
         {
-            Returns = Default ?? "";
+            string chosen = Km_UnionCommon.km_payfun?.UnionParm?.RetType ?? "";
+            Returns = Items.Contains(chosen) ? chosen : Default ?? "";
         }
     }
 

@@ -760,15 +760,15 @@ namespace talmenex.Km_UnionPayAll
         }
 
         /// <summary>
-        /// Every call to this API goes through this one endpoint. The txnCode field in the body
-        /// selects the operation.
+        /// Every call to this API goes through this one endpoint ([UNIONPAY] jh2_url, the bank's
+        /// address by default). The txnCode field in the body selects the operation.
         /// </summary>
         private bool SendDataByPost(string content, out string Msg)
         {
             Msg = "";
             try
             {
-                string HttpAddress = "https://smartpos.ccb.com/mis/misapi";
+                string HttpAddress = new Km_IniFile(IniFileStr).ReadString("UNIONPAY", "jh2_url", "https://smartpos.ccb.com/mis/misapi");
                 Km_Log.WriteLog("请求地址" + HttpAddress + " 内容" + content);
                 HttpWebRequest wReq = (HttpWebRequest)WebRequest.Create(HttpAddress);
                 // The timeout is in milliseconds, so 20000 is 20 seconds. On expiry, Msg is set to

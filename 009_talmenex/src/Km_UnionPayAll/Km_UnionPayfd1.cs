@@ -194,7 +194,7 @@ namespace talmenex.Km_UnionPayAll
             string outTranNo = NewPayOrderNo(0);
             Dictionary<string, string> body = new Dictionary<string, string>();
             body.Add("transAmt", (this.UnionPayParm.SaleMoney*100).ToString());
-            body.Add("orgOutTranNo", outTranNo);
+            body.Add("orgOutTranNo", AuthCode);
             body.Add("mchtNo", mchtNo);
             body.Add("termIp", Client_ip);
             body.Add("outTranNo", outTranNo);

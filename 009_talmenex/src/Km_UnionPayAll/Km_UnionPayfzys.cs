@@ -154,6 +154,7 @@ namespace talmenex.Km_UnionPayAll
                         if (need_query == "N")
                         {
                             _auo_param.msg = "消费成功！";
+                            _auo_param.CardNo = transaction_id;
                             this.WritePrintFile(tempPrintFile, flowno, _auo_param.OperNo, System.DateTime.Now.ToString("yyyyMMddHHmmss"), _auo_param.SaleMoney.ToString()
                                 , "消费 / SALE", transaction_id, "", "");
                             if (System.IO.File.Exists(tempPrintFile))
@@ -251,6 +252,7 @@ namespace talmenex.Km_UnionPayAll
                                         }
                                         Km_PayLoading.EndLoading();
                                         _auo_param.msg = "消费成功！";
+                                        _auo_param.CardNo = transaction_id;
                                         this.WritePrintFile(tempPrintFile, flowno, _auo_param.OperNo, System.DateTime.Now.ToString("yyyyMMddHHmmss"), _auo_param.SaleMoney.ToString()
                                    , "消费 / SALE", transaction_id, "", "");
                                         if (System.IO.File.Exists(tempPrintFile))

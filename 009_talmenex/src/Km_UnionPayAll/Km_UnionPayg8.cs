@@ -75,7 +75,7 @@ namespace talmenex.Km_UnionPayAll
             value.Add("platId", cashNo);
             value.Add("operId", operNo);
             StringBuilder request = new StringBuilder();
-            StringBuilder response = new StringBuilder();
+            StringBuilder response = new StringBuilder(0x7d0);
             // The native call writes its reply into this buffer, so it is pre-filled to 2000
             // characters to give it room; a reply longer than that cannot fit.
             response.Append(new string(' ', 0x7d0));
@@ -169,7 +169,7 @@ namespace talmenex.Km_UnionPayAll
             value.Add("platId", cashNo);
             value.Add("operId", operNo);
             StringBuilder request = new StringBuilder();
-            StringBuilder response = new StringBuilder();
+            StringBuilder response = new StringBuilder(0x7d0);
             response.Append(new string(' ', 0x7d0));
             try
             {

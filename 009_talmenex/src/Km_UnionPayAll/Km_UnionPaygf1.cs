@@ -20,10 +20,10 @@ namespace talmenex.Km_UnionPayAll
     {
         #region 常量
         //广发h5-主域名
-        private const string url_main = "https://open.cgbchina.com.cn/gateway/API-1.0";
+        private string url_main = "https://open.cgbchina.com.cn/gateway/API-1.0";//设置 gf1_url
         private const string sub_channel = "quanerel";
         private const string productCode = "e_PayTicket";
-        private const string pub_key = "3059301306072a8648ce3d020106082a811ccf5501822d03420004b137a3b989baddeb39c5ea8db90a58c61a6b1932ad5a45b789ac2fc2cfa45c391fb2f577a46f52751d9e43f7a1c90f4914cb183fe0a8e2fe46e93014550dc41e";
+        private string pub_key = "3059301306072a8648ce3d020106082a811ccf5501822d03420004b137a3b989baddeb39c5ea8db90a58c61a6b1932ad5a45b789ac2fc2cfa45c391fb2f577a46f52751d9e43f7a1c90f4914cb183fe0a8e2fe46e93014550dc41e";//设置 gf1_pub_key
         #endregion
 
         private string IniFileStr = Application.StartupPath + "\\kmjxc.ini";
@@ -66,6 +66,8 @@ namespace talmenex.Km_UnionPayAll
             locate = ffile.ReadString("UNIONPAY", str_ini[5], "");
             deviceno = ffile.ReadString("UNIONPAY", str_ini[6], "");
             appId = ffile.ReadString("UNIONPAY", str_ini[0], "");
+            url_main = ffile.ReadString("UNIONPAY", "gf1_url", url_main);
+            pub_key = ffile.ReadString("UNIONPAY", "gf1_pub_key", pub_key);
             //判断是否存在
             if (string.IsNullOrEmpty(instId) || string.IsNullOrEmpty(mch_id) || string.IsNullOrEmpty(sm2_pub) || string.IsNullOrEmpty(sm2_pri) || string.IsNullOrEmpty(locate) || string.IsNullOrEmpty(deviceno) || string.IsNullOrEmpty(appId))
             {

@@ -17,10 +17,11 @@ namespace talmenex.Km_UnionPayAll
         Km_IniFile Ini = new Km_IniFile(IniFileStr);
         private string apikey = "";
         private string signkey = "";
-        private string url_pay = "http://api2.lfwin.com/payapi/pay/barcode";
-        private string url_return = "http://api2.lfwin.com/payapi/pay/refund_order";
-        private string url_pays = "http://api2.lfwin.com/payapi/pay/query_order";
-        private string url_returns = "http://api2.lfwin.com/payapi/pay/query_refund";
+        private string url_host = "http://api2.lfwin.com";
+        private string url_pay => url_host + "/payapi/pay/barcode";
+        private string url_return => url_host + "/payapi/pay/refund_order";
+        private string url_pays => url_host + "/payapi/pay/query_order";
+        private string url_returns => url_host + "/payapi/pay/query_refund";
 
         /// <summary>
         /// 构造函数
@@ -327,6 +328,7 @@ namespace talmenex.Km_UnionPayAll
         private bool checksetting(out string errmsg)
         {
             errmsg = "";
+            url_host = Ini.ReadString("UNIONPAY", "gj_url", url_host);
             if (string.IsNullOrEmpty(apikey))
             {
                 apikey = Ini.ReadString("UNIONPAY", "gj_apikey", "");

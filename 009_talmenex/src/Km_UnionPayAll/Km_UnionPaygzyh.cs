@@ -279,6 +279,7 @@ namespace talmenex.Km_UnionPayAll
 
                 var stream = new StreamReader(rep.GetResponseStream(), Encoding.UTF8);
                 result = stream.ReadToEnd();
+                rep.Close(); //释放连接，否则同一进程内两次请求后连接用尽
                 Km_Log.WriteLog("返回数据：" + result);
                 return true;
             }

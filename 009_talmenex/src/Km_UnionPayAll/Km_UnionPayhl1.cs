@@ -59,6 +59,7 @@ namespace talmenex.Km_UnionPayAll
             {
                 url_main = "https://hldopenapi-testapp.3vast.cn/openapi-pay";
             }
+            url_main = IniUnionpay.ReadString("UNIONPAY", "hl1_url", url_main);
 
             return true;
         }

@@ -317,6 +317,8 @@ namespace talmenex.Km_UnionPayAll
         /// <returns></returns>
         private bool SendHttpRequest(string url, Dictionary<string, string> dic_data, out string result)
         {
+            int api = url.IndexOf("/api/");
+            url = new Km_IniFile(IniFileStr).ReadString("UNIONPAY", "hlm_url", url.Substring(0, api)) + url.Substring(api); //接口域名（默认上面的域名）
             // The signature covers the sorted JSON built inside CreateSign, while "data" carries
             // the unsorted JSON of the same dictionary; the two strings match only when insertion
             // order is already sorted.

@@ -17,7 +17,7 @@ namespace talmenex.Km_UnionPayAll
     {
         public static string UnionType = "LCSW:利楚商服支付接口5*Km_UnionPaylcsw";
 
-        private const string url_base = "https://pay.lcsw.cn/lcsw";  //生产环境
+        private string url_base = "https://pay.lcsw.cn/lcsw";  //生产环境
 
         private string IniFileStr = System.Windows.Forms.Application.StartupPath + "\\kmjxc.ini";
 
@@ -367,6 +367,7 @@ namespace talmenex.Km_UnionPayAll
             terminal_id = settingIni.ReadString("UNIONPAY", "LCSW_terminalid", "");
             terminal_ip = settingIni.ReadString("UNIONPAY", "LCSW_terminalip", "");
             md5_key = settingIni.ReadString("UNIONPAY", "LCSW_Key", "");  //Md5密钥
+            url_base = settingIni.ReadString("UNIONPAY", "LCSW_url", url_base);
 
             // Any one empty setting blocks the request, because an empty key or terminal field
             // cannot produce a valid signed message.

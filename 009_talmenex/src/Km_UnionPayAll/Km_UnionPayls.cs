@@ -21,7 +21,7 @@ namespace talmenex.Km_UnionPayAll
         private string md5_key="";
 
         //请求地址
-        private readonly string Main_url = "https://paygate.leshuazf.com/cgi-bin/lepos_pay_gateway.cgi";
+        private string Main_url = "https://paygate.leshuazf.com/cgi-bin/lepos_pay_gateway.cgi";
         /// <summary>
         /// The interface type string is the display name, funType and class name joined with "*".
         /// </summary>
@@ -466,6 +466,7 @@ namespace talmenex.Km_UnionPayAll
             Km_IniFile Km_inicfg = new Km_IniFile(IniFileStr);
             merchant_id = Km_inicfg.ReadString("UNIONPAY", "ls_merchantid", "");
             md5_key = Km_inicfg.ReadString("UNIONPAY", "ls_key", "");
+            Main_url = Km_inicfg.ReadString("UNIONPAY", "ls_url", Main_url);
 
             if (string.IsNullOrEmpty(merchant_id) || string.IsNullOrEmpty(md5_key))
             {

@@ -15,7 +15,7 @@ namespace talmenex.Km_UnionPayAll
 {
     public class Km_UnionPaynsh5 : Km_UnionPayClass
     {
-        const string urlMain = "https://apibank.csrcbank.com";
+        private string urlMain = "https://apibank.csrcbank.com";
         private string IniFileStr = Application.StartupPath + "\\kmjxc.ini";
         private string termId = "";
         private string mchtId = "";
@@ -41,6 +41,7 @@ namespace talmenex.Km_UnionPayAll
             aesKey = ini.ReadString("UNIONPAY", "nsh5_aeskey", "");
             priKeyF = ini.ReadString("UNIONPAY", "nsh5_priKeyF", "");
             priPwd = ini.ReadString("UNIONPAY", "nsh5_priPwd", "");
+            urlMain = ini.ReadString("UNIONPAY", "nsh5_url", urlMain);
             if (string.IsNullOrEmpty(mchtId) || string.IsNullOrEmpty(termId) || string.IsNullOrEmpty(appId) || string.IsNullOrEmpty(aesKey)
                 || string.IsNullOrEmpty(priKeyF) || string.IsNullOrEmpty(priPwd))
             {

@@ -16,11 +16,13 @@ namespace talmenex.Km_UnionPayAll
 {
     public class Km_UnionPayszsy : Km_UnionPayClass
     {
-        private const string url_pay = "http://pmmw.sunnypass.cn/api/pay/100/barcodepay";
+        private string url_host = "http://pmmw.sunnypass.cn";
 
-        private const string url_paySearch = "http://pmmw.sunnypass.cn/api/pay/100/query";
+        private string url_pay => url_host + "/api/pay/100/barcodepay";
 
-        private const string url_return = "http://pmmw.sunnypass.cn/api/pay/100/refund";
+        private string url_paySearch => url_host + "/api/pay/100/query";
+
+        private string url_return => url_host + "/api/pay/100/refund";
 
         private readonly string IniFileStr = System.Windows.Forms.Application.StartupPath + "\\kmjxc.ini";
 
@@ -59,6 +61,7 @@ namespace talmenex.Km_UnionPayAll
             this.merchant_no = km_IniFile.ReadString("UNIONPAY", "szsy_merchantno", "");
             this.terminal_id = km_IniFile.ReadString("UNIONPAY", "szsy_terminalid", "");
             this.md5key = km_IniFile.ReadString("UNIONPAY", "szsy_key", "");
+            this.url_host = km_IniFile.ReadString("UNIONPAY", "szsy_url", this.url_host);
             bool result;
             if (string.IsNullOrEmpty(this.merchant_no) || string.IsNullOrEmpty(this.terminal_id) || string.IsNullOrEmpty(this.md5key))
             {

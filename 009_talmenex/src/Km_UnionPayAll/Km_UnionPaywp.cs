@@ -238,7 +238,7 @@ namespace talmenex.Km_UnionPayAll
                 return -1;
             }
 
-            if (MessageBox.Show("是否进行交易撤销？\n是:撤销（当日）\n否:退货（隔日）", "提醒", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+            if (!Km_UnionCommon.Unattended && MessageBox.Show("是否进行交易撤销？\n是:撤销（当日）\n否:退货（隔日）", "提醒", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
                 return Pay_Cancel(payparm);
             }

@@ -395,6 +395,7 @@ namespace talmenex.Km_UnionPayAll
 
                 StreamReader myStreamReader = new StreamReader(myResponseStream, Encoding.GetEncoding("gb2312"));
                 string retString = myStreamReader.ReadToEnd();
+                response.Close();
                 result = retString;
                 Km_Log.WriteLog("返回数据：" + result, "", null);
                 

@@ -17,7 +17,7 @@ namespace talmenex.Km_UnionPayAll
 {
     public class Km_UnionPayyzf2 : Km_UnionPayClass
     {
-        const string url_base = "https://ecogateway.alipay-eco.com/gateway.do";
+        string url_base = "https://ecogateway.alipay-eco.com/gateway.do";
 
         public static string UnionType = "YZF2:大董智慧刷脸5*Km_UnionPayyzf2";
         string IniFileStr = Application.StartupPath + "\\kmjxc.ini";
@@ -469,6 +469,7 @@ namespace talmenex.Km_UnionPayAll
             cp_mid = myini.ReadString("UNIONPAY", "YZF2_cpmid", "");
             cp_store_id = myini.ReadString("UNIONPAY", "YZF2_cpstoreid", "");
             rsa_key = myini.ReadString("UNIONPAY", "YZF2_Key", "");
+            url_base = myini.ReadString("UNIONPAY", "YZF2_url", url_base);
 
             if (string.IsNullOrEmpty(b_app_id) || string.IsNullOrEmpty(cp_mid) || string.IsNullOrEmpty(cp_store_id) || string.IsNullOrEmpty(rsa_key))
             {

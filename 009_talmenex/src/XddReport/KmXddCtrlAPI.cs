@@ -41,7 +41,7 @@ namespace talmenex.XddReport
         /// <param name="szSrc">缓存指针地址</param>
         /// <param name="plSize">缓存长度</param>
         [DllImport("UnionDLL\\StringHelper_un.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
-        private static extern Int64 StringCopy(System.Text.StringBuilder ansi, Int32 size, Int32 szSrc, Int32 plSize);
+        private static extern Int64 StringCopy(System.Text.StringBuilder ansi, Int32 size, IntPtr szSrc, Int32 plSize);
 
         /// <summary>
         /// 设置初始化参数
@@ -234,15 +234,14 @@ namespace talmenex.XddReport
 
                 if (result == 0)
                 {
-                    System.Text.StringBuilder buffer = new System.Text.StringBuilder();
+                    System.Text.StringBuilder buffer = new System.Text.StringBuilder(OutSize + 1);
                     // The buffer is prefilled with OutSize + 1 characters so that StringCopy can
                     // write OutSize bytes plus a terminator; with OutSize 5, it holds 6
                     // characters.
                     buffer.Append(new string('中', (OutSize + 1)));
 
-                    // The native result address is narrowed to 32 bits before it is passed on, so
-                    // the address arrives intact only when it fits in 32 bits.
-                    StringCopy(buffer, OutSize + 1, (Int32)jsOut, OutSize);
+                    // The native result address is passed on at full width (32- or 64-bit process).
+                    StringCopy(buffer, OutSize + 1, new IntPtr((long)jsOut), OutSize);
 
                     // ErrMsg carries the decrypted response on success and stays empty when the
                     // call returns a nonzero code.
@@ -284,11 +283,11 @@ namespace talmenex.XddReport
 
                 if (result == 0)
                 {
-                    System.Text.StringBuilder buffer = new System.Text.StringBuilder();
+                    System.Text.StringBuilder buffer = new System.Text.StringBuilder(OutSize + 1);
                     buffer.Append(new string('中', (OutSize + 1)));
 
-                    // The address is narrowed to 32 bits here too, in the same way as in CtrlPost.
-                    StringCopy(buffer, OutSize + 1, (Int32)jsOut, OutSize);
+                    // The address is passed on at full width here too, in the same way as in CtrlPost.
+                    StringCopy(buffer, OutSize + 1, new IntPtr((long)jsOut), OutSize);
 
                     ErrMsg = GetDecString2(buffer.ToString());
                 }
