@@ -199,11 +199,11 @@ namespace talmenex
         }
 
         /// <summary>
-        /// 消费结果轮询
+        /// 交易结果轮询（PayType 为 Return 时查询退货）
         /// </summary>
         public int Pay_Search_Main(PayParameter payparm)
         {
-            return Search_Main(payparm, false, 0);
+            return Search_Main(payparm, payparm.PayType == NumPayType.Return, 0);
         }
 
         private int Search_Main(PayParameter payparm, bool isReturn, int re)

@@ -81,22 +81,34 @@ namespace Pay.Tests
         [Theory]
         [InlineData("Km_UnionPaytjzf", "0", " 消费成功！", "^TJP", "退款成功！", "^TJR")]
         [InlineData("Km_UnionPaytjzf", "1", "消费成功！", "^TJP", "退款成功！", "^TJR")]
+        [InlineData("Km_UnionPayzczf", "0", "消费成功！", "^ZCP", "退款成功！", "^ZCR")]
         [InlineData("Km_UnionPayzczf", "1", "消费成功！", "^ZCP", "退款成功！", "^ZCR")]
+        [InlineData("Km_UnionPayyszf", "0", " 消费成功！", "^YSP", " 退款成功！", "^YSR")]
         [InlineData("Km_UnionPayyszf", "1", " 消费成功！", "^YSP", " 退款成功！", "^YSR")]
+        [InlineData("Km_UnionPaygzyh", "0", "支付成功", "^GZP", "退款成功", @"^\d{28}$")]
         [InlineData("Km_UnionPaygzyh", "1", "支付成功", "^GZP", "退款成功", @"^\d{28}$")]
+        [InlineData("Km_UnionPayrc", "0", "支付成功", "^RCP", "退款成功", "^RCR")]
         [InlineData("Km_UnionPayrc", "1", "支付成功", "^RCP", "退款成功", "^RCR")]
+        [InlineData("Km_UnionPayfd1", "0", "支付成功", "^FDP", "退款成功", "^FDR")]
         [InlineData("Km_UnionPayfd1", "1", "支付成功", "^FDP", "退款成功", "^FDR")]
+        [InlineData("Km_UnionPayhlm", "0", "交易成功", "^HMP", "退款成功", "^HMR")]
         [InlineData("Km_UnionPayhlm", "1", "交易成功", "^HMP", "退款成功", "^HMR")]
         [InlineData("Km_UnionPayyzf2", "0", "交易成功", @"^\d{28}$", "退款成功", @"^\d{28}$")]
         [InlineData("Km_UnionPayyzf2", "1", "交易成功", @"^\d{28}$", "退款成功", "^YZR")]
+        [InlineData("Km_UnionPayjllz", "0", "消费成功！", @"^\d{28}$", "退款成功！", @"^\d{28}$")]
         [InlineData("Km_UnionPayjllz", "1", "消费成功！", @"^\d{28}$", "退款成功！", @"^\d{28}$")]
+        [InlineData("Km_UnionPaybz", "0", "支付成功！", @"^\d{28}$", "退款成功！", @"^\d{28}$")]
         [InlineData("Km_UnionPaybz", "1", "支付成功！", @"^\d{28}$", "退款成功！", @"^\d{28}$")]
+        [InlineData("Km_Unionpayhyzf", "0", "支付成功！", "^HYP", "退款成功！", @"^\d{28}$")]
         [InlineData("Km_Unionpayhyzf", "1", "支付成功！", "^HYP", "退款成功！", @"^\d{28}$")]
+        [InlineData("Km_UnionPayBOC", "0", "消费成功", @"^\d{30}$", "退货成功", "^$")]
         [InlineData("Km_UnionPayBOC", "1", "消费成功", @"^\d{30}$", "退货成功", "^$")]
         public void SaleAndItsRefund(string type, string lastDigit, string saleMsg, string saleCardNo, string refundMsg, string refundCardNo)
         {
             Km_PayFun fun = Open(type, 12.5, "13456789012345678" + lastDigit);
+            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
             Assert.Equal(1, fun.UnionPay_Sale());
+            Assert.True(lastDigit == "0" || watch.Elapsed.TotalSeconds >= 1.9, "交易中时查询前等待 2 秒");
             Assert.Equal(saleMsg, fun.UnionParm.msg);
             Assert.Matches(saleCardNo, fun.UnionParm.CardNo);
             fun = Open(type, 12.5, fun.UnionParm.CardNo, true);

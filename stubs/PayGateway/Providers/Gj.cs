@@ -1,7 +1,7 @@
 // Stand-in for the gj aggregate-payment gateway (/payapi/pay/barcode, query_order, refund_order, query_refund;
 // form body with service, apikey, MD5 sign with the merchant's key, which the gateway does not hold; JSON answers).
-// status 10000 handled (paystatus 1 paid, 0 waiting, 2 failed), 4000 refused. An auth code ending in 1-5 stays
-// waiting for that many answers; a refund of an unknown or unpaid order gets status 4000.
+// status 10000 handled (paystatus 1 paid, 0 waiting, 2 failed), 10001 refund in progress, 4000 refused. An auth code
+// ending in 1-5 stays waiting (and so does its refund) for that many answers; a refund of an unknown or unpaid order gets status 4000.
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -48,14 +48,16 @@ namespace PayGateway.Providers
             Issue10Book.Order orig = Orders.Find(Issue10Book.Get(req, "orderid"));
             if (orig == null) return Refused("原订单不存在");
             decimal.TryParse(Issue10Book.Get(req, "refundmoney"), out decimal money);
-            string why = Orders.Refund(orig, Issue10Book.Get(req, "mch_refund_no"), money, out Issue10Book.Order refund);
+            string why = Orders.Refund(orig, Issue10Book.Get(req, "mch_refund_no"), money, out Issue10Book.Order refund, true);
             if (why != null) return Refused(why);
+            if (Orders.Pending(refund)) return Reply(new JObject { { "status", "10001" }, { "message", "退款处理中" }, { "mch_refund_no", refund.MchNo } });
             return Reply(new JObject { { "status", "10000" }, { "message", "退款成功" }, { "orderid", refund.Id }, { "mch_refund_no", refund.MchNo }, { "refundmoney", money.ToString("0.00") } });
         }
 
         private string RefundQuery(Issue10Book.Order refund)
         {
             if (refund == null || refund.Orig == null) return Refused("退款单不存在");
+            if (Orders.Pending(refund)) return Reply(new JObject { { "status", "10001" }, { "message", "退款处理中" } });
             return Reply(new JObject { { "status", "10000" }, { "message", "成功" }, { "lists", new JArray { new JObject { { "orderid", refund.Id }, { "refundmoney", refund.Amount.ToString("0.00") } } } } });
         }
 
