@@ -51,7 +51,6 @@ namespace Pay.Tests
         [InlineData("bjzf", Bjzf, "支付成功", @"^\d{28}$", "退款成功", "^BJR")]
         [InlineData("yft", Yft, "支付成功", "^YFP", "退款成功", "^YFR")]
         [InlineData("yd5", Yd5, "支付成功", @"^\d{28}$", "退款成功", @"^\d{28}$")]
-        [InlineData("zhyh", Zhyh, "消费成功", "^ZZP", "退货成功", "^ZZR")]
         [InlineData("wp", Wp, "交易成功", "^WPP", "退款成功", "^WPR")]
         [InlineData("wfyh", Wfyh, "消费成功", @"^\d{28}$", "退款成功", @"^\d{28}$")]
         [InlineData("lyb", Lyb, "消费成功", @"^\d{30}$", "退款成功", "^$")]
@@ -66,9 +65,11 @@ namespace Pay.Tests
         }
 
         [Fact]
-        public void ZhyhWritesThePrintFile()
+        public void ZhyhSaleAndRefundWritePrintFile()
         {
             Km_PayFun fun = SaleAndRefund("zhyh", Zhyh, "消费成功", "^ZZP");
+            Assert.Equal("退货成功", fun.UnionParm.msg);
+            Assert.StartsWith("ZZR", fun.UnionParm.CardNo);
             Assert.Equal(Km_UnionPayClass.PosFilePath, fun.UnionParm.PrintFile);
             Assert.Contains("退货/RETURN", File.ReadAllText(fun.UnionParm.PrintFile, System.Text.Encoding.Default));
         }
