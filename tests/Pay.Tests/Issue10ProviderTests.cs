@@ -82,7 +82,7 @@ namespace Pay.Tests
         /// </summary>
         [Theory]
         [InlineData("LCSW", "交易成功", null)]
-        [InlineData("GJ", "支付成功", null)]
+        [InlineData("GJ", "支付成功", "^GJR")]
         [InlineData("LS", "交易成功", "^LSR")]
         [InlineData("HL1", "交易成功", "^HLR")]
         [InlineData("NXH", "消费成功", "^NXR")]
