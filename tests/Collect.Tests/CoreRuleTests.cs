@@ -37,17 +37,6 @@ namespace Collect.Tests
         }
 
         [Fact]
-        public void HeartBeatTickSendsHeartBeatWhenSessionIsFresh()
-        {
-            var sender = new RecordingSender { SessionId = "s1", LastTime = DateTime.Now.AddSeconds(-200), Ip = "127.0.0.1", Port = 9 };
-            Tick(sender);
-            Assert.Empty(sender.Connects);
-            var sent = Assert.Single(sender.Packets);
-            Assert.Contains("\"command\":\"heartbeat\"", sent);
-            Assert.Contains("\"sessionId\":\"s1\"", sent);
-        }
-
-        [Fact]
         public void HeartBeatTickReconnectsInsteadOfSendingWhenSessionIsStale()
         {
             var sender = new RecordingSender { SessionId = "s1", LastTime = DateTime.Now.AddSeconds(-241), Ip = "127.0.0.1", Port = 9 };

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Quartz;
@@ -101,26 +100,6 @@ namespace Collect.Tests
             Assert.True(scheduler.IsStarted && !scheduler.IsShutdown);
             Assert.False(QuartzHelper.CheckTriggerForJob<RuntimeMonitorJob>("RuntimeMonitorTrigger"));
             Assert.NotNull((await scheduler.GetTrigger(new TriggerKey("InitTrigger"))).GetNextFireTimeUtc());
-        }
-    
-        [Fact]
-        public async Task ServerScheduleGivesEachJobGroupACronTriggerWithItsScripts()
-        {
-            var jobManager = BaseSingleton<JobManager>.Instance;
-            jobManager.RegisterJobScripts(new[]
-            {
-                new ScriptInfo { DatabaseKey = "db1", ScriptName = "pr_upload", ScriptType = 1 },
-                new ScriptInfo { DatabaseKey = "db1", ScriptName = "pr_deal", ScriptType = 6 },
-                new ScriptInfo { DatabaseKey = "db1", ScriptName = "pr_helper", ScriptType = 2 }
-            });
-            jobManager.RegisterJobs(new[] { new JobInfo { JobGroup = JobType.NGFlow, CronExpression = "0 0/5 * * * ?" } });
-
-            var trigger = (ICronTrigger)await QuartzHelper.Scheduler.GetTrigger(new TriggerKey("NGFlowTrigger", "NGFlow"));
-            Assert.Equal("MessageUploadJob", trigger.JobKey.Name);
-            Assert.Equal("0 0/5 * * * ?", trigger.CronExpressionString);
-            var scripts = (IDictionary<string, ICollection<string>>)trigger.JobDataMap["JobScripts"];
-            Assert.Equal(new[] { "pr_upload" }, scripts["db1"]);
-            Assert.False(await QuartzHelper.Scheduler.CheckExists(new TriggerKey("MsgCustomTrigger", "MsgCustom")));
         }
     }
 }

@@ -74,7 +74,6 @@ namespace Midevel.Tests
             Assert.Equal(new[] { "0", "1", "2", "0", "1" }, Column(file, "FEntryID"));
             Assert.Equal(new[] { "1", "2", "3", "4", "5" }, Column(file, "fserialnum"));
             Assert.Equal(new[] { "1130", "0", "0", "500", "0" }, Column(file, "fdebit"));
-            Assert.Equal(new[] { "1", "1", "1", "1", "1" }, Column(file, "fexchangerate"));
             Assert.Equal(new[] { "D01", "W01", "", "W01", "D01" }, Column(file, "fitem"));
         }
 

@@ -9,8 +9,6 @@ namespace vallanor.collect.plugins.domain.Uploads
 
         bool Export2(ScriptInfo script, BreakPoint breakPoint, ScriptMonitor scriptMonitor, out int count);
 
-        void SaveUploadCache(FileUploadCache uploadCache);
-
         IEnumerable<FileUploadCache> GetAllUploadCaches();
 
         void DeleteUploadCache(FileUploadCache uploadCache);

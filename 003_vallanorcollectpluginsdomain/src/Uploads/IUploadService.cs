@@ -11,11 +11,7 @@ namespace vallanor.collect.plugins.domain.Uploads
 
         long QueryFileBreakPoint(string api, FileBreakPoint breakPoint);
 
-        bool Upload(ScriptInfo script, BreakPoint breakPoint, out int count);
-
         bool UpdateBreakPoint(BreakPoint breakPoint);
-
-        bool DeleteBreakPoint(string scriptName, string databaseKey);
 
         IList<object> UploadTestData(string databaseKey, string sql);
     }

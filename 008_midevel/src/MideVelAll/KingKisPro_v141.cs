@@ -126,7 +126,7 @@ namespace midevel.MideVelAll
                 mydr["fserialnum"] = fserialnum;
                 mydr["fobjectname"] = "";
                 mydr["FParameter"] = "";
-                mydr["fexchangerate"] = 1;
+                mydr["fexchangerate"] = DBNull.Value;
 
                 // The entry number restarts at 0 whenever the voucher number changes and rises by
                 // one while it repeats. For example, fnum 5, 5, 5, 6 gives entries 0, 1, 2, 0.
