@@ -46,7 +46,6 @@ namespace talmenex
     /// </summary>
     public class Km_UnionPayStrParm
     {
-        public string AuthCode = "";
         /// <summary>接口名称</summary>
         public string GmcTypeName = "";
         /// <summary>CS/BS</summary>

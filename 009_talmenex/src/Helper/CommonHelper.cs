@@ -22,11 +22,6 @@ namespace talmenex.Helper
         public const string TimeoutText = "PC_ERR_TIMEOUT:操作超时";
 
         /// <summary>
-        /// 经纬度查询地址（kmjxc.ini [UNIONPAY] geoip_url 可改），{0} 为IP
-        /// </summary>
-        public const string GeoIpUrl = "http://ip-api.com/json/{0}?fields=lon,lat";
-
-        /// <summary>
         /// HTTP 请求，成功返回 true 与应答内容；失败返回 false 与错误信息
         /// </summary>
         public static bool HttpByC(string method, string url, string contentType, int timeout, string postData, out string result)
@@ -148,13 +143,13 @@ namespace talmenex.Helper
         }
 
         /// <summary>
-        /// 按IP查询经纬度，返回 [经度, 纬度]；失败返回 null
+        /// 按IP查询经纬度（[UNIONPAY] geoip_url 设置的查询地址，{0} 为IP，应答 JSON 含 lon、lat），返回 [经度, 纬度]；未设置或失败返回 null
         /// </summary>
         public static List<string> GetLatLon(string ip)
         {
-            string url = new Km_IniFile(Km_Log.AppDir + "\\kmjxc.ini").ReadString("UNIONPAY", "geoip_url", GeoIpUrl);
+            string url = new Km_IniFile(Km_Log.AppDir + "\\kmjxc.ini").ReadString("UNIONPAY", "geoip_url", "");
             string result;
-            if (!HttpByC("GET", string.Format(url, ip), "application/json", 5000, "", out result)) return null;
+            if (url == "" || !HttpByC("GET", string.Format(url, ip), "application/json", 5000, "", out result)) return null;
             try
             {
                 JObject o = JObject.Parse(result);

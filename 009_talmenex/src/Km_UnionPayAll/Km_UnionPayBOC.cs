@@ -1,22 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.Security.Cryptography;
 using System.IO;
-using System.Security.Cryptography.X509Certificates;
 using System.Net;
 using System.Web;
-using System.Net.Security;
 using System.Collections;
-using System.Windows.Forms;
 using talmenex.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Globalization;
-using System.Net.NetworkInformation;
-using System.Data;
-using System.Management;
 
 namespace talmenex.Km_UnionPayAll
 {

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using Vallanor.Common;
 using static talmenex.Km_UnionCommon;
 using talmenex.Helper;
-using Newtonsoft;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -10,7 +10,6 @@ using Vallanor.Common;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Crypto.Macs;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Utilities.Encoders;
 using io.soft.algorithm.api;
 using talmenex.Helper;
 

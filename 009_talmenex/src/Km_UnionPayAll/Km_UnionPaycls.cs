@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
-using System.Management;
 using Newtonsoft.Json.Linq;
-using talmenex.Helper;
 
 namespace talmenex.Km_UnionPayAll
 {

@@ -6,14 +6,11 @@ using System.Windows.Forms;
 using System.Xml;
 using talmenex.Helper;
 using System.Security.Cryptography;
-using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Security;
 using System.IO;
 using System.Net;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Parameters;
 using static talmenex.Km_UnionCommon;
-using System.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,10 +1,7 @@
 using Km = Vallanor;
-using talmenex.Helper;
-using talmenex.Km_UnionPayAll;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;
 

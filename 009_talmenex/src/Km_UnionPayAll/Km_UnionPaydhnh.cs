@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
-using System.Windows.Forms;
-using System.Security.Cryptography;
 using talmenex.Helper;
-using static talmenex.Km_UnionCommon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

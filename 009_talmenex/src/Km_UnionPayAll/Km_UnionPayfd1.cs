@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
-using System.Security.Cryptography;
-using Vallanor;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

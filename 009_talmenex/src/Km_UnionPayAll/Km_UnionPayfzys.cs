@@ -6,7 +6,6 @@ using System.Xml;
 using System.Text;
 using System.Web;
 using System.IO;
-using Newtonsoft.Json;
 
 namespace talmenex.Km_UnionPayAll
 {

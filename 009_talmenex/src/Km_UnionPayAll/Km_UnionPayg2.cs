@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 using Vallanor.Common;
 
 

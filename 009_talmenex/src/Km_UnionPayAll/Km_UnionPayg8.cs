@@ -2,13 +2,10 @@ namespace talmenex.Km_UnionPayAll
 {
     using System;
     using System.Collections.Generic;
-    using System.Linq;
     using System.Runtime.InteropServices;
     using System.Text;
-    using System.Windows.Forms;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
-    using Org.BouncyCastle.Utilities.Encoders;
 
     /// <summary>
     /// Sale and refund for the aggregated QR payment service, each sent as one JSON request through

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Web.UI;
 using System.Windows.Forms;
 using talmenex.Entity;
 using talmenex.Helper;

@@ -1,11 +1,8 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows.Forms;
-using Vallanor;
 using talmenex.Helper;
 using Vallanor.Common;
 using Newtonsoft.Json.Linq;

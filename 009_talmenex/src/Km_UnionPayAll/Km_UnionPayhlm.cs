@@ -2,7 +2,6 @@ using Vallanor.Common;
 using talmenex.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;

@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Security.Cryptography.X509Certificates;
 using talmenex.Helper;
 
 namespace talmenex.Km_UnionPayAll

@@ -8,7 +8,6 @@ using System.Text;
 using System.Web;
 using talmenex.Helper;
 using Vallanor.Common;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows.Forms;
 

@@ -1,5 +1,4 @@
 using talmenex.Helper;
-using Vallanor.Common;
 using Newtonsoft.Json;
 using System;
 using System.Collections;

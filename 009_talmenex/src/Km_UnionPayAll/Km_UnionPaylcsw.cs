@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.Windows.Forms;
 using System.Collections;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using talmenex.Helper;
-using System.Web.Script.Serialization;
 
 namespace talmenex.Km_UnionPayAll
 {

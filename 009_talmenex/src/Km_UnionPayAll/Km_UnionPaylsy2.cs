@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.IO;
-using System.Security;
 using System.Windows.Forms;
 using Vallanor.Common;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using talmenex.Helper;
 
 namespace talmenex.Km_UnionPayAll
 {

@@ -5,10 +5,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Web;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace talmenex.Km_UnionPayAll

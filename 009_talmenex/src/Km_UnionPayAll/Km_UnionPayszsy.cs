@@ -1,16 +1,10 @@
 using Vallanor.Common;
 using talmenex.Helper;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
-using System.Security;
-using System.Security.Cryptography;
 using System.Text;
-using System.Web;
-using System.Windows.Forms;
-using System.Xml.Serialization;
 
 namespace talmenex.Km_UnionPayAll
 {

@@ -3,12 +3,10 @@ using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Text;
-using System.Threading;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 using talmenex.Helper;
-using talmenex.Km_UnionPayAll;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

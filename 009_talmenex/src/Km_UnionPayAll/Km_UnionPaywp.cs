@@ -6,12 +6,10 @@ using System.Text;
 using System.Web;
 using System.Windows.Forms;
 
-using Vallanor.Common;
 using talmenex.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using talmenex._AES;
-using static talmenex.Km_UnionCommon;
 
 namespace talmenex.Km_UnionPayAll
 {

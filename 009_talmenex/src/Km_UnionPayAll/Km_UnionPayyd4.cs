@@ -1,12 +1,9 @@
-using Vallanor;
 using Vallanor.Common;
 using talmenex.Helper;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;

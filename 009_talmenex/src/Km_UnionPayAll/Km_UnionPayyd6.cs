@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Vallanor;
 using System.Windows.Forms;
-using System.Data.Common;
-using System.Management.Instrumentation;
-using talmenex.Helper;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 

@@ -1,14 +1,6 @@
-using System;
 using System.Collections.Generic;
-using Vallanor;
 using Vallanor.Common;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Xml;
-using System.Web;
 using System.Windows.Forms;
-using System.Web.UI;
-using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using talmenex.Helper;

@@ -1,17 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Collections;
 using System.Linq;
 using System.Text;
-using System.Security.Cryptography;
-using Vallanor;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Xml;
-using System.Web;
 using Vallanor.Common;
 using System.Windows.Forms;
-using System.Web.UI;
-using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using talmenex.Entity;

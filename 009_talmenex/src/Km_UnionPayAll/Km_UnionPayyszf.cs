@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 
-using System.Web;
 
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 
-using talmenex.Helper;
-using Newtonsoft.Json.Converters;
 
 using Vallanor.Common;
 

@@ -1,16 +1,12 @@
-using Vallanor;
 using Vallanor.Common;
 using talmenex.Helper;
-using talmenex.Km_UnionPayAll;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
-using System.Web;
 using System.Windows.Forms;
 
 namespace talmenex.Km_UnionPayAll

@@ -1,11 +1,9 @@
 using talmenex.Helper;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 
 using System.Windows.Forms;
 using Vallanor.Common;
-using Newtonsoft.Json;
 
 
 namespace talmenex.Km_UnionPayAll

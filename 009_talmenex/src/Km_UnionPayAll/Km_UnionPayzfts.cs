@@ -1,5 +1,4 @@
 using System;
-using System.Web;
 
 
 
@@ -15,7 +14,6 @@ using Newtonsoft.Json;
 
 using Newtonsoft.Json.Linq;
 
-using Vallanor.Common;
 
 namespace talmenex.Km_UnionPayAll
 {

@@ -2,9 +2,7 @@ using System;
 using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Security.Cryptography;
-using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
 using System.Text;
 

@@ -1,4 +1,3 @@
-using Vallanor.Common;
 using talmenex.Helper;
 using static talmenex.Km_UnionCommon;
 
@@ -6,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
 
 using System;
@@ -14,7 +12,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 
-using System.Windows.Forms;
 
 namespace talmenex.Km_UnionPayAll
 {
