@@ -46,24 +46,34 @@ namespace talmenex
             Km_UnionCommon.km_payfun = this;
         }
 
-        /// <summary>
-        /// 消费（验收检查后交给接口）
-        /// </summary>
-        public int UnionPay_Sale()
-        {
-            UnionPay.UnionPayParm = UnionParm;
-            if (!UnionPay.CheckAccept()) return -1;
-            return UnionPay.UnionPay_Sale(UnionParm);
-        }
+        /// <summary>消费（验收检查后交给接口）</summary>
+        public int UnionPay_Sale() { return Accepted(UnionPay.UnionPay_Sale); }
 
-        /// <summary>
-        /// 退货（验收检查后交给接口）
-        /// </summary>
-        public int UnionPay_Return()
+        /// <summary>退货（验收检查后交给接口）</summary>
+        public int UnionPay_Return() { return Accepted(UnionPay.UnionPay_Return); }
+
+        /// <summary>签到（验收检查后交给接口）</summary>
+        public int UnionPay_Signin() { return Accepted(UnionPay.UnionPay_Signin); }
+
+        /// <summary>结算（验收检查后交给接口）</summary>
+        public int UnionPay_Settle() { return Accepted(UnionPay.UnionPay_Settle); }
+
+        /// <summary>查询余额（验收检查后交给接口）</summary>
+        public int UnionPay_Balance() { return Accepted(UnionPay.UnionPay_Balance); }
+
+        /// <summary>撤销（验收检查后交给接口）</summary>
+        public int UnionPay_Recall() { return Accepted(UnionPay.UnionPay_Recall); }
+
+        /// <summary>重打印（验收检查后交给接口）</summary>
+        public int UnionPay_Reprint() { return Accepted(UnionPay.UnionPay_Reprint); }
+
+        /// <summary>参数设置（验收检查后交给接口）</summary>
+        public int UnionPay_ParmSet() { return Accepted(UnionPay.UnionPay_ParmSet); }
+
+        private int Accepted(Func<Km_UnionPayParm, int> operation)
         {
             UnionPay.UnionPayParm = UnionParm;
-            if (!UnionPay.CheckAccept()) return -1;
-            return UnionPay.UnionPay_Return(UnionParm);
+            return UnionPay.CheckAccept() ? operation(UnionParm) : -1;
         }
 
         /// <summary>

@@ -54,10 +54,8 @@ namespace PosHost
             fun.UnionParm.FlowNo = "1";
             fun.UnionParm.AppDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             Console.WriteLine(found);
-            int result = op == 0 ? fun.UnionPay_Sale() : op == 1 ? fun.UnionPay_Return() : !fun.UnionPay.CheckAccept() ? -1
-                : op == 2 ? fun.UnionPay.UnionPay_Signin(fun.UnionParm) : op == 3 ? fun.UnionPay.UnionPay_Settle(fun.UnionParm)
-                : op == 4 ? fun.UnionPay.UnionPay_Balance(fun.UnionParm) : op == 5 ? fun.UnionPay.UnionPay_Recall(fun.UnionParm)
-                : op == 6 ? fun.UnionPay.UnionPay_Reprint(fun.UnionParm) : fun.UnionPay.UnionPay_ParmSet(fun.UnionParm);
+            int result = new Func<int>[] { fun.UnionPay_Sale, fun.UnionPay_Return, fun.UnionPay_Signin, fun.UnionPay_Settle,
+                fun.UnionPay_Balance, fun.UnionPay_Recall, fun.UnionPay_Reprint, fun.UnionPay_ParmSet }[op]();
             Console.WriteLine("result=" + result);
             Console.WriteLine("msg=" + fun.UnionParm.msg);
             Console.WriteLine("CardNo=" + fun.UnionParm.CardNo);

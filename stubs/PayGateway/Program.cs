@@ -89,7 +89,7 @@ namespace PayGateway
                 status = 200;
             }
             if (bytes != null) { body = BitConverter.ToString(raw).Replace("-", ""); answer = BitConverter.ToString(bytes).Replace("-", ""); }
-            Console.WriteLine(ctx.Request.HttpMethod + " " + path + " " + body + " => " + status + " " + answer);
+            Console.WriteLine(ctx.Request.HttpMethod + " " + ctx.Request.Url.PathAndQuery + " " + body + " => " + status + " " + answer);
             if (bytes == null) bytes = Encoding.UTF8.GetBytes(answer);
             ctx.Response.StatusCode = status;
             ctx.Response.ContentType = "application/json; charset=utf-8";

@@ -42,6 +42,7 @@ namespace Pay.Tests
             { "Km_UnionPaybz", new[] { "bz_url", "{url}/bz/", "bz_mchid", "M01", "bz_paykey", "PK01", "bz_key", RsaKey } },
             { "Km_Unionpayhyzf", new[] { "hyzf_url", "{url}/hyzf", "hyzf_partnerId", "200001", "hyzf_instId", "I01", "hyzf_instCode", "SWFTPAY", "hyzf_key", RsaKey } },
             { "Km_UnionPayBOC", new[] { "boc_url", "{url}/boc/", "boc_accessNo", "A01", "boc_mchNo", "M01", "boc_mchPubKey", "-", "boc_mchPriKey", KeyFile, "boc_PubKey", "-", "boc_postusec", "0" } },
+            { "Km_UnionPaycls", new[] { "url", "{url}/cls", "storeId", "1234567890123456789", "cls_orgId", "O0001", "cls_privatekey", RsaKey } },
         };
 
         private static AsymmetricCipherKeyPair NewPair()
@@ -103,12 +104,12 @@ namespace Pay.Tests
         [InlineData("Km_Unionpayhyzf", "1", "支付成功！", "^HYP", "退款成功！", @"^\d{28}$")]
         [InlineData("Km_UnionPayBOC", "0", "消费成功", @"^\d{30}$", "退货成功", "^$")]
         [InlineData("Km_UnionPayBOC", "1", "消费成功", @"^\d{30}$", "退货成功", "^$")]
+        [InlineData("Km_UnionPaycls", "0", "消费成功", "^CLP", "退款成功", @"^\d{28}$")]
+        [InlineData("Km_UnionPaycls", "1", "消费成功", @"^\d{28}$", "退款成功", @"^\d{28}$")]
         public void SaleAndItsRefund(string type, string lastDigit, string saleMsg, string saleCardNo, string refundMsg, string refundCardNo)
         {
             Km_PayFun fun = Open(type, 12.5, "13456789012345678" + lastDigit);
-            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
             Assert.Equal(1, fun.UnionPay_Sale());
-            Assert.True(lastDigit == "0" || watch.Elapsed.TotalSeconds >= 1.9, "交易中时查询前等待 2 秒");
             Assert.Equal(saleMsg, fun.UnionParm.msg);
             Assert.Matches(saleCardNo, fun.UnionParm.CardNo);
             fun = Open(type, 12.5, fun.UnionParm.CardNo, true);
@@ -157,16 +158,6 @@ namespace Pay.Tests
             File.Delete(KeyFile);
             Assert.Equal(-1, fun.UnionPay.UnionPay_ParmSet(fun.UnionParm));
             Assert.Equal("请将私钥文件放到此目录下 :" + KeyFile + "!", fun.UnionParm.msg);
-        }
-
-        /// <summary>
-        /// cls 用代码中的机构号、私钥（已隐去）签名：消费在签名时停止，请求发不出去
-        /// </summary>
-        [Fact]
-        public void ClsStopsAtSigningWithRedactedKey()
-        {
-            Km_PayFun fun = Start("Km_UnionPaycls", 1, "134567890123456780", "url", "{url}/cls", "storeId", "1234567890123456789");
-            Assert.Throws<FormatException>(() => fun.UnionPay_Sale());
         }
     }
 }

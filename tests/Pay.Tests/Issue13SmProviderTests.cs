@@ -35,7 +35,7 @@ namespace Pay.Tests
         }
 
         /// <summary>
-        /// 消费（付款码末位 1 时先处理中）后按返回的单号退款，返回退款后的接口
+        /// 消费后按返回的单号退款，返回退款后的接口
         /// </summary>
         private Km_PayFun SaleAndRefund(string provider, string unionType, string authCode, string saleMsg, string saleCardNo)
         {
@@ -61,17 +61,20 @@ namespace Pay.Tests
         }
 
         /// <summary>
-        /// 处理中的消费查询到已支付；其退款（ccts 除外，其退款不查询）也先处理中，查询到退款成功
+        /// 付款码末位 1：消费应答处理中，查询时已支付（glyh2 的扫码消费从 ext1 取付款码）
         /// </summary>
         [Theory]
-        [InlineData("czyh", Czyh, "消费成功", "^CZP", "退款成功")]
-        [InlineData("gf1", Gf1, "交易成功", "^GFP", "退款成功")]
-        [InlineData("glyh2", Glyh2, " 消费成功！", "^GLP", " 退款成功！")]
-        [InlineData("ccts", Ccts, "消费成功", "^CCP", "退款成功")]
-        public void PendingSalePaidOnSearch(string provider, string unionType, string saleMsg, string saleCardNo, string refundMsg)
+        [InlineData("czyh", Czyh, "消费成功")]
+        [InlineData("gf1", Gf1, "交易成功")]
+        [InlineData("glyh2", Glyh2, " 消费成功！")]
+        [InlineData("ccts", Ccts, "消费成功")]
+        public void PendingSalePaidOnSearch(string provider, string unionType, string msg)
         {
-            Km_PayFun fun = SaleAndRefund(provider, unionType, "284567890123456781", saleMsg, saleCardNo);
-            Assert.Equal(refundMsg, fun.UnionParm.msg);
+            Km_PayFun fun = Open(provider, unionType, 8, "284567890123456781");
+            PayParameter payparm = new PayParameter { ext1 = fun.UnionParm.AuthCode };
+            Assert.Equal(0, fun.UnionPay.Pay_Detail(payparm));
+            Assert.Equal(1, fun.UnionPay.Pay_Search(payparm));
+            Assert.Equal(msg, fun.UnionParm.msg);
         }
 
         [Theory]

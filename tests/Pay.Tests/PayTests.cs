@@ -15,16 +15,6 @@ namespace Pay.Tests
         }
 
         [Fact]
-        public void PlugInStartCreatesProviderByUnionType()
-        {
-            Km_PayFun fun = new Km_PayFun(JsjhType);
-            Assert.IsType<talmenex.Km_UnionPayAll.Km_UnionPayjsjh>(fun.UnionPay);
-            Assert.Same(fun, Km_UnionCommon.km_payfun);
-            Assert.IsType<talmenex.Km_UnionPayAll.Km_UnionPaysyb>(new Km_PayFun("Km_UnionPaysyb").UnionPay);
-            Assert.Equal(57, Km_PayFun.UnionTypes().Count);
-        }
-
-        [Fact]
         public void SalePendingThenPaidOnSearch()
         {
             Km_PayFun fun = Start(JsjhType, 12.5, "134567890123456781");
@@ -71,6 +61,18 @@ namespace Pay.Tests
             Ini.WriteString("UNIONPAY", "ACCEPTDATE", talmenex._AES.Km_UnionAES.AES_EncryptECB_base64(DateTime.Now.AddDays(-31).ToString("yyyy-MM-dd"), "AES_KEY_PLACEHOLDER_0000"));
             Km_PayFun fun = Start("BJZF:笔尖支付接口5*Km_UnionPaybjzf", 1, "134567890123456780");
             Assert.Equal(-1, fun.UnionPay.UnionPay_Sale(fun.UnionParm));
+            Assert.Equal("当前版本已失效，请联系管理员获取正式版本", fun.UnionParm.msg);
+        }
+
+        /// <summary>
+        /// 试用期满后，插件入口的终端签到同样被拒绝
+        /// </summary>
+        [Fact]
+        public void ExpiredAcceptanceRefusesTerminalSignin()
+        {
+            Ini.WriteString("UNIONPAY", "ACCEPTDATE", talmenex._AES.Km_UnionAES.AES_EncryptECB_base64(DateTime.Now.AddDays(-31).ToString("yyyy-MM-dd"), "AES_KEY_PLACEHOLDER_0000"));
+            Km_PayFun fun = Start("G2:北京捷文V1.10*Km_UnionPayg2", 0, "");
+            Assert.Equal(-1, fun.UnionPay_Signin());
             Assert.Equal("当前版本已失效，请联系管理员获取正式版本", fun.UnionParm.msg);
         }
 

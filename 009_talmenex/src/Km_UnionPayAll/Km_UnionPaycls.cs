@@ -25,6 +25,8 @@ namespace talmenex.Km_UnionPayAll
             str_ini = new string[] { "Url", "storeId" };           //存储在kmjxc.ini中的字段名
             str_Desc = new string[] { "请填写银行方的请求域名,如:http://testpay.example", "请填写银行方的商户编号,如:1234567890123456789" };
             funType = "5";
+            orgId = Ini.ReadString("UNIONPAY", "cls_orgId", orgId);                 //机构号，未设置时用默认值
+            privatekey = Ini.ReadString("UNIONPAY", "cls_privatekey", privatekey);  //签名私钥，未设置时用默认值
         }
 
         public string orgId = "YOUR_ORG_ID";

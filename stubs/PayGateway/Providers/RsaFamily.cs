@@ -1,5 +1,5 @@
 // Order book shared by the stand-ins for the RSA-signed scan-code gateways (tjzf, zczf, yszf, gzyh, rc, fd1, hlm,
-// yzf2, jllz, bz, hyzf, BOC). The providers sign their requests with the merchant's private key, which the gateway
+// yzf2, jllz, bz, hyzf, BOC, cls). The providers sign their requests with the merchant's private key, which the gateway
 // cannot check, and verify nothing in the replies, so the stand-ins keep orders and sign nothing.
 // An order is found by the merchant's number or by the number the gateway gave it. A sale whose auth code ends in
 // 1-5 stays pending for that many answers (the sale's own included), then is paid; other digits pay at once.
