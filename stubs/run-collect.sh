@@ -59,7 +59,7 @@ with open(sys.argv[1], "w", encoding="utf-8") as f:
 EOF
 
 api="" svc="" push=""
-trap 'for p in $svc $api $push; do kill $p 2>/dev/null; done; wait' EXIT
+trap 'for p in $svc $api $push; do kill $p 2>/dev/null || true; done; wait' EXIT
 trap 'exit 130' INT TERM
 # the cloud API stand-in writes its public key into the exe.config (ControlFlowPublicKey, DataFlowPublicKey)
 mono "$cloud/CloudApiStandIn.exe" "$port" "$data" "$out/vallanor.collect.plugins.exe.config" "$udp" &

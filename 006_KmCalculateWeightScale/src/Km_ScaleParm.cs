@@ -11,7 +11,7 @@ namespace Km_CalculateWeightScale
         /// 以下初值同 kmjxc.ini 缺省值（B/S 调用不传这些值）
         /// </summary>
         public string HideWindow = "0", Debug = "NO", HandleMain = "0", AutoWeight = "0", IsKeepTaskBar = "0", WriteLog = "0", HandleSet = "0";
-        public string Stable, Weight, Tare, Zero, NetWeight, OverLoad, UnderLoad;
+        public string Stable, Weight = "0", Tare, Zero, NetWeight, OverLoad, UnderLoad;
         public string SetZero, KeyTare, PreTare, Message;
         /// <summary>
         /// 结果：1 成功，-1 失败

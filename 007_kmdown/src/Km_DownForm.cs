@@ -261,6 +261,10 @@ namespace km_down
             }
             this.WindowState = FormWindowState.Normal;
             this.Visible = true;
+            label1.BringToFront();
+            button6.BringToFront();
+            progressBar1.BringToFront();
+            tbx_pwd.BringToFront();
         }
 
         private bool GetUpdateInfo()
@@ -314,6 +318,11 @@ namespace km_down
         }
         public void ShowInfo(string msg)
         {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Action<string>(ShowInfo), new object[] { msg });
+                return;
+            }
             textBox1.Text += DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss fff   ") + msg + "\r\n";
             Km_Log.WriteLog(msg);
         }

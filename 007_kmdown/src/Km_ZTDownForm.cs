@@ -348,6 +348,11 @@ namespace km_down
         /// <param name="msg"></param>
         public void ShowInfo(string msg)
         {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Action<string>(ShowInfo), new object[] { msg });
+                return;
+            }
             this.textBox1.Text += (DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss fff   ") + msg + "\r\n");
             Km_Log.WriteLog(msg, "", null);
         }

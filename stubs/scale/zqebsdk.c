@@ -82,23 +82,25 @@ int EB_GetWeight2(char *weight, char *tare)
     return flags;
 }
 
-/* Zero: only when connected, steady, no tare and within 4% of 30 kg. */
+/* Zero: only when connected, steady, no tare and within 4% of 30 kg.
+ * Returns 0 when done and 1 when refused, as ZhiQi_PC.SendZero reads it. */
 int EB_SetZero(void)
 {
     scale_t s = load();
-    if (!s.connected || !s.stable || s.tare != 0 || fabs(s.weight) > 1.2) return 0;
+    if (!s.connected || !s.stable || s.tare != 0 || fabs(s.weight) > 1.2) return 1;
     s.zero = s.weight;
     save(s);
-    return 1;
+    return 0;
 }
 
-/* Tare key: the current load becomes the tare (an empty platter clears it); only when connected and steady. */
+/* Tare key: the current load becomes the tare (an empty platter clears it); only when connected and steady.
+ * Returns 0 when done and 1 when refused, as ZhiQi_PC.SendTare reads it. */
 int EB_SetNetWeight(void)
 {
     scale_t s = load();
     double gross = s.weight - s.zero;
-    if (!s.connected || !s.stable || gross < 0) return 0;
+    if (!s.connected || !s.stable || gross < 0) return 1;
     s.tare = gross;
     save(s);
-    return 1;
+    return 0;
 }

@@ -195,7 +195,7 @@ namespace Km_CalculateWeightScale.Km_ScaleAll
             {
                 if (IsOpened)
                 {
-                    if (!EB_SetZero())
+                    if (EB_SetZero())
                     {
                         Km_ScaleLog.WriteLog("置零失败", "");
                         Messages = "置零失败";
@@ -222,7 +222,7 @@ namespace Km_CalculateWeightScale.Km_ScaleAll
             {
                 if (IsOpened)
                 {
-                    if (!EB_SetNetWeight())
+                    if (EB_SetNetWeight())
                     {
                         Messages = "去皮失败！";
                         Returns = -1;
