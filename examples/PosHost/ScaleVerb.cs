@@ -81,8 +81,8 @@ namespace PosHost
                 Console.WriteLine("  [SCALE] " + string.Join(" ", WrittenKeys.Select(k => k + "=" + ini.ReadString("SCALE", k, ""))));
                 if (ini.ReadString("AIScale", "AIType", "") != "")
                 {
-                    // AI 识别：设置结果与最近一次识别的候选商品
-                    Console.WriteLine("  [AIScale] AIState=" + ini.ReadString("AIScale", "AIState", "") + " MatchItems=" + ini.ReadString("AIScale", "MatchItems", ""));
+                    // AI 识别：最近一次识别的候选商品
+                    Console.WriteLine("  [AIScale] MatchItems=" + ini.ReadString("AIScale", "MatchItems", ""));
                 }
             }
             return 0;

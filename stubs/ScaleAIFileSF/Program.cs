@@ -4,10 +4,11 @@
 // 200 recognise, 201 confirm, 202 activate, 203 activation state, 204 camera frame, 207 remove learned data (all / one code),
 // 208 deactivate, 211 export, 212 import, 213 item picture, 214/215 set/get recognition area, 219 quit, 220 product list,
 // 228 licence state, 229 free trial.
-// State (products, learned data, area, licence, trial start) is kept in sfplugin-data.json beside the exe.
+// State (products, learned data, area, trial start) is kept in sfplugin-data.json beside the exe.
 // Recognition rule (the stand-in has no camera): 200 answers the products confirmed (201) most recently, newest first,
 // each once, only those still in the product list (220), at most topK; nothing learned → empty list.
-// Recognising needs an activation (202, any non-empty licence is taken: it cannot be checked here) or the 30-day trial (229, once).
+// Activation (202) refuses every licence, as the vendor's licence server does for a key nobody bought; recognising needs the
+// 30-day trial (229, once, counted from its start).
 // The process exits on 219, when the watchdog's TCP connection closes, or when nobody connects within 60 s.
 using System;
 using System.Collections;
@@ -37,7 +38,6 @@ public class PluginData
     public List<Dictionary<string, object>> products { get; set; } = new List<Dictionary<string, object>>();
     public List<Learned> learned { get; set; } = new List<Learned>();
     public Dictionary<string, object> area { get; set; }
-    public string license { get; set; } = "";
     public DateTime? trialStart { get; set; }
 }
 
@@ -139,7 +139,7 @@ static class Program
                 return null;
             case 200:
                 if (!inited) return "插件未初始化";
-                if (data.license == "" && TrialDaysLeft() < 0) return "插件未激活";
+                if (TrialDaysLeft() < 0) return "插件未激活";
                 string id = Guid.NewGuid().ToString("N");
                 Requests.Add(id);
                 int topK = int.TryParse(Str(req, "topK"), out int k) && k > 0 ? k : 5;
@@ -154,12 +154,9 @@ static class Program
                 data.learned.Add(new Learned { code = Str(item, "code"), name = Str(item, "name"), time = DateTime.Now });
                 return null;
             case 202:
-                string license = Str(Obj(req["data"]), "license");
-                if (license == "") return "激活码为空";
-                data.license = license;
-                return null;
+                return "激活码无效";
             case 203:
-                rsp["data"] = new Dictionary<string, object> { { "activated", data.license == "" ? "0" : "1" }, { "license", data.license } };
+                rsp["data"] = new Dictionary<string, object> { { "activated", "0" }, { "license", "" } };
                 return null;
             case 204:
                 rsp["img"] = Convert.ToBase64String(Frame());
@@ -177,8 +174,7 @@ static class Program
                 }
                 return null;
             case 208:
-                data.license = "";
-                return null;
+                return "插件未激活";
             case 211:
                 string dir = Str(req, "outputDir");
                 if (!Directory.Exists(dir)) return "导出目录不存在";

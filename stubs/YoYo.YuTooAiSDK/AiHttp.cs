@@ -1,10 +1,8 @@
 // Stand-in for the YoYo (由图) AI SDK YoYo.YuTooAiSDK.dll, which starts yutooaisdk.exe from the SDK folder and talks to it.
 // Here everything runs in-process: Run needs <sdk folder>/yutooaisdk.exe to exist (the SDK package brings it) and keeps its
-// state in <sdk folder>/yoyo-standin.json: activation code, the PLU list it was synced, and the learned samples.
-// Recognition rule: every AiMatching gets an IdentifyID and remembers its weight; AiMark(IdentifyID, PLU) learns
-// (that weight → PLU). AiMatching(weight) answers the PLUs (still in the synced list) of the learned samples whose weight
-// is within max(20 g, 15 %) of the asked weight, most recently learned first, at most MaxNum; nothing learned → empty list.
-// Matching needs an activation code (Activate; any non-empty code is taken, it cannot be checked here).
+// state in <sdk folder>/yoyo-standin.json: the PLU list it was synced and the imported study samples.
+// Activate refuses every code, as the vendor's licence server does for a key nobody bought; so matching and marking, which
+// need an activation, answer NotActivated. The SDK has no trial.
 // Study data = the samples as JSON with its MD5; PluMatch draws a picture per PLU into <sdk folder>/icons and answers file:// URLs.
 using System;
 using System.Collections.Generic;
@@ -71,19 +69,15 @@ namespace YoYo.YuTooAiSDK
 
         private class State
         {
-            public string CdKey { get; set; } = "";
             public List<PluStatusInfo> Plus { get; set; } = new List<PluStatusInfo>();
             public List<Sample> Samples { get; set; } = new List<Sample>();
-            public long NextId { get; set; }
         }
 
         private readonly string dir;
         private readonly AiHttp.GetPluDataFunc getPluData;
         private readonly AiLogger.Print print;
-        private readonly Dictionary<long, int> matchWeights = new Dictionary<long, int>();
         private State state;
         private bool inited;
-        private int lastWeight;
 
         internal AiClient(string dir, AiHttp.GetPluDataFunc getPluData, AiLogger.Print print)
         {
@@ -106,7 +100,7 @@ namespace YoYo.YuTooAiSDK
         private PublicReply Check(bool needActivation)
         {
             if (!inited) return Fail(ReplyCodeType.NotInit, "SDK未初始化");
-            if (needActivation && state.CdKey == "") return Fail(ReplyCodeType.NotActivated, "设备未激活");
+            if (needActivation) return Fail(ReplyCodeType.NotActivated, "设备未激活");
             return null;
         }
 
@@ -125,23 +119,16 @@ namespace YoYo.YuTooAiSDK
 
         public GetDeviceInfoReply GetDeviceInfo()
         {
-            PublicReply bad = Check(true);
             return new GetDeviceInfoReply
             {
-                Status = bad ?? Ok(),
-                ActivateInfo = new ActivateInfo { CdKey = state.CdKey, ShopInfo = new ShopBaseInfo { Name = "", Contact = "", Phone = "" } }
+                Status = Check(true),
+                ActivateInfo = new ActivateInfo { CdKey = "", ShopInfo = new ShopBaseInfo { Name = "", Contact = "", Phone = "" } }
             };
         }
 
         public PublicReply Activate(ActivateRequest request)
         {
-            PublicReply bad = Check(false);
-            if (bad != null) return bad;
-            string key = request?.ActivateInfo?.CdKey;
-            if (string.IsNullOrEmpty(key)) return Fail(ReplyCodeType.Error, "激活码为空");
-            state.CdKey = key;
-            Save();
-            return Ok();
+            return Check(false) ?? Fail(ReplyCodeType.Error, "激活码无效");
         }
 
         public PublicReply PluSync(PluSyncRequest request)
@@ -181,29 +168,12 @@ namespace YoYo.YuTooAiSDK
 
         public AiMatchingReply AiMatching(AiMatchingRequest request)
         {
-            PublicReply bad = Check(true);
-            if (bad != null) return new AiMatchingReply { Status = bad };
-            long id = ++state.NextId;
-            Save();
-            matchWeights[id] = request.Weight;
-            lastWeight = request.Weight;
-            int tolerance = Math.Max(20, request.Weight * 15 / 100);
-            List<PluInfo> plus = state.Samples.Where(s => Math.Abs(s.Weight - request.Weight) <= tolerance).OrderByDescending(s => s.Time)
-                .Select(s => state.Plus.Find(p => p.Plu?.Code == s.Code && p.IsSale)?.Plu).Where(p => p != null)
-                .GroupBy(p => p.Code).Select(g => g.First()).Take(Math.Max(1, request.MaxNum)).ToList();
-            return new AiMatchingReply { Status = Ok(), IdentifyID = id, MatchIndex = 1, PluList = plus };
+            return new AiMatchingReply { Status = Check(true) };
         }
 
         public PublicReply AiMark(AiMarkRequest request)
         {
-            PublicReply bad = Check(true);
-            if (bad != null) return bad;
-            if (!matchWeights.TryGetValue(request.IdentifyID, out int weight)) return Fail(ReplyCodeType.Error, "识别ID不存在:" + request.IdentifyID);
-            if (string.IsNullOrEmpty(request.Plu?.Code)) return Fail(ReplyCodeType.Error, "商品编码为空");
-            state.Samples.Add(new Sample { Weight = weight, Code = request.Plu.Code, Time = DateTime.Now });
-            Save();
-            print?.Invoke(AiLogger.Level.Info, request.MarkType + " " + request.IdentifyID + " -> " + request.Plu.Code + " (" + weight + "g)");
-            return Ok();
+            return Check(true);
         }
 
         public PublicReply ShowCameraAreaView()
@@ -218,7 +188,7 @@ namespace YoYo.YuTooAiSDK
         {
             PublicReply bad = Check(false);
             if (bad != null) return new GetCameraStreamReply { Status = bad };
-            return new GetCameraStreamReply { Status = Ok(), ImgData = Draw(320, 240, "tray " + lastWeight + "g", ImageFormat.Png) };
+            return new GetCameraStreamReply { Status = Ok(), ImgData = Draw(320, 240, "tray", ImageFormat.Png) };
         }
 
         public PublicReply UnInit()

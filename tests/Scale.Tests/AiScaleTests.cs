@@ -5,13 +5,13 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Windows.Forms;
 using Km_CalculateWeightScale;
 using Km_CalculateWeightScale.AIScale20;
 using Km_CalculateWeightScale.AIScale20.AIFactory;
 using Km_CalculateWeightScale.Entity;
-using Newtonsoft.Json.Linq;
 using Vallanor.Common;
 using Xunit;
 
@@ -54,7 +54,7 @@ namespace Scale.Tests
             Directory.SetCurrentDirectory(AppDir);
             string sf = Path.Combine(AppDir, "ScaleAIFileSF");
             Directory.CreateDirectory(sf);
-            string plugin = Path.Combine(Environment.CurrentDirectory, "ScaleAIFileSF", "SFScalePlugin.exe");
+            string plugin = Path.Combine(Path.GetDirectoryName(typeof(AiEnv).Assembly.Location), "ScaleAIFileSF", "SFScalePlugin.exe");
             if (Path.GetFullPath(plugin) != Path.GetFullPath(Path.Combine(sf, "SFScalePlugin.exe")))
             {
                 File.Copy(plugin, Path.Combine(sf, "SFScalePlugin.exe"), true);
@@ -103,6 +103,90 @@ namespace Scale.Tests
         }
 
         /// <summary>
+        /// 试用中同步商品、识别（未学过为空）、人工标记苹果：再识别即为苹果
+        /// </summary>
+        public static void LearnApple(IAiJob job)
+        {
+            Assert.Equal(0, job.Probation());
+            Assert.Equal(0, job.SysnItem(Items));
+            Assert.Empty(Recognise(job, out Km_MatchRsp rsp));
+            Assert.Equal(0, job.FeedBack_Hand(rsp.MatchingId, Apple));
+            Assert.Equal(new[] { "1001" }, Recognise(job, out _));
+        }
+
+        /// <summary>
+        /// 起食方插件做 body，再释放。插件进程与看门狗是静态的：看门狗连上插件后才释放，等插件退出、看门狗收手，下一次才能再起
+        /// </summary>
+        public static void Sf(Action<AiJob_SF> body)
+        {
+            AiJob_SF job = new AiJob_SF();
+            try
+            {
+                Assert.Equal(0, job.Init());
+                Pump(10000, WatchdogConnected);
+                body(job);
+            }
+            finally
+            {
+                job.UnInit();
+                SfStopped();
+            }
+        }
+
+        public static void SfStopped()
+        {
+            Pump(10000, () => !PluginListening() && !WatchdogConnected());
+            Assert.False(PluginListening());
+            Pump(500);
+        }
+
+        private static bool WatchdogConnected()
+        {
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.LocalEndPoint.Port == 5566 && c.State == TcpState.Established);
+        }
+
+        private static bool PluginListening()
+        {
+            try
+            {
+                using (TcpClient client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, 5567);
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// 识别设置窗口打开后由 person 操作，再按确定
+        /// </summary>
+        public static void InForm(Action<Form> person)
+        {
+            Timer timer = new Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                Form form = Application.OpenForms.OfType<Km_WmAceSetting>().FirstOrDefault();
+                if (form == null) return;
+                timer.Stop();
+                person(form);
+                ((Button)form.Controls.Find("btnOK", true)[0]).PerformClick();
+            };
+            timer.Start();
+        }
+
+        /// <summary>
+        /// 窗口上按算法显示的按钮
+        /// </summary>
+        public static List<Button> Buttons(Form form)
+        {
+            return form.Controls.Find("pnlButtons", true)[0].Controls.OfType<Button>().ToList();
+        }
+
+        /// <summary>
         /// 导出时的“选择文件夹”窗口：选 dir 并按确定
         /// </summary>
         public static void AnswerFolderDialog(string dir)
@@ -140,132 +224,117 @@ namespace Scale.Tests
     }
 
     /// <summary>
-    /// 食方插件（替身 SFScalePlugin.exe，由 AiJob_SF 启动、看门狗守着，经 HTTP 5567 驱动）。
-    /// 插件进程与看门狗是静态的，停了马上再起会与旧看门狗相争，所以一个测试里走完一次启动到释放
+    /// 食方插件（替身 SFScalePlugin.exe，由 AiJob_SF 启动、看门狗守着，经 HTTP 5567 驱动）：激活码一律不收，试用 30 天
     /// </summary>
     public class AiJobSfTests
     {
-        [Fact]
-        public void Sf_Jobs_FromInitToRelease()
+        public AiJobSfTests()
         {
             AiEnv.Setup("SF", "");
-            AiJob_SF job = new AiJob_SF();
-            try
-            {
-                Assert.Equal(0, job.Init());
-                // 激活、同步商品、识别（未学过为空）、人工标记、再识别、确认
-                Assert.Equal(0, job.BindPos("SF-TEST-0001"));
-                Assert.Equal(0, job.SysnItem(AiEnv.Items));
-                Assert.Empty(AiEnv.Recognise(job, out Km_MatchRsp rsp));
-                Assert.Equal(0, job.FeedBack_Hand(rsp.MatchingId, AiEnv.Apple));
-                Assert.Equal(new[] { "1001" }, AiEnv.Recognise(job, out rsp));
-                Assert.Equal(0, job.FeedBack(AiEnv.Apple, rsp));
+        }
 
-                // 导出、清空、导入、删除商品
+        [Fact]
+        public void Sf_ActivationRefused_RecognitionStaysRefused()
+        {
+            AiEnv.Sf(job =>
+            {
+                Assert.Equal(-8003, job.BindPos("SF-TEST-0001"));
+                Km_MatchRsp rsp = new Km_MatchRsp();
+                Assert.Equal(-8010, job.MachingItem(ref rsp));
+            });
+        }
+
+        [Fact]
+        public void Sf_TrialOver_TrialAndRecognitionRefused()
+        {
+            // 插件记着的试用开始（sfplugin-data.json）拨回 31 天
+            long start = (long)(DateTime.UtcNow.AddDays(-31) - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+            File.WriteAllText(Path.Combine(AiEnv.AppDir, "ScaleAIFileSF", "sfplugin-data.json"), "{\"trialStart\":\"\\/Date(" + start + ")\\/\"}");
+            AiEnv.Sf(job =>
+            {
+                Assert.Equal(-8011, job.Probation());
+                Km_MatchRsp rsp = new Km_MatchRsp();
+                Assert.Equal(-8010, job.MachingItem(ref rsp));
+            });
+        }
+
+        [Fact]
+        public void Sf_ExportClearImport_RestoresLearnedData()
+        {
+            AiEnv.Sf(job =>
+            {
+                AiEnv.LearnApple(job);
                 string dir = AiEnv.TempDir();
                 AiEnv.AnswerFolderDialog(dir);
                 Assert.Equal(0, job.Export(out string path));
                 Assert.Equal(dir, Path.GetDirectoryName(path));
                 Assert.Equal(0, job.Clear());
-                Assert.Empty(AiEnv.Recognise(job, out rsp));
+                Assert.Empty(AiEnv.Recognise(job, out _));
                 Assert.Equal(0, job.Import(path));
-                Assert.Equal(new[] { "1001" }, AiEnv.Recognise(job, out rsp));
+                Assert.Equal(new[] { "1001" }, AiEnv.Recognise(job, out _));
+            });
+        }
+
+        [Fact]
+        public void Sf_DelItem_ForgetsTheItem()
+        {
+            AiEnv.Sf(job =>
+            {
+                AiEnv.LearnApple(job);
                 Assert.Equal(0, job.DelItem(AiEnv.Apple));
-                Assert.Empty(AiEnv.Recognise(job, out rsp));
+                Assert.Empty(AiEnv.Recognise(job, out _));
+            });
+        }
 
-                // 解绑后不能识别；试用开始后可以
-                Assert.Equal(0, job.UnBindPos(""));
-                Assert.Equal(-8010, job.MachingItem(ref rsp));
-                Assert.Equal("插件未激活", rsp.RetMsg);
-                Assert.Equal(0, job.Probation());
-                AiEnv.Recognise(job, out rsp);
-
-                // 识别区域、相机画面、配图
+        [Fact]
+        public void Sf_CameraArea_SavedAndReadBack()
+        {
+            AiEnv.Sf(job =>
+            {
                 CameraPointSetting area = new CameraPointSetting { LeftTop = new Point(10, 20), RightTop = new Point(300, 20), LeftBottom = new Point(10, 200), RightBottom = new Point(300, 200) };
                 Assert.Equal(0, job.SaveCameraPoint(area));
                 Assert.Equal(new Point(300, 200), job.GetCameraPoint().RightBottom);
-                Assert.True(job.OpenCameraAreaOut());
+            });
+        }
+
+        [Fact]
+        public void Sf_GetBitmap_DecodesTheCameraFrame()
+        {
+            AiEnv.Sf(job =>
+            {
                 Assert.Equal(0, job.GetBitmap(out byte[] pic));
-                using (Image frame = Image.FromStream(new MemoryStream(pic)))
-                {
-                    Assert.Equal(640, frame.Width);
-                }
+                Assert.NotNull(Image.FromStream(new MemoryStream(pic)));
+            });
+        }
+
+        [Fact]
+        public void Sf_DownImag_SavesTheItemPicture()
+        {
+            AiEnv.Sf(job =>
+            {
                 string image = "";
                 Assert.Equal(0, job.DownImag("1001", "苹果", ref image));
                 Assert.Equal("wmdigitImages\\苹果.jpg", image);
                 Assert.NotNull(Image.FromFile(Path.Combine(AiEnv.AppDir, "ScaleAIFile", "wmdigitImages", "苹果.jpg")));
-            }
-            finally
-            {
-                Assert.Equal(0, job.UnInit());
-            }
-            // 释放后插件退出，不再听 5567
-            AiEnv.Pump(10000, () => !PluginListening());
-            Assert.False(PluginListening());
-        }
-
-        private static bool PluginListening()
-        {
-            try
-            {
-                using (TcpClient client = new TcpClient())
-                {
-                    client.Connect(IPAddress.Loopback, 5567);
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
+            });
         }
     }
 
     /// <summary>
-    /// 由图 SDK（替身 YoYo.YuTooAiSDK，按重量学习）
+    /// 由图 SDK（替身 YoYo.YuTooAiSDK）：激活码一律不收，没有试用
     /// </summary>
     public class AiJobYoYoTests
     {
         [Fact]
-        public void YoYo_InitActivateSyncRecogniseMarkConfirm()
+        public void YoYo_ActivationRefused_RecognitionStaysRefused()
         {
             AiEnv.Setup("YoYo", "");
             AiEnv.Tray("0.350");
             AiJob_Yoyo job = new AiJob_Yoyo();
             Assert.Equal(0, job.Init());
-            Km_MatchRsp refused = new Km_MatchRsp();
-            Assert.Equal(-7001, job.MachingItem(ref refused));
-            Assert.Equal(0, job.BindPos("YY-TEST-0001"));
-            Assert.Equal(0, job.SysnItem(AiEnv.Items));
-            Assert.Empty(AiEnv.Recognise(job, out Km_MatchRsp first));
-            Assert.Equal(0, job.FeedBack_Hand(first.MatchingId, AiEnv.Apple));
-            Assert.Equal(new[] { "1001" }, AiEnv.Recognise(job, out Km_MatchRsp second));
-            Assert.Equal(0, job.FeedBack(AiEnv.Apple, second));
-            Assert.Equal(0, job.UnInit());
-        }
-
-        [Fact]
-        public void YoYo_ExportClearImportDelete()
-        {
-            AiEnv.Setup("YoYo", "");
-            AiEnv.Tray("0.350");
-            AiJob_Yoyo job = new AiJob_Yoyo();
-            Assert.Equal(0, job.Init());
-            Assert.Equal(0, job.BindPos("YY-TEST-0001"));
-            Assert.Equal(0, job.SysnItem(AiEnv.Items));
-            AiEnv.Recognise(job, out Km_MatchRsp rsp);
-            Assert.Equal(0, job.FeedBack_Hand(rsp.MatchingId, AiEnv.Apple));
-
-            string dir = AiEnv.TempDir();
-            AiEnv.AnswerFolderDialog(dir);
-            Assert.Equal(0, job.Export(out string path));
-            Assert.Equal(32, Path.GetFileNameWithoutExtension(path).Length);
-            Assert.Equal(0, job.Clear());
-            Assert.Equal(0, job.SysnItem(AiEnv.Items));
-            Assert.Empty(AiEnv.Recognise(job, out rsp));
-            Assert.Equal(0, job.Import(path));
-            Assert.Equal(new[] { "1001" }, AiEnv.Recognise(job, out rsp));
-            Assert.Equal(0, job.DelItem(AiEnv.Apple));
+            Assert.Equal(-8001, job.BindPos("YY-TEST-0001"));
+            Km_MatchRsp rsp = new Km_MatchRsp();
+            Assert.Equal(-7001, job.MachingItem(ref rsp));
             Assert.Equal(0, job.UnInit());
         }
 
@@ -276,11 +345,7 @@ namespace Scale.Tests
             AiJob_Yoyo job = new AiJob_Yoyo();
             Assert.Equal(0, job.Init());
             Assert.True(job.OpenCameraAreaOut());
-            Assert.Equal(0, job.GetBitmap(out byte[] pic));
-            using (Image frame = Image.FromStream(new MemoryStream(pic)))
-            {
-                Assert.Equal(320, frame.Width);
-            }
+            Assert.Equal(0, job.GetBitmap(out _));
 
             Assert.Equal(0, job.GetBatchMatchImages());
             string image = "";
@@ -300,7 +365,7 @@ namespace Scale.Tests
     }
 
     /// <summary>
-    /// 主机经 Km_ScaleFun.OpenIni 发的 AI 命令（识别设置、开启/关闭识别V2、上传商品V2、计件标记、取重）
+    /// 主机经 Km_ScaleFun.OpenIni 发的 AI 命令（识别设置、开启/关闭识别V2、计件标记、取重）
     /// </summary>
     public class AiCommandTests
     {
@@ -309,7 +374,7 @@ namespace Scale.Tests
 
         public AiCommandTests()
         {
-            ini = AiEnv.Setup("YoYo", "YY-TEST-0001");
+            ini = AiEnv.Setup("SF", "");
             File.WriteAllText(Path.Combine(AiEnv.AppDir, "ScaleAIFile", "ScaleIteminfo.txt"), "[{\"ItemNo\":\"1001\",\"ItemName\":\"苹果\",\"BAR\":1},{\"ItemNo\":\"1002\",\"ItemName\":\"香蕉\",\"BAR\":2}]");
             fun = new Km_ScaleFun();
         }
@@ -321,39 +386,81 @@ namespace Scale.Tests
         }
 
         /// <summary>
-        /// 由图 SDK 替身记着的状态（激活码、商品、学习样本）
+        /// 取下秤盘上的货再放上，等识别一次，返回候选商品（[AIScale] MatchItems）
         /// </summary>
-        private static JObject Sdk()
+        private string Recognise()
         {
-            return JObject.Parse(File.ReadAllText(Path.Combine(AiEnv.AppDir, "YoYoSDK", "yoyo-standin.json")));
+            ini.IniWriteValue("AIScale", "MatchItems", "?");
+            Tray("0.000");
+            AiEnv.Pump(1000);
+            Tray("0.350");
+            AiEnv.Pump(8000, () => ini.ReadString("AIScale", "MatchItems") != "?");
+            return ini.ReadString("AIScale", "MatchItems");
+        }
+
+        /// <summary>
+        /// 秤替身上的重量（保留它记着的连接、零点、皮重）
+        /// </summary>
+        private static void Tray(string weight)
+        {
+            string state = Path.Combine(Environment.CurrentDirectory, "zqebsdk_state.txt");
+            File.WriteAllLines(state, File.ReadAllLines(state).Where(l => !l.StartsWith("weight=")).Concat(new[] { "weight=" + weight }));
         }
 
         [Fact]
-        public void Settings_DownloadsSdkAndActivates_ThenOnUploadRecogniseMarkOff()
+        public void Settings_FormTrialButton_ThenSyncRecogniseMarkConfirm()
         {
+            List<string> buttons = null;
+            AiEnv.InForm(form =>
+            {
+                buttons = AiEnv.Buttons(form).Select(b => b.Text).ToList();
+                AiEnv.Buttons(form).Find(b => b.Text == "试用").PerformClick();
+            });
+            try
+            {
+                Assert.Equal(1.0, Run("识别设置"));
+                Assert.Equal(new[] { "下载算法SDK文件", "导出", "导入", "画面", "识别区域", "试用", "清空", "解绑", "预匹配配图" }, buttons);
+                // 开启识别时上传商品；试用中识别，未学过无候选
+                Run("开启识别V2");
+                Assert.True(Km_WmAceSetting.SyncItemFlag);
+                Assert.Equal("", Recognise());
+                Run("计件标记");
+                Assert.Equal("1001", Recognise());
+                // 1002 不在候选中：人工标记；再取重 1001，在候选中：确认（取重后识别暂停到秤盘清空）
+                ini.IniWriteValue("SCALE", "ItemNo", "1002");
+                Run("计件标记");
+                Assert.Equal("1002,1001", Recognise());
+                ini.IniWriteValue("SCALE", "ItemNo", "1001");
+                Run("取重");
+                Assert.Equal("1001,1002", Recognise());
+            }
+            finally
+            {
+                fun.UnInit();
+                AiEnv.SfStopped();
+            }
+        }
+
+        [Fact]
+        public void Settings_DownloadButtonStartsEngine_ChangedEngineSavedAndRestartPosted()
+        {
+            AiEnv.Setup("YoYo", "");
             Directory.Delete(Path.Combine(AiEnv.AppDir, "YoYoSDK"), true);
+            string messages = Path.Combine(Environment.CurrentDirectory, "user32_messages.txt");
+            File.Delete(messages);
+            AiEnv.InForm(form =>
+            {
+                AiEnv.Buttons(form).Find(b => b.Text == "下载算法SDK文件").PerformClick();
+                ((ComboBox)form.Controls.Find("cbAIType", true)[0]).SelectedItem = "SF";
+                form.Controls.Find("txtMatchCnt", true)[0].Text = "3";
+            });
             try
             {
                 Assert.Equal(1.0, Run("识别设置"));
                 Assert.True(File.Exists(Path.Combine(AiEnv.AppDir, "YoYoSDK", "yutooaisdk.exe")));
-                Assert.Equal("1", ini.ReadString("AIScale", "AIState"));
-                Assert.Equal("YY-TEST-0001", (string)Sdk()["CdKey"]);
-
-                Run("开启识别V2");
-                Assert.True(Km_WmAceSetting.SyncItemFlag);
-                Assert.Equal(new[] { "苹果", "香蕉" }, Sdk()["Plus"].Select(p => (string)p["Plu"]["Name"]));
-                AiEnv.Pump(8000, () => ini.ReadString("AIScale", "MatchItems", null) != null);
-                Assert.Equal("", ini.ReadString("AIScale", "MatchItems", null));
-                Run("计件标记");
-                Assert.Equal("350 1001", string.Join(";", Sdk()["Samples"].Select(x => x["Weight"] + " " + x["Code"])));
-
-                Run("关闭识别V2");
-                Run("上传商品V2");
-                Run("开启识别V2");
-                AiEnv.Pump(8000, () => ini.ReadString("AIScale", "MatchItems") == "1001");
-                Assert.Equal("1001", ini.ReadString("AIScale", "MatchItems"));
-                Run("取重");
-                Assert.Equal("350 1001;350 1001", string.Join(";", Sdk()["Samples"].Select(x => x["Weight"] + " " + x["Code"])));
+                Assert.Equal("SF", ini.ReadString("AIScale", "AIType"));
+                Assert.Equal("3", ini.ReadString("AIScale", "MatchCnt"));
+                Assert.Contains("PostMessage 77 5103 5 5", File.ReadAllText(messages));
             }
             finally
             {

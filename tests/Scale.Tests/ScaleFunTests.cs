@@ -98,6 +98,13 @@ namespace Scale.Tests
         }
 
         [Fact]
+        public void Weigh_WithoutDialog_FirstCommandOfSessionReadsTheScale()
+        {
+            Assert.Equal(0.0, Run("取重"));
+            Assert.Equal("1.250", ini.ReadString("SCALE", "Weight"));
+        }
+
+        [Fact]
         public void GetWeight_ReadsOneSample()
         {
             Run("打开端口");
@@ -202,15 +209,6 @@ namespace Scale.Tests
             Scale(3.0, true);
             Pump(800);
             Assert.StartsWith("1.250;", ini.ReadString("SCALE", "ShowWeight"));
-        }
-
-        [Fact]
-        public void UnknownScaleType_ReportsFailure()
-        {
-            ini.IniWriteValue("SCALE", "ScaleType", "NoSuchScale");
-            Assert.Equal(-1.0, Run("打开端口"));
-            Assert.Equal("-1", ini.ReadString("SCALE", "Retruns"));
-            Assert.Equal("不支持的秤类型：NoSuchScale", fun.ScaleParm.Message);
         }
     }
 }

@@ -60,55 +60,23 @@ namespace Km_CalculateWeightScale.AIScale20
         }
 
         /// <summary>
-        /// 识别设置：读 [AIScale]，缺算法文件时下载 SDK，初始化，有激活码且未激活时激活（无激活码时试用）。
-        /// 返回 1 表示算法已换、需要重启
+        /// 识别设置：读 [AIScale]，算法文件在时初始化所选算法，在 handleSet 窗口上打开设置窗口（激活、试用、下载算法SDK 等由窗口的按钮做）。
+        /// 返回 1 表示运行中的算法已换、需要重启
         /// </summary>
         public int SetAI_CS(string handleSet)
         {
             LoggerAI.LogInfo("识别设置 " + handleSet);
             Km_WmAceSetting.ReadIni();
-            string snno = Km_WmAceSetting.Ym_snno;
-            if (aiJob != null && jobType != Km_WmAceSetting.AIType)
-            {
-                return 1;
-            }
             IAiJob job = aiJob ?? CreateJob(Km_WmAceSetting.AIType);
-            if (!job.CheckFile())
+            if (job.CheckFile())
             {
-                SDKDownParm parm = job.GetDownParm();
-                string msg = parm.ErrMsg;
-                if (string.IsNullOrEmpty(parm.DownUrl) || !IOT_Job.DownSdk(parm, out msg))
-                {
-                    LoggerAI.LogError("下载算法SDK失败:" + msg);
-                    return 0;
-                }
-                LoggerAI.LogInfo("算法SDK已下载到 " + parm.DownDir);
+                StartJob(job);
             }
-            string tip = job.GetVerTip();
-            if (tip != "")
+            using (Km_WmAceSetting frm = new Km_WmAceSetting(job, StartJob))
             {
-                LoggerAI.LogInfo(tip);
+                frm.ShowDialog(new FormHandleT(int.Parse(handleSet)));
             }
-            // 由图的 Init 会把算法记着的激活码放进 Ym_snno；与设置的不同才激活
-            Km_WmAceSetting.Ym_snno = "";
-            if (!StartJob(job))
-            {
-                return 0;
-            }
-            int ret = 0;
-            if (snno != "" && snno != Km_WmAceSetting.Ym_snno)
-            {
-                ret = aiJob.BindPos(snno);
-                LoggerAI.LogInfo("激活 " + ret + " " + aiJob.ConvertMsgByCode(ret));
-            }
-            else if (snno == "" && aiJob.GetUIInfo().ProbationVisible)
-            {
-                ret = aiJob.Probation();
-                LoggerAI.LogInfo("试用 " + ret + " " + aiJob.ConvertMsgByCode(ret));
-            }
-            Km_WmAceSetting.Ym_snno = snno;
-            Km_WmAceSetting.WriteIni("AIState", ret == 0 || ret == 1 ? "1" : "0");
-            return 0;
+            return aiJob != null && jobType != Km_WmAceSetting.AIType ? 1 : 0;
         }
 
         /// <summary>
