@@ -45,8 +45,8 @@ namespace Km_CalculateWeightScale
                 Controls.Add(row.Value);
                 top += 32;
             }
-            Button btnOK = new Button { Name = "btnOK", Text = "确定", Location = new Point(110, top + 5) };
-            Button btnCancel = new Button { Name = "btnCancel", Text = "取消", Location = new Point(200, top + 5), DialogResult = DialogResult.Cancel };
+            Button btnOK = new Button { Name = "btnOK", Text = "确定", AutoSize = true, Location = new Point(110, top + 5) };
+            Button btnCancel = new Button { Name = "btnCancel", Text = "取消", AutoSize = true, Location = new Point(200, top + 5), DialogResult = DialogResult.Cancel };
             btnOK.Click += (s, e) => Save();
             Controls.Add(btnOK);
             Controls.Add(btnCancel);
