@@ -166,14 +166,25 @@ namespace Scale.Tests
         /// </summary>
         public static void InForm(Action<Form> person)
         {
+            WhenOpen(f => f is Km_WmAceSetting, form =>
+            {
+                person(form);
+                ((Button)form.Controls.Find("btnOK", true)[0]).PerformClick();
+            });
+        }
+
+        /// <summary>
+        /// 模态窗口打开后（消息循环里）对第一个符合 match 的窗口做 person
+        /// </summary>
+        public static void WhenOpen(Func<Form, bool> match, Action<Form> person)
+        {
             Timer timer = new Timer { Interval = 200 };
             timer.Tick += (s, e) =>
             {
-                Form form = Application.OpenForms.OfType<Km_WmAceSetting>().FirstOrDefault();
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(match);
                 if (form == null) return;
                 timer.Stop();
                 person(form);
-                ((Button)form.Controls.Find("btnOK", true)[0]).PerformClick();
             };
             timer.Start();
         }
@@ -191,18 +202,13 @@ namespace Scale.Tests
         /// </summary>
         public static void AnswerFolderDialog(string dir)
         {
-            Timer person = new Timer { Interval = 200 };
-            person.Tick += (s, e) =>
+            WhenOpen(f => f.Controls.OfType<TreeView>().Any(), form =>
             {
-                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Controls.OfType<TreeView>().Any());
-                if (form == null) return;
-                person.Stop();
                 // Mono 的对话框窗体在 owner 字段里记着 FolderBrowserDialog
                 FolderBrowserDialog dialog = (FolderBrowserDialog)form.GetType().GetField("owner", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
                 dialog.SelectedPath = dir;
                 ((Button)form.AcceptButton).PerformClick();
-            };
-            person.Start();
+            });
         }
 
         public static void Pump(int ms, Func<bool> until = null)

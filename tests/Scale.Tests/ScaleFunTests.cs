@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -52,16 +51,6 @@ namespace Scale.Tests
         {
             ini.IniWriteValue("SCALE", "FuncTion", funcTion);
             return fun.OpenIni("CS", funcTion, "", "", "", "", "", "", "", "", "", "", "", "", "");
-        }
-
-        private static void Pump(int ms)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < ms)
-            {
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(20);
-            }
         }
 
         [Fact]
@@ -164,16 +153,11 @@ namespace Scale.Tests
         [Fact]
         public void Settings_DialogSavesToIni()
         {
-            Timer person = new Timer { Interval = 200 };
-            person.Tick += (s, e) =>
+            AiEnv.WhenOpen(f => f is Km_ScaleSetting, form =>
             {
-                Form form = Application.OpenForms.OfType<Km_ScaleSetting>().FirstOrDefault();
-                if (form == null) return;
-                person.Stop();
                 form.Controls.Find("txtPort", true)[0].Text = "COM5";
                 ((Button)form.Controls.Find("btnOK", true)[0]).PerformClick();
-            };
-            person.Start();
+            });
             Assert.Equal(1.0, Run("设置"));
             Assert.Equal("COM5", ini.ReadString("SCALE", "ScalePort"));
             Assert.Equal("ZhiQi_PC", ini.ReadString("SCALE", "ScaleType"));
@@ -190,12 +174,12 @@ namespace Scale.Tests
         public void PollingWeigh_OnReadsOffStops()
         {
             Run("开启实时取重");
-            Pump(800);
+            AiEnv.Pump(800);
             Assert.StartsWith("1.250;", ini.ReadString("SCALE", "ShowWeight"));
             Run("关闭实时取重");
-            Pump(400);
+            AiEnv.Pump(400);
             Scale(3.0, true);
-            Pump(800);
+            AiEnv.Pump(800);
             Assert.StartsWith("1.250;", ini.ReadString("SCALE", "ShowWeight"));
         }
 
@@ -203,11 +187,11 @@ namespace Scale.Tests
         public void UnInit_StopsPolling()
         {
             Run("开启实时取重");
-            Pump(600);
+            AiEnv.Pump(600);
             fun.UnInit();
-            Pump(400);
+            AiEnv.Pump(400);
             Scale(3.0, true);
-            Pump(800);
+            AiEnv.Pump(800);
             Assert.StartsWith("1.250;", ini.ReadString("SCALE", "ShowWeight"));
         }
     }
