@@ -307,6 +307,7 @@ namespace vallanor.collect.plugins.core.Communication
                     _thread.Abort();
                     _thread = null;
                 }
+                _heartBeat.Dispose();
                 RemoteEP = null;
                 // An empty SessionId makes IsOffline report true after disposal.
                 SessionId = string.Empty;
