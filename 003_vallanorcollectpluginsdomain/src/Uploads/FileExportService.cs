@@ -151,7 +151,7 @@ namespace vallanor.collect.plugins.domain.Uploads
                         BusinessType = script.BusinessType,
                         DatabaseKey = script.DatabaseKey,
                         FileName = zipFileName,
-                        IsLastPack = totalIndex.ToString() + "/" + uploadCaches.Count.ToString(),
+                        IsLastPack = totalIndex.ToString() + "/" + totalIndex.ToString(),
                         ResultDatasetName =
                             string.IsNullOrEmpty(script.ResultDataSetName) ? script.ScriptName : script.ResultDataSetName,
                         ScriptName = script.ScriptName,
@@ -163,7 +163,7 @@ namespace vallanor.collect.plugins.domain.Uploads
                             count = index,
                             index = totalIndex,
                             total = index,
-                            fileCount = uploadCaches.Count,
+                            fileCount = totalIndex,
                             batchNo = batchNo
                         }
                     };
@@ -187,6 +187,7 @@ namespace vallanor.collect.plugins.domain.Uploads
             {
                 breakPoint.TotalRecords = index;
             }
+            count = index;
             // Returning false leaves breakPoint.Status unchanged when no rows were found.
             if (index <= 0)
             {
@@ -390,9 +391,12 @@ namespace vallanor.collect.plugins.domain.Uploads
 
         public IEnumerable<FileUploadCache> GetAllUploadCaches()
         {
-            // Returns the live list without the lock; callers enumerating it while another thread
-            // saves or deletes may fail.
-            return _uploadCaches;
+            // Returns a snapshot copied under the lock, so callers may enumerate it while another
+            // thread saves or deletes.
+            lock (_locker)
+            {
+                return _uploadCaches.ToList();
+            }
         }
 
         public void DeleteUploadCache(FileUploadCache uploadCache)
