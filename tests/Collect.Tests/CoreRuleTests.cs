@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using vallanor.collect.plugins.core.Cache;
 using vallanor.collect.plugins.core.Communication;
+using vallanor.collect.plugins.domain.Common;
+using vallanor.collect.plugins.domain.Uploads;
 using Xunit;
 
 namespace Collect.Tests
@@ -43,6 +47,17 @@ namespace Collect.Tests
             Tick(sender);
             Assert.Empty(sender.Packets);
             Assert.Equal("127.0.0.1:9", Assert.Single(sender.Connects));
+        }
+
+        [Fact]
+        public void SerializerGivesNullForFirstRowDatasetsThatHaveNoRows()
+        {
+            var datasets = new[] { new Dataset { DatasetKey = "total", Type = 1 }, new Dataset { DatasetKey = "head", Type = 2 }, new Dataset { DatasetKey = "sale", Type = 0 } };
+            var list = new List<object> { new List<object>(), new List<object>(), new List<object> { new { flowId = 37 } } };
+            var result = (JObject)new JsonDataSerializer().Serialize(list, datasets);
+            Assert.Equal(JTokenType.Null, result["total"].Type);
+            Assert.Equal(JTokenType.Null, result["head"].Type);
+            Assert.Equal(37, (int)result["sale"].Single()["flowId"]);
         }
 
         private static void Tick(BaseSender sender)

@@ -36,11 +36,11 @@ namespace vallanor.collect.plugins.domain.Uploads
                 // other type the full array.
                 if (dataset.Type == 1)
                 {
-                    result[dataset.DatasetKey] = (JToken)jarr[0].Value<string>(dataset.DatasetKey);
+                    result[dataset.DatasetKey] = jarr.Count > 0 ? (JToken)jarr[0].Value<string>(dataset.DatasetKey) : JValue.CreateNull();
                 }
                 else if (dataset.Type == 2)
                 {
-                    result[dataset.DatasetKey] = jarr[0];
+                    result[dataset.DatasetKey] = jarr.Count > 0 ? jarr[0] : JValue.CreateNull();
                 }
                 else
                 {
