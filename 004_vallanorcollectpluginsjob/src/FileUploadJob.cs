@@ -73,10 +73,10 @@ namespace vallanor.collect.plugins.job
                             continue;
                         }
 
-                        // This id mixes the key, the content hash and the current time, so it
-                        // differs on every attempt. The plain content hash is sent separately as
+                        // This id mixes the key and the content hash, so it stays the same on
+                        // every attempt. The plain content hash is sent separately as
                         // fileMd5.
-                        var filemd5 = HashHelper.GetMd5(fileCache.DatabaseKey + md5 + DateTime.Now.ToString());
+                        var filemd5 = HashHelper.GetMd5(fileCache.DatabaseKey + md5);
 
                         var stopwatch1 = new Stopwatch();
                         stopwatch1.Start();

@@ -213,15 +213,12 @@ namespace Collect.Tests
                 Assert.Equal(37, (int)JObject.Parse(reader.ReadToEnd())["sale"].Single()["flowId"]);
             }
 
-            // The stand-in already holds the first half of the new zip under the id the job gives it in the next seconds.
+            // The stand-in already holds the first half of the new zip under the id the job gives it.
             var files = caches.GetAllUploadCaches().ToDictionary(c => c, c => File.ReadAllBytes(c.FileName));
             var half = files[added].Length / 2;
             var md5 = new UploadService().GetFileMd5(added.FileName);
             var parts = Directory.CreateDirectory(Path.Combine(_f.Cloud.DataDir, "received", "data", ".parts")).FullName;
-            for (var s = 0; s < 5; s++)
-            {
-                File.WriteAllBytes(Path.Combine(parts, HashHelper.GetMd5(added.DatabaseKey + md5 + DateTime.Now.AddSeconds(s).ToString())), files[added].Take(half).ToArray());
-            }
+            File.WriteAllBytes(Path.Combine(parts, HashHelper.GetMd5(added.DatabaseKey + md5)), files[added].Take(half).ToArray());
 
             CollectJobsFixture.Run<FileUploadJob>("FileUploadJobTrigger");
             Assert.Empty(caches.GetAllUploadCaches());
