@@ -27,7 +27,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         static readonly AiHttp sdk = new AiHttp(new AiLogger.Print(LogPrint));
         /// <summary>
         /// Init state shared by every instance: -2 not started or released, -1 start in progress, 0
-        /// ready, -8002 or -8004 last start failed. MachingItem and BindPos only refuse while it is
+        /// ready, -8002, -8003 or -8004 last start failed. MachingItem and BindPos only refuse while it is
         /// -2 or -1, so after a failed start they still call the engine.
         /// </summary>
         private static int InitFlag = -2;
@@ -71,7 +71,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                 #region 初始化算法
                 LoggerAI.LogDetail("由图AI服务初始化...");
                 // Up to four attempts with a two-second pause after each failure. Only the fourth
-                // failure records error -8003, and even then Init carries on and reports success.
+                // failure records error -8003, and then Init stops and reports that error.
                 // An attempt that throws also pauses, and if the fourth one throws, the loop ends
                 // with no error recorded.
                 for (int cnt = 0; cnt < 4; cnt++)
@@ -96,6 +96,9 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                             //启动失败
                             string errMsg = "初始化SDK失败:" + (ret_init == null ? "空结果" : ret_init.Msg);
                             SetErrMsg(-8003, errMsg);
+                            LoggerAI.LogInfo(errMsg);
+                            InitFlag = -8003;
+                            return -8003;
                         }
                         break;
 
