@@ -33,12 +33,14 @@ namespace Km_CalculateWeightScale.IOT
             {
                 UpdateOnline(null, out Msg);
                 ForceUpdating = false;
+                UpLoadFlag = false;
                 LoggerAI.LogInfo("自动升级检查:" + Msg);
             }
             catch (Exception e)
             {
                 LoggerAI.LogError($"版本检查发生异常:{e.Message}");
                 ForceUpdating = false;
+                UpLoadFlag = false;
             }
 
         }
@@ -434,7 +436,7 @@ namespace Km_CalculateWeightScale.IOT
                 {
                     string tsd = Path.GetFileName(dirs);
                     string ssd = Path.Combine(pathTarget, tsd); //对应的目标路
-                    CoverFile(dirs, ssd, FirstTar);
+                    if (!CoverFile(dirs, ssd, FirstTar)) return false;
                 }
                 return true;
             }
