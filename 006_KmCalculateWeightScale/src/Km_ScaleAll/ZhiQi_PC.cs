@@ -290,6 +290,10 @@ namespace Km_CalculateWeightScale.Km_ScaleAll
                 {
                     IsOverLoad = true;
                 }
+                else
+                {
+                    IsOverLoad = false;
+                }
                 if ((iResult & 0x40) == 0x40)
                 {
                     IsZero = false;
