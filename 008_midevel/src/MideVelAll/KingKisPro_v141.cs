@@ -94,7 +94,7 @@ namespace midevel.MideVelAll
                 fserialnum++;
                 DataRow mydr = newdt.NewRow();
                 mydr["fdate"] = MideVelParm.VoucherDate;
-                mydr["fyear"] = DateTime.Now.Year;
+                mydr["fyear"] = Convert.ToDateTime(MideVelParm.VoucherDate).Year;
                 mydr["fperiod"] = dtr["fperiod"];
                 mydr["fgroupid"] = dtr["fgroup"];
                 fnum = dtr["fnum"].ToString();
