@@ -165,6 +165,10 @@ namespace midevel.MideVelAll
                     FclsName = dtr["fclsname" + i.ToString()].ToString().Trim();
                     FobjId = dtr["fobjid" + i.ToString()].ToString().Trim();
                     FobjName = dtr["fobjname" + i.ToString()].ToString().Trim();
+                    if (FclsName == "")
+                    {
+                        continue;
+                    }
 
                     // A target slot counts as taken only when its trimmed name appears in the list
                     // after a leading slash, so IndexOf returns at least 1. An empty slot gives 0,
