@@ -62,7 +62,10 @@ namespace talmenex.ElmeNo
                     UnionPayParm.msg = msgInfo.ReTurn;
                     return -1;
                 }
-
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                merchantNo = Ini.ReadString("UNIONPAY", "merchantNo", "");
+                terminalNo = Ini.ReadString("UNIONPAY", "terminalNo", "");
+                md5key = Ini.ReadString("UNIONPAY", "md5key", "");
             }
 
             Km_UnionPaywayInfo frm = new Km_UnionPaywayInfo("W");
@@ -256,7 +259,10 @@ namespace talmenex.ElmeNo
                     UnionPayParm.msg = msgInfo.ReTurn;
                     return -1;
                 }
-
+                url = Ini.ReadString("UNIONPAY", "url", "http://203.0.113.10:10001");
+                merchantNo = Ini.ReadString("UNIONPAY", "merchantNo", "");
+                terminalNo = Ini.ReadString("UNIONPAY", "terminalNo", "");
+                md5key = Ini.ReadString("UNIONPAY", "md5key", "");
             }
 
             Km_UnionPaywayInfo frm = new Km_UnionPaywayInfo("A");
