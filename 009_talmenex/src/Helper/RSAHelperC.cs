@@ -66,10 +66,18 @@ namespace talmenex.Helper
                 Org.BouncyCastle.Crypto.IBufferedCipher c = Org.BouncyCastle.Security.CipherUtilities.GetCipher("RSA/ECB/PKCS1Padding");
                 c.Init(false, priKey);
                 byte[] b = Convert.FromBase64String(strParam);//加密串进行64解码
-                // This is a single DoFinal call, so the input must be exactly one ciphertext
-                // block.
-                byte[] b1 = c.DoFinal(b);
-                rt = Encoding.UTF8.GetString(b1);
+                // Each DoFinal call decrypts one ciphertext block as long as the key modulus,
+                // and the plaintext pieces are joined before UTF-8 decoding.
+                int blockSize = c.GetBlockSize();
+                using (MemoryStream mStream = new MemoryStream())
+                {
+                    for (int i = 0; i < b.Length; i += blockSize)
+                    {
+                        byte[] b1 = c.DoFinal(b, i, Math.Min(blockSize, b.Length - i));
+                        mStream.Write(b1, 0, b1.Length);
+                    }
+                    rt = Encoding.UTF8.GetString(mStream.ToArray());
+                }
             }
             catch (Exception ex)
             {
