@@ -174,7 +174,7 @@ namespace talmenex.Km_UnionPayAll
             createSign(dic, mchPriKey, ref outData);
             //发送请求
             string result = HttpPost(url, outData);
-            if (result == "AuthByOper")
+            if (result == "AuthByOper" || result == "RequestError")
                 return 0;
 
             try
@@ -340,7 +340,7 @@ namespace talmenex.Km_UnionPayAll
             createSign(dic, mchPriKey, ref outData);
             //发送请求
             string result = HttpPost(url, outData);
-            if (result == "AuthByOper")
+            if (result == "AuthByOper" || result == "RequestError")
                 return 0;
             try
             {
