@@ -668,6 +668,12 @@ namespace talmenex.Km_UnionPayAll
                 return false;
             }
             JObject jsonObj = JsonConvert.DeserializeObject<JObject>(ReturnData);
+            if (jsonObj?["key"] == null)
+            {
+                Km_Log.WriteLog("更新秘钥 接口返回异常:" + ReturnData);
+                Msg = "更新秘钥异常，请联系管理员";
+                return false;
+            }
             IntPtr dataPtr = Marshal.AllocHGlobal(256);
             // The returned key is encrypted for the new public key, so it must be decrypted with
             // the new private key, not the stored one.
