@@ -70,9 +70,9 @@ namespace talmenex.Km_UnionPayAll
             {
                 return CheckOrderOverTime(text2, "消费/SALE", "交易发生错误，请手工确认交易结果！");
             }
-            JObject jObject = JsonConvert.DeserializeObject<JObject>(text5);
             try
             {
+                JObject jObject = JsonConvert.DeserializeObject<JObject>(text5);
                 JObject jObject2 = JsonConvert.DeserializeObject<JObject>(((object)jObject["response"]).ToString());
                 string text6 = ((object)jObject2["code"]).ToString();
                 if (text6 == "000000")
@@ -110,7 +110,10 @@ namespace talmenex.Km_UnionPayAll
             {
                 UnionPayParm.msg = "交易结果解析异常:" + ex2.Message;
                 Km_Log.WriteLog("Lyb.Pay_Detail " + UnionPayParm.msg);
-                return -1;
+                Km_Log.WriteLog("Lyb.Pay_Detail 将继续进行订单查询！");
+                payparm.OrderNo = text2;
+                payparm.PayType = NumPayType.Pay;
+                return 0;
             }
         }
 
@@ -131,9 +134,9 @@ namespace talmenex.Km_UnionPayAll
             {
                 return 0;
             }
-            JObject jObject = JsonConvert.DeserializeObject<JObject>(text3);
             try
             {
+                JObject jObject = JsonConvert.DeserializeObject<JObject>(text3);
                 JObject jObject2 = JsonConvert.DeserializeObject<JObject>(((object)jObject["response"]).ToString());
                 string text4 = ((object)jObject2["code"]).ToString();
                 if (text4 == "000000")
@@ -203,9 +206,9 @@ namespace talmenex.Km_UnionPayAll
             {
                 return CheckOrderOverTime(text, "退货/RETURN", "交易发生错误，请手工确认交易结果！");
             }
-            JObject jObject = JsonConvert.DeserializeObject<JObject>(text5);
             try
             {
+                JObject jObject = JsonConvert.DeserializeObject<JObject>(text5);
                 JObject jObject2 = JsonConvert.DeserializeObject<JObject>(((object)jObject["response"]).ToString());
                 string text6 = ((object)jObject2["code"]).ToString();
                 if (text6 == "000000")
