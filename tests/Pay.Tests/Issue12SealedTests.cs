@@ -92,6 +92,19 @@ namespace Pay.Tests
             Assert.NotEqual("", fun.UnionParm.CardNo);
         }
 
+        /// <summary>
+        /// The sale is pending and the gateway is down when it is searched: the outcome is unknown, so it stays pending.
+        /// </summary>
+        [Fact]
+        public void PendingSaleSearchWithGatewayDownStaysPending()
+        {
+            Km_PayFun fun = Open("bjzf", Bjzf, 8, "284567890123456781");
+            PayParameter payparm = new PayParameter();
+            Assert.Equal(0, fun.UnionPay.Pay_Detail(payparm));
+            Gateway.Stop();
+            Assert.Equal(0, fun.UnionPay.Pay_Search(payparm));
+        }
+
         [Theory]
         [InlineData("zhyh", Zhyh, "退货失败！0006错误描述：原交易不存在")]
         [InlineData("wfyh", Wfyh, "退款失败：UC100404;错误描述：原交易不存在")]

@@ -203,7 +203,7 @@ namespace talmenex.Km_UnionPayAll
             {
                 UnionPayParm.msg = strResult;
                 Km_Log.WriteLog(UnionPayParm.msg);
-                return -1;
+                return 0;  //查询请求失败，交易结果未知，视为处理中
             }
             JObject jsonBody = JsonConvert.DeserializeObject<JObject>(strResult);
             string retCode = jsonBody["retCode"].ToString();
@@ -347,7 +347,7 @@ namespace talmenex.Km_UnionPayAll
             {
                 UnionPayParm.msg = strResult;
                 Km_Log.WriteLog(UnionPayParm.msg);
-                return -1;
+                return 0;  //查询请求失败，交易结果未知，视为处理中
             }
             JObject jsonBody = JsonConvert.DeserializeObject<JObject>(strResult);
             string retCode = jsonBody["retCode"].ToString();
