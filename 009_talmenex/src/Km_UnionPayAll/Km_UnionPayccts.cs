@@ -537,7 +537,7 @@ namespace talmenex.Km_UnionPayAll
                 else
                 {
                     payparm.PayType = NumPayType.Return;
-                    payparm.OrderNo = out_refund_no;
+                    payparm.OrderNo = result["out_trade_no"].ToString();
                     payparm.ext1 = EFTSelNo;
                 }
             }
@@ -545,9 +545,9 @@ namespace talmenex.Km_UnionPayAll
             {
                 Km_Log.WriteLog("退款 返回数据异常:" + ex.Message.ToString() + ";走人工确认");
                 //返回数据异常走人工确认
-                string errMsg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + out_refund_no;
+                string errMsg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + dev_trade_no;
                 payparm.PayType = NumPayType.Return;
-                return CheckOrderOverTime(out_refund_no, payparm, errMsg);
+                return CheckOrderOverTime(dev_trade_no, payparm, errMsg);
             }
 
             return 0;
