@@ -175,7 +175,7 @@ namespace talmenex.Km_UnionPayAll
             reqheader += "&packetType=base64&sendPackage=" + Convert.ToBase64String(Encoding.GetEncoding("GBK").GetBytes("0004" + Json.ToJson(payparam)));
 
             string rs = HttpPost(url + "?" + reqheader,"");
-            if (rs == "AuthByOper")
+            if (rs == "AuthByOper" || rs == "RequestError")
             {
                 return 0;
             }
@@ -373,7 +373,7 @@ namespace talmenex.Km_UnionPayAll
             reqheader += "&packetType=base64&sendPackage=" + Convert.ToBase64String(Encoding.GetEncoding("GBK").GetBytes("0004" + Json.ToJson(payparam)));
 
             string rs = HttpPost(url + "?" + reqheader,"");
-            if (rs == "AuthByOper")
+            if (rs == "AuthByOper" || rs == "RequestError")
             {
                 return 0;
             }
