@@ -192,9 +192,9 @@ namespace talmenex.Km_UnionPayAll
             {
                 //做补充查询吧
                 Km_Log.WriteLog("UnionPay_sale 返回数据异常:" + ex.Message.ToString() + ";走人工确认");
-                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：";
+                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + PayOrderNo;
                 payparm.PayType = Km_UnionPayClass.NumPayType.Pay;
-                return CheckOrderOverTime("", payparm, msg);
+                return CheckOrderOverTime(PayOrderNo, payparm, msg);
             }
         }
         #endregion
@@ -269,7 +269,7 @@ namespace talmenex.Km_UnionPayAll
                 string strdata = "";
                 if (!CommonHelper.HttpExtByC("POST", req_url, "application/json", 20000, req_headdata, req_SendData, out strdata))
                 {
-                    return -1;
+                    return 0;
                 }
                 Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次查询 银行返回：" + strdata);
                 #endregion
@@ -461,9 +461,9 @@ namespace talmenex.Km_UnionPayAll
             {
                 //做补充查询吧
                 Km_Log.WriteLog("退款 返回数据异常:" + ex.Message.ToString() + ";走人工确认");
-                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：";
+                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + PayOrderNo;
                 payparm.PayType = Km_UnionPayClass.NumPayType.Pay;
-                return CheckOrderOverTime("", payparm, msg);
+                return CheckOrderOverTime(PayOrderNo, payparm, msg);
             }
         }
         #endregion
@@ -538,7 +538,7 @@ namespace talmenex.Km_UnionPayAll
                 string strdata = "";
                 if (!CommonHelper.HttpExtByC("POST", req_url, "application/json", 20000, req_headdata, req_SendData, out strdata))
                 {
-                    return -1;
+                    return 0;
                 }
                 Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次查询 银行返回：" + strdata);
                 #endregion
