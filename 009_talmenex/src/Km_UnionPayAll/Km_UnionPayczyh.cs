@@ -62,8 +62,7 @@ namespace talmenex.Km_UnionPayAll
             string cert_sign = "";
             string strRequest = "";
             // Missing settings open the settings form. Execution carries on only if the form
-            // returns an empty ReTurn, and the values already read above are still used here, not
-            // reread.
+            // returns an empty ReTurn, and the values are then reread from the ini file.
             if (url == "" || branch_code == "" || terminal_code == "" || prikey == "")
             {
                 Km_UnionPayMsgInfo frm_msginfo = new Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, "", str_Desc);
@@ -73,6 +72,10 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = frm_msginfo.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                branch_code = Ini.ReadString("UNIONPAY", "branch_code", "");
+                terminal_code = Ini.ReadString("UNIONPAY", "terminal_code", "");
+                prikey = Ini.ReadString("UNIONPAY", "prikey", "");
             }
 
             string AuthCode="";
@@ -283,6 +286,10 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = frm_msginfo.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                branch_code = Ini.ReadString("UNIONPAY", "branch_code", "");
+                terminal_code = Ini.ReadString("UNIONPAY", "terminal_code", "");
+                prikey = Ini.ReadString("UNIONPAY", "prikey", "");
             }
 
             Km_UnionPaywayInfo frm_payinfo = new Km_UnionPaywayInfo("W1");
