@@ -47,6 +47,9 @@ namespace talmenex.Km_UnionPayAll
                     this.UnionPayParm.msg = km_UnionPayMsgInfo.ReTurn;
                     return -1;
                 }
+                postUrl = Ini.ReadString("UNIONPAY", "url", "");
+                mch_id = Ini.ReadString("UNIONPAY", "mch_id", "");
+                key = Ini.ReadString("UNIONPAY", "md5key", "");
             }
             string PayOrderNo = NewPayOrderNo(0);
             Km_Log.WriteLog("消费 请求地址:" + postUrl, "", null);
@@ -132,6 +135,7 @@ namespace talmenex.Km_UnionPayAll
                 // Any other exception leaves the outcome unknown, so it goes to CheckOrderOverTime
                 // with the order number in the message for manual checking.
                 payparm.PayType = NumPayType.Pay;
+                payparm.OrderNo = PayOrderNo;
                 string strMsg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + PayOrderNo;
                 return CheckOrderOverTime(payparm.OrderNo, payparm, strMsg);
             }
@@ -152,6 +156,9 @@ namespace talmenex.Km_UnionPayAll
                     this.UnionPayParm.msg = km_UnionPayMsgInfo.ReTurn;
                     return -1;
                 }
+                postUrl = Ini.ReadString("UNIONPAY", "url", "");
+                mch_id = Ini.ReadString("UNIONPAY", "mch_id", "");
+                key = Ini.ReadString("UNIONPAY", "md5key", "");
             }
             string PayOrderNo = NewPayOrderNo(0);
             Km_Log.WriteLog("退款 请求地址:" + postUrl, "", null);
@@ -217,6 +224,7 @@ namespace talmenex.Km_UnionPayAll
                 // Unexpected errors are routed to order-timeout handling as a refund, not treated
                 // as failed.
                 payparm.PayType = NumPayType.Return;
+                payparm.OrderNo = PayOrderNo;
                 string strMsg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + PayOrderNo;
                 return CheckOrderOverTime(payparm.OrderNo, payparm, strMsg);
             }
