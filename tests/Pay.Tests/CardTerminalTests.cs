@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using talmenex;
@@ -49,6 +50,21 @@ namespace Pay.Tests
             fun = Card("Km_UnionPayg2", 12.34, refNo + "/" + date);
             Assert.Equal(1, fun.UnionPay_Return());
             Assert.Contains("退货/REFUND", File.ReadAllText(fun.UnionParm.PrintFile));
+        }
+
+        /// <summary>
+        /// The balance request is 558 characters like the sale's, so the terminal finds the till and cashier at their fields.
+        /// </summary>
+        [Fact]
+        public void G2BalanceRequestPutsTillAndCashierAtTheirFields()
+        {
+            Km_PayFun fun = Card("Km_UnionPayg2", 0, "");
+            Assert.Equal(1, fun.UnionPay_Balance());
+            string line = File.ReadAllLines(Path.Combine(Vallanor.Common.Km_Log.AppDir, "log", DateTime.Now.ToString("yyyyMMdd") + ".log"))
+                .Last(l => l.Contains("G2.UnionPay_Balance 传入参数:"));
+            string request = line.Substring(line.IndexOf("传入参数:") + "传入参数:".Length);
+            Assert.Equal("01", request.Substring(414, 16).Trim());
+            Assert.Equal("9001", request.Substring(430, 16).Trim());
         }
 
         [Fact]

@@ -545,7 +545,7 @@ namespace talmenex.Km_UnionPayAll
             // becomes 1234, and "000000001234" is sent. Amounts above 21474836.47 overflow Int32
             // and throw outside the try block.
             int _money = Convert.ToInt32(_auo_param.SaleMoney * 100);
-            total_amt = _money.ToString("000000000000");
+            total_amt = _money.ToString("000000000000") + " ";
 
             // Pads the till number to the 16-character CashPcNum field. A value longer than 16
             // gives a negative count, and the string constructor throws
@@ -639,7 +639,7 @@ namespace talmenex.Km_UnionPayAll
             headstr_str = fintePay + DateTime.Now.ToString("yyyyMMddHHmmss") + RandomStr(4) + " ";
 
             int _money = Convert.ToInt32(_auo_param.SaleMoney * 100);
-            // Unlike the balance request, this amount is followed by a space. That fills the
+            // As in the balance request, this amount is followed by a space. That fills the
             // 13-character transAmount field: 12 digits plus the separator.
             total_amt = _money.ToString("000000000000") + " ";
             operid_str = _auo_param.CashNo + new string(' ', 16 - _auo_param.CashNo.Length);
@@ -649,7 +649,7 @@ namespace talmenex.Km_UnionPayAll
             // generated trace number, till, operator and trailing padding are laid out the same
             // way as in the balance request.
             System.Text.StringBuilder request = new System.Text.StringBuilder("02" + " " + total_amt 
-                                     + new string(' ', 3) + OrgSerialNo + new string(' ', 357) +headstr_str 
+                                     + new string(' ', 3) + OrgSerialNo + new string(' ', 358) +headstr_str 
                                      + operid_str + authid_str + new string(' ', 112));
 
             OutputStruct response = new OutputStruct();
@@ -741,7 +741,7 @@ namespace talmenex.Km_UnionPayAll
             // amount field is still sent, even though a reprint takes its data from the original
             // trace number.
             System.Text.StringBuilder request = new System.Text.StringBuilder("61" + " " + total_amt 
-                                     + new string(' ', 3) + OrgSerialNo + new string(' ', 357) + headstr_str 
+                                     + new string(' ', 3) + OrgSerialNo + new string(' ', 358) + headstr_str 
                                      + operid_str + authid_str + new string(' ', 112));
 
             OutputStruct response = new OutputStruct();
