@@ -406,8 +406,12 @@ namespace talmenex.Km_UnionPayAll
                 Km_Log.WriteLog("返回数据：" + result.ToString());
 
                 //解密返回数据
-                string encryptKey = WebResp.Headers["encryptKey"].ToString();
+                string encryptKey = WebResp.Headers["encryptKey"];
                 WebResp.Close();
+                if (encryptKey == null)
+                {
+                    return false;
+                }
                 byte[] hexbin_sm4_key = SM2Helper_Ext2.Decrypt(Hex.Decode(sm2_pri), Convert.FromBase64String(encryptKey));
                 byte[] de_body = SM4Helper_Ext1.DecryptCBC(Convert.FromBase64String(result), hexbin_sm4_key, hexbin_sm4_key);
                 result = Encoding.UTF8.GetString(de_body);
