@@ -119,6 +119,12 @@ namespace talmenex.Km_UnionPayAll
         /// <returns></returns>
         public override int Pay_Search(PayParameter payparm)
         {
+            string errmsg = "";
+            if (!checksetting(out errmsg))
+            {
+                UnionPayParm.msg = errmsg;
+                return 0;
+            }
            
             Dictionary<string, string> param = new Dictionary<string, string>();
             param.Add("service", "pay.comm.query_order");
@@ -239,6 +245,12 @@ namespace talmenex.Km_UnionPayAll
         }
         public override int Return_Search(PayParameter payparm)
         {
+            string errmsg = "";
+            if (!checksetting(out errmsg))
+            {
+                UnionPayParm.msg = errmsg;
+                return 0;
+            }
             Dictionary<string, string> param = new Dictionary<string, string>();
             param.Add("service", "pay.comm.query_refund");
 
