@@ -54,6 +54,11 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = frm.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                mchNo = Ini.ReadString("UNIONPAY", "mchNo", "");
+                appId = Ini.ReadString("UNIONPAY", "appId", "");
+                md5Key = Ini.ReadString("UNIONPAY", "md5key", "");
+                termId = Ini.ReadString("UNIONPAY", "termId", "88888888");
             }
 
             Km_UnionPaywayInfo fm = new Km_UnionPaywayInfo("W");
@@ -242,6 +247,11 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = framew.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                mchNo = Ini.ReadString("UNIONPAY", "mchNo", "");
+                appId = Ini.ReadString("UNIONPAY", "appId", "");
+                md5Key = Ini.ReadString("UNIONPAY", "md5key", "");
+                termId = Ini.ReadString("UNIONPAY", "termId", "88888888");
             }
 
             UnionPayParm.RetType = "退货";
