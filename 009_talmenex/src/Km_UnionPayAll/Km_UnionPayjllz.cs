@@ -52,6 +52,10 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = sm.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                mrchNo = Ini.ReadString("UNIONPAY", "mrchNo", "");
+                devSn = Ini.ReadString("UNIONPAY", "devSn", "");
+                key = Ini.ReadString("UNIONPAY", "privatekey", "");
             }
 
 
@@ -220,8 +224,8 @@ namespace talmenex.Km_UnionPayAll
             {
                 Km_PayLoading.EndLoading();
                 Km_Log.WriteLog("第" + payparm.TryCount + "次查询返回数据异常:" + ex.Message.ToString() + ";走人工确认", "");
-                string message = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + posOrderNo;
-                return CheckOrderOverTime(posOrderNo, "消费/SALE", message);
+                string message = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + payparm.OrderNo;
+                return CheckOrderOverTime(payparm.OrderNo, "消费/SALE", message);
             }
         }
         #endregion
@@ -252,6 +256,10 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = sm.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                mrchNo = Ini.ReadString("UNIONPAY", "mrchNo", "");
+                devSn = Ini.ReadString("UNIONPAY", "devSn", "");
+                key = Ini.ReadString("UNIONPAY", "privatekey", "");
             }
             Km_UnionPaywayInfo wf = new Km_UnionPaywayInfo("W1");
             wf.ShowDialog();
@@ -369,7 +377,7 @@ namespace talmenex.Km_UnionPayAll
                 else
                 {
                     ServicePointManager.CheckCertificateRevocationList = true;
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                     request.ContentType = contentType;
