@@ -42,6 +42,12 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = ufrm.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                token = Ini.ReadString("UNIONPAY", "token", "");
+                staffId = Ini.ReadString("UNIONPAY", "staffId", "");
+                mchntCd = Ini.ReadString("UNIONPAY", "mchntCd", "");
+                deviceId = Ini.ReadString("UNIONPAY", "deviceId", "");
+                shopId = Ini.ReadString("UNIONPAY", "shopId", "");
             }
             Km_UnionPaywayInfo fpayway = new Km_UnionPaywayInfo("W");
             fpayway.ShowDialog();
@@ -222,6 +228,12 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = ufrm.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                token = Ini.ReadString("UNIONPAY", "token", "");
+                staffId = Ini.ReadString("UNIONPAY", "staffId", "");
+                mchntCd = Ini.ReadString("UNIONPAY", "mchntCd", "");
+                deviceId = Ini.ReadString("UNIONPAY", "deviceId", "");
+                shopId = Ini.ReadString("UNIONPAY", "shopId", "");
             }
             Km_UnionPaywayInfo fpayway = new Km_UnionPaywayInfo("W1");
             fpayway.ShowDialog();
@@ -370,7 +382,7 @@ namespace talmenex.Km_UnionPayAll
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return -1;
                 }
-                payparm.PayType = NumPayType.Pay;
+                payparm.PayType = NumPayType.Return;
                 payparm.OrderNo = jsonObject["response"]["transInfo"]["traceNo"].ToString();
                 payparm.ext1 = wg_result;
                 return 0;
