@@ -54,7 +54,7 @@ namespace talmenex.Km_UnionPayAll
           string pszHashAlg, //摘要算法，填写SM3
           ref IntPtr ppszBase64PKCS1Signature);//输出，签名后base64的数据指针
 
-        //签名验证，无需我方实现的功能，暂时未做验证
+        //签名验证
         [DllImport("UnionDLL\\SADK.CMBC.x86.dll", EntryPoint = "VerifyDataSignature_PKCS1")]
         static extern int VerifyDataSignature_PKCS1(
           string pszAlgorithm,
@@ -607,6 +607,11 @@ namespace talmenex.Km_UnionPayAll
                 string strPlainData = System.Text.Encoding.UTF8.GetString(pbyPlainData);
                 FreeMemory(strDecryptPtr);
                 Km_Log.WriteLog("解密后:" + strPlainData, "", null);
+                if (!VerifySign(strPlainData))
+                {
+                    Km_Log.WriteLog("验签失败", "", null);
+                    return "";
+                }
                 return strPlainData;
             }
             else
@@ -614,6 +619,32 @@ namespace talmenex.Km_UnionPayAll
                 Km_Log.WriteLog("解密失败:返回码" + iDecryptReturn.ToString(), "", null);
                 FreeMemory(strDecryptPtr);
                 return "";
+            }
+        }
+
+        /// <summary>
+        /// 验证平台签名
+        /// </summary>
+        /// <param name="plainData"></param>
+        /// <returns></returns>
+        private bool VerifySign(string plainData)
+        {
+            try
+            {
+                JObject O = (JObject)JsonConvert.DeserializeObject(plainData);
+                string sign = O["sign"]?.ToString();
+                string body = O["body"]?.ToString();
+                if (string.IsNullOrEmpty(sign) || body == null)
+                {
+                    return false;
+                }
+                byte[] SourceData = System.Text.Encoding.UTF8.GetBytes(body);
+                return VerifyDataSignature_PKCS1(pszAlgorithm, SourceData, SourceData.Length, platPubKey, pszHashAlg, sign) == 0;
+            }
+            catch (Exception Exp)
+            {
+                Km_Log.WriteLog("验签异常:" + Exp.Message, "", null);
+                return false;
             }
         }
 
