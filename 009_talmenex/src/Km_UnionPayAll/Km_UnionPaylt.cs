@@ -118,7 +118,7 @@ namespace talmenex.Km_UnionPayAll
             else
             {
                 //子响应码
-                if (jo["subCode"].ToString() == "USER_PAYING")
+                if (jo["subCode"]?.ToString() == "USER_PAYING")
                 {
                     return 0;
                 }
@@ -167,7 +167,7 @@ namespace talmenex.Km_UnionPayAll
             else
             {
                 //子响应码
-                if (jo["subCode"].ToString() == "USER_PAYING")
+                if (jo["subCode"]?.ToString() == "USER_PAYING")
                 {
                     return 0;
                 }
@@ -239,7 +239,7 @@ namespace talmenex.Km_UnionPayAll
             else
             {
                 //子响应码
-                if (jo["subCode"].ToString() == "REFUNDING")
+                if (jo["subCode"]?.ToString() == "REFUNDING")
                 {
                     return 0;
                 }
@@ -280,7 +280,7 @@ namespace talmenex.Km_UnionPayAll
             else
             {
                 //子响应码
-                if (jo["subCode"].ToString() == "REFUNDING")
+                if (jo["subCode"]?.ToString() == "REFUNDING")
                 {
                     return 0;
                 }
