@@ -118,13 +118,6 @@ namespace talmenex.Km_UnionPayAll
                 Km_Log.WriteLog("Pay_Detail 交易成功！", "");
                 return 1;
             }
-            else if (txnSubType == "100203" && respCode == "0002")
-            {
-                UnionPayParm.msg = "交易成功";
-                UnionPayParm.CardNo = retData["voucherId"].ToString();
-                Km_Log.WriteLog("Pay_Detail 交易成功！", "");
-                return 1;
-            }
             else if (respCode == "0002" || respCode == "0011" || respCode == "0012" || respCode == "0020" || respCode == "0021" || respCode == "0022" || respCode == "0045")
             {
                 return 0;
