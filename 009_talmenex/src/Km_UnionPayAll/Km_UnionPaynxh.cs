@@ -62,6 +62,15 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = pay_infoBak.ReTurn;
                     return -1;
                 }
+                bank_codeSvr = Ini.ReadString("UNIONPAY", "url", "");
+                bank_code = Ini.ReadString("UNIONPAY", "bank_code", "");
+                isv_no = Ini.ReadString("UNIONPAY", "isv_no", "");
+                bank_mer_no = Ini.ReadString("UNIONPAY", "bank_mer_no", "");
+                bank_shop_no = Ini.ReadString("UNIONPAY", "bank_shop_no", "");
+                terminal_id = Ini.ReadString("UNIONPAY", "terminal_id", "");
+                key = Ini.ReadString("UNIONPAY", "key", "");
+                device_no = Ini.ReadString("UNIONPAY", "device_no", "");
+                bank_org_no = Ini.ReadString("UNIONPAY", "bank_org_no", "");
 
             }
             //银行方终端上报
@@ -307,6 +316,13 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = pay_infoBak.ReTurn;
                     return -1;
                 }
+                bank_codeSvr = Ini.ReadString("UNIONPAY", "url", "");
+                bank_code = Ini.ReadString("UNIONPAY", "bank_code", "");
+                isv_no = Ini.ReadString("UNIONPAY", "isv_no", "");
+                bank_mer_no = Ini.ReadString("UNIONPAY", "bank_mer_no", "");
+                bank_shop_no = Ini.ReadString("UNIONPAY", "bank_shop_no", "");
+                RSAkey = Ini.ReadString("UNIONPAY", "RSAkey", "");
+                key = Ini.ReadString("UNIONPAY", "key", "");
 
             }
             // The W1 mode asks for the original order number, not a customer QR code. It is sent
