@@ -173,7 +173,7 @@ namespace talmenex.Km_UnionPayAll
 
             string state = jObject_Res["state"].ToString();
             string msg = jObject_Res["msg"]?.ToString();
-            if (state == "0")
+            if (state == "0" || jObject_Res["data"] == null || jObject_Res["data"].ToString() == "")
             {
                 // state "0" with no data is a final failure; otherwise "data" holds a nested JSON
                 // string that is parsed next.
@@ -230,7 +230,7 @@ namespace talmenex.Km_UnionPayAll
 
             string state = jObject_Res["state"].ToString();
             string msg = jObject_Res["msg"]?.ToString();
-            if (state == "0")
+            if (state == "0" || jObject_Res["data"] == null || jObject_Res["data"].ToString() == "")
             {
                 if (jObject_Res["data"] == null || jObject_Res["data"].ToString() == "")
                 {
