@@ -133,15 +133,15 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.CardNo = channel_order_no;
                     return 1;
                 }
-                // Both 02 and 99 end the sale as a failure here, so a payment still waiting for
-                // the customer's password is not polled.
-                if (result_code == "02" || result_code == "99")
+                // 02 ends the sale as a failure here. A payment still waiting for the customer's
+                // password (99) falls through and is polled.
+                if (result_code == "02")
                 {
                     UnionPayParm.msg = "消费失败：返回码:" + result_code + ";结果描述：" + return_msg;
                     Km_Log.WriteLog(UnionPayParm.msg, "", null);
                     return -1;
                 }
-                // A result_code other than 01, 02 or 99 counts as unknown. Storing out_trade_no in
+                // A result_code other than 01 or 02 counts as unknown. Storing out_trade_no in
                 // payparm lets Pay_Search query this payment later, since it sends payparm.OrderNo
                 // as out_trade_no.
                 string paramOut_trade_no = jo["out_trade_no"].ToString();
