@@ -46,8 +46,7 @@ namespace talmenex.Km_UnionPayAll
             string ordNo = NewPayOrderNo(0);//平台订单号
             string privatekey = Ini.ReadString("UNIONPAY", "privatekey", "");
             // Missing settings open the configuration dialog. An empty ReTurn from that dialog
-            // lets the sale go on with the values already read above, and the dialog does not
-            // re-read them.
+            // lets the sale go on with the values read again once the dialog has closed.
             if (url == "" || mno == "" || orgId == "" || privatekey == "")
             {
                 Km_UnionPayMsgInfo uin = new Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, str_memo, str_Desc);
@@ -57,6 +56,10 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = uin.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "https://xlink.91xft.cn");
+                mno = Ini.ReadString("UNIONPAY", "mno", "");
+                orgId = Ini.ReadString("UNIONPAY", "orgId", "");
+                privatekey = Ini.ReadString("UNIONPAY", "privatekey", "");
             }
             Km_UnionPaywayInfo uip = new Km_UnionPaywayInfo("W");//支持微信、支付宝
             uip.ShowDialog();
@@ -311,6 +314,10 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = uin.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "https://xlink.91xft.cn");
+                mno = Ini.ReadString("UNIONPAY", "mno", "");
+                orgId = Ini.ReadString("UNIONPAY", "orgId", "");
+                privatekey = Ini.ReadString("UNIONPAY", "privatekey", "");
             }
             // The "W1" mode asks for the original sale's sxfUuid instead of a payment code; an
             // empty return means the refund was cancelled.
