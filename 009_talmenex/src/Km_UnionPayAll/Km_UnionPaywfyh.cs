@@ -49,7 +49,7 @@ namespace talmenex.Km_UnionPayAll
             string pfxPassword = Ini.ReadString("UNIONPAY", "pfxPassword", "");
             string tradeId = NewPayOrderNo(0);
             // Any empty setting opens the settings dialog. A non-empty ReTurn cancels the
-            // operation. An empty one lets the payment continue with the values read above.
+            // operation. An empty one re-reads the saved settings and lets the payment continue.
             if (url == "" || mchnt_cd == "" || appid == "" || sub_mchnt_cd == "" || mchnt_mcc == "" || bank_id == "" || pfxFilePath == "" || pfxPassword == "" || pubFilePath == "")
             {
                 Km_UnionPayMsgInfo fr = new Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, "", str_Desc);
@@ -59,6 +59,15 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = fr.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "https://ebank.bankwf.com");
+                mchnt_cd = Ini.ReadString("UNIONPAY", "mchnt_cd", "");
+                appid = Ini.ReadString("UNIONPAY", "appid", "");
+                sub_mchnt_cd = Ini.ReadString("UNIONPAY", "sub_mchnt_cd", "");
+                mchnt_mcc = Ini.ReadString("UNIONPAY", "mchnt_mcc", "");
+                bank_id = Ini.ReadString("UNIONPAY", "bank_id", "");
+                pfxFilePath = Ini.ReadString("UNIONPAY", "pfxFilePath", "");
+                pubFilePath = Ini.ReadString("UNIONPAY", "pubFilePath", "");
+                pfxPassword = Ini.ReadString("UNIONPAY", "pfxPassword", "");
             }
             Km_UnionPaywayInfo frm = new Km_UnionPaywayInfo("W");
             frm.ShowDialog();
@@ -290,6 +299,15 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = fr.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "https://ebank.bankwf.com");
+                mchnt_cd = Ini.ReadString("UNIONPAY", "mchnt_cd", "");
+                appid = Ini.ReadString("UNIONPAY", "appid", "");
+                sub_mchnt_cd = Ini.ReadString("UNIONPAY", "sub_mchnt_cd", "");
+                mchnt_mcc = Ini.ReadString("UNIONPAY", "mchnt_mcc", "");
+                bank_id = Ini.ReadString("UNIONPAY", "bank_id", "");
+                pfxFilePath = Ini.ReadString("UNIONPAY", "pfxFilePath", "");
+                pubFilePath = Ini.ReadString("UNIONPAY", "pubFilePath", "");
+                pfxPassword = Ini.ReadString("UNIONPAY", "pfxPassword", "");
             }
             Km_UnionPaywayInfo frm = new Km_UnionPaywayInfo("W1");
             frm.ShowDialog();
