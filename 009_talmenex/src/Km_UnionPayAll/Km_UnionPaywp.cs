@@ -29,7 +29,7 @@ namespace talmenex.Km_UnionPayAll
         public Km_UnionPaywp()
         {
             this.str_name = new string[] { "请求地址", "机构号", "商户号", "内部商户号", "终端号", "旺铺公钥", "商户私钥" };
-            this.str_ini = new string[] { "wp_url", "wp_organizno", "wp_mercode", "wp_merno", "wp_termcode", "wp_pubkey", "wp_prikey" };
+            this.str_ini = new string[] { "wp_url", "wp_organizno", "wp_merno", "wp_mercode", "wp_termcode", "wp_pubkey", "wp_prikey" };
             funType = "5"; //5扫一扫
         }
 
