@@ -53,8 +53,7 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
         string postion = this.Ini.ReadString("UNIONPAY", "position", "106.123456,43.123456");
         OrderNo = this.NewPayOrderNo();
         // The dialog only aborts the payment when it reports something in ReTurn. Otherwise the
-        // method continues and builds the request from the values it read before the dialog was
-        // shown.
+        // method re-reads the settings saved by the dialog and continues with them.
         if (url == "" || MerID == "" || TermID == "" || md5Key == "")
         {
             Km_UnionPayMsgInfo Minfo = new Km_UnionPayMsgInfo(this.UnionPayParm, IniFileStr, this.str_name, this.str_ini, "", this.str_Desc);
@@ -64,6 +63,10 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
                 this.UnionPayParm.msg = Minfo.ReTurn;
                 return -1;
             }
+            url = this.Ini.ReadString("UNIONPAY", "url", "");
+            MerID = this.Ini.ReadString("UNIONPAY", "merId", "");
+            TermID = this.Ini.ReadString("UNIONPAY", "termId", "");
+            md5Key = this.Ini.ReadString("UNIONPAY", "md5key", "");
         }
         Km_UnionPaywayInfo Kpway = new Km_UnionPaywayInfo("W");
         Kpway.ShowDialog();
@@ -255,6 +258,10 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
                 this.UnionPayParm.msg = Minfo.ReTurn;
                 return -1;
             }
+            url = this.Ini.ReadString("UNIONPAY", "url", "");
+            MerID = this.Ini.ReadString("UNIONPAY", "merId", "");
+            TermID = this.Ini.ReadString("UNIONPAY", "termId", "");
+            md5Key = this.Ini.ReadString("UNIONPAY", "md5key", "");
         }
 
         // RetType is set before the dialog is opened, and the dialog receives UnionPayParm, which
