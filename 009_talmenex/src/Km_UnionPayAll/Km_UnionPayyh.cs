@@ -157,6 +157,7 @@ namespace talmenex.Km_UnionPayAll
 
         public override int Pay_Search(PayParameter payparm)
         {
+            if (!CheckUserSetting()) return 0;
             Dictionary<string, string> data = new Dictionary<String, string>();
             data.Add("orgNo", orgNo);
             data.Add("charset", "UTF-8");
