@@ -24,7 +24,7 @@ namespace talmenex.Km_UnionPayAll
             // key at the same index.
             str_name = new string[] { "支付接口域名", "退款接口域名","机构号","商户编号","终端号","RSA私钥" };
             str_ini  = new string[] { "pay_url",   "return_url",   "orgId",    "orgMercode",   "orgTermno","privatekey" };
-            str_Desc = new string[] { "请填写银行方的支付地址,如：https://platform.eycard.cn:8443/", "请填写银行方的退款地址,如：https://platform.eycard.cn:6111/", "请填写银行方提供的商户编号,如:YOUR_MERCHANT_NO", "请填写银行方提供的平台机构编号,如:YOUR_ORG_ID", "请填写银行方提供的RSA私钥,如:YOUR_RSA_PRIVATE_KEY" }; 
+            str_Desc = new string[] { "请填写银行方的支付地址,如：https://platform.eycard.cn:8443/", "请填写银行方的退款地址,如：https://platform.eycard.cn:6111/", "请填写银行方提供的平台机构编号,如:YOUR_ORG_ID", "请填写银行方提供的商户编号,如:YOUR_MERCHANT_NO", "请填写银行方提供的终端号,如:YOUR_TERM_NO", "请填写银行方提供的RSA私钥,如:YOUR_RSA_PRIVATE_KEY" }; 
             funType = "5";  //接口类型，0表示原先银联老接口，5 表示新接口
         }
 
@@ -48,6 +48,11 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = frm.ReTurn;
                     return -1;
                 }
+                pay_gateWay = Ini.ReadString("UNIONPAY", "pay_url", "https://platform.eycard.cn:8443/");
+                orgId = Ini.ReadString("UNIONPAY", "orgId", "");
+                orgMercode = Ini.ReadString("UNIONPAY", "orgMercode", "");
+                orgTermno = Ini.ReadString("UNIONPAY", "orgTermno", "");
+                RSAkey = Ini.ReadString("UNIONPAY", "privatekey", "");
             }
 
             //组织参数
@@ -158,11 +163,11 @@ namespace talmenex.Km_UnionPayAll
                 // The loading indicator is closed before the manual confirmation prompt is shown.
                 Km_PayLoading.EndLoading();
                 Km_Log.WriteLog("UnionPay_sale 返回数据异常:" + ex.Message.ToString() + ";走人工确认", "", null);
-                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + payOrderNo;
+                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + orgTrace;
                 // Any exception after the request was built lands here, including parse errors on
                 // a response that may already have charged the customer. The trade is therefore
                 // not reported as failed and is handed to manual confirmation.
-                return CheckOrderOverTime(payOrderNo, "消费/SALE", msg, "");
+                return CheckOrderOverTime(orgTrace, "消费/SALE", msg, "");
             }
 
         }
@@ -274,6 +279,11 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = frm.ReTurn;
                     return -1;
                 }
+                return_gateWay = Ini.ReadString("UNIONPAY", "return_url", "https://platform.eycard.cn:6111/");
+                orgId = Ini.ReadString("UNIONPAY", "orgId", "");
+                orgMercode = Ini.ReadString("UNIONPAY", "orgMercode", "");
+                orgTermno = Ini.ReadString("UNIONPAY", "orgTermno", "");
+                RSAkey = Ini.ReadString("UNIONPAY", "privatekey", "");
             }
 
             // Mode "W1" makes the dialog return the original trade's out trace instead of a scan
@@ -364,8 +374,8 @@ namespace talmenex.Km_UnionPayAll
             {   
                 Km_PayLoading.EndLoading();
                 Km_Log.WriteLog("退款 返回数据异常:" + ex.Message.ToString() + ";走人工确认", "", null);
-                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + payOrderNo;
-                return CheckOrderOverTime(payOrderNo, "退款/RETURN", msg, "");
+                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + orgTrace;
+                return CheckOrderOverTime(orgTrace, "退款/RETURN", msg, "");
             }
         }
 
