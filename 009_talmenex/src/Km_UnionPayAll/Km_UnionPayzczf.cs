@@ -44,7 +44,7 @@ namespace talmenex.Km_UnionPayAll
             string randomStr = DateTime.Now.ToString("yyyyMMddHHmmss");
             // Any blank required setting opens the settings dialog first. A non-empty ReTurn ends
             // the sale with that text as the message. An empty ReTurn lets the sale continue with
-            // the values already read above.
+            // the values read again after the dialog closes.
             if ((_APiUrl == "") || (_appId == "") || (_privatekey == "")){
                 Km_UnionPayMsgInfo Funinfo = new Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, "");
                 Funinfo.ShowDialog();
@@ -53,6 +53,9 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = Funinfo.ReTurn;
                     return -1;
                 }
+                _APiUrl = Ini.ReadString("UNIONPAY", "url", "http://api.yizhiyinsh.com/");
+                _appId = Ini.ReadString("UNIONPAY", "appid", "YOUR_APP_ID");
+                _privatekey = Ini.ReadString("UNIONPAY", "privatekey", "");
             }
             // A code passed in by the caller skips the scan dialog. Only a null or empty code asks
             // the user to scan.
@@ -287,6 +290,9 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = Funinfo.ReTurn;
                     return -1;
                 }
+                _APiUrl = Ini.ReadString("UNIONPAY", "url", "http://api.yizhiyinsh.com/");
+                _appId = Ini.ReadString("UNIONPAY", "appid", "YOUR_APP_ID");
+                _privatekey = Ini.ReadString("UNIONPAY", "privatekey", "");
             }
             string AuthCode = UnionPayParm.AuthCode;
             if (String.IsNullOrEmpty(AuthCode))
