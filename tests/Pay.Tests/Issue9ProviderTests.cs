@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using talmenex;
+using talmenex.Km_UnionPayAll;
 using Vallanor.Common;
 using Xunit;
 
@@ -117,6 +119,38 @@ namespace Pay.Tests
             Km_PayFun fun = Open(provider, 5, orderNo);
             Assert.Equal(-1, fun.UnionPay_Return());
             Assert.Equal(msg, fun.UnionParm.msg);
+        }
+
+        /// <summary>
+        /// The settings are empty at the first sale: the cashier fills them in the settings dialog and saves, and this sale uses them.
+        /// </summary>
+        [Fact]
+        public void SaleUsesSettingsSavedInTheSettingsDialog()
+        {
+            Km_PayFun fun = Start("Km_UnionPayzfts", 12.5, "", "url", "", "merchId", "");
+            Km_UnionCommon.Unattended = false;
+            Timer cashier = new Timer { Interval = 200 };
+            cashier.Tick += (s, e) =>
+            {
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f is Km_UnionPayFormBase);
+                if (form == null) return;
+                List<TextBox> boxes = form.Controls[0].Controls.OfType<TextBox>().ToList();
+                if (form is Km_UnionPayMsgInfo) { boxes[0].Text = Url + "/zfts"; boxes[1].Text = "M001"; }
+                if (form is Km_UnionPaywayInfo) boxes[0].Text = "134567890123456780";
+                // Manual confirmation answers 交易失败; the other forms are confirmed or saved.
+                ((Button)(form is FrmEndOrderByCasher ? form.CancelButton : form.AcceptButton)).PerformClick();
+            };
+            cashier.Start();
+            try
+            {
+                Assert.Equal(1, fun.UnionPay_Sale());
+                Assert.Equal("消费成功！", fun.UnionParm.msg);
+            }
+            finally
+            {
+                cashier.Stop();
+                Km_UnionCommon.Unattended = true;
+            }
         }
     }
 }

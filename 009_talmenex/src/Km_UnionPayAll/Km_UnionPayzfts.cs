@@ -62,9 +62,11 @@ namespace talmenex.Km_UnionPayAll
             {
                 Km_UnionPayAll.Km_UnionPayMsgInfo fr = new Km_UnionPayAll.Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, "", null);
                 // Missing settings open the settings dialog. A non-empty ReTurn aborts the sale.
-                // An empty ReTurn continues, but url and MerchId are not read again, so this call
-                // still uses the empty values.
+                // An empty ReTurn continues, and url and MerchId are read again from the saved
+                // settings.
                 fr.ShowDialog(); if (fr.ReTurn != "") { UnionPayParm.msg = fr.ReTurn; return -1; }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                MerchId = Ini.ReadString("UNIONPAY", "merchId", "");
             } 
             //先  输入支付方式代码
             Km_UnionPayAll.Km_UnionPaywayInfo fr1 = new Km_UnionPayAll.Km_UnionPaywayInfo("W");
@@ -235,6 +237,8 @@ namespace talmenex.Km_UnionPayAll
             {
                 Km_UnionPayAll.Km_UnionPayMsgInfo fr = new Km_UnionPayAll.Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, "", null);
                 fr.ShowDialog(); if (fr.ReTurn != "") { UnionPayParm.msg = fr.ReTurn; return -1; }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                MerchId = Ini.ReadString("UNIONPAY", "merchId", "");
             }
             //先输入原支付订单号和原支付订单日期
             UnionPayParm.RetType = "退货";
