@@ -55,6 +55,10 @@ namespace talmenex.Km_UnionPayAll
                 Km_UnionPayMsgInfo km_unionpaymsg = new Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, "", str_Desc);
                 km_unionpaymsg.ShowDialog();
                 if (km_unionpaymsg.ReTurn != "") { UnionPayParm.msg = km_unionpaymsg.ReTurn; return -1; }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                shop_id = Ini.ReadString("UNIONPAY", "shop_id", "");
+                device = Ini.ReadString("UNIONPAY", "device", "");
+                md5key = Ini.ReadString("UNIONPAY", "md5key", "");
             }
             #endregion
 
@@ -222,6 +226,9 @@ namespace talmenex.Km_UnionPayAll
                 Km_UnionPayMsgInfo km_unionpaymsg = new Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, "", str_Desc);
                 km_unionpaymsg.ShowDialog();
                 if (km_unionpaymsg.ReTurn != "") { UnionPayParm.msg = km_unionpaymsg.ReTurn; return -1; }
+                url = Ini.ReadString("UNIONPAY", "url", "https://pay.qxdpos.cn/prod-api");
+                shop_id = Ini.ReadString("UNIONPAY", "shop_id", "");
+                md5key = Ini.ReadString("UNIONPAY", "md5key", "");
             }
             #endregion
 
