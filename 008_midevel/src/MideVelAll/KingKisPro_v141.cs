@@ -149,6 +149,10 @@ namespace midevel.MideVelAll
                 // fitem stays unset.
                 for (int i = 1; i <= 3; i++)
                 {
+                    if (dtr["fclsname" + i.ToString()].ToString() == "")
+                    {
+                        continue;
+                    }
                     if (dtr["fclsname" + i.ToString()].ToString() == ProCustomer)
                     {
                         mydr["fitem"] = dtr["fobjid" + i.ToString()];
