@@ -103,6 +103,11 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = n.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                mchnt_cd = Ini.ReadString("UNIONPAY", "mchnt_cd", "");
+                terminalSn = Ini.ReadString("UNIONPAY", "terminalSn", "");
+                device_ip = Ini.ReadString("UNIONPAY", "device_ip", "127.0.0.1");
+                serial_num = Ini.ReadString("UNIONPAY", "device_info", "11001101");
             }
             #endregion
 
@@ -432,6 +437,10 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = n.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                mchnt_cd = Ini.ReadString("UNIONPAY", "mchnt_cd", "");
+                terminalSn = Ini.ReadString("UNIONPAY", "terminalSn", "");
+                serial_num = Ini.ReadString("UNIONPAY", "device_info", "11001101");
             }
             #endregion
             //签退签到  如果签到了 签退在前面判断 然后签到

@@ -55,7 +55,7 @@ namespace talmenex.Km_UnionPayAll
             // it.
             String pay_id = this.NewPayOrderNo(0);
             // Missing settings open the settings window. A non-empty ReTurn aborts, while an empty
-            // one lets the sale go on with the values already read above.
+            // one lets the sale go on with the values read again after the window closes.
             if (Url == "" || storeId == "")
             {
                 Km_UnionPayMsgInfo frmMsg = new Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, "", str_Desc);
@@ -65,6 +65,8 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = frmMsg.ReTurn;
                     return -1;
                 }
+                Url = Ini.ReadString("UNIONPAY", "url", "");
+                storeId = Ini.ReadString("UNIONPAY", "storeId", "");
             }
             // A payment code supplied by the caller skips the scan window.
             if (!String.IsNullOrEmpty(UnionPayParm.AuthCode))
@@ -292,6 +294,8 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = frmMsg.ReTurn;
                     return -1;
                 }
+                Url = Ini.ReadString("UNIONPAY", "url", "");
+                storeId = Ini.ReadString("UNIONPAY", "storeId", "");
             }
             // A refund always asks for the original order number, even when a payment code was
             // passed in.

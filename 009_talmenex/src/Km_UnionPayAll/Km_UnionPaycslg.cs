@@ -68,6 +68,13 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = parminfo.ReTurn;
                     return -1;
                 }
+                Prikey = Ini.ReadString("UNIONPAY", "prikey", "");
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                appid = Ini.ReadString("UNIONPAY", "appid", "");
+                appSecret = Ini.ReadString("UNIONPAY", "appSecret", "");
+                paycustId = Ini.ReadString("UNIONPAY", "paycustId", "");
+                mchAcctId = Ini.ReadString("UNIONPAY", "mchAcctId", "");
+                comments = Ini.ReadString("UNIONPAY", "comments", "");
             }
             #endregion
 
@@ -342,6 +349,12 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = parminfo.ReTurn;
                     return -1;
                 }
+                Prikey = Ini.ReadString("UNIONPAY", "prikey", "");
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                appid = Ini.ReadString("UNIONPAY", "appid", "");
+                appSecret = Ini.ReadString("UNIONPAY", "appSecret", "");
+                paycustId = Ini.ReadString("UNIONPAY", "paycustId", "");
+                mchAcctId = Ini.ReadString("UNIONPAY", "mchAcctId", "");
             }
             #endregion
 

@@ -67,6 +67,9 @@ namespace talmenex.Km_UnionPayAll
                     _auo_param.msg = msgInfo.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "https://payway.dwf-pay.com/pay/gateway");
+                mch_id = Ini.ReadString("UNIONPAY", "mch_id", "");
+                PRIVATE_KEY = Ini.ReadString("UNIONPAY", "PRIVATE_KEY", "");
             }
 
             //扫描付款码
@@ -351,6 +354,9 @@ namespace talmenex.Km_UnionPayAll
                     _auo_param.msg = msgInfo.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "https://payway.dwf-pay.com/pay/gateway");
+                mch_id = Ini.ReadString("UNIONPAY", "mch_id", "");
+                PRIVATE_KEY = Ini.ReadString("UNIONPAY", "PRIVATE_KEY", "");
 
             }
 

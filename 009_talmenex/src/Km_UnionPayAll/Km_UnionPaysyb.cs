@@ -60,6 +60,10 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = frmKm_UnionPayMsgInfo.ReTurn;
                     return -1;
                 }
+                str_url = Ini.ReadString("UNIONPAY", "url", "");
+                merchant_no = Ini.ReadString("UNIONPAY", "merchant_no", "");
+                terminal_id = Ini.ReadString("UNIONPAY", "terminal_id", "");
+                access_token = Ini.ReadString("UNIONPAY", "md5key", "");
             }
             //支付宝和微信切换判断
             Km_UnionPaywayInfo frmKm_UnionPaywayInfo = new Km_UnionPaywayInfo("W");
@@ -288,6 +292,10 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = frmKm_UnionPayMsgInfo.ReTurn;
                     return -1;
                 }
+                str_url = Ini.ReadString("UNIONPAY", "url", "");
+                merchant_no = Ini.ReadString("UNIONPAY", "merchant_no", "");
+                terminal_id = Ini.ReadString("UNIONPAY", "terminal_id", "");
+                access_token = Ini.ReadString("UNIONPAY", "md5key", "");
             }
             //输入原订单号
             Km_UnionPaywayInfo frmKm_UnionPaywayInfo = new Km_UnionPaywayInfo("W1");

@@ -60,12 +60,17 @@ namespace talmenex.Km_UnionPayAll
                 Km_UnionPayMsgInfo kuj = new Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, str_memo, str_Desc);
                 kuj.ShowDialog();
                 // The settings dialog cancels the payment only when it returns a non-empty
-                // message. An empty ReTurn lets the sale go on with the values read above.
+                // message. An empty ReTurn lets the sale go on with the values read again below.
                 if (kuj.ReTurn != "")
                 {
                     UnionPayParm.msg = kuj.ReTurn;
                     return (int)NumPayAction.CANCEL;
                 }
+                UrlStr = Ini.ReadString("UNIONPAY", "url", "https://xlink.91xft.cn");
+                app_id = Ini.ReadString("UNIONPAY", "app_id", "");
+                merchant_code = Ini.ReadString("UNIONPAY", "merchant_code", "");
+                store_code = Ini.ReadString("UNIONPAY", "store_code", "");
+                md5key = Ini.ReadString("UNIONPAY", "md5key", "");
             }
             #endregion
 
@@ -283,6 +288,9 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = kuj.ReTurn;
                     return (int)NumPayAction.CANCEL;
                 }
+                UrlStr = Ini.ReadString("UNIONPAY", "url", "https://xlink.91xft.cn");
+                app_id = Ini.ReadString("UNIONPAY", "app_id", "");
+                md5key = Ini.ReadString("UNIONPAY", "md5key", "");
             }
             #endregion
 

@@ -49,6 +49,14 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = frmMsg.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                merId = Ini.ReadString("UNIONPAY", "merId", "");
+                appId = Ini.ReadString("UNIONPAY", "appId", "");
+                deviceIp = Ini.ReadString("UNIONPAY", "deviceIp", "");
+                deviceNo = Ini.ReadString("UNIONPAY", "deviceNo", "");
+                privatekey = Ini.ReadString("UNIONPAY", "privatekey", "");
+                pubkey = Ini.ReadString("UNIONPAY", "pubkey", "");
+                appSecret = Ini.ReadString("UNIONPAY", "appSecret", "APP_SECRET_PLACEHOLDER");
             }
             //输入扫码到的授权码
             Km_UnionPaywayInfo frmQrcode = new Km_UnionPaywayInfo("W");
@@ -333,6 +341,12 @@ namespace talmenex.Km_UnionPayAll
                     UnionPayParm.msg = frmMsg.ReTurn;
                     return -1;
                 }
+                url = Ini.ReadString("UNIONPAY", "url", "");
+                merId = Ini.ReadString("UNIONPAY", "merId", "");
+                appId = Ini.ReadString("UNIONPAY", "appId", "");
+                privatekey = Ini.ReadString("UNIONPAY", "privatekey", "");
+                pubkey = Ini.ReadString("UNIONPAY", "pubkey", "");
+                appSecret = Ini.ReadString("UNIONPAY", "appSecret", "APP_SECRET_PLACEHOLDER");
             }
             //输入原会话编号
             UnionPayParm.RetType = "退货";
