@@ -46,72 +46,70 @@ namespace talmenex.Km_UnionPayAll
             {
                 return -1;
             }
-            string text = string.Empty;
+            string authCode = string.Empty;
             Km_UnionPaywayInfo km_UnionPaywayInfo = new Km_UnionPaywayInfo("N");
             km_UnionPaywayInfo.ShowDialog();
-            text = km_UnionPaywayInfo.Returns.Trim();
-            if (text == "")
+            authCode = km_UnionPaywayInfo.Returns.Trim();
+            if (authCode == "")
             {
                 UnionPayParm.msg = "取消扫码支付操作！";
                 return -1;
             }
-            string text2 = NewPayOrderNo(1);
-            string text3 = UnionPayParm.OperNo;
-            if (string.IsNullOrEmpty(text3))
+            string orderNo = NewPayOrderNo(1);
+            string staffName = UnionPayParm.OperNo;
+            if (string.IsNullOrEmpty(staffName))
             {
-                text3 = "9001";
+                staffName = "9001";
             }
-            string text4 = "";
-            string str = text4;
-            text4 = str + "auth_code=" + text + "&merchant_id=" + merchant_id + "&merchant_name=" + merchant_name + "&merchant_order_no=" + text2 + "&staff_name=" + text3 + "&total_amount=" + UnionPayParm.SaleMoney + "&nonce_str=&extend_business_params=";
-            string pData = GetPostData(text4, pubkey);
-            string text5 = HttpPost(url + "/cashiersystem/Commonisv/pay", pData);
-            if (text5 == "AuthByOper")
+            string param = "auth_code=" + authCode + "&merchant_id=" + merchant_id + "&merchant_name=" + merchant_name + "&merchant_order_no=" + orderNo + "&staff_name=" + staffName + "&total_amount=" + UnionPayParm.SaleMoney + "&nonce_str=&extend_business_params=";
+            string pData = GetPostData(param, pubkey);
+            string replyText = HttpPost(url + "/cashiersystem/Commonisv/pay", pData);
+            if (replyText == "AuthByOper")
             {
-                return CheckOrderOverTime(text2, "消费/SALE", "交易发生错误，请手工确认交易结果！");
+                return CheckOrderOverTime(orderNo, "消费/SALE", "交易发生错误，请手工确认交易结果！");
             }
             try
             {
-                JObject jObject = JsonConvert.DeserializeObject<JObject>(text5);
-                JObject jObject2 = JsonConvert.DeserializeObject<JObject>(((object)jObject["response"]).ToString());
-                string text6 = ((object)jObject2["code"]).ToString();
-                if (text6 == "000000")
+                JObject reply = JsonConvert.DeserializeObject<JObject>(replyText);
+                JObject response = JsonConvert.DeserializeObject<JObject>(reply["response"].ToString());
+                string code = response["code"].ToString();
+                if (code == "000000")
                 {
-                    string text7 = ((object)jObject["sign"]).ToString();
-                    JObject jObject3 = JsonConvert.DeserializeObject<JObject>(RSADecrypt(text7, pubkey));
-                    string text8 = ((object)jObject3["order_state"]).ToString();
-                    if (text8 == "S")
+                    string sign = reply["sign"].ToString();
+                    JObject order = JsonConvert.DeserializeObject<JObject>(RSADecrypt(sign, pubkey));
+                    string orderState = order["order_state"].ToString();
+                    if (orderState == "S")
                     {
                         UnionPayParm.msg = "消费成功";
-                        UnionPayParm.CardNo = text2;
+                        UnionPayParm.CardNo = orderNo;
                         Km_Log.WriteLog("Lyb.Pay_Detail 消费成功！ 交易单号:" + UnionPayParm.CardNo);
                         return 1;
                     }
-                    if (text8 == "R")
+                    if (orderState == "R")
                     {
-                        payparm.OrderNo = text2;
+                        payparm.OrderNo = orderNo;
                         payparm.PayType = NumPayType.Pay;
                         return 0;
                     }
-                    string text9 = ((object)jObject3["msg"]).ToString();
-                    UnionPayParm.msg = "接口返回失败! 返回消息：[" + text8 + "]" + text9;
+                    string orderMsg = order["msg"].ToString();
+                    UnionPayParm.msg = "接口返回失败! 返回消息：[" + orderState + "]" + orderMsg;
                     Km_Log.WriteLog("Lyb.Pay_Detail " + UnionPayParm.msg);
                     Km_Log.WriteLog("Lyb.Pay_Detail 将继续进行订单查询！");
-                    payparm.OrderNo = text2;
+                    payparm.OrderNo = orderNo;
                     payparm.PayType = NumPayType.Pay;
                     return 0;
                 }
-                string text10 = ((object)jObject2["msg"]).ToString();
-                UnionPayParm.msg = "交易失败! 返回状态信息：[" + text6 + "]" + text10;
+                string msg = response["msg"].ToString();
+                UnionPayParm.msg = "交易失败! 返回状态信息：[" + code + "]" + msg;
                 Km_Log.WriteLog("Lyb.Pay_Detail " + UnionPayParm.msg);
                 return -1;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                UnionPayParm.msg = "交易结果解析异常:" + ex2.Message;
+                UnionPayParm.msg = "交易结果解析异常:" + ex.Message;
                 Km_Log.WriteLog("Lyb.Pay_Detail " + UnionPayParm.msg);
                 Km_Log.WriteLog("Lyb.Pay_Detail 将继续进行订单查询！");
-                payparm.OrderNo = text2;
+                payparm.OrderNo = orderNo;
                 payparm.PayType = NumPayType.Pay;
                 return 0;
             }
@@ -119,55 +117,53 @@ namespace talmenex.Km_UnionPayAll
 
         public override int Pay_Search(PayParameter payparm)
         {
-            string text = UnionPayParm.OperNo;
-            if (string.IsNullOrEmpty(text))
+            string staffName = UnionPayParm.OperNo;
+            if (string.IsNullOrEmpty(staffName))
             {
-                text = "9001";
+                staffName = "9001";
             }
             CommonHelper.ConvertDateTimeInt(DateTime.Now);
-            string text2 = "";
-            string str = text2;
-            text2 = str + "merchant_order_no=" + payparm.OrderNo + "&merchant_name=" + merchant_name + "&staff_name=" + text + "&nonce_str=&extend_business_params=";
-            string pData = GetPostData(text2, pubkey);
-            string text3 = Post(url + "/cashiersystem/Commonisv/query", pData);
-            if (text3 == "AuthByOper")
+            string param = "merchant_order_no=" + payparm.OrderNo + "&merchant_name=" + merchant_name + "&staff_name=" + staffName + "&nonce_str=&extend_business_params=";
+            string pData = GetPostData(param, pubkey);
+            string replyText = Post(url + "/cashiersystem/Commonisv/query", pData);
+            if (replyText == "AuthByOper")
             {
                 return 0;
             }
             try
             {
-                JObject jObject = JsonConvert.DeserializeObject<JObject>(text3);
-                JObject jObject2 = JsonConvert.DeserializeObject<JObject>(((object)jObject["response"]).ToString());
-                string text4 = ((object)jObject2["code"]).ToString();
-                if (text4 == "000000")
+                JObject reply = JsonConvert.DeserializeObject<JObject>(replyText);
+                JObject response = JsonConvert.DeserializeObject<JObject>(reply["response"].ToString());
+                string code = response["code"].ToString();
+                if (code == "000000")
                 {
-                    string text5 = ((object)jObject["sign"]).ToString();
-                    JObject jObject3 = JsonConvert.DeserializeObject<JObject>(RSADecrypt(text5, pubkey));
-                    string text6 = ((object)jObject3["order_state"]).ToString();
-                    if (text6 == "S")
+                    string sign = reply["sign"].ToString();
+                    JObject order = JsonConvert.DeserializeObject<JObject>(RSADecrypt(sign, pubkey));
+                    string orderState = order["order_state"].ToString();
+                    if (orderState == "S")
                     {
                         UnionPayParm.msg = "消费成功";
                         UnionPayParm.CardNo = payparm.OrderNo;
                         Km_Log.WriteLog("Lyb.Pay_Search 消费成功！ 交易单号:" + UnionPayParm.CardNo);
                         return 1;
                     }
-                    if (text6 == "R")
+                    if (orderState == "R")
                     {
                         return 0;
                     }
-                    string text7 = ((object)jObject3["msg"]).ToString();
-                    UnionPayParm.msg = "交易失败! 返回消息：[" + text6 + "]" + text7;
+                    string orderMsg = order["msg"].ToString();
+                    UnionPayParm.msg = "交易失败! 返回消息：[" + orderState + "]" + orderMsg;
                     Km_Log.WriteLog("Lyb.Pay_Search " + UnionPayParm.msg);
                     return -1;
                 }
-                string text8 = ((object)jObject2["msg"]).ToString();
-                UnionPayParm.msg = "交易失败! 返回状态信息：[" + text4 + "]" + text8;
+                string msg = response["msg"].ToString();
+                UnionPayParm.msg = "交易失败! 返回状态信息：[" + code + "]" + msg;
                 Km_Log.WriteLog("Lyb.Pay_Search " + UnionPayParm.msg);
                 return -1;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                UnionPayParm.msg = "交易结果解析异常:" + ex2.Message;
+                UnionPayParm.msg = "交易结果解析异常:" + ex.Message;
                 Km_Log.WriteLog("Lyb.Pay_Search " + UnionPayParm.msg);
                 return -1;
             }
@@ -180,61 +176,56 @@ namespace talmenex.Km_UnionPayAll
             {
                 return -1;
             }
-            string text = string.Empty;
-            string text2 = string.Empty;
             UnionPayParm.RetType = "退货";
             Km_UnionRetMemoBankForm_new km_UnionRetMemoBankForm_new = new Km_UnionRetMemoBankForm_new(UnionPayParm, "交易订单号_20");
             km_UnionRetMemoBankForm_new.ShowDialog();
-            text2 = km_UnionRetMemoBankForm_new.OrgSerialNo;
+            string orderNo = km_UnionRetMemoBankForm_new.OrgSerialNo;
             if (km_UnionRetMemoBankForm_new.Returns != "1")
             {
                 UnionPayParm.msg = "取消退货操作";
                 return -1;
             }
-            text = text2;
-            string text3 = UnionPayParm.OperNo;
-            if (string.IsNullOrEmpty(text3))
+            string staffName = UnionPayParm.OperNo;
+            if (string.IsNullOrEmpty(staffName))
             {
-                text3 = "9001";
+                staffName = "9001";
             }
-            string text4 = "";
-            string str = text4;
-            text4 = str + "merchant_order_no=" + text + "&refund_money=" + UnionPayParm.SaleMoney + "&refund_type=1&merchant_name=" + merchant_name + "&staff_name=" + text3 + "&nonce_str=&extend_business_params=";
-            string pData = GetPostData(text4, pubkey);
-            string text5 = Post(url + "/cashiersystem/Commonisv/refund", pData);
-            if (text5 == "AuthByOper")
+            string param = "merchant_order_no=" + orderNo + "&refund_money=" + UnionPayParm.SaleMoney + "&refund_type=1&merchant_name=" + merchant_name + "&staff_name=" + staffName + "&nonce_str=&extend_business_params=";
+            string pData = GetPostData(param, pubkey);
+            string replyText = Post(url + "/cashiersystem/Commonisv/refund", pData);
+            if (replyText == "AuthByOper")
             {
-                return CheckOrderOverTime(text, "退货/RETURN", "交易发生错误，请手工确认交易结果！");
+                return CheckOrderOverTime(orderNo, "退货/RETURN", "交易发生错误，请手工确认交易结果！");
             }
             try
             {
-                JObject jObject = JsonConvert.DeserializeObject<JObject>(text5);
-                JObject jObject2 = JsonConvert.DeserializeObject<JObject>(((object)jObject["response"]).ToString());
-                string text6 = ((object)jObject2["code"]).ToString();
-                if (text6 == "000000")
+                JObject reply = JsonConvert.DeserializeObject<JObject>(replyText);
+                JObject response = JsonConvert.DeserializeObject<JObject>(reply["response"].ToString());
+                string code = response["code"].ToString();
+                if (code == "000000")
                 {
-                    string text7 = ((object)jObject["sign"]).ToString();
-                    JObject jObject3 = JsonConvert.DeserializeObject<JObject>(RSADecrypt(text7, pubkey));
-                    string text8 = ((object)jObject3["order_state"]).ToString();
-                    if (text8 == "S")
+                    string sign = reply["sign"].ToString();
+                    JObject order = JsonConvert.DeserializeObject<JObject>(RSADecrypt(sign, pubkey));
+                    string orderState = order["order_state"].ToString();
+                    if (orderState == "S")
                     {
                         UnionPayParm.msg = "退款成功";
-                        Km_Log.WriteLog("Lyb.UnionPay_Return 退款成功！ 交易单号:" + text);
+                        Km_Log.WriteLog("Lyb.UnionPay_Return 退款成功！ 交易单号:" + orderNo);
                         return 1;
                     }
-                    string text9 = ((object)jObject3["msg"]).ToString();
-                    UnionPayParm.msg = "退款失败! 返回消息：[" + text8 + "]" + text9;
+                    string orderMsg = order["msg"].ToString();
+                    UnionPayParm.msg = "退款失败! 返回消息：[" + orderState + "]" + orderMsg;
                     Km_Log.WriteLog("Lyb.UnionPay_Return " + UnionPayParm.msg);
                     return -1;
                 }
-                string text10 = ((object)jObject2["msg"]).ToString();
-                UnionPayParm.msg = "退款失败! 返回状态信息：[" + text6 + "]" + text10;
+                string msg = response["msg"].ToString();
+                UnionPayParm.msg = "退款失败! 返回状态信息：[" + code + "]" + msg;
                 Km_Log.WriteLog("Lyb.UnionPay_Return " + UnionPayParm.msg);
                 return -1;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                UnionPayParm.msg = "交易结果解析异常:" + ex2.Message;
+                UnionPayParm.msg = "交易结果解析异常:" + ex.Message;
                 Km_Log.WriteLog("Lyb.UnionPay_Return " + UnionPayParm.msg);
                 return -1;
             }
@@ -242,20 +233,20 @@ namespace talmenex.Km_UnionPayAll
 
         public int UnionPay_ParmGet()
         {
-            string text = string.Empty;
+            string pubkeyPath = string.Empty;
             url = Ini.ReadString("UNIONPAY", "lyb_url", "");
             merchant_id = Ini.ReadString("UNIONPAY", "lyb_merchant_id", "");
             merchant_name = Ini.ReadString("UNIONPAY", "lyb_merchant_name", "");
-            text = Ini.ReadString("UNIONPAY", "lyb_pubkey_path", "");
-            if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(merchant_id) || string.IsNullOrEmpty(merchant_name) || string.IsNullOrEmpty(text))
+            pubkeyPath = Ini.ReadString("UNIONPAY", "lyb_pubkey_path", "");
+            if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(merchant_id) || string.IsNullOrEmpty(merchant_name) || string.IsNullOrEmpty(pubkeyPath))
             {
                 Km_UnionPayMsgInfo km_UnionPayMsgInfo = new Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, "");
                 km_UnionPayMsgInfo.ShowDialog();
                 url = Ini.ReadString("UNIONPAY", "lyb_url", "");
                 merchant_id = Ini.ReadString("UNIONPAY", "lyb_merchant_id", "");
                 merchant_name = Ini.ReadString("UNIONPAY", "lyb_merchant_name", "");
-                text = Ini.ReadString("UNIONPAY", "lyb_pubkey_path", "");
-                if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(merchant_id) || string.IsNullOrEmpty(merchant_name) || string.IsNullOrEmpty(text))
+                pubkeyPath = Ini.ReadString("UNIONPAY", "lyb_pubkey_path", "");
+                if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(merchant_id) || string.IsNullOrEmpty(merchant_name) || string.IsNullOrEmpty(pubkeyPath))
                 {
                     UnionPayParm.msg = "取参数异常：参数不能为空！";
                     return -1;
@@ -265,42 +256,42 @@ namespace talmenex.Km_UnionPayAll
             {
                 url = url.Substring(0, url.Length - 1);
             }
-            if (!File.Exists(text))
+            if (!File.Exists(pubkeyPath))
             {
-                UnionPayParm.msg = "请将公钥文件放到此目录下 :" + text + "!";
+                UnionPayParm.msg = "请将公钥文件放到此目录下 :" + pubkeyPath + "!";
                 return -1;
             }
-            pubkey = File.ReadAllText(text);
+            pubkey = File.ReadAllText(pubkeyPath);
             return 1;
         }
 
         public override int UnionPay_ParmSet(Km_UnionPayParm auo_param)
         {
-            string text = string.Empty;
+            string pubkeyPath = string.Empty;
             Km_UnionPayMsgInfo km_UnionPayMsgInfo = new Km_UnionPayMsgInfo(auo_param, IniFileStr, str_name, str_ini, "");
             km_UnionPayMsgInfo.ShowDialog();
             url = Ini.ReadString("UNIONPAY", "lyb_url", "");
             merchant_id = Ini.ReadString("UNIONPAY", "lyb_merchant_id", "");
             merchant_name = Ini.ReadString("UNIONPAY", "lyb_merchant_name", "");
-            text = Ini.ReadString("UNIONPAY", "lyb_pubkey_path", "");
-            if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(merchant_id) || string.IsNullOrEmpty(merchant_name) || string.IsNullOrEmpty(text))
+            pubkeyPath = Ini.ReadString("UNIONPAY", "lyb_pubkey_path", "");
+            if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(merchant_id) || string.IsNullOrEmpty(merchant_name) || string.IsNullOrEmpty(pubkeyPath))
             {
                 UnionPayParm.msg = "参数不能为空！";
                 return -1;
             }
-            if (!File.Exists(text))
+            if (!File.Exists(pubkeyPath))
             {
-                UnionPayParm.msg = "请将公钥文件放到此目录下 :" + text + "!";
+                UnionPayParm.msg = "请将公钥文件放到此目录下 :" + pubkeyPath + "!";
                 return -1;
             }
-            pubkey = File.ReadAllText(text);
+            pubkey = File.ReadAllText(pubkeyPath);
             return 1;
         }
 
         public string GetPostData(string param, string key)
         {
             string nonce_str = CommonHelper.ConvertDateTimeInt(DateTime.Now);
-            string text = RSAEncrypt(param, key);
+            string sign = RSAEncrypt(param, key);
             return Json.ToJson(new Dictionary<string, object>
             {
                 {
@@ -317,7 +308,7 @@ namespace talmenex.Km_UnionPayAll
                 },
                 {
                     "sign",
-                    text
+                    sign
                 },
                 {
                     "nonce_str",
@@ -351,24 +342,24 @@ namespace talmenex.Km_UnionPayAll
 
         private string RSADecrypt(string strParam, string key)
         {
-            string @string;
+            string plain;
             try
             {
                 Km_Log.WriteLog("解密前：" + strParam);
-                string s = Encoding.UTF8.GetString(Convert.FromBase64String(strParam));
-                AsymmetricKeyParameter key2 = RsaKeyHelper.loadPublicKey(key);
+                string cipherBase64 = Encoding.UTF8.GetString(Convert.FromBase64String(strParam));
+                AsymmetricKeyParameter publicKey = RsaKeyHelper.loadPublicKey(key);
                 IBufferedCipher cipher = CipherUtilities.GetCipher("RSA/ECB/PKCS1Padding");
-                cipher.Init(forEncryption: false, key2);
-                byte[] input = Convert.FromBase64String(s);
+                cipher.Init(forEncryption: false, publicKey);
+                byte[] input = Convert.FromBase64String(cipherBase64);
                 byte[] bytes = cipher.DoFinal(input);
-                @string = Encoding.UTF8.GetString(bytes);
-                Km_Log.WriteLog("解密后：" + @string);
+                plain = Encoding.UTF8.GetString(bytes);
+                Km_Log.WriteLog("解密后：" + plain);
             }
             catch (Exception ex)
             {
                 throw new Exception("解密异常:" + ex.Message);
             }
-            return @string;
+            return plain;
         }
 
         private string HttpPost(string _url, string postData)
