@@ -84,11 +84,11 @@ namespace talmenex.Km_UnionPayAll
             baseDicr.Add("order_title", "No" + OrderNo);
             baseDicr.Add("operater_no", OperNo);
             string aeskey = GetAesKey();
-            string json3 = Json.ToJson(baseDicr);
-            Km_Log.WriteLog(string.Format("明文:{0}", json3),string.Empty, null);
+            string plainData = Json.ToJson(baseDicr);
+            Km_Log.WriteLog(string.Format("明文:{0}", plainData),string.Empty, null);
             //======
             Dictionary<string, object> baseDic = GetBaseDic();
-            baseDic.Add("data", AESEncrypt(json3, aeskey));
+            baseDic.Add("data", AESEncrypt(plainData, aeskey));
             baseDic.Add("signature", RsaEncrypt(aeskey, pub_key));
 
             payparm.OrderNo = OrderNo;
@@ -114,11 +114,11 @@ namespace talmenex.Km_UnionPayAll
 
             if (rescode != "0000")
             {
-                UnionPayParm.msg = string.Format("支付失败，返回码{0} {1}",((object) result["code"]).ToString(), ((object)result["msg"]).ToString()); 
+                UnionPayParm.msg = string.Format("支付失败，返回码{0} {1}",result["code"].ToString(), result["msg"].ToString()); 
                 return -1;
             }
 
-            aeskey = RsaDecrypt(((object)result["signature"]).ToString(), pri_key);
+            aeskey = RsaDecrypt(result["signature"].ToString(), pri_key);
 
             if (string.IsNullOrEmpty(aeskey))
             {
@@ -126,21 +126,21 @@ namespace talmenex.Km_UnionPayAll
                 return -1;
             }
             
-            string json2 =AESDecrypt(((object)result["data"]).ToString(), aeskey);
+            string replyData =AESDecrypt(result["data"].ToString(), aeskey);
 
-            if (string.IsNullOrEmpty(json2))
+            if (string.IsNullOrEmpty(replyData))
             {
                 UnionPayParm.msg = "解密数据异常，请检查填写的商户私钥是否正确！";
                 return -1;
             }
 
-            result = JsonConvert.DeserializeObject<JObject>(json2);
+            result = JsonConvert.DeserializeObject<JObject>(replyData);
 
             if (result["order_status"]?.ToString() == "1")
             {
                 UnionPayParm.msg = "交易成功";
-                UnionPayParm.CardNo = ((object)result["trade_no"]).ToString();
-                UnionPayParm.PayMemo = GetPayMemo(((object)result["payway_code"])?.ToString());
+                UnionPayParm.CardNo = result["trade_no"].ToString();
+                UnionPayParm.PayMemo = GetPayMemo(result["payway_code"]?.ToString());
                 Km_Log.WriteLog("Pay_Detail 交易成功！");
                 return 1;
             }
@@ -150,7 +150,7 @@ namespace talmenex.Km_UnionPayAll
             }
             else
             {
-                UnionPayParm.msg ="交易失败，支付状态"+ ((object)result["order_status"]).ToString();
+                UnionPayParm.msg ="交易失败，支付状态"+ result["order_status"].ToString();
                 Km_Log.WriteLog("Pay_Detail 交易失败！"+UnionPayParm.msg);
                 return -1;
             }
@@ -163,11 +163,11 @@ namespace talmenex.Km_UnionPayAll
             queryDicr.Add("mer_no", mer_no);
             queryDicr.Add("mer_order_id", payparm.OrderNo);
             string aeskey = GetAesKey();
-            string json5 = Json.ToJson(queryDicr);
-            Km_Log.WriteLog(string.Format("明文:{0}", json5), string.Empty, null);
+            string json = Json.ToJson(queryDicr);
+            Km_Log.WriteLog(string.Format("明文:{0}", json), string.Empty, null);
             //======
             Dictionary<string, object> baseDic = GetBaseDic();
-            baseDic.Add("data", AESEncrypt(json5, aeskey));
+            baseDic.Add("data", AESEncrypt(json, aeskey));
             baseDic.Add("signature", RsaEncrypt(aeskey, pub_key));
 
             string Return = "";
@@ -184,32 +184,32 @@ namespace talmenex.Km_UnionPayAll
 
             if (rescode != "0000")
             {
-                UnionPayParm.msg = string.Format("支付失败，返回码{0} {1}", ((object)result["code"]).ToString(), ((object)result["msg"]).ToString());
+                UnionPayParm.msg = string.Format("支付失败，返回码{0} {1}", result["code"].ToString(), result["msg"].ToString());
                 return -1;
             }
 
-            aeskey = RsaDecrypt(((object)result["signature"]).ToString(), pri_key);
+            aeskey = RsaDecrypt(result["signature"].ToString(), pri_key);
 
             if (string.IsNullOrEmpty(aeskey))
             {
                 UnionPayParm.msg = "解密异常，请检查填写的商户私钥是否正确！";
                 return -1;
             }
-            json5 = AESDecrypt(((object)result["data"]).ToString(), aeskey);
+            json = AESDecrypt(result["data"].ToString(), aeskey);
 
-            if (string.IsNullOrEmpty(json5))
+            if (string.IsNullOrEmpty(json))
             {
                 UnionPayParm.msg = "解密数据异常，请检查填写的商户私钥是否正确！";
                 return -1;
             }
 
-            result = JsonConvert.DeserializeObject<JObject>(json5);
+            result = JsonConvert.DeserializeObject<JObject>(json);
 
             if (result["order_status"]?.ToString() == "1")
             {
                 UnionPayParm.msg = "交易成功";
-                UnionPayParm.CardNo = ((object)result["trade_no"]).ToString();
-                UnionPayParm.PayMemo = GetPayMemo(((object)result["payway_code"])?.ToString());
+                UnionPayParm.CardNo = result["trade_no"].ToString();
+                UnionPayParm.PayMemo = GetPayMemo(result["payway_code"]?.ToString());
                 Km_Log.WriteLog("Pay_Search 交易成功！");
                 return 1;
             }
@@ -219,7 +219,7 @@ namespace talmenex.Km_UnionPayAll
             }
             else
             {
-                UnionPayParm.msg ="交易失败，支付状态"+ ((object)result["order_status"]).ToString();
+                UnionPayParm.msg ="交易失败，支付状态"+ result["order_status"].ToString();
                 Km_Log.WriteLog("Pay_Search 交易失败！"+UnionPayParm.msg);
                 return -1;
             }
@@ -269,11 +269,11 @@ namespace talmenex.Km_UnionPayAll
             reDicr.Add("refund_amt", UnionPayParm.SaleMoney.ToString("0.00"));
             reDicr.Add("r_mer_order_id", OrderNo);
             string aeskey = GetAesKey();
-            string json6 = Json.ToJson(reDicr);
-            Km_Log.WriteLog(string.Format("明文:{0}", json6), string.Empty, null);
+            string plainData = Json.ToJson(reDicr);
+            Km_Log.WriteLog(string.Format("明文:{0}", plainData), string.Empty, null);
             //======
             Dictionary<string, object> baseDic = GetBaseDic();
-            baseDic.Add("data", AESEncrypt(json6, aeskey));
+            baseDic.Add("data", AESEncrypt(plainData, aeskey));
             baseDic.Add("signature", RsaEncrypt(aeskey, pub_key));
 
             payparm.OrderNo = OrderNo;
@@ -297,30 +297,30 @@ namespace talmenex.Km_UnionPayAll
             }
             if (result["code"]?.ToString() != "0000" && result["code"]?.ToString() != "0101")
             {
-                UnionPayParm.msg = string.Format("撤销失败，返回码{0} {1}", ((object)result["code"]).ToString(), ((object)result["msg"]).ToString());
+                UnionPayParm.msg = string.Format("撤销失败，返回码{0} {1}", result["code"].ToString(), result["msg"].ToString());
                 return -1;
             }
 
-            aeskey = RsaDecrypt(((object)result["signature"]).ToString(), pri_key);
+            aeskey = RsaDecrypt(result["signature"].ToString(), pri_key);
 
             if (string.IsNullOrEmpty(aeskey))
             {
                 UnionPayParm.msg = "解密异常，请检查填写的商户私钥是否正确！";
                 return -1;
             }
-            string json5 = AESDecrypt(((object)result["data"]).ToString(), aeskey);
+            string replyData = AESDecrypt(result["data"].ToString(), aeskey);
 
-            if (string.IsNullOrEmpty(json5))
+            if (string.IsNullOrEmpty(replyData))
             {
                 UnionPayParm.msg = "解密数据异常，请检查填写的商户私钥是否正确！";
                 return -1;
             }
-            result = JsonConvert.DeserializeObject<JObject>(json5);
+            result = JsonConvert.DeserializeObject<JObject>(replyData);
 
             if (result["refund_status"]?.ToString() == "1")
             {
                 UnionPayParm.msg = "撤销成功";
-                UnionPayParm.CardNo = ((object)result["trade_no"]).ToString();
+                UnionPayParm.CardNo = result["trade_no"].ToString();
                 Km_Log.WriteLog("Pay_Cancel 撤销成功！");
                 return 1;
             }
@@ -359,11 +359,11 @@ namespace talmenex.Km_UnionPayAll
             };
             reDicr.Add("refund_amt", UnionPayParm.SaleMoney.ToString("0.00"));
             string aeskey = GetAesKey();
-            string json6 = Json.ToJson(reDicr);
-            Km_Log.WriteLog(string.Format("明文:{0}", json6), string.Empty, null);
+            string plainData = Json.ToJson(reDicr);
+            Km_Log.WriteLog(string.Format("明文:{0}", plainData), string.Empty, null);
             //======
             Dictionary<string, object> baseDic = GetBaseDic();
-            baseDic.Add("data", AESEncrypt(json6, aeskey));
+            baseDic.Add("data", AESEncrypt(plainData, aeskey));
             baseDic.Add("signature", RsaEncrypt(aeskey, pub_key));
 
             payparm.OrderNo = OrderNo;
@@ -387,11 +387,11 @@ namespace talmenex.Km_UnionPayAll
             }
             if (result["code"]?.ToString() != "0000" && result["code"]?.ToString() != "0101")
             {
-                UnionPayParm.msg = string.Format("退款失败，返回码{0} {1}", ((object)result["code"]).ToString(), ((object)result["msg"]).ToString());
+                UnionPayParm.msg = string.Format("退款失败，返回码{0} {1}", result["code"].ToString(), result["msg"].ToString());
                 return -1;
             }
 
-            aeskey = RsaDecrypt(((object)result["signature"]).ToString(), pri_key);
+            aeskey = RsaDecrypt(result["signature"].ToString(), pri_key);
 
             if (string.IsNullOrEmpty(aeskey))
             {
@@ -399,21 +399,21 @@ namespace talmenex.Km_UnionPayAll
                 return -1;
             }
 
-            string json5 = AESDecrypt(((object)result["data"]).ToString(), aeskey);
+            string replyData = AESDecrypt(result["data"].ToString(), aeskey);
 
-            if (string.IsNullOrEmpty(json5))
+            if (string.IsNullOrEmpty(replyData))
             {
                 UnionPayParm.msg = "解密数据异常，请检查填写的商户私钥是否正确！";
                 return -1;
             }
 
 
-            result = JsonConvert.DeserializeObject<JObject>(json5);
+            result = JsonConvert.DeserializeObject<JObject>(replyData);
 
             if (result["refund_status"]?.ToString() == "1")
             {
                 UnionPayParm.msg = "退款成功";
-                UnionPayParm.CardNo = ((object)result["trade_no"]).ToString();
+                UnionPayParm.CardNo = result["trade_no"].ToString();
                 Km_Log.WriteLog("Pay_Return 退款成功！");
                 return 1;
             }
@@ -436,11 +436,11 @@ namespace talmenex.Km_UnionPayAll
             queryDicr.Add("mer_no", mer_no);
             queryDicr.Add("mer_order_id", payparm.OrderNo);
             string aeskey = GetAesKey();
-            string json5 = Json.ToJson(queryDicr);
-            Km_Log.WriteLog(string.Format("明文:{0}", json5), string.Empty, null);
+            string plainData = Json.ToJson(queryDicr);
+            Km_Log.WriteLog(string.Format("明文:{0}", plainData), string.Empty, null);
             //======
             Dictionary<string, object> baseDic = GetBaseDic();
-            baseDic.Add("data", AESEncrypt(json5, aeskey));
+            baseDic.Add("data", AESEncrypt(plainData, aeskey));
             baseDic.Add("signature", RsaEncrypt(aeskey, pub_key));
 
             string Return = "";
@@ -455,11 +455,11 @@ namespace talmenex.Km_UnionPayAll
             }
             if (result["code"]?.ToString() != "0000" && result["code"]?.ToString() != "0101")
             {
-                UnionPayParm.msg = string.Format("退款失败，返回码{0} {1}", ((object)result["code"]).ToString(), ((object)result["msg"]).ToString());
+                UnionPayParm.msg = string.Format("退款失败，返回码{0} {1}", result["code"].ToString(), result["msg"].ToString());
                 return -1;
             }
 
-            aeskey = RsaDecrypt(((object)result["signature"]).ToString(), pri_key);
+            aeskey = RsaDecrypt(result["signature"].ToString(), pri_key);
 
             if (string.IsNullOrEmpty(aeskey))
             {
@@ -467,20 +467,20 @@ namespace talmenex.Km_UnionPayAll
                 return -1;
             }
 
-            string json4 = AESDecrypt(((object)result["data"]).ToString(), aeskey);
+            string replyData = AESDecrypt(result["data"].ToString(), aeskey);
 
-            if (string.IsNullOrEmpty(json4))
+            if (string.IsNullOrEmpty(replyData))
             {
                 UnionPayParm.msg = "解密数据异常，请检查填写的商户私钥是否正确！";
                 return -1;
             }
 
-            result = JsonConvert.DeserializeObject<JObject>(json4);
+            result = JsonConvert.DeserializeObject<JObject>(replyData);
 
             if (result["refund_status"]?.ToString() == "1")
             {
                 UnionPayParm.msg = "退款成功";
-                UnionPayParm.CardNo = ((object)result["trade_no"]).ToString();
+                UnionPayParm.CardNo = result["trade_no"].ToString();
                 Km_Log.WriteLog("Return_Search 退款成功！");
                 return 1;
             }
