@@ -143,13 +143,13 @@ namespace talmenex.Km_UnionPayAll
                 if (UnionPayParm.PayMemo == "银联二维码")
                 {
                     string macstr = terminalSn + encrypt_rand_num;
-                    byte[] contentData0 = Encoding.UTF8.GetBytes(sm2_cctpubkey);
-                    byte[] contentData2 = Encoding.UTF8.GetBytes(macstr);
+                    byte[] macKey = Encoding.UTF8.GetBytes(sm2_cctpubkey);
+                    byte[] macData = Encoding.UTF8.GetBytes(macstr);
 
                     HMac mac = new HMac(new talmenex.Helper.SM2Helper.SM3Digest());
-                    mac.Init(new KeyParameter(contentData0));
+                    mac.Init(new KeyParameter(macKey));
 
-                    mac.BlockUpdate(contentData2, 0, contentData2.Length);
+                    mac.BlockUpdate(macData, 0, macData.Length);
                     byte[] result = new byte[mac.GetMacSize()];
                     mac.DoFinal(result, 0);
                     secretText = UtilHelper.ByteToHexStr(result).Substring(0, 8);
@@ -598,10 +598,7 @@ namespace talmenex.Km_UnionPayAll
             string Sign = "";
             //获得签名
             Sign = CreateSM2Sign(Json.ToJson(dic));
-            string msg1 = "第";
-            string msg2 = "次 签名数据：";
-
-            Km_Log.WriteLog(msg1 + payparm.TryCount.ToString() + msg2 + Sign);
+            Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次 签名数据：" + Sign);
 
             dic.Add("sign", Sign);
             #region 打请求包 加明文报文头
@@ -610,18 +607,12 @@ namespace talmenex.Km_UnionPayAll
             string mpackage = TPDU + HEAD + UtilHelper.ByteToHexStr(paramData);
             int lenthg = UtilHelper.StrToHexByte(mpackage).Length;
             string sendstr = UtilHelper.ByteToHexStr(new byte[] { (byte)(lenthg >> 8), (byte)lenthg }) + mpackage;
-            string msg3 = "第";
-            string msg4 = "次退款查询 未加密数据：";
-
-            Km_Log.WriteLog(msg3 + payparm.TryCount.ToString() + msg4 + sendstr);
+            Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 未加密数据：" + sendstr);
             #endregion
 
             #region 加密 请求json
             string param = encryptECBWithHMAC(Json.ToJson(dic));
-            string msg5 = "第";
-            string msg6 = "次退款查询 传入参数：";
-
-            Km_Log.WriteLog(msg5 + payparm.TryCount.ToString() + msg6 + param);
+            Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 传入参数：" + param);
             #endregion
 
             #endregion
@@ -633,37 +624,23 @@ namespace talmenex.Km_UnionPayAll
                 byte[] respData = DoPost(url, param, "text/html;charset=UTF-8", "text/html;charset=UTF-8");
 
                 string res = Encoding.UTF8.GetString(respData);
-                string msg7 = "第";
-                string msg8 = "次退款查询 银行返回：";
-
-                Km_Log.WriteLog(msg7 + payparm.TryCount.ToString() + msg8 + res);
+                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 银行返回：" + res);
 
                 #region  解密 响应json
                 if (res.IndexOf("{") < 0)
                 {
                     res = decryptECBWithHMAC(res);
-                    string msg9 = "第";
-                    string msg10 = "次退款查询 解密结果：";
-
-                    Km_Log.WriteLog(msg9 + payparm.TryCount.ToString() + msg10 + res);
+                    Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 解密结果：" + res);
                 }
                 #endregion
 
                 string js = res.Substring(res.IndexOf("{"), res.LastIndexOf("}") - res.IndexOf("{") + 1);
-                string msg11 = "第";
-                string msg12 = "次退款查询读取结果：";
-
-                Km_Log.WriteLog(msg11 + payparm.TryCount.ToString() + msg12 + js);
+                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询读取结果：" + js);
                 JObject result = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(js);
                 string returnCode = result["code"].ToString();//返回编码  SUCCESS 处理成功
                 string returnMsg = result["msg"].ToString();//返回码描述
 
-                string msg13 = "第";
-                string msg14 = "次退款查询 返回码:";
-                string msg15 = " 结果描述：";
-                string msg16 = ";";
-
-                Km_Log.WriteLog(msg13 + payparm.TryCount.ToString() + msg14 + returnCode + msg15 + returnMsg + msg16);
+                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 返回码:" + returnCode + " 结果描述：" + returnMsg + ";");
                 if (returnCode == "SUCCESS")
                 {
                     if (result["trade_status"].ToString() == "SUCCESS")
@@ -871,28 +848,28 @@ namespace talmenex.Km_UnionPayAll
         {
             //1.HMAC 获得mac
 
-            byte[] contentData0 = Encoding.UTF8.GetBytes(sm2_cctpubkey);
-            byte[] contentData2 = Encoding.UTF8.GetBytes(reqdata);
+            byte[] macKey = Encoding.UTF8.GetBytes(sm2_cctpubkey);
+            byte[] macData = Encoding.UTF8.GetBytes(reqdata);
 
             HMac mac = new HMac(new talmenex.Helper.SM2Helper.SM3Digest());
-            mac.Init(new KeyParameter(contentData0));
+            mac.Init(new KeyParameter(macKey));
 
-            mac.BlockUpdate(contentData2, 0, contentData2.Length);
+            mac.BlockUpdate(macData, 0, macData.Length);
             byte[] result = new byte[mac.GetMacSize()];
             mac.DoFinal(result, 0);
             string macStr = UtilHelper.ByteToHexStr(result);
 
             //2.SM4 密钥
-            SM2 contentData = SM2.newInstance(UtilHelper.StrToHexByte(sm2_cctpubkey), null);
-            byte[] data = SymmetricKey.newInstance(SymmetricAlg.SM4, 128).getValue();
-            string encnrypA = UtilHelper.ByteToHexStr(contentData.encryptWithC1C2C3(data));
+            SM2 serverSm2 = SM2.newInstance(UtilHelper.StrToHexByte(sm2_cctpubkey), null);
+            byte[] sm4Key = SymmetricKey.newInstance(SymmetricAlg.SM4, 128).getValue();
+            string encryptedKey = UtilHelper.ByteToHexStr(serverSm2.encryptWithC1C2C3(sm4Key));
             //3.SM4 数据
-            string reqDataStr = UtilHelper.ByteToHexStr(SM4Helper_Ext1.EncryptECB(contentData2, data));
+            string reqDataStr = UtilHelper.ByteToHexStr(SM4Helper_Ext1.EncryptECB(macData, sm4Key));
 
             //加密的时候 sm2_cctpubkey[公钥] 加密密钥
-            //加密的时候 data  			加密数据
+            //加密的时候 sm4Key  			加密数据
 
-            string requestMessage = reqDataStr + encnrypA + macStr + sm2_pubkey;
+            string requestMessage = reqDataStr + encryptedKey + macStr + sm2_pubkey;
             return requestMessage;
         }
 
