@@ -26,23 +26,23 @@ namespace talmenex.Helper
             using (MemoryStream mStream = new MemoryStream())
             {
                 int inLength = byteData.Length;
-                int bufferSize = 0;
+                int offset = 0;
                 byte[] buffer = new byte[0];
                 // Each DoFinal call encrypts one chunk on its own, and the ciphertext blocks are
                 // written back to back. For example, 120 UTF-8 bytes become chunks of 53, 53 and
                 // 14 bytes, giving three ciphertext blocks. Empty content skips the loop and
                 // yields an empty string.
-                while (inLength - bufferSize > 0)//分块加密
+                while (inLength - offset > 0)//分块加密
                 {
-                    if (inLength - bufferSize > MAX_ENCRYPT_BLOCK)
+                    if (inLength - offset > MAX_ENCRYPT_BLOCK)
                     {
-                        buffer = c.DoFinal(byteData, bufferSize, MAX_ENCRYPT_BLOCK);
-                        bufferSize += MAX_ENCRYPT_BLOCK;
+                        buffer = c.DoFinal(byteData, offset, MAX_ENCRYPT_BLOCK);
+                        offset += MAX_ENCRYPT_BLOCK;
                     }
                     else
                     {
-                        buffer = c.DoFinal(byteData, bufferSize, inLength - bufferSize);
-                        bufferSize = inLength;
+                        buffer = c.DoFinal(byteData, offset, inLength - offset);
+                        offset = inLength;
                     }
                     mStream.Write(buffer, 0, buffer.Length);
                 }
@@ -65,16 +65,16 @@ namespace talmenex.Helper
                 Org.BouncyCastle.Crypto.AsymmetricKeyParameter priKey = Org.BouncyCastle.Security.PrivateKeyFactory.CreateKey(Org.BouncyCastle.Asn1.Pkcs.PrivateKeyInfo.GetInstance(Org.BouncyCastle.Asn1.Asn1Object.FromByteArray(Convert.FromBase64String(privateKey))));
                 Org.BouncyCastle.Crypto.IBufferedCipher c = Org.BouncyCastle.Security.CipherUtilities.GetCipher("RSA/ECB/PKCS1Padding");
                 c.Init(false, priKey);
-                byte[] b = Convert.FromBase64String(strParam);//加密串进行64解码
+                byte[] cipher = Convert.FromBase64String(strParam);//加密串进行64解码
                 // Each DoFinal call decrypts one ciphertext block as long as the key modulus,
                 // and the plaintext pieces are joined before UTF-8 decoding.
                 int blockSize = c.GetBlockSize();
                 using (MemoryStream mStream = new MemoryStream())
                 {
-                    for (int i = 0; i < b.Length; i += blockSize)
+                    for (int i = 0; i < cipher.Length; i += blockSize)
                     {
-                        byte[] b1 = c.DoFinal(b, i, Math.Min(blockSize, b.Length - i));
-                        mStream.Write(b1, 0, b1.Length);
+                        byte[] plainBlock = c.DoFinal(cipher, i, Math.Min(blockSize, cipher.Length - i));
+                        mStream.Write(plainBlock, 0, plainBlock.Length);
                     }
                     rt = Encoding.UTF8.GetString(mStream.ToArray());
                 }
@@ -102,21 +102,21 @@ namespace talmenex.Helper
             using (MemoryStream mStream = new MemoryStream())
             {
                 int inLength = byteData.Length;
-                int bufferSize = 0;
+                int offset = 0;
                 byte[] buffer = new byte[0];
-                while (inLength - bufferSize > 0)//分块解密
+                while (inLength - offset > 0)//分块解密
                 {
                     // Each ciphertext block is exactly as long as the key modulus in bytes, so the
                     // input length should be a multiple of MAX_DECRYPT_BLOCK.
-                    if (inLength - bufferSize > MAX_DECRYPT_BLOCK)
+                    if (inLength - offset > MAX_DECRYPT_BLOCK)
                     {
-                        buffer = c.DoFinal(byteData, bufferSize, MAX_DECRYPT_BLOCK);
-                        bufferSize += MAX_DECRYPT_BLOCK;
+                        buffer = c.DoFinal(byteData, offset, MAX_DECRYPT_BLOCK);
+                        offset += MAX_DECRYPT_BLOCK;
                     }
                     else
                     {
-                        buffer = c.DoFinal(byteData, bufferSize, inLength - bufferSize);
-                        bufferSize = inLength;
+                        buffer = c.DoFinal(byteData, offset, inLength - offset);
+                        offset = inLength;
                     }
                     mStream.Write(buffer, 0, buffer.Length);
                 }
