@@ -496,7 +496,7 @@ namespace talmenex.Km_UnionPayAll
                 using (RSACryptoServiceProvider rsaCSP = new RSACryptoServiceProvider())
                 {
                     rsaCSP.FromXmlString(privateKeyText);
-                    byte[] inputBytes = Encoding.UTF8.GetBytes((string)signStr);
+                    byte[] inputBytes = Encoding.UTF8.GetBytes(signStr);
                     SHA256CryptoServiceProvider hashAlgorithm = new SHA256CryptoServiceProvider();
                     byte[] rsaByte = rsaCSP.SignData(inputBytes, hashAlgorithm);
                     mysign = HttpUtility.UrlEncode(Convert.ToBase64String(rsaByte));
@@ -526,7 +526,7 @@ namespace talmenex.Km_UnionPayAll
         private string Post(string _url, string postData)
         {
             string returnData = "";
-            var b = CommonHelper.HttpByC("POST", (string)_url, "application/x-www-form-urlencoded;charset=utf-8", 30000, postData, out returnData);
+            var b = CommonHelper.HttpByC("POST", _url, "application/x-www-form-urlencoded;charset=utf-8", 30000, postData, out returnData);
             if (!b)
                 return "AuthByOper";
 
