@@ -295,7 +295,7 @@ namespace talmenex.Km_UnionPayAll
         private string createSign(IDictionary<string, string> parameter)
         {
             // 除去数组中的空值和签名参数
-            StringBuilder buffer1 = new StringBuilder();
+            StringBuilder buffer = new StringBuilder();
             string stb = "";
             ArrayList akeys = new ArrayList(new List<string>(parameter.Keys));
 
@@ -304,22 +304,22 @@ namespace talmenex.Km_UnionPayAll
             stb = "";
             foreach (string k in akeys)
             {
-                String value = (String)parameter[k];
+                String value = parameter[k];
                 if (null != value
                     && "".CompareTo(value) != 0
                     && "sign".CompareTo(k) != 0
                     && "signType".CompareTo(k) != 0)
                 {
-                    buffer1.Append(k + "=" + value + "&");
+                    buffer.Append(k + "=" + value + "&");
                 }
             }
 
-            stb = buffer1.ToString(); //不带key的去掉个签名类型的字符串。
+            stb = buffer.ToString(); //不带key的去掉个签名类型的字符串。
 
             
             //拼接key所用签名串
-            buffer1.Append("signkey="+ signkey);
-            var waitSignStr = buffer1.ToString();//待签名的字符串
+            buffer.Append("signkey="+ signkey);
+            var waitSignStr = buffer.ToString();//待签名的字符串
             Km_Log.WriteLog("待签名字符串" + stb + "signkey=***");
             //签名后串
             var sign = MD5Util.GetMD5(waitSignStr, "utf-8").ToLower(); ;
