@@ -263,7 +263,7 @@ namespace talmenex.Km_UnionPayAll
         {
             string amt = "";
 
-            if (((IEnumerable<string>)dic.Keys).Contains("amt"))
+            if (dic.Keys.Contains("amt"))
                 amt = dic["amt"].ToString();
 
             return Md5Helper.GetMD5(string.Format(
