@@ -289,21 +289,21 @@ namespace talmenex.Km_UnionPayAll
                 if (respCode == "7010")
                     return 0;
 
-                string respCode2 = jo["obj"]["bizStatus"].ToString();
-                if (respCode2 == "90")
+                string bizStatus = jo["obj"]["bizStatus"].ToString();
+                if (bizStatus == "90")
                 {
                     UnionPayParm.msg = "消费成功！";
                     UnionPayParm.CardNo = jo["obj"]["transactionId"].ToString();
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return 1;
                 }
-                else if ("/01/10/20/".Contains("/" + respCode2.Trim() + "/"))
+                else if ("/01/10/20/".Contains("/" + bizStatus.Trim() + "/"))
                 {
                     return 0;
                 }
                 else
                 {
-                    UnionPayParm.msg = "消费失败：" + respCode2 + ";错误描述：" + jo["respInfo"].ToString();
+                    UnionPayParm.msg = "消费失败：" + bizStatus + ";错误描述：" + jo["respInfo"].ToString();
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return -1;
                 }
@@ -564,21 +564,21 @@ namespace talmenex.Km_UnionPayAll
                 if (respCode == "7010")
                     return 0;
 
-                string respCode2 = jo["obj"]["bizStatus"].ToString();
-                if (respCode2 == "90")
+                string bizStatus = jo["obj"]["bizStatus"].ToString();
+                if (bizStatus == "90")
                 {
                     UnionPayParm.msg = "退款成功！";
                     UnionPayParm.CardNo = jo["obj"]["transactionId"].ToString();
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return 1;
                 }
-                else if ("/01/10/20/".Contains("/" + respCode2.Trim() + "/"))
+                else if ("/01/10/20/".Contains("/" + bizStatus.Trim() + "/"))
                 {
                     return 0;
                 }
                 else
                 {
-                    UnionPayParm.msg = "退款失败：" + respCode2 + ";错误描述：" + jo["respInfo"].ToString();
+                    UnionPayParm.msg = "退款失败：" + bizStatus + ";错误描述：" + jo["respInfo"].ToString();
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return -1;
                 }
