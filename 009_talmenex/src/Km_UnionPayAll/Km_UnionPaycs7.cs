@@ -143,9 +143,9 @@ namespace talmenex.Km_UnionPayAll
                     return -1; 
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                UnionPayParm.msg= "交易结果解析异常:"+e1.Message;
+                UnionPayParm.msg= "交易结果解析异常:"+ex.Message;
                 Km_Log.WriteLog("cs7.Pay_Detail " + UnionPayParm.msg, "", null);
                 return -1; 
             }
@@ -229,9 +229,9 @@ namespace talmenex.Km_UnionPayAll
                     return -1; 
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-               UnionPayParm.msg = "交易结果解析异常:" + e1.Message;
+               UnionPayParm.msg = "交易结果解析异常:" + ex.Message;
                 Km_Log.WriteLog("cs7.Pay_Search " + UnionPayParm.msg, "", null);
                 return -1; 
             }
@@ -341,9 +341,9 @@ namespace talmenex.Km_UnionPayAll
                     return -1; 
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-              UnionPayParm.msg = "交易结果解析异常:" + e1.Message;
+              UnionPayParm.msg = "交易结果解析异常:" + ex.Message;
                 Km_Log.WriteLog("cs7.Return_Detail " + UnionPayParm.msg, "", null);
                 return -1; 
             }
@@ -427,9 +427,9 @@ namespace talmenex.Km_UnionPayAll
                     return -1; 
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-               UnionPayParm.msg = "交易结果解析异常:" + e1.Message;
+               UnionPayParm.msg = "交易结果解析异常:" + ex.Message;
                 Km_Log.WriteLog("cs7.Return_Search " + UnionPayParm.msg, "", null);
                 return -1; 
             }
