@@ -75,9 +75,9 @@ namespace talmenex.Km_UnionPayAll
             Km_Log.WriteLog("消费 传入参数：" + MaskToken(sendJson, token));
             try
             {
-                string outxml = ClassDoPost(url, sendJson, "application/json", "application/json", 20);
-                Km_Log.WriteLog("消费 银行返回：" + outxml);
-                Newtonsoft.Json.Linq.JObject jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(outxml);
+                string reply = ClassDoPost(url, sendJson, "application/json", "application/json", 20);
+                Km_Log.WriteLog("消费 银行返回：" + reply);
+                Newtonsoft.Json.Linq.JObject jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(reply);
                 string bankSuccess = jsonObject["success"].ToString();
                 string bankMessage = jsonObject["message"].ToString();
                 if (bankSuccess.ToLower() != "true")
@@ -101,18 +101,18 @@ namespace talmenex.Km_UnionPayAll
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return -1;
                 }
-                string bankCodeRspCode = jsonObject["response"]["transInfo"]["transStatus"].ToString();
-                string bankCodeRspMsg = jsonObject["response"]["transInfo"]["transStatusDesc"].ToString();
-                if (bankCodeRspCode == "02")
+                string transStatus = jsonObject["response"]["transInfo"]["transStatus"].ToString();
+                string transStatusDesc = jsonObject["response"]["transInfo"]["transStatusDesc"].ToString();
+                if (transStatus == "02")
                 {
                     UnionPayParm.msg = "消费成功";
                     UnionPayParm.CardNo = jsonObject["response"]["transInfo"]["outTradeNo"].ToString();
                     Km_Log.WriteLog(" 消费成功！");
                     return 1;
                 }
-                else if (bankCodeRspCode == "05")
+                else if (transStatus == "05")
                 {
-                    UnionPayParm.msg = "消费失败：" + bankCodeRspCode + ";错误描述：" + bankCodeRspMsg;
+                    UnionPayParm.msg = "消费失败：" + transStatus + ";错误描述：" + transStatusDesc;
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return -1;
                 }
@@ -155,9 +155,9 @@ namespace talmenex.Km_UnionPayAll
             Km_Log.WriteLog("第" + payparm.TryCount + "次查询 传入参数：" + MaskToken(sendJson, token));
             try
             {
-                string outxml = ClassDoPost(url, sendJson, "application/json", "application/json", 20);
-                Km_Log.WriteLog("第" + payparm.TryCount + "次查询 银行返回：" + outxml);
-                Newtonsoft.Json.Linq.JObject jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(outxml);
+                string reply = ClassDoPost(url, sendJson, "application/json", "application/json", 20);
+                Km_Log.WriteLog("第" + payparm.TryCount + "次查询 银行返回：" + reply);
+                Newtonsoft.Json.Linq.JObject jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(reply);
                 string bankSuccess = jsonObject["success"].ToString();
                 string bankMessage = jsonObject["message"].ToString();
                 if (bankSuccess.ToLower() != "true")
@@ -182,18 +182,18 @@ namespace talmenex.Km_UnionPayAll
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return -1;
                 }
-                string bankCodeRspCode = jsonObject["response"]["transInfo"]["transStatus"].ToString();
-                string bankCodeRspMsg = jsonObject["response"]["transInfo"]["transStatusDesc"].ToString();
-                if (bankCodeRspCode == "02")
+                string transStatus = jsonObject["response"]["transInfo"]["transStatus"].ToString();
+                string transStatusDesc = jsonObject["response"]["transInfo"]["transStatusDesc"].ToString();
+                if (transStatus == "02")
                 {
                     UnionPayParm.msg = "消费成功";
                     UnionPayParm.CardNo = jsonObject["response"]["transInfo"]["outTradeNo"].ToString();
                     Km_Log.WriteLog(" 消费成功！");
                     return 1;
                 }
-                else if (bankCodeRspCode == "05")
+                else if (transStatus == "05")
                 {
-                    UnionPayParm.msg = "消费失败：" + bankCodeRspCode + ";错误描述：" + bankCodeRspMsg;
+                    UnionPayParm.msg = "消费失败：" + transStatus + ";错误描述：" + transStatusDesc;
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return -1;
                 }
@@ -260,9 +260,9 @@ namespace talmenex.Km_UnionPayAll
             Km_Log.WriteLog("退款 传入参数：" + MaskToken(sendJson, token));
             try
             {
-                string outxml = ClassDoPost(url, sendJson, "application/json", "application/json", 20);
-                Km_Log.WriteLog("退款 银行返回：" + outxml);
-                Newtonsoft.Json.Linq.JObject jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(outxml);
+                string reply = ClassDoPost(url, sendJson, "application/json", "application/json", 20);
+                Km_Log.WriteLog("退款 银行返回：" + reply);
+                Newtonsoft.Json.Linq.JObject jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(reply);
                 string bankSuccess = jsonObject["success"].ToString();
                 string bankMessage = jsonObject["message"].ToString();
                 if (bankSuccess.ToLower() != "true")
@@ -286,18 +286,18 @@ namespace talmenex.Km_UnionPayAll
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return -1;
                 }
-                string bankCodeRspCode = jsonObject["response"]["transInfo"]["transStatus"].ToString();
-                string bankCodeRspMsg = jsonObject["response"]["transInfo"]["transStatusDesc"].ToString();
-                if (bankCodeRspCode == "02")
+                string transStatus = jsonObject["response"]["transInfo"]["transStatus"].ToString();
+                string transStatusDesc = jsonObject["response"]["transInfo"]["transStatusDesc"].ToString();
+                if (transStatus == "02")
                 {
                     UnionPayParm.msg = "退款成功";
                     UnionPayParm.CardNo = jsonObject["response"]["transInfo"]["outTradeNo"].ToString();
                     Km_Log.WriteLog(" 退款成功！");
                     return 1;
                 }
-                else if (bankCodeRspCode == "05")
+                else if (transStatus == "05")
                 {
-                    UnionPayParm.msg = "退款失败：" + bankCodeRspCode + ";错误描述：" + bankCodeRspMsg;
+                    UnionPayParm.msg = "退款失败：" + transStatus + ";错误描述：" + transStatusDesc;
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return -1;
                 }
@@ -340,9 +340,9 @@ namespace talmenex.Km_UnionPayAll
             Km_Log.WriteLog("第" + payparm.TryCount + "次退款查询 传入参数：" + MaskToken(sendJson, token));
             try
             {
-                string outxml = ClassDoPost(url, sendJson, "application/json", "application/json", 20);
-                Km_Log.WriteLog("第" + payparm.TryCount + "次退款查询 银行返回：" + outxml);
-                Newtonsoft.Json.Linq.JObject jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(outxml);
+                string reply = ClassDoPost(url, sendJson, "application/json", "application/json", 20);
+                Km_Log.WriteLog("第" + payparm.TryCount + "次退款查询 银行返回：" + reply);
+                Newtonsoft.Json.Linq.JObject jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(reply);
                 string bankSuccess = jsonObject["success"].ToString();
                 string bankMessage = jsonObject["message"].ToString();
                 if (bankSuccess.ToLower() != "true")
@@ -367,18 +367,18 @@ namespace talmenex.Km_UnionPayAll
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return -1;
                 }
-                string bankCodeRspCode = jsonObject["response"]["transInfo"]["transStatus"].ToString();
-                string bankCodeRspMsg = jsonObject["response"]["transInfo"]["transStatusDesc"].ToString();
-                if (bankCodeRspCode == "02")
+                string transStatus = jsonObject["response"]["transInfo"]["transStatus"].ToString();
+                string transStatusDesc = jsonObject["response"]["transInfo"]["transStatusDesc"].ToString();
+                if (transStatus == "02")
                 {
                     UnionPayParm.msg = "退款成功";
                     UnionPayParm.CardNo = jsonObject["response"]["transInfo"]["outTradeNo"].ToString();
                     Km_Log.WriteLog(" 退款成功！");
                     return 1;
                 }
-                else if (bankCodeRspCode == "05")
+                else if (transStatus == "05")
                 {
-                    UnionPayParm.msg = "退款失败：" + bankCodeRspCode + ";错误描述：" + bankCodeRspMsg;
+                    UnionPayParm.msg = "退款失败：" + transStatus + ";错误描述：" + transStatusDesc;
                     Km_Log.WriteLog(UnionPayParm.msg);
                     return -1;
                 }
