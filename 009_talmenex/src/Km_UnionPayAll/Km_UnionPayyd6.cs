@@ -101,29 +101,29 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
         pay.Add("sign", sign);
         string json_Params = Json.ToJson(pay);
         Km_Log.WriteLog("消费 传入参数：" + json_Params);
-        Dictionary<string, object> p1 = new Dictionary<string, object>();
+        Dictionary<string, object> headers = new Dictionary<string, object>();
         try
         {
             string result_UnionPay = "";
-            if (!talmenex.Helper.CommonHelper.HttpExtByC("POST", url, "application/json", 20000, p1, json_Params, out result_UnionPay))
+            if (!talmenex.Helper.CommonHelper.HttpExtByC("POST", url, "application/json", 20000, headers, json_Params, out result_UnionPay))
             {
                 return CheckOrderOverTime(OrderNo, "消费/SALE", "交易发生错误，请手工确认交易结果！");
             }
             Km_Log.WriteLog("消费 银行返回：" + result_UnionPay);
             JObject jo_result = JsonConvert.DeserializeObject<JObject>(result_UnionPay);
-            string respCode = jo_result["netCode"].ToString();
-            string respMsg = jo_result["netMsg"].ToString();
+            string netCode = jo_result["netCode"].ToString();
+            string netMsg = jo_result["netMsg"].ToString();
 
-            if (respCode != "1000")
+            if (netCode != "1000")
             {
-                this.UnionPayParm.msg = "消费失败：" + respCode + ";错误描述：" + respMsg;
+                this.UnionPayParm.msg = "消费失败：" + netCode + ";错误描述：" + netMsg;
                 Km_Log.WriteLog(this.UnionPayParm.msg);
                 return -1;
             }
 
-            string respCode1 = jo_result["respCode"].ToString();
-            string respMsg1 = jo_result["respMsg"].ToString();
-            switch (respCode1)
+            string respCode = jo_result["respCode"].ToString();
+            string respMsg = jo_result["respMsg"].ToString();
+            switch (respCode)
             {
                 case "000000":
                     // The receipt number depends on the payment type: UPAY uses payVounum and
@@ -141,7 +141,7 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
                     payparm.OrderNo = OrderNo;
                     return 0;
                 default:
-                    this.UnionPayParm.msg = "消费失败：业务返回码" + respCode1 + ";业务错误描述：" + respMsg1;
+                    this.UnionPayParm.msg = "消费失败：业务返回码" + respCode + ";业务错误描述：" + respMsg;
                     return -1;
             }
         }
@@ -184,22 +184,22 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
         p.Add("sign", sign);
         string json_Params = Json.ToJson(p);
         Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次查询 传入参数：" + json_Params);
-        Dictionary<string, object> p1 = new Dictionary<string, object>();
+        Dictionary<string, object> headers = new Dictionary<string, object>();
         try
         {
             string result_UnionPay = "";
-            if (!talmenex.Helper.CommonHelper.HttpExtByC("POST", url, "application/json", 20000, p1, json_Params, out result_UnionPay))
+            if (!talmenex.Helper.CommonHelper.HttpExtByC("POST", url, "application/json", 20000, headers, json_Params, out result_UnionPay))
             {
                 return CheckOrderOverTime(payparm.OrderNo, "消费/SALE", "交易发生错误，请手工确认交易结果！");
             }
             Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次查询 银行返回=====>：" + result_UnionPay);
             JObject jo_result = JsonConvert.DeserializeObject<JObject>(result_UnionPay);
             string netCode = jo_result["netCode"].ToString();
-            string respMsg = jo_result["netMsg"].ToString();
+            string netMsg = jo_result["netMsg"].ToString();
 
             if (netCode != "1000")
             {
-                this.UnionPayParm.msg = "消费失败：" + netCode + ";错误描述：" + respMsg;
+                this.UnionPayParm.msg = "消费失败：" + netCode + ";错误描述：" + netMsg;
                 Km_Log.WriteLog(this.UnionPayParm.msg);
                 return -1;
             }
@@ -207,9 +207,9 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
             // Unlike yd5, the outer respCode is not checked here. The state of the original
             // payment is taken straight from oldRespCode, and the query fails with an exception if
             // that field is missing.
-            string respCode = jo_result["oldRespCode"].ToString();
-            string respMsg1 = jo_result["oldRespMsg"].ToString();
-            switch (respCode)
+            string oldRespCode = jo_result["oldRespCode"].ToString();
+            string oldRespMsg = jo_result["oldRespMsg"].ToString();
+            switch (oldRespCode)
             {
                 case "000000":
                     string CardNo_new = (jo_result["oldPayType"]?.ToString() == "UPAY") ? (jo_result["oldPayVounum"]?.ToString()) : (jo_result["oldBankOrderNo"]?.ToString());
@@ -221,7 +221,7 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
                 case "999999"://等待银联查询
                     return 0;
                 default:
-                    this.UnionPayParm.msg = "消费失败：业务返回码" + respCode + ";业务错误描述：" + respMsg1;
+                    this.UnionPayParm.msg = "消费失败：业务返回码" + oldRespCode + ";业务错误描述：" + oldRespMsg;
                     return -1;
             }
         }
@@ -311,30 +311,30 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
         reFund.Add("sign", sign);
         string json_Params = Json.ToJson(reFund);
         Km_Log.WriteLog("退款 传入参数：" + json_Params);
-        Dictionary<string, object> p1 = new Dictionary<string, object>();
+        Dictionary<string, object> headers = new Dictionary<string, object>();
 
         try
         {
             string result_UnionPay = "";
-            if (!talmenex.Helper.CommonHelper.HttpExtByC("POST", url, "application/json", 20000, p1, json_Params, out result_UnionPay))
+            if (!talmenex.Helper.CommonHelper.HttpExtByC("POST", url, "application/json", 20000, headers, json_Params, out result_UnionPay))
             {
                 return this.CheckOrderOverTime(origOrderNo, "退款/RETURN", "交易发生错误，请手工确认交易结果！");
             }
             Km_Log.WriteLog("退款 银行返回=====>：" + result_UnionPay);
             JObject jo_result = JsonConvert.DeserializeObject<JObject>(result_UnionPay);
-            string respCode = jo_result["netCode"].ToString();
-            string respMsg = jo_result["netMsg"].ToString();
+            string netCode = jo_result["netCode"].ToString();
+            string netMsg = jo_result["netMsg"].ToString();
 
-            if (respCode != "1000")
+            if (netCode != "1000")
             {
-                this.UnionPayParm.msg = "退款失败：" + respCode + ";错误描述：" + respMsg;
+                this.UnionPayParm.msg = "退款失败：" + netCode + ";错误描述：" + netMsg;
                 Km_Log.WriteLog(this.UnionPayParm.msg);
                 return -1;
             }
 
-            string respCode1 = jo_result["respCode"].ToString();
-            string respMsg1 = jo_result["respMsg"].ToString();
-            switch (respCode1)
+            string respCode = jo_result["respCode"].ToString();
+            string respMsg = jo_result["respMsg"].ToString();
+            switch (respCode)
             {
                 case "000000":
                     // For a UPAY refund, the receipt comes from oldPayVounum. Otherwise it comes
@@ -352,7 +352,7 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
                     payparm.OrderNo = origOrderNo;
                     return 0;
                 default:
-                    this.UnionPayParm.msg = "退款失败：业务返回码" + respCode1 + ";业务错误描述：" + respMsg1;
+                    this.UnionPayParm.msg = "退款失败：业务返回码" + respCode + ";业务错误描述：" + respMsg;
                     return -1;
             }
         }
@@ -395,32 +395,32 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
         p.Add("sign", sign);
         string json_Params = Json.ToJson(p);
         Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 传入参数：" + json_Params);
-        Dictionary<string, object> p1 = new Dictionary<string, object>();
+        Dictionary<string, object> headers = new Dictionary<string, object>();
 
         try
         {
             string result_UnionPay = "";
-            if (!talmenex.Helper.CommonHelper.HttpExtByC("POST", url, "application/json", 20000, p1, json_Params, out result_UnionPay))
+            if (!talmenex.Helper.CommonHelper.HttpExtByC("POST", url, "application/json", 20000, headers, json_Params, out result_UnionPay))
             {
                 return CheckOrderOverTime(payparm.OrderNo, "退款/RETURN", "交易发生错误，请手工确认交易结果！");
             }
             Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 银行返回=====>：" + result_UnionPay);
             JObject jo_result = JsonConvert.DeserializeObject<JObject>(result_UnionPay);
-            string respCode = jo_result["netCode"].ToString();
-            string respMsg = jo_result["netMsg"].ToString();
+            string netCode = jo_result["netCode"].ToString();
+            string netMsg = jo_result["netMsg"].ToString();
 
-            if (respCode != "1000")
+            if (netCode != "1000")
             {
-                this.UnionPayParm.msg = "退款失败：" + respCode + ";错误描述：" + respMsg;
+                this.UnionPayParm.msg = "退款失败：" + netCode + ";错误描述：" + netMsg;
                 Km_Log.WriteLog(this.UnionPayParm.msg);
                 return -1;
             }
 
             // Only oldRespCode, the state of the refund being queried, decides the result. The
             // outer respCode is not checked.
-            string respCode1 = jo_result["oldRespCode"].ToString();
-            string respMsg1 = jo_result["oldRespMsg"].ToString();
-            switch (respCode1)
+            string oldRespCode = jo_result["oldRespCode"].ToString();
+            string oldRespMsg = jo_result["oldRespMsg"].ToString();
+            switch (oldRespCode)
             {
                 case "000000":
                     string CardNo_new = (jo_result["oldPayType"]?.ToString() == "UPAY") ? (jo_result["oldPayVounum"]?.ToString()) : (jo_result["oldRefundOrderNo"]?.ToString());
@@ -432,7 +432,7 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
                 case "999999"://等待银联查询
                     return 0;
                 default:
-                    this.UnionPayParm.msg = "退款失败：业务返回码" + respCode1 + ";业务错误描述：" + respMsg1;
+                    this.UnionPayParm.msg = "退款失败：业务返回码" + oldRespCode + ";业务错误描述：" + oldRespMsg;
                     return -1;
             }
         }
