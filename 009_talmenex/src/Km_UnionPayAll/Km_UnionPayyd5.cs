@@ -201,8 +201,8 @@ namespace talmenex.Km_UnionPayAll
           switch (respCode)
           {
               case "000000":
-                  string respCode1 = joResult["oldRespCode"].ToString();
-                  switch (respCode1)
+                  string oldRespCode = joResult["oldRespCode"].ToString();
+                  switch (oldRespCode)
                   {
                       case "000000":
                           this.UnionPayParm.msg = "支付成功";
@@ -328,8 +328,8 @@ namespace talmenex.Km_UnionPayAll
           switch (respCode)
           {
               case "000000":
-                  string respCode1 = joResult["oldRespCode"].ToString();
-                  switch (respCode1)
+                  string oldRespCode = joResult["oldRespCode"].ToString();
+                  switch (oldRespCode)
                   {
                       case "000000":
                           this.UnionPayParm.msg = "退款成功";
