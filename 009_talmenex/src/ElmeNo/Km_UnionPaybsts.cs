@@ -107,11 +107,11 @@ namespace talmenex.ElmeNo
 
             try
             {
-                string ret41 = ClassDoPost(url, paystr, "application/json", "application/json", 20);
+                string reply = ClassDoPost(url, paystr, "application/json", "application/json", 20);
 
-                Km_Log.WriteLog("消费 银行返回:" + ret41);
+                Km_Log.WriteLog("消费 银行返回:" + reply);
 
-                JObject jo = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(ret41);
+                JObject jo = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(reply);
 
                 // A response without retCode or retMsg throws here, and the catch block then
                 // treats the outcome as unknown instead of as a failure.
@@ -144,10 +144,10 @@ namespace talmenex.ElmeNo
                 }
 
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                Km_Log.WriteLog("UnionPay_sale 返回数据异常:" + ex1.Message.ToString() + ";走人工确认");
-                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex1.Message + "\n银联交易凭证号：" + orderId;
+                Km_Log.WriteLog("UnionPay_sale 返回数据异常:" + ex.Message.ToString() + ";走人工确认");
+                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + orderId;
                 return CheckOrderOverTime(orderId, "消费/SALE", msg);
             }
 
@@ -189,13 +189,13 @@ namespace talmenex.ElmeNo
             Km_Log.WriteLog("UnionPay", "第" + payparm.TryCount.ToString() + "次查询 请求参数：" + paystr);
             try
             {
-                string ret41 = ClassDoPost(url, paystr, "application/json", "application/json", 20);
+                string reply = ClassDoPost(url, paystr, "application/json", "application/json", 20);
 
-                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次查询 " + " 银行返回=====>：" + ret41);
+                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次查询 " + " 银行返回=====>：" + reply);
 
 
 
-                JObject jo = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(ret41);
+                JObject jo = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(reply);
                 string retCode = jo["retCode"].ToString();
                 string retMsg = jo["retMsg"].ToString();
                 Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次查询 应答码:" + retCode + ";应答描述:" + retMsg);
@@ -221,13 +221,13 @@ namespace talmenex.ElmeNo
                 }
 
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
                 // The loading indicator is closed before the manual-confirmation path can show its
                 // own message.
                 Km_PayLoading.EndLoading();
-                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次查询返回数据异常:" + ex1.Message.ToString() + ";走人工确认");
-                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex1.Message + "\n银联交易凭证号：" + payparm.OrderNo;
+                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次查询返回数据异常:" + ex.Message.ToString() + ";走人工确认");
+                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + payparm.OrderNo;
                 return CheckOrderOverTime(payparm.OrderNo, "消费/SALE", msg);
 
             }
@@ -298,12 +298,12 @@ namespace talmenex.ElmeNo
 
             try
             {
-                string ret41 = ClassDoPost(url, paystr, "application/json", "application/json", 20);
+                string reply = ClassDoPost(url, paystr, "application/json", "application/json", 20);
 
-                Km_Log.WriteLog("退款 银行返回:" + ret41);
+                Km_Log.WriteLog("退款 银行返回:" + reply);
               
 
-                JObject jo = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(ret41);
+                JObject jo = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(reply);
 
                 string retCode = jo["retCode"].ToString();
                 string retMsg = jo["retMsg"].ToString();
@@ -330,10 +330,10 @@ namespace talmenex.ElmeNo
 
 
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                Km_Log.WriteLog("退款 返回数据异常:" + ex1.Message.ToString() + ";走人工确认" );
-                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex1.Message + "\n银联交易凭证号：" + orderId;
+                Km_Log.WriteLog("退款 返回数据异常:" + ex.Message.ToString() + ";走人工确认" );
+                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + orderId;
                 // The label text differs from the one in Return_Search, so log or report matching
                 // on it must allow for both.
                 return CheckOrderOverTime(orderId, "退款/RETURN", msg);
@@ -372,12 +372,12 @@ namespace talmenex.ElmeNo
             Km_Log.WriteLog("UnionPay", "第" + payparm.TryCount.ToString() + "次退款查询 请求参数：" + paystr);
             try
             {
-                string ret41 = ClassDoPost(url, paystr, "application/json", "application/json", 20);
+                string reply = ClassDoPost(url, paystr, "application/json", "application/json", 20);
 
-                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 " + " 银行返回：" + ret41);
+                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 " + " 银行返回：" + reply);
               
 
-                JObject jo = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(ret41);
+                JObject jo = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(reply);
 
                 string retCode = jo["retCode"].ToString();
                 string retMsg = jo["retMsg"].ToString();
@@ -400,11 +400,11 @@ namespace talmenex.ElmeNo
 
 
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
                 Km_PayLoading.EndLoading();
-                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询数据异常:" + ex1.Message.ToString() + ";走人工确认");
-                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex1.Message + "\n银联交易凭证号：" + payparm.OrderNo;
+                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询数据异常:" + ex.Message.ToString() + ";走人工确认");
+                string msg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + payparm.OrderNo;
                 return CheckOrderOverTime(payparm.OrderNo, "退货/RETURN", msg);
             }
         }
