@@ -43,8 +43,8 @@ namespace talmenex.Km_UnionPayAll
             if (string.IsNullOrEmpty(mchtId) || string.IsNullOrEmpty(termId) || string.IsNullOrEmpty(appId) || string.IsNullOrEmpty(aesKey)
                 || string.IsNullOrEmpty(priKeyF) || string.IsNullOrEmpty(priPwd))
             {
-                Km_UnionPayMsgInfo f1 = new Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, "", str_Desc);
-                f1.ShowDialog();
+                Km_UnionPayMsgInfo msgInfo = new Km_UnionPayMsgInfo(UnionPayParm, IniFileStr, str_name, str_ini, "", str_Desc);
+                msgInfo.ShowDialog();
                 return false;
             }
             return true;
@@ -57,9 +57,9 @@ namespace talmenex.Km_UnionPayAll
                 UnionPayParm.msg = "请在接口配置完成后重试";
                 return -1;
             }
-            Km_UnionPaywayInfo f1 = new Km_UnionPaywayInfo("N");
-            f1.ShowDialog();
-            string returns = f1.Returns.Trim();
+            Km_UnionPaywayInfo payway = new Km_UnionPaywayInfo("N");
+            payway.ShowDialog();
+            string returns = payway.Returns.Trim();
             if (returns == "")
             {
                 UnionPayParm.msg = "取消扫码消费操作！";
@@ -191,9 +191,9 @@ namespace talmenex.Km_UnionPayAll
                 UnionPayParm.msg = "请在接口配置完成后重试";
                 return -1;
             }
-            Km_UnionPaywayInfo f1 = new Km_UnionPaywayInfo("N");
-            f1.ShowDialog();
-            string returns = f1.Returns.Trim();
+            Km_UnionPaywayInfo payway = new Km_UnionPaywayInfo("N");
+            payway.ShowDialog();
+            string returns = payway.Returns.Trim();
             if (returns == "")
             {
                 UnionPayParm.msg = "取消退货操作！";
