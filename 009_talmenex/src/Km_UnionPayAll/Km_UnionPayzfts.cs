@@ -69,10 +69,10 @@ namespace talmenex.Km_UnionPayAll
                 MerchId = Ini.ReadString("UNIONPAY", "merchId", "");
             } 
             //先  输入支付方式代码
-            Km_UnionPayAll.Km_UnionPaywayInfo fr1 = new Km_UnionPayAll.Km_UnionPaywayInfo("W");
+            Km_UnionPayAll.Km_UnionPaywayInfo payway = new Km_UnionPayAll.Km_UnionPaywayInfo("W");
             // An empty scan result means the cashier cancelled, so nothing is sent to the
             // platform.
-            fr1.ShowDialog(); string authCode = fr1.Returns; if (authCode == "") { UnionPayParm.msg = "取消扫码支付消费操作！"; return -1; }
+            payway.ShowDialog(); string authCode = payway.Returns; if (authCode == "") { UnionPayParm.msg = "取消扫码支付消费操作！"; return -1; }
 
             UnionPayParm.PayMemo = GetPayWay(authCode);
             ///扫码支付参数
@@ -338,20 +338,20 @@ namespace talmenex.Km_UnionPayAll
                      
              try
             {
-                string returnStr1 = ClassDoPost(url, json, "application/json", "application/json", 20);
-                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 " + "" + " 银行返回：" + returnStr1, "", null);
-                JObject returnJson1 = JsonConvert.DeserializeObject<JObject>(returnStr1);
-                returnJson1 = JsonConvert.DeserializeObject<JObject>(returnJson1["data"].ToString());
-                string retCode = ((dynamic)returnJson1["retCode"]).ToString();
-                string retMsg = ((dynamic)returnJson1["retMsg"]).ToString();
+                string returnStr = ClassDoPost(url, json, "application/json", "application/json", 20);
+                Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 " + "" + " 银行返回：" + returnStr, "", null);
+                JObject returnJson = JsonConvert.DeserializeObject<JObject>(returnStr);
+                returnJson = JsonConvert.DeserializeObject<JObject>(returnJson["data"].ToString());
+                string retCode = ((dynamic)returnJson["retCode"]).ToString();
+                string retMsg = ((dynamic)returnJson["retMsg"]).ToString();
                 Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "次退款查询 应答码:" + retCode + ";应答描述:" + retMsg, "", null);
 
-                string txnStat = ((dynamic)returnJson1["txnStat"]).ToString();
+                string txnStat = ((dynamic)returnJson["txnStat"]).ToString();
                 if (txnStat == "02")//成功
                 {
                     // txnSeq is read only on success, so a reply without it on another status does
                     // not throw.
-                    string txnSeq = ((dynamic)returnJson1["txnSeq"]).ToString();
+                    string txnSeq = ((dynamic)returnJson["txnSeq"]).ToString();
                     UnionPayParm.CardNo = txnSeq;
                     Km_Log.WriteLog("退款成功", "", null);
                     UnionPayParm.msg = "退款成功！"; return 1;
