@@ -36,16 +36,16 @@ namespace talmenex.Km_UnionPayAll
         
         bool CheckUserSetting()
         {
-            var ini12 = new Km_IniFile(IniFileStr);
-            urlmain = ini12.ReadString("UNIONPAY", "gzyh_url", "");
-            merId = ini12.ReadString("UNIONPAY", "gzyh_merId", "");
-            termId = ini12.ReadString("UNIONPAY", "gzyh_termId", "");
-            priKey = ini12.ReadString("UNIONPAY", "gzyh_key", "");
-            pubKey = ini12.ReadString("UNIONPAY", "gzyh_pub", "");
+            var ini = new Km_IniFile(IniFileStr);
+            urlmain = ini.ReadString("UNIONPAY", "gzyh_url", "");
+            merId = ini.ReadString("UNIONPAY", "gzyh_merId", "");
+            termId = ini.ReadString("UNIONPAY", "gzyh_termId", "");
+            priKey = ini.ReadString("UNIONPAY", "gzyh_key", "");
+            pubKey = ini.ReadString("UNIONPAY", "gzyh_pub", "");
 
-            longitude = ini12.ReadString("UNIONPAY", "gzyh_Longitude", "");
-            latitude = ini12.ReadString("UNIONPAY", "gzyh_Latitude", "");
-            address = ini12.ReadString("UNIONPAY", "gzyh_address", "");
+            longitude = ini.ReadString("UNIONPAY", "gzyh_Longitude", "");
+            latitude = ini.ReadString("UNIONPAY", "gzyh_Latitude", "");
+            address = ini.ReadString("UNIONPAY", "gzyh_address", "");
 
             if (string.IsNullOrEmpty(longitude) || string.IsNullOrEmpty(latitude))
             {
@@ -55,14 +55,14 @@ namespace talmenex.Km_UnionPayAll
                     longitude = re[0];
                     latitude = re[1];
 
-                    ini12.WriteString("UNIONPAY", "gzyh_Longitude", longitude);
-                    ini12.WriteString("UNIONPAY", "gzyh_Latitude", latitude);
+                    ini.WriteString("UNIONPAY", "gzyh_Longitude", longitude);
+                    ini.WriteString("UNIONPAY", "gzyh_Latitude", latitude);
                 }
             }
             if (address == "")
             {
                 address = "贵州省贵阳市";
-                ini12.WriteString("UNIONPAY", "gzyh_address", address);
+                ini.WriteString("UNIONPAY", "gzyh_address", address);
             }
             if (String.IsNullOrEmpty(urlmain) || String.IsNullOrEmpty(merId) || String.IsNullOrEmpty(termId) || String.IsNullOrEmpty(priKey) || String.IsNullOrEmpty(pubKey) || String.IsNullOrEmpty(address))
             {
@@ -113,18 +113,18 @@ namespace talmenex.Km_UnionPayAll
             payparm.ext1 = param["transDate"].ToString();
             payparm.ext2 = param["transTime"].ToString();
             payparm.PayType = NumPayType.Pay;
-            string str;
-            if (!SendHttpRequest(urlmain, Json.ToJson(param), out str))
+            string response;
+            if (!SendHttpRequest(urlmain, Json.ToJson(param), out response))
             {   
-                if (str == "请求超时")
+                if (response == "请求超时")
                 {
                     return 0;                   
                 }
-                UnionPayParm.msg = "支付异常:" + str;
+                UnionPayParm.msg = "支付异常:" + response;
                 Km_Log.WriteLog("Pay_Detail 支付失败！ " + UnionPayParm.msg, "");
                 return -1;
             }
-            var returnParam = JsonConvert.DeserializeObject<JObject>(str);
+            var returnParam = JsonConvert.DeserializeObject<JObject>(response);
             var rspCode = returnParam["rspCode"].ToString();
             var status = returnParam["retryFlag"]?.ToString();
             if (rspCode == "0000")
@@ -162,12 +162,12 @@ namespace talmenex.Km_UnionPayAll
             param["signType"] = "other";
             param["termTraceNum"] = NewPayOrderNo(0);
             param["signature"] = HttpUtility.UrlEncode(RSAHelperB.CreateSignRSA2(param, priKey, ""));
-            string str;
-            if (!SendHttpRequest(urlmain, Json.ToJson(param), out str))
+            string response;
+            if (!SendHttpRequest(urlmain, Json.ToJson(param), out response))
             {
                 return 0;
             }
-            var returnParam = JsonConvert.DeserializeObject<JObject>(str);
+            var returnParam = JsonConvert.DeserializeObject<JObject>(response);
             var rspCode = returnParam["rspCode"].ToString();
             var status = returnParam["retryFlag"]?.ToString();
             if (rspCode == "0000")
@@ -231,14 +231,14 @@ namespace talmenex.Km_UnionPayAll
             param["termTraceNum"] = ordNo;
             param["signature"] = HttpUtility.UrlEncode(RSAHelperB.CreateSignRSA2(param, priKey, ""));
 
-            string str;
-            if (!SendHttpRequest(urlmain, Json.ToJson(param), out str))
+            string response;
+            if (!SendHttpRequest(urlmain, Json.ToJson(param), out response))
             {
-                UnionPayParm.msg = str;
+                UnionPayParm.msg = response;
                 Km_Log.WriteLog("Return_Detail 退款异常！ " + UnionPayParm.msg, "");
                 return -1;
             }
-            var returnParam = JsonConvert.DeserializeObject<JObject>(str);
+            var returnParam = JsonConvert.DeserializeObject<JObject>(response);
             var rspCode = returnParam["rspCode"].ToString();
             if (rspCode == "0000")
             {
