@@ -20,7 +20,8 @@ namespace talmenex.Km_UnionPayAll
         //请求地址
         private string Main_url = "https://paygate.leshuazf.com/cgi-bin/lepos_pay_gateway.cgi";
         /// <summary>
-        /// The interface type string is the display name, funType and class name joined with "*".
+        /// The interface type string is the display name followed directly by funType, then "*"
+        /// and the class name.
         /// </summary>
         public static string UnionType = "LS:乐刷聚合支付接口" +
                 "5" + "*" +
@@ -508,10 +509,10 @@ namespace talmenex.Km_UnionPayAll
         {
             try
             {
-                XmlDocument xmldom1 = new XmlDocument();
-                xmldom1.XmlResolver = null;
-                xmldom1.LoadXml(Content);
-                return xmldom1.SelectSingleNode("leshua/" + Path).InnerText;
+                XmlDocument xmldom = new XmlDocument();
+                xmldom.XmlResolver = null;
+                xmldom.LoadXml(Content);
+                return xmldom.SelectSingleNode("leshua/" + Path).InnerText;
             }
             catch (Exception e)
             {
