@@ -686,9 +686,9 @@ namespace talmenex.Km_UnionPayAll
                         {
                             break;
                         }
-                        byte[] temp1 = new byte[readSize];
-                        Array.Copy(buffer, 0, temp1, 0, readSize);
-                        temp = rsa.Decrypt(temp1, false);
+                        byte[] block = new byte[readSize];
+                        Array.Copy(buffer, 0, block, 0, readSize);
+                        temp = rsa.Decrypt(block, false);
                         obfuscatedStream.Write(temp, 0, temp.Length);
                     }
                     // Only the output of the last decrypted block is returned. A key from the bank
