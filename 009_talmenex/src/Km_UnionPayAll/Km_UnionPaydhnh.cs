@@ -77,9 +77,9 @@ namespace talmenex.Km_UnionPayAll
 
             // The sign is computed before "sign" is added, so it covers only the fields above, in
             // the order they were added. Reordering or inserting fields changes the signature.
-            string getMd5 = CreateSign(reqJson, key);
-            Km_Log.WriteLog("消费 得到签名数据:" + getMd5, "", null);
-            reqJson.Add("sign", getMd5);
+            string sign = CreateSign(reqJson, key);
+            Km_Log.WriteLog("消费 得到签名数据:" + sign, "", null);
+            reqJson.Add("sign", sign);
             Km_Log.WriteLog("消费 传入参数:" + Json.ToJson(reqJson), "", null);
             try
             {
@@ -181,9 +181,9 @@ namespace talmenex.Km_UnionPayAll
             reqJson.Add("Refund_fee", (this.UnionPayParm.SaleMoney * 100.00000).ToString());
             reqJson.Add("nonce_str", DateTime.Now.ToString("MMddHHmmssff"));
 
-            string getMd5 = CreateSign(reqJson, key);
-            Km_Log.WriteLog("退款 得到签名数据:" + getMd5, "", null);
-            reqJson.Add("sign", getMd5);
+            string sign = CreateSign(reqJson, key);
+            Km_Log.WriteLog("退款 得到签名数据:" + sign, "", null);
+            reqJson.Add("sign", sign);
             Km_Log.WriteLog("退款 传入参数:" + Json.ToJson(reqJson), "", null);
             try
             {
@@ -246,9 +246,9 @@ namespace talmenex.Km_UnionPayAll
             reqJson.Add("OrderNo", payparm.OrderNo);
             reqJson.Add("nonce_str", DateTime.Now.ToString("MMddHHmmssff"));
 
-            string getMd5 = CreateSign(reqJson, key);
-            Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "查询 得到签名数据:" + getMd5, "", null);
-            reqJson.Add("sign", getMd5);
+            string sign = CreateSign(reqJson, key);
+            Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "查询 得到签名数据:" + sign, "", null);
+            reqJson.Add("sign", sign);
             Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "查询 传入参数:" + Json.ToJson(reqJson), "", null);
             try
             {
@@ -306,9 +306,9 @@ namespace talmenex.Km_UnionPayAll
             reqJson.Add("RefundNo", payparm.OrderNo);
             reqJson.Add("nonce_str", DateTime.Now.ToString("MMddHHmmssff"));
 
-            string getMd5 = CreateSign(reqJson, key);
-            Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "退款查询 得到签名数据:" + getMd5, "", null);
-            reqJson.Add("sign", getMd5);
+            string sign = CreateSign(reqJson, key);
+            Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "退款查询 得到签名数据:" + sign, "", null);
+            reqJson.Add("sign", sign);
             Km_Log.WriteLog("第" + payparm.TryCount.ToString() + "退款查询 传入参数:" + Json.ToJson(reqJson), "", null);
             try
             {
