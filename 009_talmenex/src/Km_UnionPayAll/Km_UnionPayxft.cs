@@ -158,14 +158,14 @@ namespace talmenex.Km_UnionPayAll
                     return (int)NumPayAction.WAIT;
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 // The loading indicator is closed first, so it does not stay over the
                 // manual-confirmation prompt.
                 Km_PayLoading.EndLoading();
-                Km_Log.WriteLog("UnionPay_sale 返回数据异常:" + e1.Message.ToString() + ";走人工确认", "", null);
+                Km_Log.WriteLog("UnionPay_sale 返回数据异常:" + ex.Message.ToString() + ";走人工确认", "", null);
 
-                string exMsg = "银联交易结果获取异常，请人工确认交易结果!\n" + e1.Message + "\n银联交易凭证号：" + PayOrderNo;
+                string exMsg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + PayOrderNo;
                 // A failed or unreadable response leaves the outcome unknown. The operator settles
                 // it against this order number through CheckOrderOverTime, whose result is
                 // returned as is.
@@ -253,12 +253,12 @@ namespace talmenex.Km_UnionPayAll
                     }
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 Km_PayLoading.EndLoading();
-                Km_Log.WriteLog("第" + payparm.TryCount + "次查询 返回数据异常:" + e1.Message.ToString() + ";走人工确认", "", null);
+                Km_Log.WriteLog("第" + payparm.TryCount + "次查询 返回数据异常:" + ex.Message.ToString() + ";走人工确认", "", null);
 
-                string exMsg = "银联交易结果获取异常，请人工确认交易结果!\n" + e1.Message + "\n银联交易凭证号：" + payparm.OrderNo;
+                string exMsg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + payparm.OrderNo;
                 int CheckRes = this.CheckOrderOverTime(payparm.OrderNo, "消费/SALE", exMsg, "");
 
                 return CheckRes;
@@ -379,12 +379,12 @@ namespace talmenex.Km_UnionPayAll
                     return (int)NumPayAction.WAIT;
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 Km_PayLoading.EndLoading();
-                Km_Log.WriteLog("退款 返回数据异常:" + e1.Message.ToString() + ";走人工确认", "", null);
+                Km_Log.WriteLog("退款 返回数据异常:" + ex.Message.ToString() + ";走人工确认", "", null);
 
-                string exMsg = "银联交易结果获取异常，请人工确认交易结果!\n" + e1.Message + "\n银联交易凭证号：" + PayOrderNo;
+                string exMsg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + PayOrderNo;
                 int CheckRes = this.CheckOrderOverTime(PayOrderNo, "退款/RETURN", exMsg, "");
 
                 return CheckRes;
@@ -465,12 +465,12 @@ namespace talmenex.Km_UnionPayAll
                     }
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 Km_PayLoading.EndLoading();
-                Km_Log.WriteLog("第" + payparm.TryCount + "次退款查询 返回数据异常:" + e1.Message.ToString() + ";走人工确认", "", null);
+                Km_Log.WriteLog("第" + payparm.TryCount + "次退款查询 返回数据异常:" + ex.Message.ToString() + ";走人工确认", "", null);
 
-                string exMsg = "银联交易结果获取异常，请人工确认交易结果!\n" + e1.Message + "\n银联交易凭证号：" + payparm.OrderNo;
+                string exMsg = "银联交易结果获取异常，请人工确认交易结果!\n" + ex.Message + "\n银联交易凭证号：" + payparm.OrderNo;
                 // The label passed here is "退货/RETURN", while Return_Detail passes "退款/RETURN".
                 int CheckRes = this.CheckOrderOverTime(payparm.OrderNo, "退货/RETURN", exMsg, "");
 
