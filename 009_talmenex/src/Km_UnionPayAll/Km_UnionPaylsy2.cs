@@ -36,15 +36,15 @@ namespace talmenex.Km_UnionPayAll
         private const string DllName = "UnionDLL\\SADK.CMBC.x86.dll";
 
         //初始化
-        [DllImport("UnionDLL\\SADK.CMBC.x86.dll", EntryPoint = "Initialize")]
+        [DllImport(DllName, EntryPoint = "Initialize")]
         static extern int Initialize();
 
         //关闭
-        [DllImport("UnionDLL\\SADK.CMBC.x86.dll", EntryPoint = "Uninitialize")]
+        [DllImport(DllName, EntryPoint = "Uninitialize")]
         static extern int Uninitialize();
 
         //签名
-        [DllImport("UnionDLL\\SADK.CMBC.x86.dll", EntryPoint = "SignData_PKCS1")]
+        [DllImport(DllName, EntryPoint = "SignData_PKCS1")]
         static extern int SignData_PKCS1(
           string pszAlgorithm, //签名算法，填写SM2
           byte[] pbySourceData, // 待签名的数据
@@ -55,7 +55,7 @@ namespace talmenex.Km_UnionPayAll
           ref IntPtr ppszBase64PKCS1Signature);//输出，签名后base64的数据指针
 
         //签名验证
-        [DllImport("UnionDLL\\SADK.CMBC.x86.dll", EntryPoint = "VerifyDataSignature_PKCS1")]
+        [DllImport(DllName, EntryPoint = "VerifyDataSignature_PKCS1")]
         static extern int VerifyDataSignature_PKCS1(
           string pszAlgorithm,
           byte[] pbySourceData,
@@ -65,11 +65,11 @@ namespace talmenex.Km_UnionPayAll
           string pszBase64PKCS1Signature);
 
         //设置zValue值，1表示转换为zValue值，0表示为原始数据
-        [DllImport("UnionDLL\\SADK.CMBC.x86.dll", EntryPoint = "SetZvalueFlag")]
+        [DllImport(DllName, EntryPoint = "SetZvalueFlag")]
         public static extern int SetZvalueFlag(int IsWithZValue);
 
         //加密
-        [DllImport("UnionDLL\\SADK.CMBC.x86.dll", EntryPoint = "EncryptDataToCMSEnvelope")]
+        [DllImport(DllName, EntryPoint = "EncryptDataToCMSEnvelope")]
         static extern int EncryptDataToCMSEnvelope(
             string pszAlgorithm,//非对称加密的算法，填写SM2
             byte[] pbyPlainData,//待加密的原始数据
@@ -80,7 +80,7 @@ namespace talmenex.Km_UnionPayAll
 
 
         //解密
-        [DllImport("UnionDLL\\SADK.CMBC.x86.dll", EntryPoint = "DecryptDataFromCMSEnvelope")]
+        [DllImport(DllName, EntryPoint = "DecryptDataFromCMSEnvelope")]
         public static extern int DecryptDataFromCMSEnvelope(
             string pszAlgorithm,//非对称解密的算法,填写SM2
             string pszBase64CMSEnvelope,//待解密的数据base64编码的密文字符串
@@ -90,7 +90,7 @@ namespace talmenex.Km_UnionPayAll
             ref int pnPlainDataSize);//输出，解密后的数据长度
 
         //释放内存
-        [DllImport("UnionDLL\\SADK.CMBC.x86.dll", EntryPoint = "FreeMemory")]
+        [DllImport(DllName, EntryPoint = "FreeMemory")]
         public static extern void FreeMemory(IntPtr ptrBuf);
 
         #endregion 
