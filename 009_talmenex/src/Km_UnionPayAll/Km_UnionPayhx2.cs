@@ -254,7 +254,7 @@ namespace talmenex.Km_UnionPayAll
             akeys.Sort(StringComparer.Ordinal);
             foreach (var key in akeys)
             {
-                var value = (string)dic[key].ToString();
+                var value = dic[key].ToString();
                 // Empty values are left out of both the signature and the query, so an empty
                 // client_ip or remark simply drops that field.
                 if (!string.IsNullOrEmpty(value))
