@@ -97,8 +97,8 @@ namespace talmenex.Km_UnionPayAll
             }
             
             this.UnionPayParm.PayMemo = this.GetPayWay(wayno);
-            string text = this.NewPayOrderNo(0);
-            string text2 = DateTime.Now.ToString("yyyyMMddHHmmss");
+            string orderNo = this.NewPayOrderNo(0);
+            string terminalTime = DateTime.Now.ToString("yyyyMMddHHmmss");
             Dictionary<string, object> dictionary = new Dictionary<string, object>
             {
                 {
@@ -123,11 +123,11 @@ namespace talmenex.Km_UnionPayAll
                 },
                 {
                     "terminal_trace",
-                    text
+                    orderNo
                 },
                 {
                     "terminal_time",
-                    text2
+                    terminalTime
                 },
                 {
                     "auth_no",
@@ -139,45 +139,45 @@ namespace talmenex.Km_UnionPayAll
                 }
             };
             dictionary.Add("key_sign", this.CreateSign(dictionary));
-            dictionary.Add("order_body", "No" + text);
+            dictionary.Add("order_body", "No" + orderNo);
             dictionary.Add("terminal_ip", this.Client_ip);
-            payparm.OrderNo = text;
-            payparm.ext1 = text2;
+            payparm.OrderNo = orderNo;
+            payparm.ext1 = terminalTime;
             payparm.PayType = NumPayType.Pay;
-            string text3;
-            bool flag = talmenex.Helper.CommonHelper.HttpByC("POST", url_pay, "application/json", 20000, Json.ToJson(dictionary), out text3);
+            string response;
+            bool flag = talmenex.Helper.CommonHelper.HttpByC("POST", url_pay, "application/json", 20000, Json.ToJson(dictionary), out response);
             int result;
             if (!flag)
             {
-                if (text3.Contains("PC_ERR_TIMEOUT"))
+                if (response.Contains("PC_ERR_TIMEOUT"))
                 {
                     result = 0;
                 }
                 else
                 {
-                    this.UnionPayParm.msg = "支付请求异常:" + text3;
+                    this.UnionPayParm.msg = "支付请求异常:" + response;
                     result = -1;
                 }
             }
             else
             {
-                JObject jObject = JsonConvert.DeserializeObject<JObject>(text3);
-                flag = (((object)jObject["return_code"]).ToString() != "01");
+                JObject reply = JsonConvert.DeserializeObject<JObject>(response);
+                flag = (((object)reply["return_code"]).ToString() != "01");
                 if (flag)
                 {
-                    this.UnionPayParm.msg = "支付失败" + ((object)jObject["return_msg"]).ToString();
+                    this.UnionPayParm.msg = "支付失败" + ((object)reply["return_msg"]).ToString();
                     Km_Log.WriteLog("Pay_Detail 支付失败！" + this.UnionPayParm.msg, "", null);
                     result = -1;
                 }
                 else
                 {
-                    string text4 = ((object)jObject["result_code"]).ToString();
-                    string text5 = text4;
+                    string resultCode = ((object)reply["result_code"]).ToString();
+                    string text5 = resultCode;
                     bool flag2 = text5 == "01";
                     if (flag2)
                     {
                         this.UnionPayParm.msg = "支付成功";
-                        this.UnionPayParm.CardNo = ((object)jObject["out_trade_no"]).ToString();
+                        this.UnionPayParm.CardNo = ((object)reply["out_trade_no"]).ToString();
                         Km_Log.WriteLog("Pay_Detail 支付成功！", "", null);
                         result = 1;
                     }
@@ -191,7 +191,7 @@ namespace talmenex.Km_UnionPayAll
                         else
                         {
                             this.UnionPayParm.msg = "支付失败";
-                            Km_Log.WriteLog("Pay_Detail 支付失败！ 支付状态值" + text4, "", null);
+                            Km_Log.WriteLog("Pay_Detail 支付失败！ 支付状态值" + resultCode, "", null);
                             result = -1;
                         }
                     }
@@ -245,8 +245,8 @@ namespace talmenex.Km_UnionPayAll
             dictionary.Add("key_sign", this.CreateSign(dictionary));
             dictionary.Add("pay_trace", payparm.OrderNo);
             dictionary.Add("pay_time", payparm.ext1);
-            string text;
-            bool flag = !talmenex.Helper.CommonHelper.HttpByC("POST", url_paySearch, "application/json", 20000, Json.ToJson(dictionary), out text);
+            string response;
+            bool flag = !talmenex.Helper.CommonHelper.HttpByC("POST", url_paySearch, "application/json", 20000, Json.ToJson(dictionary), out response);
             int result;
             if (flag)
             {
@@ -254,23 +254,23 @@ namespace talmenex.Km_UnionPayAll
             }
             else
             {
-                JObject jObject = JsonConvert.DeserializeObject<JObject>(text);
-                flag = (((object)jObject["return_code"]).ToString() != "01");
+                JObject reply = JsonConvert.DeserializeObject<JObject>(response);
+                flag = (((object)reply["return_code"]).ToString() != "01");
                 if (flag)
                 {
-                    this.UnionPayParm.msg = "支付失败" + ((object)jObject["return_msg"]).ToString();
+                    this.UnionPayParm.msg = "支付失败" + ((object)reply["return_msg"]).ToString();
                     Km_Log.WriteLog("Pay_Search 支付失败！" + this.UnionPayParm.msg, "", null);
                     result = -1;
                 }
                 else
                 {
-                    string text2 = ((object)jObject["result_code"]).ToString();
-                    string text3 = text2;
+                    string resultCode = ((object)reply["result_code"]).ToString();
+                    string text3 = resultCode;
                     bool flag2 = text3 == "01";
                     if (flag2)
                     {
                         this.UnionPayParm.msg = "支付成功";
-                        this.UnionPayParm.CardNo = ((object)jObject["out_trade_no"]).ToString();
+                        this.UnionPayParm.CardNo = ((object)reply["out_trade_no"]).ToString();
                         Km_Log.WriteLog("Pay_Search 支付成功！", "", null);
                         result = 1;
                     }
@@ -284,7 +284,7 @@ namespace talmenex.Km_UnionPayAll
                         else
                         {
                             this.UnionPayParm.msg = "支付失败";
-                            Km_Log.WriteLog("Pay_Search 支付失败！ 支付状态值" + text2, "", null);
+                            Km_Log.WriteLog("Pay_Search 支付失败！ 支付状态值" + resultCode, "", null);
                             result = -1;
                         }
                     }
@@ -356,33 +356,33 @@ namespace talmenex.Km_UnionPayAll
                 }
             };
             dictionary.Add("key_sign", this.CreateSign(dictionary));
-            string text;
-            bool flag = !talmenex.Helper.CommonHelper.HttpByC("POST", url_return, "application/json", 20000, Json.ToJson(dictionary), out text);
+            string response;
+            bool flag = !talmenex.Helper.CommonHelper.HttpByC("POST", url_return, "application/json", 20000, Json.ToJson(dictionary), out response);
             int result;
             if (flag)
             {
-                this.UnionPayParm.msg = "退款请求异常:" + text;
+                this.UnionPayParm.msg = "退款请求异常:" + response;
                 result = -1;
             }
             else
             {
-                JObject jObject = JsonConvert.DeserializeObject<JObject>(text);
-                flag = (((object)jObject["return_code"]).ToString() != "01");
+                JObject reply = JsonConvert.DeserializeObject<JObject>(response);
+                flag = (((object)reply["return_code"]).ToString() != "01");
                 if (flag)
                 {
-                    this.UnionPayParm.msg = "退款失败" + ((object)jObject["return_msg"]).ToString();
+                    this.UnionPayParm.msg = "退款失败" + ((object)reply["return_msg"]).ToString();
                     Km_Log.WriteLog("Return_Detail " + this.UnionPayParm.msg, "", null);
                     result = -1;
                 }
                 else
                 {
-                    string text2 = ((object)jObject["result_code"]).ToString();
-                    string text3 = text2;
+                    string resultCode = ((object)reply["result_code"]).ToString();
+                    string text3 = resultCode;
                     bool flag2 = text3 == "01";
                     if (flag2)
                     {
                         this.UnionPayParm.msg = "退款成功";
-                        this.UnionPayParm.CardNo = ((object)jObject["out_trade_no"]).ToString();
+                        this.UnionPayParm.CardNo = ((object)reply["out_trade_no"]).ToString();
                         Km_Log.WriteLog("Pay_Detail 支付成功！", "", null);
                         result = 1;
                     }
@@ -396,7 +396,7 @@ namespace talmenex.Km_UnionPayAll
                         else
                         {
                             this.UnionPayParm.msg = "支付失败";
-                            Km_Log.WriteLog("Pay_Detail 支付失败！ 支付状态值" + text2, "", null);
+                            Km_Log.WriteLog("Pay_Detail 支付失败！ 支付状态值" + resultCode, "", null);
                             result = -1;
                         }
                     }
@@ -420,9 +420,9 @@ namespace talmenex.Km_UnionPayAll
             stringBuilder.Append("access_token=" + this.md5key);
             int keyLength = this.md5key == null ? 0 : this.md5key.Length;
             Km_Log.WriteLog("待签名字符串" + stringBuilder.ToString(0, stringBuilder.Length - keyLength) + "***", "", null);
-            string text = MD5Util.GetMD5(stringBuilder.ToString(), "utf-8").ToLower();
-            Km_Log.WriteLog("签名后" + text, "", null);
-            return text;
+            string sign = MD5Util.GetMD5(stringBuilder.ToString(), "utf-8").ToLower();
+            Km_Log.WriteLog("签名后" + sign, "", null);
+            return sign;
         }
 
         public static string UnionType = "SZSY:苏州商银富友接口5*Km_UnionPayszsy";
