@@ -162,22 +162,22 @@ namespace talmenex.Km_UnionPayAll
             else
             {
                 JObject reply = JsonConvert.DeserializeObject<JObject>(response);
-                flag = (((object)reply["return_code"]).ToString() != "01");
+                flag = (reply["return_code"].ToString() != "01");
                 if (flag)
                 {
-                    this.UnionPayParm.msg = "支付失败" + ((object)reply["return_msg"]).ToString();
+                    this.UnionPayParm.msg = "支付失败" + reply["return_msg"].ToString();
                     Km_Log.WriteLog("Pay_Detail 支付失败！" + this.UnionPayParm.msg, "", null);
                     result = -1;
                 }
                 else
                 {
-                    string resultCode = ((object)reply["result_code"]).ToString();
+                    string resultCode = reply["result_code"].ToString();
                     string text5 = resultCode;
                     bool flag2 = text5 == "01";
                     if (flag2)
                     {
                         this.UnionPayParm.msg = "支付成功";
-                        this.UnionPayParm.CardNo = ((object)reply["out_trade_no"]).ToString();
+                        this.UnionPayParm.CardNo = reply["out_trade_no"].ToString();
                         Km_Log.WriteLog("Pay_Detail 支付成功！", "", null);
                         result = 1;
                     }
@@ -255,22 +255,22 @@ namespace talmenex.Km_UnionPayAll
             else
             {
                 JObject reply = JsonConvert.DeserializeObject<JObject>(response);
-                flag = (((object)reply["return_code"]).ToString() != "01");
+                flag = (reply["return_code"].ToString() != "01");
                 if (flag)
                 {
-                    this.UnionPayParm.msg = "支付失败" + ((object)reply["return_msg"]).ToString();
+                    this.UnionPayParm.msg = "支付失败" + reply["return_msg"].ToString();
                     Km_Log.WriteLog("Pay_Search 支付失败！" + this.UnionPayParm.msg, "", null);
                     result = -1;
                 }
                 else
                 {
-                    string resultCode = ((object)reply["result_code"]).ToString();
+                    string resultCode = reply["result_code"].ToString();
                     string text3 = resultCode;
                     bool flag2 = text3 == "01";
                     if (flag2)
                     {
                         this.UnionPayParm.msg = "支付成功";
-                        this.UnionPayParm.CardNo = ((object)reply["out_trade_no"]).ToString();
+                        this.UnionPayParm.CardNo = reply["out_trade_no"].ToString();
                         Km_Log.WriteLog("Pay_Search 支付成功！", "", null);
                         result = 1;
                     }
@@ -367,22 +367,22 @@ namespace talmenex.Km_UnionPayAll
             else
             {
                 JObject reply = JsonConvert.DeserializeObject<JObject>(response);
-                flag = (((object)reply["return_code"]).ToString() != "01");
+                flag = (reply["return_code"].ToString() != "01");
                 if (flag)
                 {
-                    this.UnionPayParm.msg = "退款失败" + ((object)reply["return_msg"]).ToString();
+                    this.UnionPayParm.msg = "退款失败" + reply["return_msg"].ToString();
                     Km_Log.WriteLog("Return_Detail " + this.UnionPayParm.msg, "", null);
                     result = -1;
                 }
                 else
                 {
-                    string resultCode = ((object)reply["result_code"]).ToString();
+                    string resultCode = reply["result_code"].ToString();
                     string text3 = resultCode;
                     bool flag2 = text3 == "01";
                     if (flag2)
                     {
                         this.UnionPayParm.msg = "退款成功";
-                        this.UnionPayParm.CardNo = ((object)reply["out_trade_no"]).ToString();
+                        this.UnionPayParm.CardNo = reply["out_trade_no"].ToString();
                         Km_Log.WriteLog("Pay_Detail 支付成功！", "", null);
                         result = 1;
                     }
