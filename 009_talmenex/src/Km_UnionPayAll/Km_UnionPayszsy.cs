@@ -59,9 +59,7 @@ namespace talmenex.Km_UnionPayAll
             bool result;
             if (string.IsNullOrEmpty(this.merchant_no) || string.IsNullOrEmpty(this.terminal_id) || string.IsNullOrEmpty(this.md5key))
             {
-                string[] title = this.str_name;
-                string[] ini = this.str_ini;
-                Km_UnionPayMsgInfo km_UnionPayMsgInfo = new Km_UnionPayMsgInfo(this.UnionPayParm, this.IniFileStr, title, ini, "", this.str_Desc);
+                Km_UnionPayMsgInfo km_UnionPayMsgInfo = new Km_UnionPayMsgInfo(this.UnionPayParm, this.IniFileStr, this.str_name, this.str_ini, "", this.str_Desc);
                 km_UnionPayMsgInfo.ShowDialog();
                 result = false;
             }
@@ -172,8 +170,7 @@ namespace talmenex.Km_UnionPayAll
                 else
                 {
                     string resultCode = reply["result_code"].ToString();
-                    string text5 = resultCode;
-                    bool flag2 = text5 == "01";
+                    bool flag2 = resultCode == "01";
                     if (flag2)
                     {
                         this.UnionPayParm.msg = "支付成功";
@@ -183,7 +180,7 @@ namespace talmenex.Km_UnionPayAll
                     }
                     else
                     {
-                        bool flag3 = text5 == "03";
+                        bool flag3 = resultCode == "03";
                         if (flag3)
                         {
                             result = 0;
@@ -265,8 +262,7 @@ namespace talmenex.Km_UnionPayAll
                 else
                 {
                     string resultCode = reply["result_code"].ToString();
-                    string text3 = resultCode;
-                    bool flag2 = text3 == "01";
+                    bool flag2 = resultCode == "01";
                     if (flag2)
                     {
                         this.UnionPayParm.msg = "支付成功";
@@ -276,7 +272,7 @@ namespace talmenex.Km_UnionPayAll
                     }
                     else
                     {
-                        bool flag3 = text3 == "03";
+                        bool flag3 = resultCode == "03";
                         if (flag3)
                         {
                             result = 0;
@@ -377,8 +373,7 @@ namespace talmenex.Km_UnionPayAll
                 else
                 {
                     string resultCode = reply["result_code"].ToString();
-                    string text3 = resultCode;
-                    bool flag2 = text3 == "01";
+                    bool flag2 = resultCode == "01";
                     if (flag2)
                     {
                         this.UnionPayParm.msg = "退款成功";
@@ -388,7 +383,7 @@ namespace talmenex.Km_UnionPayAll
                     }
                     else
                     {
-                        bool flag3 = text3 == "03";
+                        bool flag3 = resultCode == "03";
                         if (flag3)
                         {
                             result = 0;
