@@ -143,9 +143,8 @@ namespace talmenex.Km_UnionPayAll
             payparm.ext1 = terminalTime;
             payparm.PayType = NumPayType.Pay;
             string response;
-            bool flag = talmenex.Helper.CommonHelper.HttpByC("POST", url_pay, "application/json", 20000, Json.ToJson(dictionary), out response);
             int result;
-            if (!flag)
+            if (!talmenex.Helper.CommonHelper.HttpByC("POST", url_pay, "application/json", 20000, Json.ToJson(dictionary), out response))
             {
                 if (response.Contains("PC_ERR_TIMEOUT"))
                 {
@@ -160,8 +159,7 @@ namespace talmenex.Km_UnionPayAll
             else
             {
                 JObject reply = JsonConvert.DeserializeObject<JObject>(response);
-                flag = (reply["return_code"].ToString() != "01");
-                if (flag)
+                if (reply["return_code"].ToString() != "01")
                 {
                     this.UnionPayParm.msg = "支付失败" + reply["return_msg"].ToString();
                     Km_Log.WriteLog("Pay_Detail 支付失败！" + this.UnionPayParm.msg, "", null);
@@ -170,8 +168,7 @@ namespace talmenex.Km_UnionPayAll
                 else
                 {
                     string resultCode = reply["result_code"].ToString();
-                    bool flag2 = resultCode == "01";
-                    if (flag2)
+                    if (resultCode == "01")
                     {
                         this.UnionPayParm.msg = "支付成功";
                         this.UnionPayParm.CardNo = reply["out_trade_no"].ToString();
@@ -180,8 +177,7 @@ namespace talmenex.Km_UnionPayAll
                     }
                     else
                     {
-                        bool flag3 = resultCode == "03";
-                        if (flag3)
+                        if (resultCode == "03")
                         {
                             result = 0;
                         }
@@ -243,17 +239,15 @@ namespace talmenex.Km_UnionPayAll
             dictionary.Add("pay_trace", payparm.OrderNo);
             dictionary.Add("pay_time", payparm.ext1);
             string response;
-            bool flag = !talmenex.Helper.CommonHelper.HttpByC("POST", url_paySearch, "application/json", 20000, Json.ToJson(dictionary), out response);
             int result;
-            if (flag)
+            if (!talmenex.Helper.CommonHelper.HttpByC("POST", url_paySearch, "application/json", 20000, Json.ToJson(dictionary), out response))
             {
                 result = 0;
             }
             else
             {
                 JObject reply = JsonConvert.DeserializeObject<JObject>(response);
-                flag = (reply["return_code"].ToString() != "01");
-                if (flag)
+                if (reply["return_code"].ToString() != "01")
                 {
                     this.UnionPayParm.msg = "支付失败" + reply["return_msg"].ToString();
                     Km_Log.WriteLog("Pay_Search 支付失败！" + this.UnionPayParm.msg, "", null);
@@ -262,8 +256,7 @@ namespace talmenex.Km_UnionPayAll
                 else
                 {
                     string resultCode = reply["result_code"].ToString();
-                    bool flag2 = resultCode == "01";
-                    if (flag2)
+                    if (resultCode == "01")
                     {
                         this.UnionPayParm.msg = "支付成功";
                         this.UnionPayParm.CardNo = reply["out_trade_no"].ToString();
@@ -272,8 +265,7 @@ namespace talmenex.Km_UnionPayAll
                     }
                     else
                     {
-                        bool flag3 = resultCode == "03";
-                        if (flag3)
+                        if (resultCode == "03")
                         {
                             result = 0;
                         }
@@ -353,9 +345,8 @@ namespace talmenex.Km_UnionPayAll
             };
             dictionary.Add("key_sign", this.CreateSign(dictionary));
             string response;
-            bool flag = !talmenex.Helper.CommonHelper.HttpByC("POST", url_return, "application/json", 20000, Json.ToJson(dictionary), out response);
             int result;
-            if (flag)
+            if (!talmenex.Helper.CommonHelper.HttpByC("POST", url_return, "application/json", 20000, Json.ToJson(dictionary), out response))
             {
                 this.UnionPayParm.msg = "退款请求异常:" + response;
                 result = -1;
@@ -363,8 +354,7 @@ namespace talmenex.Km_UnionPayAll
             else
             {
                 JObject reply = JsonConvert.DeserializeObject<JObject>(response);
-                flag = (reply["return_code"].ToString() != "01");
-                if (flag)
+                if (reply["return_code"].ToString() != "01")
                 {
                     this.UnionPayParm.msg = "退款失败" + reply["return_msg"].ToString();
                     Km_Log.WriteLog("Return_Detail " + this.UnionPayParm.msg, "", null);
@@ -373,8 +363,7 @@ namespace talmenex.Km_UnionPayAll
                 else
                 {
                     string resultCode = reply["result_code"].ToString();
-                    bool flag2 = resultCode == "01";
-                    if (flag2)
+                    if (resultCode == "01")
                     {
                         this.UnionPayParm.msg = "退款成功";
                         this.UnionPayParm.CardNo = reply["out_trade_no"].ToString();
@@ -383,8 +372,7 @@ namespace talmenex.Km_UnionPayAll
                     }
                     else
                     {
-                        bool flag3 = resultCode == "03";
-                        if (flag3)
+                        if (resultCode == "03")
                         {
                             result = 0;
                         }
