@@ -84,8 +84,8 @@ namespace talmenex.Km_UnionPayAll
                     Km_UnionPaywayInfo km_UnionPaywayInfo = new Km_UnionPaywayInfo("N");
                     km_UnionPaywayInfo.ShowDialog();
                     // 支付授权码
-                    string text = km_UnionPaywayInfo.Returns.Trim();
-                    bool flag2 = text == "";
+                    string authCode = km_UnionPaywayInfo.Returns.Trim();
+                    bool flag2 = authCode == "";
                     if (flag2)
                     {
                         base.UnionPayParm.msg = "取消扫码消费操作！";
@@ -93,30 +93,30 @@ namespace talmenex.Km_UnionPayAll
                     }
                     else
                     {
-                        base.UnionPayParm.PayMemo = base.GetPayWay(text);
-                        string text2 = base.NewPayOrderNo(0);
+                        base.UnionPayParm.PayMemo = base.GetPayWay(authCode);
+                        string orderNo = base.NewPayOrderNo(0);
 
                         string info = "<?xml version='1.0' encoding='UTF-8'?>";
                         info += "<root>";
                         info += "<TranType>00</TranType>";
                         info += "<TranAmt>" + Convert.ToInt32(base.UnionPayParm.SaleMoney * 100.0).ToString().PadLeft(12, '0') + "</TranAmt>";
-                        info += "<AuthCode>" + text + "</AuthCode>";
+                        info += "<AuthCode>" + authCode + "</AuthCode>";
                         info += "<TranDate>" + DateTime.Now.ToString("yyyyMMdd") + "</TranDate>";
                         info += "<TranTime>" + DateTime.Now.ToString("HHmmss") + "</TranTime>";
                         info += "<MerId>" + MerId + "</MerId>";
                         info += "<TermId>" + TermId + "</TermId>";
-                        info += "<MerOrderNo>" + text2 + "</MerOrderNo>";
+                        info += "<MerOrderNo>" + orderNo + "</MerOrderNo>";
                         info += "<Position>" + Position + "</Position>";
                         info += "<ClientIp>" + base.Client_ip + "</ClientIp>";
                         info += "<DeviceType>10</DeviceType>";
                         info += "</root>";
                         
-                        payparm.OrderNo = text2;
+                        payparm.OrderNo = orderNo;
                         payparm.PayType = Km_UnionPayClass.NumPayType.Pay;
 
-                        string result2;
+                        string response;
                         // 开始发送支付请求
-                        bool flag4 = !SendHttpRequest(this.urlMain, info, out result2);
+                        bool flag4 = !SendHttpRequest(this.urlMain, info, out response);
                         if (flag4)
                         {
                             result = 0;
@@ -126,7 +126,7 @@ namespace talmenex.Km_UnionPayAll
                             // 将xml请求对象打开
                             XmlDocument xmlDocument = new XmlDocument();
                             xmlDocument.XmlResolver = null;
-                            xmlDocument.LoadXml(result2);
+                            xmlDocument.LoadXml(response);
                             // 读取返回节点
                             string innerText = xmlDocument.SelectSingleNode("/root/RespCode").InnerText;
 
@@ -171,21 +171,21 @@ namespace talmenex.Km_UnionPayAll
             info += "<ClientIp>" + Client_ip + "</ClientIp>";
             info += "</root>";
 
-            string result;
-            bool flag = !SendHttpRequest(this.urlMain, info, out result);
+            string response;
+            bool flag = !SendHttpRequest(this.urlMain, info, out response);
             checked
             {
-                int result2;
+                int result;
                 if (flag)
                 {
-                    result2 = 0;
+                    result = 0;
                 }
                 else
                 {
                     // 将xml请求对象打开
                     XmlDocument xmlDocument = new XmlDocument();
                     xmlDocument.XmlResolver = null;
-                    xmlDocument.LoadXml(result);
+                    xmlDocument.LoadXml(response);
                     // 读取返回节点
                     string innerText = xmlDocument.SelectSingleNode("/root/RespCode").InnerText;
 
@@ -195,24 +195,24 @@ namespace talmenex.Km_UnionPayAll
                         base.UnionPayParm.msg = "支付成功";
                         base.UnionPayParm.CardNo = xmlDocument.SelectSingleNode("/root/OldMerOrderNo").InnerText;
                         Km_Log.WriteLog("Pay_Search 支付成功！", "", null);
-                        result2 = 1;
+                        result = 1;
                     }
                     else
                     {
                         bool flag3 = innerText == "888888" || innerText == "999999";
                         if (flag3)
                         {
-                            result2 = 0;
+                            result = 0;
                         }
                         else
                         {
                             base.UnionPayParm.msg = "支付失败" + xmlDocument.SelectSingleNode("/root/RespMsg").InnerText;
                             Km_Log.WriteLog("Pay_Search 支付失败！ " + base.UnionPayParm.msg, "", null);
-                            result2 = -1;
+                            result = -1;
                         }
                     }
                 }
-                return result2;
+                return result;
             }
         }
 
@@ -231,8 +231,8 @@ namespace talmenex.Km_UnionPayAll
                 {
                     Km_UnionPaywayInfo km_UnionPaywayInfo = new Km_UnionPaywayInfo("N");
                     km_UnionPaywayInfo.ShowDialog();
-                    string text = km_UnionPaywayInfo.Returns.Trim();
-                    bool flag2 = text == "";
+                    string orgOrderNo = km_UnionPaywayInfo.Returns.Trim();
+                    bool flag2 = orgOrderNo == "";
                     if (flag2)
                     {
                         base.UnionPayParm.msg = "取消退货操作！";
@@ -240,24 +240,24 @@ namespace talmenex.Km_UnionPayAll
                     }
                     else
                     {
-                        string text2 = base.NewPayOrderNo(0);
+                        string orderNo = base.NewPayOrderNo(0);
                         string info = "<?xml version='1.0' encoding='UTF-8'?>";
                         info += "<root>";
                         info += "<TranType>05</TranType>";
                         info += "<TranAmt>" + Convert.ToInt32(base.UnionPayParm.SaleMoney * 100.0).ToString().PadLeft(12, '0') + "</TranAmt>";
-                        info += "<OldMerOrderNo>" + text + "</OldMerOrderNo>";
+                        info += "<OldMerOrderNo>" + orgOrderNo + "</OldMerOrderNo>";
                         info += "<MerId>" + MerId + "</MerId>";
                         info += "<TermId>" + TermId + "</TermId>";
-                        info += "<MerOrderNo>" + text2 + "</MerOrderNo>";
+                        info += "<MerOrderNo>" + orderNo + "</MerOrderNo>";
                         info += "<Position>" + Position + "</Position>";
                         info += "<ClientIp>" + base.Client_ip + "</ClientIp>";
                         info += "</root>";
                         
-                        payparm.OrderNo = text2;
+                        payparm.OrderNo = orderNo;
                         payparm.PayType = Km_UnionPayClass.NumPayType.Return;
-                        string text3;
+                        string response;
                         // 开始发送退款请求
-                        bool flag4 = !SendHttpRequest(this.urlMain, info, out text3);
+                        bool flag4 = !SendHttpRequest(this.urlMain, info, out response);
                         if (flag4)
                         {
                             result = 0;
@@ -267,7 +267,7 @@ namespace talmenex.Km_UnionPayAll
                             // 将xml请求对象打开
                             XmlDocument xmlDocument = new XmlDocument();
                             xmlDocument.XmlResolver = null;
-                            xmlDocument.LoadXml(text3);
+                            xmlDocument.LoadXml(response);
                             // 读取返回节点
                             string innerText = xmlDocument.SelectSingleNode("/root/RespCode").InnerText;
 
@@ -312,21 +312,21 @@ namespace talmenex.Km_UnionPayAll
             info += "<ClientIp>" + Client_ip + "</ClientIp>";
             info += "</root>";
 
-            string result;
-            bool flag = !SendHttpRequest(this.urlMain, info, out result);
+            string response;
+            bool flag = !SendHttpRequest(this.urlMain, info, out response);
             checked
             {
-                int result2;
+                int result;
                 if (flag)
                 {
-                    result2 = 0;
+                    result = 0;
                 }
                 else
                 {
                     // 将xml请求对象打开
                     XmlDocument xmlDocument = new XmlDocument();
                     xmlDocument.XmlResolver = null;
-                    xmlDocument.LoadXml(result);
+                    xmlDocument.LoadXml(response);
                     // 读取返回节点
                     string innerText = xmlDocument.SelectSingleNode("/root/RespCode").InnerText;
 
@@ -336,24 +336,24 @@ namespace talmenex.Km_UnionPayAll
                         base.UnionPayParm.msg = "退款成功";
                         base.UnionPayParm.CardNo = xmlDocument.SelectSingleNode("/root/OldMerOrderNo").InnerText;
                         Km_Log.WriteLog("Return_Search 退款成功！", "", null);
-                        result2 = 1;
+                        result = 1;
                     }
                     else
                     {
                         bool flag3 = innerText == "888888" || innerText == "999999";
                         if (flag3)
                         {
-                            result2 = 0;
+                            result = 0;
                         }
                         else
                         {
                             base.UnionPayParm.msg = "退款失败" + xmlDocument.SelectSingleNode("/root/RespMsg").InnerText;
                             Km_Log.WriteLog("Return_Search 退款失败！ " + base.UnionPayParm.msg, "", null);
-                            result2 = -1;
+                            result = -1;
                         }
                     }
                 }
-                return result2;
+                return result;
             }
         }
 
