@@ -60,9 +60,7 @@ namespace talmenex.Km_UnionPayAll
             if (string.IsNullOrEmpty(MerId) || string.IsNullOrEmpty(TermId)
                 || string.IsNullOrEmpty(Position) || string.IsNullOrEmpty(AesKey))
             {
-                string[] array = str_name;
-                string[] array2 = str_ini;
-                new Km_UnionPayMsgInfo(base.UnionPayParm, IniFileStr, array, array2, "", str_Desc).ShowDialog();
+                new Km_UnionPayMsgInfo(base.UnionPayParm, IniFileStr, str_name, str_ini, "", str_Desc).ShowDialog();
                 return false;
             }
             return true;
