@@ -68,11 +68,10 @@ namespace talmenex.Km_UnionPayAll
 
         public override int Pay_Detail(PayParameter payparm)
         {
-            bool flag = !CheckUserSetting();
             checked
             {
                 int result;
-                if (flag)
+                if (!CheckUserSetting())
                 {
                     base.UnionPayParm.msg = "请在接口配置完成后重试";
                     result = -1;
@@ -83,8 +82,7 @@ namespace talmenex.Km_UnionPayAll
                     km_UnionPaywayInfo.ShowDialog();
                     // 支付授权码
                     string authCode = km_UnionPaywayInfo.Returns.Trim();
-                    bool flag2 = authCode == "";
-                    if (flag2)
+                    if (authCode == "")
                     {
                         base.UnionPayParm.msg = "取消扫码消费操作！";
                         result = -1;
@@ -114,8 +112,7 @@ namespace talmenex.Km_UnionPayAll
 
                         string response;
                         // 开始发送支付请求
-                        bool flag4 = !SendHttpRequest(this.urlMain, info, out response);
-                        if (flag4)
+                        if (!SendHttpRequest(this.urlMain, info, out response))
                         {
                             result = 0;
                         }
@@ -128,8 +125,7 @@ namespace talmenex.Km_UnionPayAll
                             // 读取返回节点
                             string innerText = xmlDocument.SelectSingleNode("/root/RespCode").InnerText;
 
-                            bool flag6 = innerText == "000000"; //交易成功
-                            if (flag6)
+                            if (innerText == "000000") //交易成功
                             {
                                 base.UnionPayParm.msg = "支付成功";
                                 base.UnionPayParm.CardNo = xmlDocument.SelectSingleNode("/root/MerOrderNo").InnerText;
@@ -138,8 +134,7 @@ namespace talmenex.Km_UnionPayAll
                             }
                             else
                             {
-                                bool flag7 = innerText == "888888" || innerText == "999999";
-                                if (flag7)
+                                if (innerText == "888888" || innerText == "999999")
                                 {
                                     result = 0;
                                 }
@@ -170,11 +165,10 @@ namespace talmenex.Km_UnionPayAll
             info += "</root>";
 
             string response;
-            bool flag = !SendHttpRequest(this.urlMain, info, out response);
             checked
             {
                 int result;
-                if (flag)
+                if (!SendHttpRequest(this.urlMain, info, out response))
                 {
                     result = 0;
                 }
@@ -187,8 +181,7 @@ namespace talmenex.Km_UnionPayAll
                     // 读取返回节点
                     string innerText = xmlDocument.SelectSingleNode("/root/RespCode").InnerText;
 
-                    bool flag2 = innerText == "000000"; //交易成功
-                    if (flag2)
+                    if (innerText == "000000") //交易成功
                     {
                         base.UnionPayParm.msg = "支付成功";
                         base.UnionPayParm.CardNo = xmlDocument.SelectSingleNode("/root/OldMerOrderNo").InnerText;
@@ -197,8 +190,7 @@ namespace talmenex.Km_UnionPayAll
                     }
                     else
                     {
-                        bool flag3 = innerText == "888888" || innerText == "999999";
-                        if (flag3)
+                        if (innerText == "888888" || innerText == "999999")
                         {
                             result = 0;
                         }
@@ -216,11 +208,10 @@ namespace talmenex.Km_UnionPayAll
 
         public override int Return_Detail(PayParameter payparm)
         {
-            bool flag = !CheckUserSetting();
             checked
             {
                 int result;
-                if (flag)
+                if (!CheckUserSetting())
                 {
                     base.UnionPayParm.msg = "请在接口配置完成后重试";
                     result = -1;
@@ -230,8 +221,7 @@ namespace talmenex.Km_UnionPayAll
                     Km_UnionPaywayInfo km_UnionPaywayInfo = new Km_UnionPaywayInfo("N");
                     km_UnionPaywayInfo.ShowDialog();
                     string orgOrderNo = km_UnionPaywayInfo.Returns.Trim();
-                    bool flag2 = orgOrderNo == "";
-                    if (flag2)
+                    if (orgOrderNo == "")
                     {
                         base.UnionPayParm.msg = "取消退货操作！";
                         result = -1;
@@ -255,8 +245,7 @@ namespace talmenex.Km_UnionPayAll
                         payparm.PayType = Km_UnionPayClass.NumPayType.Return;
                         string response;
                         // 开始发送退款请求
-                        bool flag4 = !SendHttpRequest(this.urlMain, info, out response);
-                        if (flag4)
+                        if (!SendHttpRequest(this.urlMain, info, out response))
                         {
                             result = 0;
                         }
@@ -269,8 +258,7 @@ namespace talmenex.Km_UnionPayAll
                             // 读取返回节点
                             string innerText = xmlDocument.SelectSingleNode("/root/RespCode").InnerText;
 
-                            bool flag6 = innerText == "000000"; //交易成功
-                            if (flag6)
+                            if (innerText == "000000") //交易成功
                             {
                                 base.UnionPayParm.msg = "退款成功";
                                 base.UnionPayParm.CardNo = xmlDocument.SelectSingleNode("/root/MerOrderNo").InnerText;
@@ -279,8 +267,7 @@ namespace talmenex.Km_UnionPayAll
                             }
                             else
                             {
-                                bool flag7 = innerText == "888888" || innerText == "999999";
-                                if (flag7)
+                                if (innerText == "888888" || innerText == "999999")
                                 {
                                     result = 0;
                                 }
@@ -311,11 +298,10 @@ namespace talmenex.Km_UnionPayAll
             info += "</root>";
 
             string response;
-            bool flag = !SendHttpRequest(this.urlMain, info, out response);
             checked
             {
                 int result;
-                if (flag)
+                if (!SendHttpRequest(this.urlMain, info, out response))
                 {
                     result = 0;
                 }
@@ -328,8 +314,7 @@ namespace talmenex.Km_UnionPayAll
                     // 读取返回节点
                     string innerText = xmlDocument.SelectSingleNode("/root/RespCode").InnerText;
 
-                    bool flag2 = innerText == "000000"; //交易成功
-                    if (flag2)
+                    if (innerText == "000000") //交易成功
                     {
                         base.UnionPayParm.msg = "退款成功";
                         base.UnionPayParm.CardNo = xmlDocument.SelectSingleNode("/root/OldMerOrderNo").InnerText;
@@ -338,8 +323,7 @@ namespace talmenex.Km_UnionPayAll
                     }
                     else
                     {
-                        bool flag3 = innerText == "888888" || innerText == "999999";
-                        if (flag3)
+                        if (innerText == "888888" || innerText == "999999")
                         {
                             result = 0;
                         }
