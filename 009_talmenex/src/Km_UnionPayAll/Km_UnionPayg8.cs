@@ -34,17 +34,17 @@ namespace talmenex.Km_UnionPayAll
             }
             Km_UnionPaywayInfo info = new Km_UnionPaywayInfo("N");
             info.ShowDialog();
-            string str = info.Returns;
+            string qrCode = info.Returns;
             // An empty dialog result means the cashier cancelled. Unlike the refund path, the
             // scanned code is not trimmed.
-            if (str == "")
+            if (qrCode == "")
             {
                 this.UnionPayParm.msg = "取消微信支付宝消费操作";
                 return -1;
             }
             // A fresh order number serves as both out_trade_no and subject, so the bank sees one
             // identifier for the sale.
-            string str2 = this.NewPayOrderNo(0);
+            string orderNo = this.NewPayOrderNo(0);
             string cashNo = this.UnionPayParm.CashNo;
             string operNo = this.UnionPayParm.OperNo;
             // Missing till and operator numbers fall back to "99" and "9001" so the request always
@@ -64,11 +64,11 @@ namespace talmenex.Km_UnionPayAll
             // throws OverflowException above about 21.4 million, which the catch turns into a
             // failed sale.
             value.Add("order_amt", Convert.ToInt32((double) (this.UnionPayParm.SaleMoney * 100.0)).ToString("000000000000"));
-            value.Add("qr_code", str);
-            value.Add("out_trade_no", str2);
+            value.Add("qr_code", qrCode);
+            value.Add("out_trade_no", orderNo);
             value.Add("trade_date", DateTime.Now.ToString("yyyyMMdd"));
             value.Add("trade_time", DateTime.Now.ToString("HHmmss"));
-            value.Add("subject", str2);
+            value.Add("subject", orderNo);
             value.Add("platId", cashNo);
             value.Add("operId", operNo);
             StringBuilder request = new StringBuilder();
@@ -80,30 +80,30 @@ namespace talmenex.Km_UnionPayAll
             {
                 request.Append(Json.ToJson(value));
                 Km_Log.WriteLog("UnionPay_Sale  交易请求:" + request.ToString(), "", null);
-                int num3 = QrCodeTranMainJson(request, response);
-                Km_Log.WriteLog("UnionPay_Sale  交易返回值:" + num3.ToString() + " 返回内容:" + response.ToString(), "", null);
-                JObject obj2 = JsonConvert.DeserializeObject<JObject>(response.ToString());
+                int ret = QrCodeTranMainJson(request, response);
+                Km_Log.WriteLog("UnionPay_Sale  交易返回值:" + ret.ToString() + " 返回内容:" + response.ToString(), "", null);
+                JObject reply = JsonConvert.DeserializeObject<JObject>(response.ToString());
                 // Only rspCode "00" counts as success; the return code of the native call is
                 // logged but never decides the outcome.
-                if (obj2["rspCode"].ToString() == "00")
+                if (reply["rspCode"].ToString() == "00")
                 {
-                    this.UnionPayParm.CardNo = obj2["orderId"].ToString();
-                    string str4 = obj2["channel"].ToString();
+                    this.UnionPayParm.CardNo = reply["orderId"].ToString();
+                    string channel = reply["channel"].ToString();
                     // Channel codes 91, 92, 93 and 99 map to WeChat, Alipay, UnionPay and the
                     // bank; any other code leaves PayMemo unchanged.
-                    if (str4 == "91")
+                    if (channel == "91")
                     {
                         this.UnionPayParm.PayMemo = "微信";
                     }
-                    else if (str4 == "92")
+                    else if (channel == "92")
                     {
                         this.UnionPayParm.PayMemo = "支付宝";
                     }
-                    else if (str4 == "93")
+                    else if (channel == "93")
                     {
                         this.UnionPayParm.PayMemo = "银联";
                     }
-                    else if (str4 == "99")
+                    else if (channel == "99")
                     {
                         this.UnionPayParm.PayMemo = "工银";
                     }
@@ -111,7 +111,7 @@ namespace talmenex.Km_UnionPayAll
                 }
                 // errorCode and rspMsg may be absent on failure, so they are read with ?. and an
                 // absent one adds nothing to the message.
-                this.UnionPayParm.msg = "消费失败!\r\n错误代码信息:" + obj2["errorCode"]?.ToString() + obj2["rspMsg"]?.ToString();
+                this.UnionPayParm.msg = "消费失败!\r\n错误代码信息:" + reply["errorCode"]?.ToString() + reply["rspMsg"]?.ToString();
                 Km_Log.WriteLog(this.UnionPayParm.msg, "", null);
                 return -1;
             }
@@ -137,13 +137,13 @@ namespace talmenex.Km_UnionPayAll
             }
             Km_UnionPaywayInfo info = new Km_UnionPaywayInfo("N");
             info.ShowDialog();
-            string str = info.Returns.Trim();
-            if (str == "")
+            string orgOrderId = info.Returns.Trim();
+            if (orgOrderId == "")
             {
                 this.UnionPayParm.msg = "取消退货操作！";
                 return -1;
             }
-            string str2 = this.NewPayOrderNo(0);
+            string refundNo = this.NewPayOrderNo(0);
             string cashNo = this.UnionPayParm.CashNo;
             string operNo = this.UnionPayParm.OperNo;
             if (string.IsNullOrEmpty(cashNo))
@@ -159,8 +159,8 @@ namespace talmenex.Km_UnionPayAll
             value.Add("order_amt", Convert.ToInt32((double) (this.UnionPayParm.SaleMoney * 100.0)).ToString("000000000000"));
             // The newly generated number identifies this refund, while order_id names the original
             // order being refunded.
-            value.Add("reject_no", str2);
-            value.Add("order_id", str);
+            value.Add("reject_no", refundNo);
+            value.Add("order_id", orgOrderId);
             value.Add("trade_date", DateTime.Now.ToString("yyyyMMdd"));
             value.Add("trade_time", DateTime.Now.ToString("HHmmss"));
             value.Add("platId", cashNo);
@@ -172,16 +172,16 @@ namespace talmenex.Km_UnionPayAll
             {
                 request.Append(Json.ToJson(value));
                 Km_Log.WriteLog("UnionPay_Return  退款请求:" + request.ToString(), "", null);
-                int num3 = QrCodeTranMainJson(request, response);
-                Km_Log.WriteLog("UnionPay_Return  退款返回值:" + num3.ToString() + " 返回内容:" + response.ToString(), "", null);
-                JObject obj2 = JsonConvert.DeserializeObject<JObject>(response.ToString());
-                if (obj2["rspCode"].ToString() == "00")
+                int ret = QrCodeTranMainJson(request, response);
+                Km_Log.WriteLog("UnionPay_Return  退款返回值:" + ret.ToString() + " 返回内容:" + response.ToString(), "", null);
+                JObject reply = JsonConvert.DeserializeObject<JObject>(response.ToString());
+                if (reply["rspCode"].ToString() == "00")
                 {
                     // On success CardNo holds the orderId returned for the refund.
-                    this.UnionPayParm.CardNo = obj2["orderId"].ToString();
+                    this.UnionPayParm.CardNo = reply["orderId"].ToString();
                     return 1;
                 }
-                this.UnionPayParm.msg = "退款失败!\r\n错误代码信息:" + obj2["errorCode"]?.ToString() + obj2["rspMsg"]?.ToString();
+                this.UnionPayParm.msg = "退款失败!\r\n错误代码信息:" + reply["errorCode"]?.ToString() + reply["rspMsg"]?.ToString();
                 Km_Log.WriteLog(this.UnionPayParm.msg, "", null);
                 return -1;
             }
