@@ -63,7 +63,7 @@ namespace talmenex.Km_UnionPayAll
             // "000000001234". Convert.ToInt32 rounds to the nearest even cent on a .5 tie and
             // throws OverflowException above about 21.4 million, which the catch turns into a
             // failed sale.
-            value.Add("order_amt", Convert.ToInt32((double) (this.UnionPayParm.SaleMoney * 100.0)).ToString("000000000000"));
+            value.Add("order_amt", Convert.ToInt32(this.UnionPayParm.SaleMoney * 100.0).ToString("000000000000"));
             value.Add("qr_code", qrCode);
             value.Add("out_trade_no", orderNo);
             value.Add("trade_date", DateTime.Now.ToString("yyyyMMdd"));
@@ -156,7 +156,7 @@ namespace talmenex.Km_UnionPayAll
             }
             Dictionary<string, object> value = new Dictionary<string, object>();
             value.Add("transtype", "03");
-            value.Add("order_amt", Convert.ToInt32((double) (this.UnionPayParm.SaleMoney * 100.0)).ToString("000000000000"));
+            value.Add("order_amt", Convert.ToInt32(this.UnionPayParm.SaleMoney * 100.0).ToString("000000000000"));
             // The newly generated number identifies this refund, while order_id names the original
             // order being refunded.
             value.Add("reject_no", refundNo);
