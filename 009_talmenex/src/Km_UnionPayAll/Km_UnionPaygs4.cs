@@ -422,21 +422,21 @@ namespace talmenex.Km_UnionPayAll
 
             if (o_j["return_code"].ToString() == "0")//成功
             {
-                string str = o_j["subRefunds"][0]["rs"].ToString();
-                if (str == "03")//成功
+                string refundState = o_j["subRefunds"][0]["rs"].ToString();
+                if (refundState == "03")//成功
                 {
                     UnionPayParm.msg = "退款成功";
                     UnionPayParm.CardNo = o_j["ri"].ToString();
                     Km_Log.WriteLog("Return_Detail 退款成功！", "", null);
                     return 1;
                 }
-                else if (str == "02" || str == "01")//待支付 退款中
+                else if (refundState == "02" || refundState == "01")//待支付 退款中
                 {
                     return 0;
                 }
                 else //不管啥原因 聚富通 接口查询不说成功或待支付 就应为不成功
                 {
-                    UnionPayParm.msg = "退款失败 退款状态" + str;
+                    UnionPayParm.msg = "退款失败 退款状态" + refundState;
                     Km_Log.WriteLog("Return_Detail 退款失败！" + UnionPayParm.msg, "", null);
                     return -1;
                 }
@@ -565,32 +565,32 @@ namespace talmenex.Km_UnionPayAll
         /// <returns></returns>
         private string CreateSign(Dictionary<string, string> dic, string urlstr)
         {
-            string[] array = dic.Keys.ToArray<string>();
-            Array.Sort(array, new Comparison<string>(string.CompareOrdinal));
+            string[] keys = dic.Keys.ToArray<string>();
+            Array.Sort(keys, new Comparison<string>(string.CompareOrdinal));
             StringBuilder stringBuilder = new StringBuilder();
-            foreach (string key in array)
+            foreach (string key in keys)
             {
-                string str = dic[key];
-                stringBuilder.Append(key + "=" + str + "&");
+                string value = dic[key];
+                stringBuilder.Append(key + "=" + value + "&");
             }
-            string text = urlstr + "?" + stringBuilder.ToString().TrimEnd(new char[] { '&' });
+            string signContent = urlstr + "?" + stringBuilder.ToString().TrimEnd(new char[] { '&' });
 
-            Vallanor.Common.Km_Log.WriteLog("待签名字符串:" + text, "", null);
+            Vallanor.Common.Km_Log.WriteLog("待签名字符串:" + signContent, "", null);
 
             string parameters = PayUtils.RSAPrivateKeyJava2DotNet(rsakey);
             RSACryptoServiceProvider rsacryptoServiceProvider = new RSACryptoServiceProvider();
-            byte[] rgbData = Encoding.UTF8.GetBytes(text);
+            byte[] rgbData = Encoding.UTF8.GetBytes(signContent);
             rsacryptoServiceProvider.FromXmlString(parameters);
 
-            RSACryptoServiceProvider key2 = new RSACryptoServiceProvider();
-            RSAParameters parameters2 = rsacryptoServiceProvider.ExportParameters(true);
-            key2.ImportParameters(parameters2);
+            RSACryptoServiceProvider signer = new RSACryptoServiceProvider();
+            RSAParameters keyParameters = rsacryptoServiceProvider.ExportParameters(true);
+            signer.ImportParameters(keyParameters);
 
             using (SHA256CryptoServiceProvider hashAlgorithm = new SHA256CryptoServiceProvider())
             {
-                byte[] array2 = key2.SignData(rgbData, CryptoConfig.MapNameToOID("SHA256"));
+                byte[] signature = signer.SignData(rgbData, CryptoConfig.MapNameToOID("SHA256"));
 
-                return UrlEncode(Convert.ToBase64String(array2));
+                return UrlEncode(Convert.ToBase64String(signature));
             }
         }
 
