@@ -597,10 +597,9 @@ namespace talmenex.Km_UnionPayAll
         public string UrlEncode(string str)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            string text = str;
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0; i < str.Length; i++)
             {
-                char c = text[i];
+                char c = str[i];
                 if (System.Web.HttpUtility.UrlEncode(c.ToString()).Length > 1)
                 {
                     stringBuilder.Append(System.Web.HttpUtility.UrlEncode(c.ToString()).ToUpper());
