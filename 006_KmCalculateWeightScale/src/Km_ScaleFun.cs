@@ -280,7 +280,7 @@ namespace Km_CalculateWeightScale
             if (!this.OpenPort)
             {
                 // ScaleInit receives the serial settings by position in this order.
-                string[] array = new string[]
+                string[] serialSettings = new string[]
                 {
                     ScaleParm.BaudRate,
                     ScaleParm.ByteSize,
@@ -293,7 +293,7 @@ namespace Km_CalculateWeightScale
                 // not taken as this init's result.
                 Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.Returns = 1;
                 Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.Messages = "";
-                Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.ScaleInit(ScaleParm.ScaleType, array);
+                Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.ScaleInit(ScaleParm.ScaleType, serialSettings);
                 ScaleParm.Retruns = Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.Returns;
                 ScaleParm.Message = Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.Messages;
                 // GetFunction inspects weightCalculateFactory.scales, so it runs after ScaleInit.
@@ -397,32 +397,32 @@ namespace Km_CalculateWeightScale
                     // calls do not change it.
                     case "去皮":
                         this.SendTare();
-                        tranData = (double)ScaleParm.Retruns;
+                        tranData = ScaleParm.Retruns;
                         break;
                     case "置零":
                         this.SendZero();
-                        tranData = (double)ScaleParm.Retruns;
+                        tranData = ScaleParm.Retruns;
                         break;
                     case "清皮":
                         this.CleanTare();
-                        tranData = (double)ScaleParm.Retruns;
+                        tranData = ScaleParm.Retruns;
                         break;
                     case "预设皮重":
                         // OpenIni takes no tare argument, so this uses ScaleParm.Tare as it
                         // already stands, such as the last tare read by GetWeight.
                         this.SendPreTare(ScaleParm.Tare);
-                        tranData = (double)ScaleParm.Retruns;
+                        tranData = ScaleParm.Retruns;
                         break;
                     case "打开端口":
                         // This refreshes the capability flags, which SetScaleParm_Ini then saves
                         // because FuncTion is 打开端口.
                         this.GetFunction();
-                        tranData = (double)ScaleParm.Retruns;
+                        tranData = ScaleParm.Retruns;
                         break;
                     case "关闭端口":
                         this.ClosePort();
                         this.OpenPort = false;
-                        tranData = (double)ScaleParm.Retruns;
+                        tranData = ScaleParm.Retruns;
                         break;
                     case "开启识别V2":
                         AIScale20.LoggerAI.LogInfo("WeightAuto Begin");
@@ -544,8 +544,8 @@ namespace Km_CalculateWeightScale
                         // The flags must be "True" or "False" text (any case), or
                         // Convert.ToBoolean throws. For example, 1.250 with tare 0.100, not zero,
                         // stable and net gives "1.250;0.100;0;1;1".
-                        string str = string.Format("{0};{1};{2};{3};{4}", strWeight, strTare, Convert.ToBoolean(Km_ScaleCommon.km_scalefun.ScaleParm.Zero.Trim()) ? "1" : "0", Convert.ToBoolean(Km_ScaleCommon.km_scalefun.ScaleParm.Stable.Trim()) ? "1" : "0", Convert.ToBoolean(Km_ScaleCommon.km_scalefun.ScaleParm.NetWeight.Trim()) ? "1" : "0");
-                        Ini.IniWriteValue("SCALE", "ShowWeight", str);
+                        string showWeight = string.Format("{0};{1};{2};{3};{4}", strWeight, strTare, Convert.ToBoolean(Km_ScaleCommon.km_scalefun.ScaleParm.Zero.Trim()) ? "1" : "0", Convert.ToBoolean(Km_ScaleCommon.km_scalefun.ScaleParm.Stable.Trim()) ? "1" : "0", Convert.ToBoolean(Km_ScaleCommon.km_scalefun.ScaleParm.NetWeight.Trim()) ? "1" : "0");
+                        Ini.IniWriteValue("SCALE", "ShowWeight", showWeight);
                     }
                     catch (Exception ex)
                     {
@@ -633,24 +633,24 @@ namespace Km_CalculateWeightScale
             // A capability is reported as "True" only when the active scale class overrides the
             // method. If SendZero, SendTare or SendPreTare is still declared on CalulateWeight,
             // the flag stays "False". The flags are text because they go straight to the INI.
-            bool isLicenseFunction = true;
-            bool isLicenseFunction2 = true;
+            bool tareInherited = true;
+            bool preTareInherited = true;
             ScaleParm.SetZero = "False";
             ScaleParm.KeyTare = "False";
             ScaleParm.PreTare = "False";
             if (Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.scales == null) { return; }
-            bool isZeroFunction = Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.scales.GetType().GetMethod("SendZero").DeclaringType.Equals(typeof(Km_CalculateWeightScale.Km_ScaleAll.CalulateWeight));
-            isLicenseFunction = Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.scales.GetType().GetMethod("SendTare").DeclaringType.Equals(typeof(Km_CalculateWeightScale.Km_ScaleAll.CalulateWeight));
-            isLicenseFunction2 = Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.scales.GetType().GetMethod("SendPreTare").DeclaringType.Equals(typeof(Km_CalculateWeightScale.Km_ScaleAll.CalulateWeight));
-            if (!isZeroFunction)
+            bool zeroInherited = Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.scales.GetType().GetMethod("SendZero").DeclaringType.Equals(typeof(Km_CalculateWeightScale.Km_ScaleAll.CalulateWeight));
+            tareInherited = Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.scales.GetType().GetMethod("SendTare").DeclaringType.Equals(typeof(Km_CalculateWeightScale.Km_ScaleAll.CalulateWeight));
+            preTareInherited = Km_CalculateWeightScale.Km_ScaleAll.weightCalculateFactory.scales.GetType().GetMethod("SendPreTare").DeclaringType.Equals(typeof(Km_CalculateWeightScale.Km_ScaleAll.CalulateWeight));
+            if (!zeroInherited)
             {
                 ScaleParm.SetZero = "True";
             }
-            if (!isLicenseFunction)
+            if (!tareInherited)
             {
                 ScaleParm.KeyTare = "True";
             }
-            if (!isLicenseFunction2)
+            if (!preTareInherited)
             {
                 ScaleParm.PreTare = "True";
             }
