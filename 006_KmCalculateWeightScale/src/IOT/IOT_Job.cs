@@ -398,8 +398,8 @@ namespace Km_CalculateWeightScale.IOT
                 string pathTargetBak = pathTarget + "_bak_AI";//备份文件
                 if (FirstTar != "")
                 {
-                    string str1 = pathTarget.Substring(FirstTar.Length, pathTarget.Length - FirstTar.Length);
-                    pathTargetBak = FirstTar + "_bak_AI" + str1;
+                    string relPath = pathTarget.Substring(FirstTar.Length, pathTarget.Length - FirstTar.Length);
+                    pathTargetBak = FirstTar + "_bak_AI" + relPath;
                 }
                 else
                 {
