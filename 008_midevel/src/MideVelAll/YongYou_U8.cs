@@ -224,10 +224,10 @@ namespace midevel.MideVelAll
             var filepath = MideVelParm.FilePath + MideVelParm.FileName + MideVelParm.FileType;
             // The text is encoded in GBK (code page 936), the encoding the U8 import reads. Trim
             // removes any leading or trailing whitespace around the whole file.
-            byte[] buffer1 = Encoding.GetEncoding(936).GetBytes(sb.ToString().Trim());
+            byte[] buffer = Encoding.GetEncoding(936).GetBytes(sb.ToString().Trim());
             // FileMode.Create overwrites an existing file at this path.
             FileStream objFileStream1 = new FileStream(filepath, FileMode.Create, FileAccess.Write);
-            objFileStream1.Write(buffer1, 0, buffer1.Length);
+            objFileStream1.Write(buffer, 0, buffer.Length);
             objFileStream1.Close();
             // The success message depends only on the file existing afterward. The method gives no
             // return value, and Export always reports true.
