@@ -11,7 +11,7 @@ namespace vallanor.collect.plugins.domain.Uploads.Db {
 		}
 
 		public DataPackage Query(string storedName) {
-			return new DataPackage((IList<object>)DbContext.QueryMultipleByStored(ConnectionString, storedName), CollectionModelType.Full) { IsFinished = true };
+			return new DataPackage(DbContext.QueryMultipleByStored(ConnectionString, storedName), CollectionModelType.Full) { IsFinished = true };
 		}
 
 		public DataPackage Query(string storedName, int size, object startBreakPoint) {
@@ -23,7 +23,7 @@ namespace vallanor.collect.plugins.domain.Uploads.Db {
 				DbContext.CreateParameter("@end_breakpoint", "0",50, ParameterDirection.Output)
 			};
 
-			var dataPackage = new DataPackage((IList<object>)DbContext.QueryMultipleByStored(ConnectionString, storedName, sqlParams), CollectionModelType.IncrementForOneBreakpoint) {
+			var dataPackage = new DataPackage(DbContext.QueryMultipleByStored(ConnectionString, storedName, sqlParams), CollectionModelType.IncrementForOneBreakpoint) {
 				BreakPointForMaster = sqlParams[2].Value,
 			};
 
@@ -44,7 +44,7 @@ namespace vallanor.collect.plugins.domain.Uploads.Db {
 				DbContext.CreateParameter("@end_breakpoint", "0",50, ParameterDirection.Output),
 				DbContext.CreateParameter("@end_breakpoint_del", "0",50,ParameterDirection.Output)
 			};
-			var dataPackage = new DataPackage((IList<object>)DbContext.QueryMultipleByStored(ConnectionString, storedName, sqlParams), CollectionModelType.IncrementForTwoBreakpoint) {
+			var dataPackage = new DataPackage(DbContext.QueryMultipleByStored(ConnectionString, storedName, sqlParams), CollectionModelType.IncrementForTwoBreakpoint) {
 				BreakPointForMaster = sqlParams[3].Value,
 				BreakPointForDelete = sqlParams[4].Value
 			};
