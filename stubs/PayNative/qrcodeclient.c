@@ -8,19 +8,19 @@
 
 #define MAXORD 2000
 typedef struct { char id[24], out[40]; long amount, refunded; } ord_t;
-static ord_t O[MAXORD];
-static int N, Seq;
+static ord_t Orders[MAXORD];
+static int Count, Seq;
 
 static void load(void)
 {
     char path[1024], line[256];
     FILE *f;
-    N = 0;
+    Count = 0;
     Seq = 0;
     pn_path(path, sizeof path, "qrcodeclient_state.txt");
     if (!(f = fopen(path, "r"))) return;
     while (fgets(line, sizeof line, f))
-        if (sscanf(line, "seq=%d", &Seq) != 1 && N < MAXORD && sscanf(line, "O %23s %39s %ld %ld", O[N].id, O[N].out, &O[N].amount, &O[N].refunded) == 4) N++;
+        if (sscanf(line, "seq=%d", &Seq) != 1 && Count < MAXORD && sscanf(line, "O %23s %39s %ld %ld", Orders[Count].id, Orders[Count].out, &Orders[Count].amount, &Orders[Count].refunded) == 4) Count++;
     fclose(f);
 }
 
@@ -31,7 +31,7 @@ static void save(void)
     pn_path(path, sizeof path, "qrcodeclient_state.txt");
     if (!(f = fopen(path, "w"))) return;
     fprintf(f, "seq=%d\n", Seq);
-    for (int i = 0; i < N; i++) fprintf(f, "O %s %s %ld %ld\n", O[i].id, O[i].out[0] ? O[i].out : "-", O[i].amount, O[i].refunded);
+    for (int i = 0; i < Count; i++) fprintf(f, "O %s %s %ld %ld\n", Orders[i].id, Orders[i].out[0] ? Orders[i].out : "-", Orders[i].amount, Orders[i].refunded);
     fclose(f);
 }
 
@@ -46,8 +46,8 @@ static ord_t *add(const char *prefix, long amount, const char *out)
     char date[16];
     time_t tm = time(NULL);
     ord_t *o;
-    if (N == MAXORD) { memmove(O, O + MAXORD / 2, sizeof(ord_t) * (MAXORD / 2)); N = MAXORD / 2; }
-    o = &O[N++];
+    if (Count == MAXORD) { memmove(Orders, Orders + MAXORD / 2, sizeof(ord_t) * (MAXORD / 2)); Count = MAXORD / 2; }
+    o = &Orders[Count++];
     strftime(date, sizeof date, "%Y%m%d", localtime(&tm));
     snprintf(o->id, sizeof o->id, "%s%s%08d", prefix, date, ++Seq);
     snprintf(o->out, sizeof o->out, "%s", out);
@@ -75,16 +75,16 @@ PN_EXPORT PN_STDCALL int QrCodeTranMainJson(const char *request, char *resp)
         else if (code[0] == '1' && code[1] >= '0' && code[1] <= '5') strcpy(channel, "91");
         else if ((code[0] == '2' && code[1] >= '5') || (code[0] == '3' && code[1] == '0')) strcpy(channel, "92");
         else strcpy(channel, "99");
-        for (int i = 0; i < N; i++)
-            if (out[0] && !strcmp(O[i].out, out)) return fail(resp, "OUT_TRADE_NO_USED", "商户订单号重复");
+        for (int i = 0; i < Count; i++)
+            if (out[0] && !strcmp(Orders[i].out, out)) return fail(resp, "OUT_TRADE_NO_USED", "商户订单号重复");
         o = add("P", amount, out[0] ? out : "-");
         sprintf(resp, "{\"rspCode\":\"00\",\"rspMsg\":\"交易成功\",\"orderId\":\"%s\",\"out_trade_no\":\"%s\",\"order_amt\":\"%012ld\",\"channel\":\"%s\"}",
                 o->id, out, amount, channel);
     } else if (!strcmp(type, "03")) {
         pn_json_get(request, "order_id", id, sizeof id);
         pn_json_get(request, "reject_no", out, sizeof out);
-        for (int i = 0; i < N; i++)
-            if (!strcmp(O[i].id, id) && id[0] == 'P') o = &O[i];
+        for (int i = 0; i < Count; i++)
+            if (!strcmp(Orders[i].id, id) && id[0] == 'P') o = &Orders[i];
         if (!o) return fail(resp, "ORDER_NOT_EXIST", "原订单不存在");
         if (amount > o->amount - o->refunded) return fail(resp, "REFUND_AMT_EXCEED", "退款金额超过可退金额");
         o->refunded += amount;
