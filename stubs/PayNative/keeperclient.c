@@ -20,7 +20,7 @@ enum { F_TYPE, F_RSP, F_MSG, F_MER, F_TERM, F_NAMECH, F_NAMEEN, F_ACQ, F_ISS, F_
        F_TIME, F_AUTH, F_HOSTTRACE, F_AMOUNT, F_TIPS, F_SUM, F_TOTAL, F_CP, F_BALANCE, F_OFFLINE, F_CASHPC, F_CASHIER, F_CASHTRACE, F_TRANSNAME,
        F_ORIGAMT, F_DISC, F_QR, F_ORDER };
 
-static term_t T;
+static term_t Term;
 
 static void field(char *resp, int f, const char *v)
 {
@@ -51,17 +51,17 @@ static void load(void)
 {
     char path[1024], line[256];
     FILE *f;
-    memset(&T, 0, sizeof T);
-    T.batch = 1;
-    T.balance = 1000000;
+    memset(&Term, 0, sizeof Term);
+    Term.batch = 1;
+    Term.balance = 1000000;
     pn_path(path, sizeof path, "keeperclient_state.txt");
     if (!(f = fopen(path, "r"))) return;
     while (fgets(line, sizeof line, f)) {
-        tx_t *t = &T.tx[T.count];
-        if (sscanf(line, "batch=%d", &T.batch) == 1 || sscanf(line, "trace=%d", &T.trace) == 1 || sscanf(line, "balance=%ld", &T.balance) == 1
-            || sscanf(line, "signin=%8s", T.signin) == 1) continue;
-        if (T.count < MAXTX && sscanf(line, "T %6s %12s %4s %2s %6s %ld %ld %d %c", t->trace, t->ref, t->date, t->type, t->otrace, &t->amount, &t->refunded, &t->batch, &t->status) == 9)
-            T.count++;
+        tx_t *t = &Term.tx[Term.count];
+        if (sscanf(line, "batch=%d", &Term.batch) == 1 || sscanf(line, "trace=%d", &Term.trace) == 1 || sscanf(line, "balance=%ld", &Term.balance) == 1
+            || sscanf(line, "signin=%8s", Term.signin) == 1) continue;
+        if (Term.count < MAXTX && sscanf(line, "T %6s %12s %4s %2s %6s %ld %ld %d %c", t->trace, t->ref, t->date, t->type, t->otrace, &t->amount, &t->refunded, &t->batch, &t->status) == 9)
+            Term.count++;
     }
     fclose(f);
 }
@@ -72,9 +72,9 @@ static void save(void)
     FILE *f;
     pn_path(path, sizeof path, "keeperclient_state.txt");
     if (!(f = fopen(path, "w"))) return;
-    fprintf(f, "batch=%d\ntrace=%d\nbalance=%ld\nsignin=%s\n", T.batch, T.trace, T.balance, T.signin[0] ? T.signin : "-");
-    for (int i = 0; i < T.count; i++) {
-        tx_t *t = &T.tx[i];
+    fprintf(f, "batch=%d\ntrace=%d\nbalance=%ld\nsignin=%s\n", Term.batch, Term.trace, Term.balance, Term.signin[0] ? Term.signin : "-");
+    for (int i = 0; i < Term.count; i++) {
+        tx_t *t = &Term.tx[i];
         fprintf(f, "T %s %s %s %s %s %ld %ld %d %c\n", t->trace, t->ref, t->date, t->type, t->otrace[0] ? t->otrace : "-", t->amount, t->refunded, t->batch, t->status);
     }
     fclose(f);
@@ -114,15 +114,15 @@ static void receipt(const tx_t *t, const char *cashpc, const char *cashier, cons
 
 static tx_t *find_trace(const char *trace)
 {
-    for (int i = T.count - 1; i >= 0; i--)
-        if (!strcmp(T.tx[i].trace, trace)) return &T.tx[i];
+    for (int i = Term.count - 1; i >= 0; i--)
+        if (!strcmp(Term.tx[i].trace, trace)) return &Term.tx[i];
     return NULL;
 }
 
 static tx_t *find_ref(const char *ref)
 {
-    for (int i = T.count - 1; i >= 0; i--)
-        if (!strcmp(T.tx[i].ref, ref) && (!strcmp(T.tx[i].type, "01") || !strcmp(T.tx[i].type, "92"))) return &T.tx[i];
+    for (int i = Term.count - 1; i >= 0; i--)
+        if (!strcmp(Term.tx[i].ref, ref) && (!strcmp(Term.tx[i].type, "01") || !strcmp(Term.tx[i].type, "92"))) return &Term.tx[i];
     return NULL;
 }
 
@@ -131,18 +131,18 @@ static tx_t *new_tx(const char *type, long amount, const char *otrace)
     time_t tm = time(NULL);
     char hms[8];
     tx_t *t;
-    if (T.count == MAXTX) { memmove(T.tx, T.tx + MAXTX / 2, sizeof(tx_t) * (MAXTX / 2)); T.count = MAXTX / 2; }
-    t = &T.tx[T.count++];
+    if (Term.count == MAXTX) { memmove(Term.tx, Term.tx + MAXTX / 2, sizeof(tx_t) * (MAXTX / 2)); Term.count = MAXTX / 2; }
+    t = &Term.tx[Term.count++];
     memset(t, 0, sizeof *t);
-    T.trace = T.trace % 999999 + 1;
-    snprintf(t->trace, sizeof t->trace, "%06d", T.trace);
+    Term.trace = Term.trace % 999999 + 1;
+    snprintf(t->trace, sizeof t->trace, "%06d", Term.trace);
     strftime(hms, sizeof hms, "%H%M%S", localtime(&tm));
-    snprintf(t->ref, sizeof t->ref, "%s%06d", hms, T.trace);
+    snprintf(t->ref, sizeof t->ref, "%s%06d", hms, Term.trace);
     strftime(t->date, sizeof t->date, "%m%d", localtime(&tm));
     snprintf(t->type, sizeof t->type, "%s", type);
     snprintf(t->otrace, sizeof t->otrace, "%s", otrace && *otrace ? otrace : "-");
     t->amount = amount;
-    t->batch = T.batch;
+    t->batch = Term.batch;
     t->status = 'A';
     return t;
 }
@@ -171,7 +171,7 @@ static void fill(char *resp, const tx_t *t)
     fieldl(resp, F_AMOUNT, t->amount);
     fieldl(resp, F_SUM, t->amount);
     fieldl(resp, F_TOTAL, t->amount);
-    fieldl(resp, F_BALANCE, T.balance);
+    fieldl(resp, F_BALANCE, Term.balance);
     field(resp, F_TRANSNAME, type_name(t->type));
     field(resp, F_ORDER, t->ref);
 }
@@ -207,18 +207,18 @@ PN_EXPORT PN_STDCALL int MisPosInterface(const char *request, char *resp)
 
     if (!strcmp(type, "01") || !strcmp(type, "92")) {
         if (amount <= 0) return answer(resp, "13", "无效金额");
-        if (amount > T.balance) return answer(resp, "51", "余额不足");
-        T.balance -= amount;
+        if (amount > Term.balance) return answer(resp, "51", "余额不足");
+        Term.balance -= amount;
         t = new_tx(type, amount, NULL);
         fill(resp, t);
         receipt(t, cashpc, cashier, cashtrace, 0);
         rc = answer(resp, "00", "交易成功");
     } else if (!strcmp(type, "02")) {
         if (!(o = find_trace(otrace)) || (strcmp(o->type, "01") && strcmp(o->type, "92"))) return answer(resp, "25", "原交易不存在");
-        if (o->status != 'A' || o->refunded > 0 || o->batch != T.batch) return answer(resp, "12", "原交易不能撤销");
+        if (o->status != 'A' || o->refunded > 0 || o->batch != Term.batch) return answer(resp, "12", "原交易不能撤销");
         if (amount > 0 && amount != o->amount) return answer(resp, "64", "金额与原交易不符");
         o->status = 'V';
-        T.balance += o->amount;
+        Term.balance += o->amount;
         t = new_tx("02", o->amount, o->trace);
         fill(resp, t);
         field(resp, F_OLDTYPE, o->type);
@@ -232,49 +232,49 @@ PN_EXPORT PN_STDCALL int MisPosInterface(const char *request, char *resp)
         if (amount <= 0) return answer(resp, "13", "无效金额");
         if (amount > o->amount - o->refunded) return answer(resp, "64", "退货金额超过可退金额");
         o->refunded += amount;
-        T.balance += amount;
+        Term.balance += amount;
         t = new_tx(type, amount, o->trace);
         fill(resp, t);
         field(resp, F_OLDTYPE, o->type);
         receipt(t, cashpc, cashier, cashtrace, 0);
         rc = answer(resp, "00", "退货成功");
     } else if (!strcmp(type, "61")) {
-        o = strcmp(otrace, "000000") ? find_trace(otrace) : (T.count ? &T.tx[T.count - 1] : NULL);
+        o = strcmp(otrace, "000000") ? find_trace(otrace) : (Term.count ? &Term.tx[Term.count - 1] : NULL);
         if (!o) return answer(resp, "25", "原交易不存在");
         fill(resp, o);
         receipt(o, NULL, NULL, NULL, 1);
         return answer(resp, "00", "重打印成功");
     } else if (!strcmp(type, "04")) {
         field(resp, F_CARD, "622202******1234");
-        fieldl(resp, F_BALANCE, T.balance);
+        fieldl(resp, F_BALANCE, Term.balance);
         return answer(resp, "00", "查询成功");
     } else if (!strcmp(type, "51")) {
-        snprintf(T.signin, sizeof T.signin, "%s", today);
+        snprintf(Term.signin, sizeof Term.signin, "%s", today);
         rc = answer(resp, "00", "签到成功");
     } else if (!strcmp(type, "52")) {
         long sale = 0, refund = 0;
         int ns = 0, nr = 0;
         char path[1024];
         FILE *f;
-        for (int i = 0; i < T.count; i++) {
-            tx_t *x = &T.tx[i];
-            if (x->batch != T.batch) continue;
+        for (int i = 0; i < Term.count; i++) {
+            tx_t *x = &Term.tx[i];
+            if (x->batch != Term.batch) continue;
             if ((!strcmp(x->type, "01") || !strcmp(x->type, "92")) && x->status == 'A') { ns++; sale += x->amount; }
             if (!strcmp(x->type, "03") || !strcmp(x->type, "94")) { nr++; refund += x->amount; }
         }
         pn_path(path, sizeof path, "xyprint.txt");
         if ((f = fopen(path, "w"))) {
-            fprintf(f, "          结算单\n商户号: 898100000000001  终端号: 10000001\n批次号: %06d\n", T.batch);
+            fprintf(f, "          结算单\n商户号: 898100000000001  终端号: 10000001\n批次号: %06d\n", Term.batch);
             fprintf(f, "消费: %d 笔  RMB %ld.%02ld\n退货: %d 笔  RMB %ld.%02ld\n", ns, sale / 100, sale % 100, nr, refund / 100, refund % 100);
             fclose(f);
         }
         {
             char b[8];
-            snprintf(b, sizeof b, "%06d", T.batch);
+            snprintf(b, sizeof b, "%06d", Term.batch);
             field(resp, F_BATCH, b);
         }
         fieldl(resp, F_SUM, sale - refund);
-        T.batch++;
+        Term.batch++;
         rc = answer(resp, "00", "结算成功");
     } else
         return answer(resp, "40", "不支持的交易类型");
