@@ -124,19 +124,19 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                 }
 
                 //检查是否超时
-                var dt1 = DateTime.Now;
-                int v1;
+                var start = DateTime.Now;
+                int ret;
                 // The plugin may not be listening yet. The init request is retried in a tight loop
                 // until some reply other than -999999 arrives, or 30 seconds pass.
-                while ((DateTime.Now - dt1).TotalSeconds < 30)
+                while ((DateTime.Now - start).TotalSeconds < 30)
                 {
-                    v1 = InitRequest(out Msg);
+                    ret = InitRequest(out Msg);
                     // -999999 means there was no usable reply (send failed or cmd did not match),
                     // so the loop tries again. Any other value, success or failure, ends the loop.
-                    if (v1 != -999999)
+                    if (ret != -999999)
                     {
-                        InitFlag = v1;
-                        return v1;
+                        InitFlag = ret;
+                        return ret;
                     }
                 }
                 // Once the timeout passes, the plugin process is killed. The watchdog then starts
@@ -166,7 +166,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         {
             // -999999 is the "no answer" sentinel that the retry loop in Init checks for. Only a
             // reply with status 0 or another status replaces it.
-            var v1 = -999999;
+            var ret = -999999;
             Msg = "";
             var obj = new JObject
             {
@@ -181,8 +181,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (!SendRequest(obj, out sReplyContent, 120))
             {
                 Msg = sReplyContent;
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
 
             var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -192,21 +192,21 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.INITAI)
             {
                 Msg = "返回CMD字段不一致，请检查！";
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             // In the reply, status "0" means success. Any other status comes with a message field,
             // which is stored as the error text.
             if (objRsp["status"].ToString() == "0")
             {
-                v1 = 0;
-                return v1;
+                ret = 0;
+                return ret;
             }
 
-            v1 = -8001;
+            ret = -8001;
             Msg = objRsp["message"].ToString();
-            SetErrMsg(v1, Msg);
-            return v1;
+            SetErrMsg(ret, Msg);
+            return ret;
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         public override int BindPos(string str_snno = "")
         {
             string Msg;
-            var v1 = -8003;
+            var ret = -8003;
 
             // Activation is refused while initialisation is in progress. -99999 signals that state
             // to the caller.
@@ -244,8 +244,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (!SendRequest(obj, out sReplyContent, 10))
             {
                 Msg = sReplyContent;
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
 
             var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -253,18 +253,18 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.ACTIVE)
             {
                 Msg = "返回CMD字段不一致，请检查！";
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             if (objRsp["status"].ToString() == "0")
             {
-                v1 = 0;
-                return v1;
+                ret = 0;
+                return ret;
             }
 
             Msg = objRsp["message"].ToString();
-            SetErrMsg(v1, Msg);
-            return v1;
+            SetErrMsg(ret, Msg);
+            return ret;
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         public override int UnBindPos(string str_snno)
         {
             string Msg;
-            var v1 = -8004;
+            var ret = -8004;
             var obj = new JObject
             {
                 { "cmd", new JValue((int)ServerCmd.DEACTIVATE)}
@@ -284,8 +284,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (!SendRequest(obj, out sReplyContent, 10))
             {
                 Msg = sReplyContent;
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
 
             var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -293,18 +293,18 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.DEACTIVATE)
             {
                 Msg = "返回CMD字段不一致，请检查！";
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             if (objRsp["status"].ToString() == "0")
             {
-                v1 = 0;
-                return v1;
+                ret = 0;
+                return ret;
             }
 
             Msg = objRsp["message"].ToString();
-            SetErrMsg(v1, Msg);
-            return v1;
+            SetErrMsg(ret, Msg);
+            return ret;
         }
 
         /// <summary>
@@ -315,7 +315,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         public override int Import(string path)
         {
             string Msg;
-            var v1 = -8024;
+            var ret = -8024;
             var obj = new JObject
             {
                 { "cmd", new JValue((int)ServerCmd.IMPORTFTDB)},
@@ -325,8 +325,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (!SendRequest(obj, out sReplyContent, 60))
             {
                 Msg = sReplyContent;
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
 
             var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -334,18 +334,18 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.IMPORTFTDB)
             {
                 Msg = "返回CMD字段不一致，请检查！";
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             if (objRsp["status"].ToString() == "0")
             {
-                v1 = 0;
-                return v1;
+                ret = 0;
+                return ret;
             }
 
             Msg = objRsp["message"].ToString();
-            SetErrMsg(v1, Msg);
-            return v1;
+            SetErrMsg(ret, Msg);
+            return ret;
         }
 
         /// <summary>
@@ -356,7 +356,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         public override int Export(out string path)
         {
             string Msg;
-            var v1 = -8023;
+            var ret = -8023;
             path = "";
             var fbd = new FolderBrowserDialog
             {
@@ -365,8 +365,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (fbd.ShowDialog() != DialogResult.OK || string.IsNullOrEmpty(fbd.SelectedPath))
             {
                 Msg = "未选择导出数据存储路径";
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             var outputDir = fbd.SelectedPath;
 
@@ -379,8 +379,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (!SendRequest(obj, out sReplyContent, 60))
             {
                 Msg = sReplyContent;
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
 
             var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -388,19 +388,19 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.EXPORTFTDB)
             {
                 Msg = "返回CMD字段不一致，请检查！";
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             if (objRsp["status"].ToString() == "0")
             {
                 path = objRsp["file"].ToString();
-                v1 = 0;
-                return v1;
+                ret = 0;
+                return ret;
             }
 
             Msg = objRsp["message"].ToString();
-            SetErrMsg(v1, Msg);
-            return v1;
+            SetErrMsg(ret, Msg);
+            return ret;
         }
 
         /// <summary>
@@ -410,7 +410,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         public override int Clear()
         {
             string Msg;
-            var v1 = -8021;
+            var ret = -8021;
             var obj = new JObject
             {
                 { "cmd", new JValue((int)ServerCmd.REMOVEFEATURE)}
@@ -419,8 +419,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (!SendRequest(obj, out sReplyContent, 10))
             {
                 Msg = sReplyContent;
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
 
             var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -428,18 +428,18 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.REMOVEFEATURE)
             {
                 Msg = "返回CMD字段不一致，请检查！";
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             if (objRsp["status"].ToString() == "0")
             {
-                v1 = 0;
-                return v1;
+                ret = 0;
+                return ret;
             }
 
             Msg = objRsp["message"].ToString();
-            SetErrMsg(v1, Msg);
-            return v1;
+            SetErrMsg(ret, Msg);
+            return ret;
         }
 
         /// <summary>
@@ -450,7 +450,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         public override int DelItem(LocalItemInfo info)
         {
             string Msg;
-            var v1 = -8022;
+            var ret = -8022;
             var itemno = info.ItemNo;
             // With MATCHBAR set to 1, products are keyed by barcode instead of item number. This
             // must match the key used in SysnItem and FeedBack_Hand.
@@ -468,8 +468,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (!SendRequest(obj, out sReplyContent, 10))
             {
                 Msg = sReplyContent;
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
 
             var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -477,18 +477,18 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.REMOVEFEATURE)
             {
                 Msg = "返回CMD字段不一致，请检查！";
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             if (objRsp["status"].ToString() == "0")
             {
-                v1 = 0;
-                return v1;
+                ret = 0;
+                return ret;
             }
 
             Msg = objRsp["message"].ToString();
-            SetErrMsg(v1, Msg);
-            return v1;
+            SetErrMsg(ret, Msg);
+            return ret;
         }
 
         /// <summary>
@@ -498,15 +498,15 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         /// <returns></returns>
         public override int MachingItem(ref Km_MatchRsp rsp)
         {
-            int v1 = -8010;
+            int ret = -8010;
             rsp.RetCode = -8010;
 
-            // Returns InitFlag (-1), not v1, so the caller can tell "still initialising" apart
+            // Returns InitFlag (-1), not ret, so the caller can tell "still initialising" apart
             // from a recognition failure.
             if (InitFlag == -1)
             {
                 rsp.RetMsg = "算法初始化中，请稍后再试。";
-                SetErrMsg(v1, rsp.RetMsg);
+                SetErrMsg(ret, rsp.RetMsg);
                 return InitFlag;
             }
 
@@ -519,8 +519,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (!SendRequest(obj, out sReplyContent, 10))
             {
                 rsp.RetMsg = sReplyContent;
-                SetErrMsg(v1, rsp.RetMsg);
-                return v1;
+                SetErrMsg(ret, rsp.RetMsg);
+                return ret;
             }
             try
             {
@@ -529,8 +529,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                 if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.RECOGNIZE)
                 {
                     rsp.RetMsg = "返回CMD字段不一致，请检查！";
-                    SetErrMsg(v1, rsp.RetMsg);
-                    return v1;
+                    SetErrMsg(ret, rsp.RetMsg);
+                    return ret;
                 }
 
                 // A status-0 reply with an empty data array still counts as success, with an empty
@@ -562,16 +562,16 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                         rsp.RetCode = 9005;
                         return 9005;
                     }
-                    SetErrMsg(v1, rsp.RetMsg);
-                    return v1;
+                    SetErrMsg(ret, rsp.RetMsg);
+                    return ret;
                 }
             }
             catch (Exception e)
             {
                 rsp.RetMsg = "识别未成功，请重试";
-                SetErrMsg(v1, rsp.RetMsg);
+                SetErrMsg(ret, rsp.RetMsg);
                 LoggerAI.LogError("识别异常:" + e.Message);
-                return v1;
+                return ret;
             }
         }
 
@@ -596,7 +596,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         public override int FeedBack_Hand(string sessionid, LocalItemInfo info)
         {
             string Msg;
-            var v1 = -8009;
+            var ret = -8009;
             var itemno = info.ItemNo;
             // The code sent with a confirmation must use the same key scheme (barcode or item
             // number) as the synced products.
@@ -618,8 +618,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (!SendRequest(obj, out sReplyContent, 10))
             {
                 Msg = sReplyContent;
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
 
             var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -627,18 +627,18 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.CONFIRM)
             {
                 Msg = "返回CMD字段不一致，请检查！";
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             if (objRsp["status"].ToString() == "0")
             {
-                v1 = 0;
-                return v1;
+                ret = 0;
+                return ret;
             }
 
             Msg = objRsp["message"].ToString();
-            SetErrMsg(v1, Msg);
-            return v1;
+            SetErrMsg(ret, Msg);
+            return ret;
         }
 
         /// <summary>
@@ -650,7 +650,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         {
             pic = null;
             string Msg;
-            var v1 = -8020;
+            var ret = -8020;
             var obj = new JObject
             {
                 { "cmd", new JValue((int)ServerCmd.GETONEPIC)}
@@ -659,8 +659,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (!SendRequest(obj, out sReplyContent, 10))
             {
                 Msg = sReplyContent;
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
 
             var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -668,20 +668,20 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.GETONEPIC)
             {
                 Msg = "返回CMD字段不一致，请检查！";
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             if (objRsp["status"].ToString() == "0")
             {
                 // The picture comes back base64-encoded in the img field.
                 pic = Convert.FromBase64String(objRsp["img"].ToString());
-                v1 = 0;
-                return v1;
+                ret = 0;
+                return ret;
             }
 
             Msg = objRsp["message"].ToString();
-            SetErrMsg(v1, Msg);
-            return v1;
+            SetErrMsg(ret, Msg);
+            return ret;
         }
 
         /// <summary>
@@ -699,7 +699,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (UseSocket == 0)
             {
                 string Msg;
-                var v1 = -8002;
+                var ret = -8002;
                 var obj = new JObject
                 {
                     { "cmd", new JValue((int)ServerCmd.QUIT)}
@@ -708,8 +708,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                 if (!SendRequest(obj, out sReplyContent, 10))
                 {
                     Msg = sReplyContent;
-                    SetErrMsg(v1, Msg);
-                    return v1;
+                    SetErrMsg(ret, Msg);
+                    return ret;
                 }
 
                 var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -717,18 +717,18 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                 if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.QUIT)
                 {
                     Msg = "返回CMD字段不一致，请检查！";
-                    SetErrMsg(v1, Msg);
-                    return v1;
+                    SetErrMsg(ret, Msg);
+                    return ret;
                 }
                 if (objRsp["status"].ToString() == "0")
                 {
-                    v1 = 0;
-                    return v1;
+                    ret = 0;
+                    return ret;
                 }
 
                 Msg = objRsp["message"].ToString();
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             return 0;
         }
@@ -803,7 +803,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         public override CameraPointSetting GetCameraPoint()
         {
             string Msg;
-            var v1 = -8005;
+            var ret = -8005;
             var obj = new JObject
             {
                 { "cmd", new JValue((int)ServerCmd.GETAREA2)}
@@ -812,7 +812,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (!SendRequest(obj, out sReplyContent, 10))
             {
                 Msg = sReplyContent;
-                SetErrMsg(v1, Msg);
+                SetErrMsg(ret, Msg);
                 return null;
             }
 
@@ -821,7 +821,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.GETAREA2)
             {
                 Msg = "返回CMD字段不一致，请检查！";
-                SetErrMsg(v1, Msg);
+                SetErrMsg(ret, Msg);
                 return null;
             }
             if (objRsp["status"].ToString() == "0")
@@ -846,7 +846,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         public override int SaveCameraPoint(CameraPointSetting pointSet)
         {
             string Msg;
-            var v1 = -8006;
+            var ret = -8006;
             var p1 = pointSet.LeftTop;
             var p2 = pointSet.RightTop;
             var p3 = pointSet.LeftBottom;
@@ -887,8 +887,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (!SendRequest(obj, out sReplyContent, 10))
             {
                 Msg = sReplyContent;
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
 
             var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -896,18 +896,18 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.SETAREA2)
             {
                 Msg = "返回CMD字段不一致，请检查！";
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             if (objRsp["status"].ToString() == "0")
             {
-                v1 = 0;
-                return v1;
+                ret = 0;
+                return ret;
             }
 
             Msg = objRsp["message"].ToString();
-            SetErrMsg(v1, Msg);
-            return v1;
+            SetErrMsg(ret, Msg);
+            return ret;
         }
 
         /// <summary>
@@ -954,9 +954,9 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         public override int SysnItem(List<ItemImaPath> items)
         {
             string Msg;
-            var v1 = -8007;
+            var ret = -8007;
 
-            var v2 = new List<Dictionary<string, string>>();
+            var products = new List<Dictionary<string, string>>();
             foreach (var item in items)
             {
                 var code = item.Itemno;
@@ -968,20 +968,20 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                     code = temp != null ? temp.BAR.ToString() : null;
                 }
                 var dic = new Dictionary<string, string> { { "name", item.ItemName }, { "code", code } };
-                v2.Add(dic);
+                products.Add(dic);
             }
 
             var obj = new Dictionary<string, object>
             {
                 { "cmd", (int)ServerCmd.UPDATEPRODS },
-                { "data", v2 }
+                { "data", products }
             };
             string sReplyContent;
             if (!SendRequest(obj, out sReplyContent))
             {
                 Msg = sReplyContent;
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
 
             var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -989,18 +989,18 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.UPDATEPRODS)
             {
                 Msg = "返回CMD字段不一致，请检查！";
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
             if (objRsp["status"].ToString() == "0")
             {
-                v1 = 0;
-                return v1;
+                ret = 0;
+                return ret;
             }
 
             Msg = objRsp["message"].ToString();
-            SetErrMsg(v1, Msg);
-            return v1;
+            SetErrMsg(ret, Msg);
+            return ret;
         }
 
         /// <summary>
@@ -1206,7 +1206,7 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
         public override int Probation()
         {
             string Msg;
-            var v1 = -8011;
+            var ret = -8011;
             try
             {
                 //查询插件授权状态
@@ -1218,8 +1218,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                 if (!SendRequest(obj, out sReplyContent))
                 {
                     Msg = sReplyContent;
-                    SetErrMsg(v1, Msg);
-                    return v1;
+                    SetErrMsg(ret, Msg);
+                    return ret;
                 }
 
                 var objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -1227,8 +1227,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                 if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.QUERYLICENSESTATE)
                 {
                     Msg = "返回CMD字段不一致，请检查！";
-                    SetErrMsg(v1, Msg);
-                    return v1;
+                    SetErrMsg(ret, Msg);
+                    return ret;
                 }
 
                 // The data field holds the license state object, which is parsed again to read its
@@ -1254,8 +1254,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                     if (!SendRequest(obj, out sReplyContent))
                     {
                         Msg = sReplyContent;
-                        SetErrMsg(v1, Msg);
-                        return v1;
+                        SetErrMsg(ret, Msg);
+                        return ret;
                     }
 
                     objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -1263,8 +1263,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                     if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.ISACTIVE)
                     {
                         Msg = "返回CMD字段不一致，请检查！";
-                        SetErrMsg(v1, Msg);
-                        return v1;
+                        SetErrMsg(ret, Msg);
+                        return ret;
                     }
                     objRsp = (JObject)JsonConvert.DeserializeObject(objRsp["data"].ToString());
 
@@ -1286,15 +1286,15 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                     if (version)
                     {
                         Msg = "算法文件版本较低，推荐您点击[下载算法SDK文件]更新算法文件";
-                        SetErrMsg(v1, Msg);
-                        return v1;
+                        SetErrMsg(ret, Msg);
+                        return ret;
                     }
                 }
                 else
                 {
                     Msg = "算法文件不存在，请先点击[下载算法SDK文件]更新算法文件";
-                    SetErrMsg(v1, Msg);
-                    return v1;
+                    SetErrMsg(ret, Msg);
+                    return ret;
                 }
 
                 obj = new Dictionary<string, object>
@@ -1304,8 +1304,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                 if (!SendRequest(obj, out sReplyContent))
                 {
                     Msg = sReplyContent;
-                    SetErrMsg(v1, Msg);
-                    return v1;
+                    SetErrMsg(ret, Msg);
+                    return ret;
                 }
 
                 objRsp = (JObject)JsonConvert.DeserializeObject(sReplyContent);
@@ -1313,8 +1313,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                 if (objRsp["cmd"] == null || int.Parse(objRsp["cmd"].ToString()) != (int)ServerCmd.FREETRIAL)
                 {
                     Msg = "返回CMD字段不一致，请检查！";
-                    SetErrMsg(v1, Msg);
-                    return v1;
+                    SetErrMsg(ret, Msg);
+                    return ret;
                 }
 
                 if (objRsp["status"].ToString() == "0")
@@ -1323,17 +1323,17 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                 }
 
                 Msg = "试用失败:" + objRsp["message"].ToString();
-                SetErrMsg(v1, Msg);
+                SetErrMsg(ret, Msg);
                 // After a failed trial request, the stored trial flag and trial date are cleared.
                 RegHelper.SetRegValue("Probation", "0");
                 RegHelper.SetRegValue("ProbationDate", "");
-                return v1;
+                return ret;
             }
             catch (Exception e)
             {
                 Msg = "试用异常！" + e.Message;
-                SetErrMsg(v1, Msg);
-                return v1;
+                SetErrMsg(ret, Msg);
+                return ret;
             }
         }
 
@@ -1470,9 +1470,9 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
             try
             {
                 var cmd = int.Parse(obj["cmd"].ToString());
-                var v1 = CommonHelper.ConvertToJson(obj);
-                LoggerAI.LogDetail("发送数据:" + v1);
-                var buffer = Encoding.UTF8.GetBytes(PAGE_PREFIX + v1 + PAGE_SUFFIX);
+                var json = CommonHelper.ConvertToJson(obj);
+                LoggerAI.LogDetail("发送数据:" + json);
+                var buffer = Encoding.UTF8.GetBytes(PAGE_PREFIX + json + PAGE_SUFFIX);
                 m_socket.Send(buffer);
                 //重量变化通知，不需要返回值
                 if (cmd == (int)ServerCmd.WEIGHTCHANGED)
@@ -1696,10 +1696,10 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
                 };
                 if (sp.Start())
                 {
-                    var dt1 = DateTime.Now;
+                    var start = DateTime.Now;
                     // Connection is tried about once a second for 30 seconds. If it never
                     // succeeds, the method returns and the watchdog starts the plugin again.
-                    while ((DateTime.Now - dt1).TotalSeconds < 30)
+                    while ((DateTime.Now - start).TotalSeconds < 30)
                     {
                         //等一秒钟再连接
                         Thread.Sleep(1000);
@@ -1789,8 +1789,8 @@ namespace Km_CalculateWeightScale.AIScale20.AIFactory
 
         public override bool CheckFile()
         {
-            var f1 = Path.Combine(Application.StartupPath, SFDIR, "SFScalePlugin.exe");
-            if (!File.Exists(f1))
+            var pluginExe = Path.Combine(Application.StartupPath, SFDIR, "SFScalePlugin.exe");
+            if (!File.Exists(pluginExe))
             {
                 return false;
             }
