@@ -10,33 +10,33 @@ namespace PayGateway.Providers
 {
     public class Gj : IGatewayProvider
     {
-        private readonly Issue10Book Orders = new Issue10Book("GJ");
+        private readonly FormXmlBook Orders = new FormXmlBook("GJ");
 
         public string Prefix => "/gj/";
 
         public string Handle(string path, string body)
         {
-            System.Collections.Generic.Dictionary<string, string> req = Issue10Book.Form(body);
+            System.Collections.Generic.Dictionary<string, string> req = FormXmlBook.Form(body);
             foreach (string key in new[] { "service", "apikey", "nonce_str", "sign" })
-                if (Issue10Book.Get(req, key) == "") return Refused("缺少参数" + key);
+                if (FormXmlBook.Get(req, key) == "") return Refused("缺少参数" + key);
             switch (path.Split('/').Last())
             {
                 case "barcode": return Pay(req);
-                case "query_order": return Query(Orders.Find(Issue10Book.Get(req, "orderid")) ?? Orders.Find(Issue10Book.Get(req, "mch_orderid")));
+                case "query_order": return Query(Orders.Find(FormXmlBook.Get(req, "orderid")) ?? Orders.Find(FormXmlBook.Get(req, "mch_orderid")));
                 case "refund_order": return Refund(req);
-                case "query_refund": return RefundQuery(Orders.Find(Issue10Book.Get(req, "mch_refund_no")));
+                case "query_refund": return RefundQuery(Orders.Find(FormXmlBook.Get(req, "mch_refund_no")));
                 default: return Refused("未知接口");
             }
         }
 
         private string Pay(System.Collections.Generic.Dictionary<string, string> req)
         {
-            string authCode = Issue10Book.Get(req, "dynamic_id");
-            if (!decimal.TryParse(Issue10Book.Get(req, "money"), out decimal money) || money <= 0 || authCode == "") return Refused("参数错误");
-            return Query(Orders.Pay(Issue10Book.Get(req, "mch_orderid"), money, authCode));
+            string authCode = FormXmlBook.Get(req, "dynamic_id");
+            if (!decimal.TryParse(FormXmlBook.Get(req, "money"), out decimal money) || money <= 0 || authCode == "") return Refused("参数错误");
+            return Query(Orders.Pay(FormXmlBook.Get(req, "mch_orderid"), money, authCode));
         }
 
-        private string Query(Issue10Book.Order order)
+        private string Query(FormXmlBook.Order order)
         {
             if (order == null || order.Orig != null) return Refused("订单不存在");
             return Reply(new JObject { { "status", "10000" }, { "message", "成功" }, { "paystatus", Orders.Pending(order) ? "0" : "1" },
@@ -45,16 +45,16 @@ namespace PayGateway.Providers
 
         private string Refund(System.Collections.Generic.Dictionary<string, string> req)
         {
-            Issue10Book.Order orig = Orders.Find(Issue10Book.Get(req, "orderid"));
+            FormXmlBook.Order orig = Orders.Find(FormXmlBook.Get(req, "orderid"));
             if (orig == null) return Refused("原订单不存在");
-            decimal.TryParse(Issue10Book.Get(req, "refundmoney"), out decimal money);
-            string why = Orders.Refund(orig, Issue10Book.Get(req, "mch_refund_no"), money, out Issue10Book.Order refund, true);
+            decimal.TryParse(FormXmlBook.Get(req, "refundmoney"), out decimal money);
+            string why = Orders.Refund(orig, FormXmlBook.Get(req, "mch_refund_no"), money, out FormXmlBook.Order refund, true);
             if (why != null) return Refused(why);
             if (Orders.Pending(refund)) return Reply(new JObject { { "status", "10001" }, { "message", "退款处理中" }, { "mch_refund_no", refund.MchNo } });
             return Reply(new JObject { { "status", "10000" }, { "message", "退款成功" }, { "orderid", refund.Id }, { "mch_refund_no", refund.MchNo }, { "refundmoney", money.ToString("0.00") } });
         }
 
-        private string RefundQuery(Issue10Book.Order refund)
+        private string RefundQuery(FormXmlBook.Order refund)
         {
             if (refund == null || refund.Orig == null) return Refused("退款单不存在");
             if (Orders.Pending(refund)) return Reply(new JObject { { "status", "10001" }, { "message", "退款处理中" } });

@@ -14,7 +14,7 @@ namespace PayGateway.Providers
 {
     public class Gs4 : IGatewayProvider
     {
-        private readonly Issue10Book Orders = new Issue10Book("GS");
+        private readonly FormXmlBook Orders = new FormXmlBook("GS");
         // 门店分账费率（子订单接口）与已取过费率、待通知结果的订单
         private readonly Dictionary<string, string> Rates = new Dictionary<string, string> { { "", "0.38" } };
         private readonly HashSet<string> Announced = new HashSet<string>();
@@ -25,9 +25,9 @@ namespace PayGateway.Providers
         {
             if (path.Contains("/icbc/")) return Merchant(path.Split('/').Last(), JObject.Parse(body));
             int at = body.IndexOf("&biz_content=");
-            Dictionary<string, string> form = Issue10Book.Form(at < 0 ? body : body.Substring(0, at));
+            Dictionary<string, string> form = FormXmlBook.Form(at < 0 ? body : body.Substring(0, at));
             foreach (string key in new[] { "app_id", "msg_id", "sign", "timestamp" })
-                if (Issue10Book.Get(form, key) == "") return Reply(new JObject { { "return_code", 400 }, { "return_msg", "缺少参数" + key } });
+                if (FormXmlBook.Get(form, key) == "") return Reply(new JObject { { "return_code", 400 }, { "return_msg", "缺少参数" + key } });
             JObject biz = at < 0 ? new JObject() : JObject.Parse(body.Substring(at + "&biz_content=".Length));
             switch (path.Substring(Prefix.Length))
             {
@@ -58,7 +58,7 @@ namespace PayGateway.Providers
             return Query(Orders.Pay((string)biz["outOrderId"], yuan, authCode));
         }
 
-        private string Query(Issue10Book.Order order)
+        private string Query(FormXmlBook.Order order)
         {
             if (order == null || order.Orig != null) return Reply(new JObject { { "return_code", 40004 }, { "return_msg", "订单不存在" } });
             return Reply(new JObject { { "return_code", 0 }, { "return_msg", "success" }, { "orderStatus", Orders.Pending(order) ? "01" : "02" },
@@ -67,15 +67,15 @@ namespace PayGateway.Providers
 
         private string Refund(JObject biz)
         {
-            Issue10Book.Order orig = Orders.Find((string)biz["orderId"]);
+            FormXmlBook.Order orig = Orders.Find((string)biz["orderId"]);
             if (orig == null) return Reply(new JObject { { "return_code", 40004 }, { "return_msg", "原订单不存在" } });
             decimal.TryParse((string)biz["refundAmount"], out decimal yuan);
-            string why = Orders.Refund(orig, (string)biz["refundId"], yuan, out Issue10Book.Order refund, true);
+            string why = Orders.Refund(orig, (string)biz["refundId"], yuan, out FormXmlBook.Order refund, true);
             if (why != null) return Reply(new JObject { { "return_code", 40005 }, { "return_msg", why } });
             return Reply(new JObject { { "return_code", 0 }, { "return_msg", "success" }, { "ri", refund.Id }, { "refundId", refund.MchNo }, { "subRefunds", new JArray { new JObject { { "rs", Orders.Pending(refund) ? "02" : "03" }, { "ra", yuan.ToString() } } } } });
         }
 
-        private string RefundQuery(Issue10Book.Order refund)
+        private string RefundQuery(FormXmlBook.Order refund)
         {
             if (refund == null || refund.Orig == null) return Reply(new JObject { { "return_code", 40004 }, { "return_msg", "退款单不存在" } });
             return Reply(new JObject { { "return_code", 0 }, { "return_msg", "success" }, { "refundStatus", Orders.Pending(refund) ? "02" : "03" }, { "refundId", refund.MchNo }, { "ri", refund.Id } });

@@ -9,7 +9,7 @@ namespace PayGateway.Providers
 {
     public class Hl1 : IGatewayProvider
     {
-        private readonly Issue10Book Orders = new Issue10Book("HL");
+        private readonly FormXmlBook Orders = new FormXmlBook("HL");
 
         public string Prefix => "/hl1/";
 
@@ -38,14 +38,14 @@ namespace PayGateway.Providers
 
         private string Refund(JObject req)
         {
-            Issue10Book.Order orig = Orders.Find((string)req["originOrderId"]);
+            FormXmlBook.Order orig = Orders.Find((string)req["originOrderId"]);
             if (orig == null) return Answer(null);
             decimal.TryParse((string)req["refundAmt"], out decimal fen);
-            string why = Orders.Refund(orig, (string)req["orderId"], fen, out Issue10Book.Order refund, true);
+            string why = Orders.Refund(orig, (string)req["orderId"], fen, out FormXmlBook.Order refund, true);
             return why != null ? Reply("000000", "成功", new JObject { { "tradeStatus", "3" }, { "respMsg", why } }) : Answer(refund);
         }
 
-        private string Answer(Issue10Book.Order order)
+        private string Answer(FormXmlBook.Order order)
         {
             if (order == null) return Reply("100004", "原交易不存在", null);
             return Reply("000000", "成功", new JObject { { "tradeStatus", Orders.Pending(order) ? "1" : "2" }, { "orderId", order.Id }, { "merOrderId", order.MchNo }, { "tradeAmt", order.Amount.ToString() } });

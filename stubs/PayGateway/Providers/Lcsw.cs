@@ -9,11 +9,11 @@ namespace PayGateway.Providers
 {
     public class Lcsw : IGatewayProvider
     {
-        private readonly Issue10Book Orders;
+        private readonly FormXmlBook Orders;
 
         public Lcsw()
         {
-            Orders = new Issue10Book(Prefix.Trim('/').ToUpper());
+            Orders = new FormXmlBook(Prefix.Trim('/').ToUpper());
         }
 
         public virtual string Prefix => "/lcsw/";
@@ -40,22 +40,22 @@ namespace PayGateway.Providers
             return Query(Orders.Pay((string)req["terminal_trace"], fen, authCode));
         }
 
-        private string Query(Issue10Book.Order order)
+        private string Query(FormXmlBook.Order order)
         {
             if (order == null || order.Orig != null) return Reply("01", "订单不存在", new JObject { { "result_code", "02" } });
             bool pending = Orders.Pending(order);
             return Reply("01", pending ? "需要用户输入支付密码" : "支付成功", new JObject {
                 { "result_code", pending ? "03" : "01" }, { "trade_state", pending ? "USERPAYING" : "SUCCESS" },
-                { "pay_type", new[] { "010", "020", "110" }[Issue10Book.Wallet(order.AuthCode)] },
+                { "pay_type", new[] { "010", "020", "110" }[FormXmlBook.Wallet(order.AuthCode)] },
                 { "terminal_trace", order.MchNo }, { "total_fee", order.Amount.ToString() }, { "out_trade_no", order.Id } });
         }
 
         private string Refund(JObject req)
         {
-            Issue10Book.Order orig = Orders.Find((string)req["out_trade_no"]);
+            FormXmlBook.Order orig = Orders.Find((string)req["out_trade_no"]);
             if (orig == null) return Reply("01", "原订单不存在", new JObject { { "result_code", "02" } });
             decimal.TryParse((string)req["refund_fee"], out decimal fen);
-            string why = Orders.Refund(orig, (string)req["terminal_trace"], fen, out Issue10Book.Order refund);
+            string why = Orders.Refund(orig, (string)req["terminal_trace"], fen, out FormXmlBook.Order refund);
             if (why != null) return Reply("01", why, new JObject { { "result_code", "02" } });
             return Reply("01", "退款成功", new JObject { { "result_code", "01" }, { "out_trade_no", orig.Id }, { "out_refund_no", refund.Id }, { "refund_fee", fen.ToString() } });
         }

@@ -8,7 +8,7 @@ namespace PayGateway.Providers
 {
     public class Ls : IGatewayProvider
     {
-        private readonly Issue10Book Orders = new Issue10Book("LS");
+        private readonly FormXmlBook Orders = new FormXmlBook("LS");
 
         public string Prefix => "/ls/";
 
@@ -16,14 +16,14 @@ namespace PayGateway.Providers
         {
             JObject req = JObject.Parse(body);
             foreach (string key in new[] { "service", "merchant_id", "nonce_str", "sign" })
-                if (string.IsNullOrEmpty((string)req[key])) return Issue10Book.WriteXml("leshua", "resp_code", "1", "resp_msg", "缺少参数" + key);
+                if (string.IsNullOrEmpty((string)req[key])) return FormXmlBook.WriteXml("leshua", "resp_code", "1", "resp_msg", "缺少参数" + key);
             switch ((string)req["service"])
             {
                 case "upload_authcode": return Pay(req);
                 case "query_status": return Query(Orders.Find((string)req["third_order_id"]));
                 case "unified_refund": return Refund(req);
                 case "unified_query_refund": return RefundQuery(Orders.Find((string)req["merchant_refund_id"]));
-                default: return Issue10Book.WriteXml("leshua", "resp_code", "1", "resp_msg", "未知服务");
+                default: return FormXmlBook.WriteXml("leshua", "resp_code", "1", "resp_msg", "未知服务");
             }
         }
 
@@ -34,32 +34,32 @@ namespace PayGateway.Providers
             return Query(Orders.Pay((string)req["third_order_id"], fen, authCode));
         }
 
-        private string Query(Issue10Book.Order order)
+        private string Query(FormXmlBook.Order order)
         {
             if (order == null || order.Orig != null) return Failed("订单不存在");
-            return Issue10Book.WriteXml("leshua", "resp_code", "0", "result_code", "0", "status", Orders.Pending(order) ? "0" : "2",
-                "third_order_id", order.MchNo, "leshua_order_id", order.Id, "amount", order.Amount.ToString(), "pay_way", new[] { "WXZF", "ZFBZF", "UPSMZF" }[Issue10Book.Wallet(order.AuthCode)]);
+            return FormXmlBook.WriteXml("leshua", "resp_code", "0", "result_code", "0", "status", Orders.Pending(order) ? "0" : "2",
+                "third_order_id", order.MchNo, "leshua_order_id", order.Id, "amount", order.Amount.ToString(), "pay_way", new[] { "WXZF", "ZFBZF", "UPSMZF" }[FormXmlBook.Wallet(order.AuthCode)]);
         }
 
         private string Refund(JObject req)
         {
-            Issue10Book.Order orig = Orders.Find((string)req["leshua_order_id"]);
+            FormXmlBook.Order orig = Orders.Find((string)req["leshua_order_id"]);
             if (orig == null) return Failed("原订单不存在");
             decimal.TryParse((string)req["refund_amount"], out decimal fen);
-            string why = Orders.Refund(orig, (string)req["merchant_refund_id"], fen, out Issue10Book.Order refund, true);
+            string why = Orders.Refund(orig, (string)req["merchant_refund_id"], fen, out FormXmlBook.Order refund, true);
             return why != null ? Failed(why) : RefundQuery(refund);
         }
 
-        private string RefundQuery(Issue10Book.Order refund)
+        private string RefundQuery(FormXmlBook.Order refund)
         {
             if (refund == null || refund.Orig == null) return Failed("退款单不存在");
-            return Issue10Book.WriteXml("leshua", "resp_code", "0", "result_code", "0", "status", Orders.Pending(refund) ? "10" : "11",
+            return FormXmlBook.WriteXml("leshua", "resp_code", "0", "result_code", "0", "status", Orders.Pending(refund) ? "10" : "11",
                 "leshua_order_id", refund.Orig.Id, "merchant_refund_id", refund.MchNo, "leshua_refund_id", refund.Id, "refund_amount", refund.Amount.ToString());
         }
 
         private static string Failed(string why)
         {
-            return Issue10Book.WriteXml("leshua", "resp_code", "0", "result_code", "2", "error_msg", why);
+            return FormXmlBook.WriteXml("leshua", "resp_code", "0", "result_code", "2", "error_msg", why);
         }
     }
 }

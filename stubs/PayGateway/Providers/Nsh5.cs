@@ -31,7 +31,7 @@ namespace PayGateway.Providers
         protected override string Handle(string op, string query, NameValueCollection headers, string body, WebHeaderCollection answerHeaders)
         {
             JObject outer = JObject.Parse(body);
-            JObject req = JObject.Parse(Encoding.UTF8.GetString(Issue10Book.Aes(false, Key, Convert.FromBase64String((string)outer["data"]))));
+            JObject req = JObject.Parse(Encoding.UTF8.GetString(FormXmlBook.Aes(false, Key, Convert.FromBase64String((string)outer["data"]))));
             if (string.IsNullOrEmpty((string)outer["sign"]) || (string)req["appId"] != (string)outer["appId"]) return Reply("0030", "验签失败");
             RsaFamilyBook.Order order;
             switch (op)
@@ -54,7 +54,7 @@ namespace PayGateway.Providers
         {
             JObject data = new JObject { { "respCode", respCode }, { "respMsg", respMsg } };
             for (int i = 0; i + 1 < more.Length; i += 2) data[more[i]] = more[i + 1];
-            string sealedData = Convert.ToBase64String(Issue10Book.Aes(true, Key, Encoding.UTF8.GetBytes(data.ToString(Formatting.None))));
+            string sealedData = Convert.ToBase64String(FormXmlBook.Aes(true, Key, Encoding.UTF8.GetBytes(data.ToString(Formatting.None))));
             return new JObject { { "respCode", respCode }, { "data", sealedData } }.ToString(Formatting.None);
         }
     }

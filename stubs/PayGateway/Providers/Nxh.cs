@@ -12,7 +12,7 @@ namespace PayGateway.Providers
 {
     public class Nxh : IGatewayProvider
     {
-        private readonly Issue10Book Orders = new Issue10Book("NX");
+        private readonly FormXmlBook Orders = new FormXmlBook("NX");
         private readonly HashSet<string> Terminals = new HashSet<string>();
 
         public string Prefix => "/nxh/";
@@ -44,7 +44,7 @@ namespace PayGateway.Providers
             return Query(Orders.Pay((string)req["mer_order_no"], fen, authCode));
         }
 
-        private string Query(Issue10Book.Order order)
+        private string Query(FormXmlBook.Order order)
         {
             if (order == null || order.Orig != null) return Reply("40004", "订单不存在", null);
             return Reply("00000", "成功", new JObject { { "order_state", Orders.Pending(order) ? "PAYING" : "SUCCESS" }, { "mer_order_no", order.MchNo }, { "source_order_no", order.Id }, { "amount", order.Amount.ToString() } });
@@ -52,14 +52,14 @@ namespace PayGateway.Providers
 
         private string Refund(JObject req)
         {
-            Issue10Book.Order orig = Orders.Find((string)req["source_order_no"]);
+            FormXmlBook.Order orig = Orders.Find((string)req["source_order_no"]);
             if (orig == null) return Reply("40004", "原交易不存在", null);
             decimal.TryParse((string)req["amount"], out decimal fen);
-            string why = Orders.Refund(orig, (string)req["mer_refund_no"], fen, out Issue10Book.Order refund, true);
+            string why = Orders.Refund(orig, (string)req["mer_refund_no"], fen, out FormXmlBook.Order refund, true);
             return why != null ? Reply("40005", why, null) : RefundQuery(refund);
         }
 
-        private string RefundQuery(Issue10Book.Order refund)
+        private string RefundQuery(FormXmlBook.Order refund)
         {
             if (refund == null || refund.Orig == null) return Reply("40004", "退款单不存在", null);
             return Reply("00000", "成功", new JObject { { "refund_state", Orders.Pending(refund) ? "PROCESSING" : "REFUNDED" }, { "mer_refund_no", refund.MchNo }, { "bank_refund_no", refund.Id }, { "amount", refund.Amount.ToString() } });

@@ -14,9 +14,9 @@ namespace PayGateway.Providers
 {
     public class St1 : IGatewayProvider
     {
-        public static readonly string Key = Issue10Book.NewKey("st1_Key");
+        public static readonly string Key = FormXmlBook.NewKey("st1_Key");
         private static readonly byte[] AesKey = AesKeyOf(Key);
-        private readonly Issue10Book Orders = new Issue10Book("ST");
+        private readonly FormXmlBook Orders = new FormXmlBook("ST");
 
         public string Prefix => "/st1/";
 
@@ -25,7 +25,7 @@ namespace PayGateway.Providers
             JObject req = JObject.Parse(body);
             if (string.IsNullOrEmpty((string)req["MchId"]) || string.IsNullOrEmpty((string)req["ClintNo"])) return Refused("缺少参数");
             string plain;
-            try { plain = Encoding.UTF8.GetString(Issue10Book.Aes(false, AesKey, Convert.FromBase64String((string)req["AesData"] ?? ""))); }
+            try { plain = Encoding.UTF8.GetString(FormXmlBook.Aes(false, AesKey, Convert.FromBase64String((string)req["AesData"] ?? ""))); }
             catch (Exception) { return Refused("签名验证失败"); }
             string op = path.Split('/').Last();
             if (op != "STPayV2_Pay" && plain != (string)req["PacketTime"]) return Refused("签名验证失败");
@@ -46,7 +46,7 @@ namespace PayGateway.Providers
             return Query(Orders.Pay((string)req["ClintNo"], yuan, authCode));
         }
 
-        private string Query(Issue10Book.Order order)
+        private string Query(FormXmlBook.Order order)
         {
             if (order == null || order.Orig != null) return Refused("订单不存在");
             return Reply(new JObject { { "OrderStatus", Orders.Pending(order) ? 1 : 0 }, { "TradeOrder", order.Id }, { "ClintNo", order.MchNo }, { "Amount", order.Amount } });
@@ -54,13 +54,13 @@ namespace PayGateway.Providers
 
         private string Refund(JObject req)
         {
-            Issue10Book.Order orig = Orders.Find((string)req["TradeOrder"]);
+            FormXmlBook.Order orig = Orders.Find((string)req["TradeOrder"]);
             if (orig == null) return Refused("原交易不存在");
-            string why = Orders.Refund(orig, (string)req["ClintNo"], (decimal?)req["RefuntAmount"] ?? 0, out Issue10Book.Order refund, true);
+            string why = Orders.Refund(orig, (string)req["ClintNo"], (decimal?)req["RefuntAmount"] ?? 0, out FormXmlBook.Order refund, true);
             return why != null ? Reply(new JObject { { "RefundStatus", 2 }, { "ResultMsg", why } }) : RefundQuery(refund);
         }
 
-        private string RefundQuery(Issue10Book.Order refund)
+        private string RefundQuery(FormXmlBook.Order refund)
         {
             if (refund == null || refund.Orig == null) return Refused("退款单不存在");
             return Reply(new JObject { { "RefundStatus", Orders.Pending(refund) ? 1 : 0 }, { "RefundNo", refund.Id }, { "TradeOrder", refund.Orig.Id }, { "RefundAmount", refund.Amount } });
@@ -75,7 +75,7 @@ namespace PayGateway.Providers
         {
             string packetTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             JObject reply = new JObject { { "Code", true }, { "Msg", "成功" }, { "PacketTime", packetTime },
-                { "AesData", Convert.ToBase64String(Issue10Book.Aes(true, AesKey, Encoding.UTF8.GetBytes(packetTime))) } };
+                { "AesData", Convert.ToBase64String(FormXmlBook.Aes(true, AesKey, Encoding.UTF8.GetBytes(packetTime))) } };
             reply.Merge(fields);
             return reply.ToString(Formatting.None);
         }

@@ -35,7 +35,7 @@ namespace PayGateway.Providers
         protected override string Handle(string op, string query, NameValueCollection headers, string body, WebHeaderCollection answerHeaders)
         {
             byte[] key = Sealed.Rsa(false, Bank.Private, Convert.FromBase64String(headers["X-Uop-Encrypted-Key"] ?? ""));
-            JObject req = JObject.Parse(Encoding.UTF8.GetString(Issue10Book.Aes(false, key, Convert.FromBase64String(body))));
+            JObject req = JObject.Parse(Encoding.UTF8.GetString(FormXmlBook.Aes(false, key, Convert.FromBase64String(body))));
             if (string.IsNullOrEmpty(headers["X-Uop-App-Id"]) || string.IsNullOrEmpty((string)req["mchnt_cd"])) return Reply(answerHeaders, "UC100001", "缺少参数", null);
             RsaFamilyBook.Order order;
             switch (op)
@@ -64,7 +64,7 @@ namespace PayGateway.Providers
             if (data != null) reply["uop_data"] = data;
             byte[] key = Guid.NewGuid().ToByteArray();
             answerHeaders["X-Uop-Encrypted-Key"] = Convert.ToBase64String(Sealed.Rsa(true, Merchant.Public, key));
-            return Convert.ToBase64String(Issue10Book.Aes(true, key, Encoding.UTF8.GetBytes(reply.ToString(Formatting.None))));
+            return Convert.ToBase64String(FormXmlBook.Aes(true, key, Encoding.UTF8.GetBytes(reply.ToString(Formatting.None))));
         }
     }
 }

@@ -32,7 +32,7 @@ namespace PayGateway.Providers
         {
             JObject req = JObject.Parse(Uri.UnescapeDataString(body.Replace('+', ' ')));
             byte[] key = Encoding.UTF8.GetBytes(Sealed.Unrsa64(Platform.Private, (string)req["signature"]));
-            JObject data = JObject.Parse(Encoding.UTF8.GetString(Issue10Book.Aes(false, key, Convert.FromBase64String((string)req["data"]))));
+            JObject data = JObject.Parse(Encoding.UTF8.GetString(FormXmlBook.Aes(false, key, Convert.FromBase64String((string)req["data"]))));
             if (string.IsNullOrEmpty((string)data["organiz_no"]) || (string)data["organiz_no"] != (string)req["organizNo"]) return Failed("4001", "机构号不符");
             RsaFamilyBook.Order order;
             switch (op)
@@ -64,7 +64,7 @@ namespace PayGateway.Providers
         private string Reply(JObject data)
         {
             string key = Guid.NewGuid().ToString("N").Substring(0, 16);
-            string sealedData = Convert.ToBase64String(Issue10Book.Aes(true, Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(data.ToString(Formatting.None))));
+            string sealedData = Convert.ToBase64String(FormXmlBook.Aes(true, Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(data.ToString(Formatting.None))));
             return new JObject { { "code", "0000" }, { "msg", "成功" }, { "data", sealedData }, { "signature", Sealed.Rsa64(Merchant.Public, key) } }.ToString(Formatting.None);
         }
 

@@ -9,7 +9,7 @@ using System.Xml;
 
 namespace PayGateway.Providers
 {
-    public class Issue10Book
+    public class FormXmlBook
     {
         public class Order
         {
@@ -27,7 +27,7 @@ namespace PayGateway.Providers
         private readonly string Tag;
         private int Seq;
 
-        public Issue10Book(string tag)
+        public FormXmlBook(string tag)
         {
             Tag = tag;
         }
