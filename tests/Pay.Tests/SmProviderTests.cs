@@ -12,7 +12,7 @@ namespace Pay.Tests
     /// keys (czyh, gf1, glyh2: the gateway's settings answer goes into kmjxc.ini; ccts gets the key at its daily sign-in).
     /// Each has its own reply shape.
     /// </summary>
-    public class Issue13SmProviderTests : GatewayTestBase
+    public class SmProviderTests : GatewayTestBase
     {
         private const string Czyh = "CZYH:沧州银行聚合支付5*Km_UnionPayczyh", Gf1 = "GF1:广发银行收单接口5*Km_UnionPaygf1";
         private const string Glyh2 = "GLYH2:桂林银行支付接口2*Km_UnionPayglyh2", Ccts = "CCTS:河北农信村村通收单5*Km_UnionPayccts";

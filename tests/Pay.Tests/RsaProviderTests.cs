@@ -21,10 +21,10 @@ namespace Pay.Tests
     /// RSA-signed providers against the gateway stand-in. They sign with the merchant key made here (the gateway checks
     /// no signature) and verify no reply; each has its own reply shape. rc reads a client certificate file made here.
     /// </summary>
-    public class Issue11ProviderTests : GatewayTestBase
+    public class RsaProviderTests : GatewayTestBase
     {
-        private static readonly string KeyFile = Path.Combine(Path.GetTempPath(), "issue11_mch.key");
-        private static readonly string CertFile = Path.Combine(Path.GetTempPath(), "issue11_rc.p12");
+        private static readonly string KeyFile = Path.Combine(Path.GetTempPath(), "rsa_mch.key");
+        private static readonly string CertFile = Path.Combine(Path.GetTempPath(), "rsa_rc.p12");
         private static readonly AsymmetricCipherKeyPair Pair = NewPair();
         private static readonly string RsaKey = Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(Pair.Private).GetDerEncoded());
 

@@ -14,7 +14,7 @@ namespace Pay.Tests
     /// Form, XML, fixed-host and symmetric-key providers against the gateway stand-in. Each has its own reply shape
     /// (lcsw and szsy share one); st1 and yd4 use the gateway's own key, nxh and gs4 sign with a key made here.
     /// </summary>
-    public class Issue10ProviderTests : GatewayTestBase
+    public class FormXmlProviderTests : GatewayTestBase
     {
         private static readonly string RsaKey = Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(NewRsaKey()).GetDerEncoded());
 

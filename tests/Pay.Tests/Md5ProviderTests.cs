@@ -12,7 +12,7 @@ namespace Pay.Tests
     /// <summary>
     /// 纯 JSON、MD5 签名的扫码接口经网关替身：消费与退款、交易中转查询、失败应答
     /// </summary>
-    public class Issue9ProviderTests : GatewayTestBase
+    public class Md5ProviderTests : GatewayTestBase
     {
         private const string Key = PayGateway.Providers.Md5Sign.Key;
 

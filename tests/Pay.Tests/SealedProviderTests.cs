@@ -13,7 +13,7 @@ namespace Pay.Tests
     /// settings answer goes into kmjxc.ini, its key files into a temp folder). Reply families: RSA-sealed data (bjzf,
     /// yft, yd5, zhyh, Lyb), AES body with an RSA-wrapped key (wp, wfyh), shared secret (nsh5 AES, cslg 3DES), cs7 XML.
     /// </summary>
-    public class Issue12SealedTests : GatewayTestBase
+    public class SealedProviderTests : GatewayTestBase
     {
         private const string Bjzf = "BJZF:笔尖支付接口5*Km_UnionPaybjzf", Yft = "YFT:银付通支付接口5*Km_UnionPayyft", Yd5 = "Km_UnionPayyd5";
         private const string Zhyh = "ZHYH:郑州银行API接口5*Km_UnionPayzhyh", Wp = "WP:旺铺开放平台接口5*Km_UnionPaywp", Wfyh = "Km_UnionPaywfyh";
