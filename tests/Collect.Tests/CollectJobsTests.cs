@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -19,6 +20,7 @@ using vallanor.collect.plugins.core.Logging;
 using vallanor.collect.plugins.core.Model;
 using vallanor.collect.plugins.core.Persistence;
 using vallanor.collect.plugins.domain.Common;
+using vallanor.collect.plugins.domain.init.Db;
 using vallanor.collect.plugins.domain.Uploads;
 using vallanor.collect.plugins.job;
 using Xunit;
@@ -157,6 +159,49 @@ namespace Collect.Tests
                 Assert.Equal(6, BaseSingleton<ScriptManager>.Instance.ResolveScript(db.DatabaseKey, Deal).ScriptType);
             }
             Assert.DoesNotContain(_f.InitLog, e => e.Item1 == LogLevel.ERROR);
+        }
+
+        [Fact]
+        public void SameTypeClientTakesOverAClaimUnusedForAnHourWhateverTheCulture()
+        {
+            const string connection = "Data Source=127.0.0.1;Initial Catalog=claimtest;User ID=sa";
+            File.Delete(Path.Combine(CollectJobsFixture.BaseDir, "sqlstandin", "claimtest.db"));
+            var repository = DbConfigSyncService.GetConfigRepository("SqlServer", connection);
+            repository.InitDbConfig();
+            repository.AddConfig(Constant.ClientIdentity, "00-00-00-00-00-01[" + GlobalEnvironment.Client.ClientType + "]", 2);
+            repository.AddConfig(Constant.ClientLastUseTime, new DateTimeOffset(2026, 1, 13, 9, 0, 0, TimeSpan.Zero).ToString(CultureInfo.InvariantCulture), 2);
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(DbConfigSyncService.CanUse("SqlServer", connection));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Equal(GlobalEnvironment.Client.MacAddress + "[2]", repository.GetConfig(Constant.ClientIdentity));
+        }
+
+        [Fact]
+        public void AFailingConnectionIsLoggedWithoutItsPassword()
+        {
+            var file = Path.Combine(CollectJobsFixture.BaseDir, "kemaimsg", "db.xml");
+            var xml = File.ReadAllText(file);
+            var dbs = GlobalEnvironment.Dbs;
+            File.WriteAllText(file, "<Databases><ClientType>2</ClientType>"
+                + "<Database ConnectionString=\"Data Source=127.0.0.1;Initial Catalog=kmpos9;User ID=sa;Password=secret9\" Provider=\"MySql\" /></Databases>");
+            try
+            {
+                new DbConfigSyncService().LoadConnectionStrings();
+            }
+            finally
+            {
+                File.WriteAllText(file, xml);
+                GlobalEnvironment.Dbs = dbs;
+            }
+            var error = _f.Logger.Entries.Last(e => e.Item1 == LogLevel.ERROR && e.Item2.Contains("Initial Catalog=kmpos9"));
+            Assert.DoesNotContain("secret9", error.Item2 + error.Item3);
         }
 
         [Fact]

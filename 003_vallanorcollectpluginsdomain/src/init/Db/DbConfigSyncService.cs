@@ -5,6 +5,7 @@ using vallanor.collect.plugins.domain.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace vallanor.collect.plugins.domain.init.Db
 {
@@ -32,7 +33,7 @@ namespace vallanor.collect.plugins.domain.init.Db
                 case DbProvider.MsSql:
                     return new SqlServerConfigRepository(connectionString);
                 case DbProvider.MySql:
-                    throw new NotSupportedException(connectionString);
+                    throw new NotSupportedException(dbProvider);
                 default:
                     return new SqlServerConfigRepository(connectionString);
             }
@@ -103,15 +104,23 @@ namespace vallanor.collect.plugins.domain.init.Db
                 }
                 catch (Exception ex)
                 {
-                    // A failure on one connection is logged under its connection string and does
-                    // not stop the others.
-                    BaseSingleton<LoggerManager>.Instance.Error(connectionString.ConnectionString, ex);
+                    // A failure on one connection is logged under its connection string, password
+                    // masked, and does not stop the others.
+                    BaseSingleton<LoggerManager>.Instance.Error(MaskPassword(connectionString.ConnectionString), ex);
                 }
             }
             // The map is replaced wholesale, never merged.
             GlobalEnvironment.Dbs = dbs;
 
             return true;
+        }
+
+        /// <summary>
+        /// The connection string as it is logged: the value of Password or Pwd replaced by ***.
+        /// </summary>
+        private static string MaskPassword(string connectionString)
+        {
+            return Regex.Replace(connectionString ?? "", @"((?:^|;)\s*(?:Password|Pwd)\s*=)[^;]*", "$1***", RegexOptions.IgnoreCase);
         }
 
         /// <summary>
@@ -179,7 +188,8 @@ namespace vallanor.collect.plugins.domain.init.Db
             DateTimeOffset result;
             // A same-type client can take over only once the recorded last-use time is at least an
             // hour old. An unparseable timestamp blocks the takeover.
-            if (DateTimeOffset.TryParse(lastUseTime, out result)
+            if (DateTimeOffset.TryParse(lastUseTime, global::System.Globalization.CultureInfo.InvariantCulture,
+                    global::System.Globalization.DateTimeStyles.None, out result)
                 && result.AddHours(1) <= DateTimeOffset.Now) //一小时后退让
             {
                 dbConfigRepository.UpdateConfig(Constant.ClientIdentity,
@@ -225,7 +235,7 @@ namespace vallanor.collect.plugins.domain.init.Db
                     }
                     catch (Exception ex)
                     {
-                        BaseSingleton<LoggerManager>.Instance.Error(db.Value.ConnectionString, ex);
+                        BaseSingleton<LoggerManager>.Instance.Error(MaskPassword(db.Value.ConnectionString), ex);
                     }
                 }
             }
