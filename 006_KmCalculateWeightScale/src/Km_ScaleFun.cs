@@ -344,11 +344,11 @@ namespace Km_CalculateWeightScale
                                     tranData = frmW.Returns;
                                 }
                             }
-                            else if ((ScaleParm.Stable == null || ScaleParm.Stable.ToLower() != "false") && this.ScaleParm.Weight != "0" && ScaleParm.Retruns != -1L)
+                            else if ((ScaleParm.Stable == null || ScaleParm.Stable.ToLower() != "false") && Convert.ToDecimal(this.ScaleParm.Weight) != 0 && ScaleParm.Retruns != -1L)
                             {
-                                // Hidden window with a stable reading already in ScaleParm (an
-                                // unset Stable counts as stable). The scale is not read again, and
-                                // tranData stays 0.
+                                // Hidden window with a stable non-zero reading already in ScaleParm
+                                // (an unset Stable counts as stable). The scale is not read again,
+                                // and tranData stays 0.
                                 AIScale20.LoggerAI.LogDetail("自动取重阶段一:" + this.ScaleParm.Weight + " 稳重状态:" + ScaleParm.Stable);
                             }
                             else
@@ -358,12 +358,11 @@ namespace Km_CalculateWeightScale
                                     //自动取重开启的时候，取重阶段就可以不暂停
                                     this.AiScale.SetAIPause(AIScale20.ScaleOF.OFF);
                                 }
-                                // At most three reads, stopping at the first whose Weight is not
-                                // the string "0".
+                                // At most three reads, stopping at the first non-zero Weight.
                                 for (int i = 1; i <= 3; i++)
                                 {
                                     this.GetWeight();
-                                    if (ScaleParm.Weight != "0")
+                                    if (Convert.ToDecimal(ScaleParm.Weight) != 0)
                                     {
                                         break;
                                     }
@@ -371,7 +370,7 @@ namespace Km_CalculateWeightScale
 
                                 // A reading with Stable "false" falls back to the dialog.
                                 // Otherwise the reading stays in ScaleParm, and tranData stays 0.
-                                if (ScaleParm.Stable != null && ScaleParm.Stable.ToLower() == "false" && this.ScaleParm.Weight != "0")
+                                if (ScaleParm.Stable != null && ScaleParm.Stable.ToLower() == "false" && Convert.ToDecimal(this.ScaleParm.Weight) != 0)
                                 {
                                     AIScale20.LoggerAI.LogDetail("自动取重阶段三:" + this.ScaleParm.Weight + "稳重状态:" + ScaleParm.Stable + " 进入弹窗取重");
                                     using (Km_ScaleWeight frmW = new Km_ScaleWeight())

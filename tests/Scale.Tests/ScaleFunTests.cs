@@ -94,6 +94,17 @@ namespace Scale.Tests
         }
 
         [Fact]
+        public void Weigh_WithoutDialog_AfterAnEmptyTrayReadsTheScaleAgain()
+        {
+            Run("打开端口");
+            Scale(0, true);
+            Run("取重");
+            Scale(0.66, true);
+            Assert.Equal(0.0, Run("取重"));
+            Assert.Equal("0.660", ini.ReadString("SCALE", "Weight"));
+        }
+
+        [Fact]
         public void GetWeight_ReadsOneSample()
         {
             Run("打开端口");
