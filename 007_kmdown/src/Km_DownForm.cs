@@ -402,7 +402,7 @@ namespace km_down
                             SetProgressBar(100);
                             ShowInfo("  升级成功！");
                             MessageBox.Show("升级成功!", "提示信息");
-                            Close();
+                            if (InvokeRequired) Invoke(new Action(Close)); else Close();
                             return;
                         }
                         break;

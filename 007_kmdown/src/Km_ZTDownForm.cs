@@ -170,7 +170,7 @@ namespace km_down
                         if (File.Exists(compressdecompressDir + "\\KMCommunity.Assistant.Shell.exe"))
                         {
                             RunExeByProcess(compressdecompressDir + "\\KMCommunity.Assistant.Shell.exe", "", "");
-                            Close();
+                            if (InvokeRequired) Invoke(new Action(Close)); else Close();
                             return;
                         }
                         ShowInfo("  未找到有数助手:" + compressdecompressDir + "\\KMCommunity.Assistant.Shell.exe！");
