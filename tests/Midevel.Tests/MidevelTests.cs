@@ -36,7 +36,7 @@ namespace Midevel.Tests
             MideVelParm.FilePath = Dir;
             MideVelParm.FileName = name;
             MideVelParm.FileType = type;
-            MideVelParm.VoucherDate = "2026-12-01";
+            MideVelParm.VoucherDate = "2025-12-01";
             MideVelParm.SubBranch = "S01";
             MideVelParm.SubBranchName = "总店";
             MideVelParm.gs_ac_u8_id = "001";
@@ -98,9 +98,10 @@ namespace Midevel.Tests
             Assert.StartsWith("\"凭证输出\",\"V800\",\"S01\",\"\",", lines[0]);
             Assert.All(lines, l => Assert.Equal(89, l.Split(',').Length));
             string[] f = lines[5].Split(',');
-            Assert.Equal(new[] { "\"2026-12-01\"", "\"记\"", "\"0002\"", "1", "\"应付账款\"", "\"2202\"", "0", "500.00" }, f.Take(8));
+            Assert.Equal(new[] { "\"2025-12-01\"", "\"记\"", "\"0002\"", "1", "\"应付账款\"", "\"2202\"", "0", "500.00" }, f.Take(8));
             Assert.Equal("\"W01\"", lines[4].Split(',')[15]);
             Assert.Equal("\"V01\"", f[18]);
+            Assert.Equal("2025", f[50]);
         }
 
         [Fact]

@@ -170,7 +170,7 @@ namespace midevel.MideVelAll
                     strContinous += ("0" + ",");
                     strContinous += ("\"" + MideVelParm.gs_ac_u8_id + "\"" + ",");
                     strContinous += ("\"" + MideVelParm.SubBranchName + "\"" + ",");
-                    strContinous += (DateTime.Now.Year.ToString() + ",");
+                    strContinous += (Convert.ToDateTime(MideVelParm.VoucherDate).Year.ToString() + ",");
                     strContinous += (dt.Rows[i]["fperiod"]?.ToString() + ",");
                     strContinous += ("1" + ",");
                     strContinous += ("" + ",");
