@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using talmenex;
+using Vallanor.Common;
 using Xunit;
 
 namespace Pay.Tests
@@ -58,6 +59,25 @@ namespace Pay.Tests
             Km_PayFun fun = SaleAndRefund(provider, unionType, "134567890123456780", saleMsg, saleCardNo);
             Assert.Equal(refundMsg, fun.UnionParm.msg);
             Assert.Matches(refundCardNo, fun.UnionParm.CardNo);
+        }
+
+        /// <summary>
+        /// ccts 的 postflag=1（读当前目录的 kmjxc.ini）：签到、消费、退款经公共 HTTP 方法发送
+        /// </summary>
+        [Fact]
+        public void CctsSaleAndRefundThroughTheCommonHttpHelper()
+        {
+            Km_IniFile postIni = new Km_IniFile(Environment.CurrentDirectory + "\\kmjxc.ini");
+            postIni.WriteString("UNIONPAY", "postflag", "1");
+            try
+            {
+                Km_PayFun fun = SaleAndRefund("ccts", Ccts, "134567890123456780", "消费成功", "^CCP");
+                Assert.Equal("退款成功", fun.UnionParm.msg);
+            }
+            finally
+            {
+                postIni.WriteString("UNIONPAY", "postflag", "0");
+            }
         }
 
         /// <summary>

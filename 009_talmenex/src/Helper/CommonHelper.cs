@@ -38,14 +38,14 @@ namespace talmenex.Helper
         }
 
         /// <summary>
-        /// HTTP 请求，请求体为字节
+        /// HTTP 请求，请求体为字节；应答按 ISO-8859-1 一字节一字符（调用方用同一编码取回应答字节）
         /// </summary>
         public static bool HttpExt2ByC(string method, string url, string contentType, int timeout, byte[] postData, out string result)
         {
-            return Send(method, url, contentType, timeout, null, postData ?? new byte[0], out result);
+            return Send(method, url, contentType, timeout, null, postData ?? new byte[0], out result, Encoding.GetEncoding("ISO-8859-1"));
         }
 
-        private static bool Send(string method, string url, string contentType, int timeout, Dictionary<string, object> headers, byte[] body, out string result)
+        private static bool Send(string method, string url, string contentType, int timeout, Dictionary<string, object> headers, byte[] body, out string result, Encoding replyEncoding = null)
         {
             try
             {
@@ -65,7 +65,7 @@ namespace talmenex.Helper
                     using (Stream s = request.GetRequestStream()) s.Write(body, 0, body.Length);
                 }
                 using (WebResponse response = request.GetResponse())
-                using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                using (StreamReader reader = new StreamReader(response.GetResponseStream(), replyEncoding ?? Encoding.UTF8, replyEncoding == null))
                 {
                     result = reader.ReadToEnd();
                 }

@@ -920,8 +920,8 @@ namespace talmenex.Km_UnionPayAll
                 if (postflag == "1")
                 {
                     //调取公共方法
-                    CommonHelper.HttpExt2ByC("POST", url, contentType, postTimeOut, postBytes, out msg);
-                    return null;
+                    if (!CommonHelper.HttpExt2ByC("POST", url, contentType, postTimeOut, postBytes, out msg)) throw new Exception(msg);
+                    return Encoding.GetEncoding("ISO-8859-1").GetBytes(msg);
                 }
 
                 string proxyhost = "";
