@@ -139,6 +139,21 @@ namespace Pay.Tests
         }
 
         /// <summary>
+        /// cls 的退款金额与消费一样以分上送：全额退款后原交易不可再退
+        /// </summary>
+        [Fact]
+        public void ClsRefundOfTheWholeSaleLeavesNothingToRefund()
+        {
+            Km_PayFun fun = Open("Km_UnionPaycls", 12.34, "134567890123456780");
+            Assert.Equal(1, fun.UnionPay_Sale());
+            string cardNo = fun.UnionParm.CardNo;
+            Assert.Equal(1, Open("Km_UnionPaycls", 12.34, cardNo, true).UnionPay_Return());
+            fun = Open("Km_UnionPaycls", 0.01, cardNo, true);
+            Assert.Equal(-1, fun.UnionPay_Return());
+            Assert.Equal("退款失败：0;错误描述：退款金额超过原交易可退金额", fun.UnionParm.msg);
+        }
+
+        /// <summary>
         /// 未设置设备ID时先注册设备，写回 hlm_deviceid
         /// </summary>
         [Fact]

@@ -314,7 +314,7 @@ namespace talmenex.Km_UnionPayAll
 
             Km_Log.WriteLog("退款 地址 ==> " + Url, "", null);
             Dictionary<string, object> data = new Dictionary<string, object>();
-            data.Add("refund_amount", (UnionPayParm.SaleMoney).ToString()); //退款金额 
+            data.Add("refund_amount", (UnionPayParm.SaleMoney * 100).ToString()); //以分为单位的退款金额 
             data.Add("out_trade_no", AuthNo); //原交易外部订单号
 
             //外部订单号期望支持数字、大小写字母组合，上限64字符

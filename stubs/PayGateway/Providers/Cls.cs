@@ -1,7 +1,7 @@
 // Stand-in for the cls merchant API (JSON {orgId, storeId, data, sign} to url + /api/merchant/pay_scanPay,
 // /order_query_org, /refund_org; the data block RSA2-signed, replies unsigned): {status 1, message, pay_status,
-// data {trade_no, out_trade_no, pay_status 1 paid / 2 pending / 6 refunded, pay_status_desc}}. The sale's amount is
-// in fen, the refund's in yuan (as the provider sends them); the refund names the sale's trade_no or out_trade_no and
+// data {trade_no, out_trade_no, pay_status 1 paid / 2 pending / 6 refunded, pay_status_desc}}. The sale's and the
+// refund's amounts are in fen; the refund names the sale's trade_no or out_trade_no and
 // is answered with the sale's out_trade_no, whose query then shows the refund. An unknown order gets status 0.
 using System.Collections.Generic;
 using Newtonsoft.Json;
@@ -35,7 +35,7 @@ namespace PayGateway.Providers
                     bool refunded = Refunds.TryGetValue(order, out refund);
                     return Reply("1", "成功", null, Data(order, Book.Done(refunded ? refund : order) ? (refunded ? "6" : "1") : "2"));
                 case "api/merchant/refund_org":
-                    refund = Book.Refund((string)data["out_trade_no"], null, RsaFamilyBook.Yuan((string)data["refund_amount"], false), true, out string why);
+                    refund = Book.Refund((string)data["out_trade_no"], null, RsaFamilyBook.Yuan((string)data["refund_amount"], true), true, out string why);
                     if (refund == null) return Reply("0", why, null, null);
                     order = Book.Find((string)data["out_trade_no"]);
                     Refunds[order] = refund;
