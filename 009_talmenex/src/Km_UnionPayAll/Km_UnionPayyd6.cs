@@ -197,11 +197,12 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
             string netCode = jo_result["netCode"].ToString();
             string netMsg = jo_result["netMsg"].ToString();
 
+            // A failed query says nothing of the original order: it stays unknown and is queried again.
             if (netCode != "1000")
             {
                 this.UnionPayParm.msg = "消费失败：" + netCode + ";错误描述：" + netMsg;
                 Km_Log.WriteLog(this.UnionPayParm.msg);
-                return -1;
+                return 0;
             }
 
             // Unlike yd5, the outer respCode is not checked here. The state of the original
@@ -409,11 +410,12 @@ public class Km_UnionPayyd6 : Km_UnionPayClass
             string netCode = jo_result["netCode"].ToString();
             string netMsg = jo_result["netMsg"].ToString();
 
+            // A failed query says nothing of the original order: it stays unknown and is queried again.
             if (netCode != "1000")
             {
                 this.UnionPayParm.msg = "退款失败：" + netCode + ";错误描述：" + netMsg;
                 Km_Log.WriteLog(this.UnionPayParm.msg);
-                return -1;
+                return 0;
             }
 
             // Only oldRespCode, the state of the refund being queried, decides the result. The

@@ -216,11 +216,12 @@ namespace talmenex.Km_UnionPayAll
                 JObject json = JsonConvert.DeserializeObject<JObject>(returnstr);
                 string sysResCode = json["sysRetcode"].ToString();
                 string sysResMsg = json["sysRetmsg"].ToString();
+                // A failed query says nothing of the original order: it stays unknown and is queried again.
                 if (sysResCode.Substring(4, 2) != "00")
                 {
                     UnionPayParm.msg = "消费失败!系统应答码:" + sysResCode + "; 错误描述:" + sysResMsg;
                     Km_Log.WriteLog(UnionPayParm.msg, "", null);
-                    return -1;
+                    return 0;
                 }
 
                 //解析响应data节点
@@ -420,11 +421,12 @@ namespace talmenex.Km_UnionPayAll
                 JObject json = JsonConvert.DeserializeObject<JObject>(returnstr);
                 string sysResCode = json["sysRetCode"].ToString();
                 string sysResMsg = json["sysRetMsg"].ToString();
+                // A failed query says nothing of the original order: it stays unknown and is queried again.
                 if (sysResCode.Substring(4, 2) != "00")
                 {
                     UnionPayParm.msg = "退款失败!系统应答码:" + sysResCode + "; 错误描述:" + sysResMsg;
                     Km_Log.WriteLog(UnionPayParm.msg, "", null);
-                    return -1;
+                    return 0;
                 }
 
                 //解析响应bizData节点
