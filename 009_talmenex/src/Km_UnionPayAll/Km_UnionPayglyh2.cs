@@ -357,6 +357,7 @@ namespace talmenex.Km_UnionPayAll
             Km_Log.WriteLog("返回值" + respCode, "");
             if (respCode == "0000")
             {
+                if (!VerifyReply(jsobj)) { Km_Log.WriteLog("应答验签失败:" + r_data, ""); return 0; }
                 JObject resultdata = JsonConvert.DeserializeObject<JObject>(GetDecrypt(jsobj["respBody"].ToString()));
                 UnionPayParm.msg = " 消费成功！";
                 UnionPayParm.CardNo = resultdata["respTxnSsn"].ToString();
@@ -417,6 +418,7 @@ namespace talmenex.Km_UnionPayAll
             if (respCode.Length > 4) { respCode = respCode.Substring(respCode.Length - 4, 4); }
             if (respCode == "0000")
             {
+                if (!VerifyReply(jsobj)) { Km_Log.WriteLog("应答验签失败:" + r_data, ""); return 0; }
                 JObject resultdata = JsonConvert.DeserializeObject<JObject>(GetDecrypt(jsobj["respBody"].ToString()));
                 string respCodebk = resultdata["origRespCode"].ToString();
                 if (respCodebk.Length > 4) { respCodebk = respCodebk.Substring(respCodebk.Length - 4, 4); }
@@ -612,6 +614,7 @@ namespace talmenex.Km_UnionPayAll
 
             if (respCode == "0000")
             {
+                if (!VerifyReply(jsobj)) { Km_Log.WriteLog("应答验签失败:" + r_data, ""); return 0; }
                 JObject resultdata = JsonConvert.DeserializeObject<JObject>(GetDecrypt(jsobj["respBody"].ToString()));
                 UnionPayParm.msg = " 退款成功！";
                 UnionPayParm.CardNo = resultdata["respTxnSsn"].ToString();
@@ -672,6 +675,7 @@ namespace talmenex.Km_UnionPayAll
             if (respCode.Length > 4) { respCode = respCode.Substring(respCode.Length - 4, 4); }
             if (respCode == "0000")
             {
+                if (!VerifyReply(jsobj)) { Km_Log.WriteLog("应答验签失败:" + r_data, ""); return 0; }
                 JObject resultdata = JsonConvert.DeserializeObject<JObject>(GetDecrypt(jsobj["respBody"].ToString()));
                 string respCodebk = resultdata["origRespCode"].ToString();
                 if (respCodebk.Length > 4) { respCodebk = respCodebk.Substring(respCodebk.Length - 4, 4); }
@@ -845,6 +849,24 @@ namespace talmenex.Km_UnionPayAll
         {
             var helper = new SM2Helper_Ext1();
             return helper.VerifySign(pubKey_sg, content, sign);
+        }
+
+        // 验证应答签名：签名原文同请求，除 signAture 外的非空字段按 key 正序拼接
+        private bool VerifyReply(JObject reply)
+        {
+            ArrayList keys = new ArrayList();
+            foreach (JProperty field in reply.Properties())
+            {
+                if (field.Name != "signAture" && field.Value.ToString() != "") keys.Add(field.Name);
+            }
+            keys.Sort(StringComparer.Ordinal);
+            StringBuilder sb = new StringBuilder();
+            foreach (string key in keys)
+            {
+                sb.Append(key + "=" + reply[key] + "&");
+            }
+            try { return Verify(sb.ToString().TrimEnd('&'), reply["signAture"]?.ToString() ?? ""); }
+            catch (Exception) { return false; }
         }
 
       

@@ -4,6 +4,7 @@
 // the signing key; both pairs are the gateway's own (settings glyh2_*Key_en / glyh2_*Key_sg). respCode 0000 with respBody
 // (SM2 to the encryption key): respTxnSsn, or origRespCode 0000/0002 (in progress) and origRespTxnSsn; respCode 0002
 // while a sale or refund is in progress; 1004 + respMsg for an unknown order or a refused refund, 1005 bad signature.
+// Each reply is signed as the requests are (signAture, by the signing key).
 using System.Collections.Specialized;
 using System.Net;
 using System.Text;
@@ -62,6 +63,7 @@ namespace PayGateway.Providers
         {
             JObject reply = new JObject { { "respCode", "GL" + code }, { "respMsg", msg } };
             if (data != null) reply["respBody"] = Hex.ToHexString(Sm.Encrypt(Sm.Pub(En), Encoding.UTF8.GetBytes(data.ToString(Formatting.None)), SM2Engine.Mode.C1C2C3));
+            reply["signAture"] = Hex.ToHexString(Sm.Sign(Sm.Pri(Sg), Encoding.UTF8.GetBytes(Sm.Sorted(reply, "signAture"))));
             return reply.ToString(Formatting.None);
         }
     }

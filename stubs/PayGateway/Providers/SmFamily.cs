@@ -91,6 +91,15 @@ namespace PayGateway.Providers
             catch (Exception) { return false; }
         }
 
+        /// <summary>SM2 signature, r||s</summary>
+        public static byte[] Sign(ECPrivateKeyParameters key, byte[] data)
+        {
+            SM2Signer signer = new SM2Signer(PlainDsaEncoding.Instance);
+            signer.Init(true, new ParametersWithID(key, UserId));
+            signer.BlockUpdate(data, 0, data.Length);
+            return signer.GenerateSignature();
+        }
+
         /// <summary>SM4 with PKCS7 padding: ECB, or CBC when iv is given</summary>
         public static byte[] Sm4(bool encrypt, byte[] key, byte[] data, byte[] iv = null)
         {
